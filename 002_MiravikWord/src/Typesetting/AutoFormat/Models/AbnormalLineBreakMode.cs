@@ -1,0 +1,13 @@
+namespace Miravik.Word.Typesetting.AutoFormat.Models
+{
+ /// <summary>
+ /// How abnormal line breaks are treated; None is the default value.
+ /// </summary>
+ public enum AbnormalLineBreakMode
+ {
+ None,
+ Smart,
+ ConvertToParagraph,
+ MergeText
+ }
+}

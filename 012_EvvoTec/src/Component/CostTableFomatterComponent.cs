@@ -1,0 +1,55 @@
+using MelraTec;
+using Miravik.Excel;
+using Miravik.FormatModule;
+using EvvoTec.Resources;
+using System;
+using System.Windows.Forms;
+using Excel = Microsoft.Office.Interop.Excel;
+
+namespace EvvoTec.Component
+{
+    public partial class CostTableFomatterComponent
+    {
+        /// <summary>
+        /// These limits apply to the current selection.
+        /// </summary>
+        private const long MaxLegacyFormatterCells = 200000;
+        private const long MaxLegacyFormatterRows = 5000;
+        private const long MaxLegacyFormatterColumns = 1000;
+
+        private Excel.Application xlApp;
+
+        public CostTableFomatterComponent(Excel.Application excelApp)
+        {
+            xlApp = excelApp;
+        }
+
+        public void Toone(string controlId)
+        {
+            // The size check runs before any prefix is examined, so an oversized selection is
+            // skipped whatever button was pressed.
+            if (!IsLegacyFormatterRangeSupported())
+            {
+                return;
+            }
+            // Each prefix ends in a separator, so "btnTW10-" never matches the "btnTW1" branches.
+            // An id matching no prefix does nothing, and a null id throws here.
+            if (controlId.StartsWith("btnTW9-"))
+            {
+                Toone9(controlId);
+            }
+            else if (controlId.StartsWith("btnTW8-"))
+            {
+                Toone8(controlId);
+            }
+            else if (controlId.StartsWith("btnTW10-"))
+            {
+                Toone10(controlId);
+            }
+            else if (controlId.StartsWith("btnXD_"))
+            {
+                Toone11(controlId);
+            }
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Miravik.Excel.Component
+{
+    public partial class ExcelWebPageHelper
+    {
+    }
+}
