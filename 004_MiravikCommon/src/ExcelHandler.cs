@@ -44,5 +44,11 @@ namespace Miravik.Common
 				return instance;
 			}
 		}
+
+		/// <summary>当前活动工作表；活动表不是工作表（如图表）时返回 null。</summary>
+		public Microsoft.Office.Interop.Excel.Worksheet GetActiveWorksheet()
+		{
+			return xlApp?.ActiveSheet as Microsoft.Office.Interop.Excel.Worksheet;
+		}
 	}
 }

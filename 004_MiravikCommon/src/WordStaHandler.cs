@@ -1,6 +1,4 @@
 using Microsoft.Office.Core;
-using Miravik.Model.Word;
-using Miravik.Model.Base;
 using System;
 using Miravik.Common;
 using Newtonsoft.Json;

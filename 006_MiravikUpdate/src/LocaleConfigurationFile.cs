@@ -1,5 +1,7 @@
 using Miravik.Update;
 using Miravik.Update.Common;
+using LogHelper = Miravik.Common.LogHelper;
+using UpdateConfiguration = Miravik.Common.UpdateConfiguration;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Diagnostics;

@@ -28,7 +28,7 @@ namespace Miravik.Update
             // product.
             projectName = UpdateInstancePolicy.PreferredProduct(projectName, File.Exists(Path.Combine(installDirectory, "MelraTec.vsto")));
             using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
-            using (Mutex mutex = UpdateInstancePolicy.TryAcquire(UpdateInstancePolicy.MutexName(installDirectory, identity.User.Value)))
+            using (Mutex mutex = UpdateInstancePolicy.TryAcquire(UpdateInstancePolicy.MutexName(installDirectory, Type.GetType("Mono.Runtime") == null ? identity.User.Value : identity.Name)))
             {
                 // Another instance already holds the mutex for this user and folder, so this one
                 // exits without showing anything.

@@ -30,7 +30,7 @@ public sealed class BusinessOperation
     public int UserId => _context?.UserId ?? 0;
     public bool IsExplicitInteraction { get; }
 
-    public BusinessOperation(FeatureContext context, string action, bool explicitInteraction = false)
+    public BusinessOperation(FeatureContext context, string action = "invoke", bool explicitInteraction = false)
     {
         _context = context; _action = action;
         // Open and invoke actions are never marked explicit, whatever the caller passes.

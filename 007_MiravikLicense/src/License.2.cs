@@ -519,10 +519,10 @@ namespace Miravik.License
 
                 // 查询锁（过期时间必须为 DateTime）
                 var locks = SqliteHelper.SelectToSql<RefreshLockEntity>(
-                    path: dbPath,
+                    databasePath: dbPath,
                     sql: "SELECT * FROM refresh_locks WHERE ExpireTime > @Now",
                     password: password,
-                    parms: new Dictionary<string, object>
+                    parameters: new Dictionary<string, object>
                     {
                         { "@Now", DateTime.Now }
                     }
@@ -579,10 +579,10 @@ namespace Miravik.License
 
                 // 查询现有锁
                 var existingLocks = SqliteHelper.SelectToSql<RefreshLockEntity>(
-                    path: dbPath,
+                    databasePath: dbPath,
                     sql: "SELECT * FROM refresh_locks WHERE ProcessId = @ProcessId",
                     password: password,
-                    parms: new Dictionary<string, object>
+                    parameters: new Dictionary<string, object>
                     {
                         { "@ProcessId", processId }
                     }
@@ -635,7 +635,7 @@ namespace Miravik.License
                 var password = SecureStorageSQLite.GetDatabasePassword();
 
                 SqliteHelper.ExecuteNonQuery(
-                    path: dbPath,
+                    databasePath: dbPath,
                     sql: "DELETE FROM refresh_locks WHERE ProcessId = @ProcessId",
                     password: password,
                     parameters: new System.Data.SQLite.SQLiteParameter("@ProcessId", processId)
@@ -655,10 +655,10 @@ namespace Miravik.License
                 var password = SecureStorageSQLite.GetDatabasePassword();
 
                 var locks = SqliteHelper.SelectToSql<RefreshLockEntity>(
-                    path: dbPath,
+                    databasePath: dbPath,
                     sql: "SELECT * FROM refresh_locks WHERE ProcessId = @ProcessId",
                     password: password,
-                    parms: new Dictionary<string, object>
+                    parameters: new Dictionary<string, object>
                     {
                         { "@ProcessId", processId }
                     }
@@ -689,7 +689,7 @@ namespace Miravik.License
                 // Times are stored and compared in local time, the same clock that writes
                 // ExpireTime.
                 SqliteHelper.ExecuteNonQuery(
-                    path: dbPath,
+                    databasePath: dbPath,
                     sql: "DELETE FROM refresh_locks WHERE ExpireTime < @Now",
                     password: password,
                     parameters: new System.Data.SQLite.SQLiteParameter("@Now", DateTime.Now)

@@ -1,6 +1,4 @@
 using Miravik.Common;
-using Miravik.Common.Model;
-using Miravik.License.Model;
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;

@@ -402,7 +402,7 @@ namespace Miravik.License
         }
 
         internal static async Task<Token?> RefreshMembershipTokenAsync(
-            StorageKey product, int userId, Token expected, bool force)
+            StorageKey product, int userId, Token expected, bool force = false)
         {
             if (userId <= 0 || !NativeSessionPolicy.IsNative(expected) ||
                 !NativeSessionPolicy.HasValidIdentity(expected))

@@ -1,4 +1,3 @@
-using Miravik.SQLite.Tables;
 using Newtonsoft.Json;
 using System;
 using System.Security.Principal;

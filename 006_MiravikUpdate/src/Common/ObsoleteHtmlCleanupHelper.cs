@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Miravik.Common;
 
 namespace Miravik.Update.Common
 {

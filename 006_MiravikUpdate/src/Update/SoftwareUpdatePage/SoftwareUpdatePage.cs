@@ -43,7 +43,7 @@ namespace Miravik.Update.Update.SoftwareUpdatePage
         /// This field is static, so the most recently constructed window sets the configuration
         /// that every instance and HasUpdate see.
         /// </summary>
-        public static Common.UpdateConfiguration _config;
+        public static Miravik.Common.UpdateConfiguration _config;
 
         /// <summary>
         /// Reports an update whenever any configuration was loaded for the current product.
@@ -69,6 +69,7 @@ namespace Miravik.Update.Update.SoftwareUpdatePage
             Version = "V" + LocaleConfigurationFile.LocalVersionName(productKey);
             Common.MiravikInfo.ProductKey = productKey;
             Common.MiravikInfo.ProductName = LocaleConfigurationFile.ProductKeyToDisplayName(productKey);
+            Miravik.Common.IniFunction.FileName = Common.MiravikInfo.CurrentPath + "\\AppConfig.ini";
             _config = LocaleConfigurationFile.PluginByProductKey(productKey);
             lblMessage.Text = string.Empty;
         }
@@ -456,8 +457,8 @@ namespace Miravik.Update.Update.SoftwareUpdatePage
                 uiButton1.Visible = true;
                 uiButton2.Visible = true;
 
-                Common.LogHelper.Info(ex.Message);
-                Common.LogHelper.Info(ex.StackTrace);
+                Miravik.Common.LogHelper.Info(ex.Message);
+                Miravik.Common.LogHelper.Info(ex.StackTrace);
 
                 MessageBox.Show(ex.Message + "\n更新未执行，请检查 HTTPS 更新服务及同名 .zip.sha256 文件，或到官网（https://www.vendor-site.example/channels/310.html）下载安装包。", Common.MiravikInfo.ProductName);
                 return;
@@ -507,10 +508,10 @@ namespace Miravik.Update.Update.SoftwareUpdatePage
                 uiButton1.Visible = true;
                 uiButton2.Visible = true;
                 DeleteDownload();
-                Common.LogHelper.Info("下载失败: " + e.Error.Message);
+                Miravik.Common.LogHelper.Info("下载失败: " + e.Error.Message);
                 return;
             }
-            Common.LogHelper.Info("下载完成，开始解压...");
+            Miravik.Common.LogHelper.Info("下载完成，开始解压...");
             OnDownloadCompletedSuccessfully();
         }
 
@@ -538,10 +539,10 @@ namespace Miravik.Update.Update.SoftwareUpdatePage
 
                 // This extracts straight over the install folder. The zip is deleted and the
                 // cleanups and add-in registration run only if extraction succeeds.
-                Common.ZipHelper.UnZip(path, InstallRoot, "", true); //执行解压压缩操作
+                Miravik.Common.ZipHelper.UnZip(path, InstallRoot, "", true); //执行解压压缩操作
                 File.Delete(path);
                 Common.ObsoleteHtmlCleanupHelper.Cleanup(InstallRoot);
-                Common.StaleXlaRegistryCleanupHelper.Cleanup();
+                Miravik.Mix.Common.StaleXlaRegistryCleanupHelper.Cleanup();
                 RunXllAddinRegistration();
                 // A FileType of "1" means the package holds an installer that the user has to run
                 // manually. Any other value means the extracted files are the update.
@@ -592,7 +593,7 @@ namespace Miravik.Update.Update.SoftwareUpdatePage
             }
             catch (Exception ex)
             {
-                Common.LogHelper.Info("清理更新下载文件失败：" + ex.Message);
+                Miravik.Common.LogHelper.Info("清理更新下载文件失败：" + ex.Message);
             }
         }
 
@@ -607,7 +608,7 @@ namespace Miravik.Update.Update.SoftwareUpdatePage
                 // A missing helper is logged only. The update is still reported as finished.
                 if (!File.Exists(helperPath))
                 {
-                    Common.LogHelper.Info("EAxllAddin.exe not found: " + helperPath);
+                    Miravik.Common.LogHelper.Info("EAxllAddin.exe not found: " + helperPath);
                     return;
                 }
 
@@ -626,18 +627,18 @@ namespace Miravik.Update.Update.SoftwareUpdatePage
                         // and left running, and the update continues.
                         if (process.WaitForExit(10000))
                         {
-                            Common.LogHelper.Info("EAxllAddin.exe finished, exitCode=" + process.ExitCode);
+                            Miravik.Common.LogHelper.Info("EAxllAddin.exe finished, exitCode=" + process.ExitCode);
                         }
                         else
                         {
-                            Common.LogHelper.Info("EAxllAddin.exe still running after timeout.");
+                            Miravik.Common.LogHelper.Info("EAxllAddin.exe still running after timeout.");
                         }
                     }
                 }
             }
             catch (Exception ex)
             {
-                Common.LogHelper.Info("Run EAxllAddin.exe failed: " + ex.Message);
+                Miravik.Common.LogHelper.Info("Run EAxllAddin.exe failed: " + ex.Message);
             }
         }
 
@@ -675,14 +676,14 @@ namespace Miravik.Update.Update.SoftwareUpdatePage
 
             // The flag and the date are written as a pair. The logic that reads them is not part
             // of this file.
-            Common.IniFunction.writeString("SoftwareUpdate", "Automatic_Update", "True", Common.IniFunction.FileName);
+            Miravik.Common.IniFunction.writeString("SoftwareUpdate", "Automatic_Update", "True", Miravik.Common.IniFunction.FileName);
 
             // The date is counted from midnight today, so choosing 7 on any day gives the next
             // prompt at 00:00 seven days later.
             var nextPrompt = DateTime.Today.AddDays(days);
-            Common.IniFunction.writeString("SoftwareUpdate", "LocalDateTime_Update",
-                nextPrompt.ToString("yyyy-MM-dd HH:mm:ss"), Common.IniFunction.FileName);
-            Common.LogHelper.Info($"Update prompt snoozed for {days} days, nextPrompt={nextPrompt:yyyy-MM-dd HH:mm:ss}");
+            Miravik.Common.IniFunction.writeString("SoftwareUpdate", "LocalDateTime_Update",
+                nextPrompt.ToString("yyyy-MM-dd HH:mm:ss"), Miravik.Common.IniFunction.FileName);
+            Miravik.Common.LogHelper.Info($"Update prompt snoozed for {days} days, nextPrompt={nextPrompt:yyyy-MM-dd HH:mm:ss}");
 
             Close();
         }
@@ -747,7 +748,7 @@ namespace Miravik.Update.Update.SoftwareUpdatePage
                     }
                     catch (Exception ex)
                     {
-                        Common.LogHelper.Info(
+                        Miravik.Common.LogHelper.Info(
                             $"Close process skipped: {name} (PID:{p.Id}), reason: {ex.Message}");
                     }
                 }

@@ -1,6 +1,6 @@
 using System;
 
-namespace Miravik.Update.Common
+namespace Miravik.Common
 {
     public class UpdateConfiguration
     {

@@ -1,8 +1,9 @@
 using System;
 using Microsoft.Win32;
 using System.Linq;
+using Miravik.Common;
 
-namespace Miravik.Update.Common
+namespace Miravik.Mix.Common
 {
     public static class StaleXlaRegistryCleanupHelper
     {

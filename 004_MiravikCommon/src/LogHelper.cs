@@ -4,7 +4,7 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace Miravik.Update.Common
+namespace Miravik.Common
 {
     public class LogHelper
     {

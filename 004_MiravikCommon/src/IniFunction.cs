@@ -1,7 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Text;
 
-namespace Miravik.Update.Common
+namespace Miravik.Common
 {
     public static class IniFunction
     {
