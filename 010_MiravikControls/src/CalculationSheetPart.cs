@@ -585,7 +585,7 @@ namespace Miravik.Controls
                 if (!string.IsNullOrEmpty(controlid))
                 {//根据控件ID做删除美化列动作，因为假如仅有一列是序号，那么删除的答案就有问题，故做特殊处理
                     // The trailing comma switches DefineStyleColumns to compacted mode.
-                    int COLINIndex = Beautify.ToIndex(startcolumnName);                
+                    int COLINIndex = TemplateTable.GetColumnNumberFromExcelColumn(startcolumnName);                
                     ColumnsNumberStr = COLINIndex.ToString() + ",".ToString();
                     //操作集合，先确定要删除哪些列号
                     List<int> delColnum = new List<int>();

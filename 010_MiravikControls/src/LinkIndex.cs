@@ -124,43 +124,43 @@ namespace Miravik.Controls
         /// </summary>
         /// <param name="worksheet">目标工作表</param>
         /// <param name="targetRange">要设置的范围。如果为 null 则使用 UsedRange</param>
-        public static void StyleSet(Excel.Worksheet worksheet, Excel.Range targetRange = null)
+        public static void StyleSet(Microsoft.Office.Interop.Excel.Worksheet worksheet, Microsoft.Office.Interop.Excel.Range targetRange = null)
         {
             // With no worksheet the gridline setting on the active window is also left unchanged.
             if (worksheet == null) return;
 
             // 隐藏Excel网格线
-            Excel.Window window = Miravik.Common.ExcelHandler.Instance?.xlApp?.ActiveWindow;
+            Microsoft.Office.Interop.Excel.Window window = Miravik.Common.ExcelHandler.Instance?.xlApp?.ActiveWindow;
             if (window != null)
             {
                 window.DisplayGridlines = false;
             }
 
             // 使用传入的 targetRange 或回退到 UsedRange
-            Excel.Range blockRange = targetRange ?? worksheet.UsedRange;
+            Microsoft.Office.Interop.Excel.Range blockRange = targetRange ?? worksheet.UsedRange;
 
             // 禁用自动换行
             blockRange.WrapText = false;
 
             // 清除指定范围的外边框和内部边框
-            Excel.Borders borders = blockRange.Borders;
+            Microsoft.Office.Interop.Excel.Borders borders = blockRange.Borders;
             // All six border edges are cleared one by one, so that no leftover outer or inner
             // lines remain on the range.
-            Excel.XlBordersIndex[] borderIndexes = {
-                Excel.XlBordersIndex.xlEdgeLeft,          // 左边框
-                Excel.XlBordersIndex.xlEdgeTop,           // 上边框
-                Excel.XlBordersIndex.xlEdgeBottom,        // 下边框
-                Excel.XlBordersIndex.xlEdgeRight,         // 右边框
-                Excel.XlBordersIndex.xlInsideVertical,    // 内部竖线
-                Excel.XlBordersIndex.xlInsideHorizontal   // 内部横线
+            Microsoft.Office.Interop.Excel.XlBordersIndex[] borderIndexes = {
+                Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeLeft,          // 左边框
+                Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeTop,           // 上边框
+                Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeBottom,        // 下边框
+                Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeRight,         // 右边框
+                Microsoft.Office.Interop.Excel.XlBordersIndex.xlInsideVertical,    // 内部竖线
+                Microsoft.Office.Interop.Excel.XlBordersIndex.xlInsideHorizontal   // 内部横线
             };
-            foreach (Excel.XlBordersIndex index in borderIndexes)
+            foreach (Microsoft.Office.Interop.Excel.XlBordersIndex index in borderIndexes)
             {
-                borders[index].LineStyle = Excel.XlLineStyle.xlLineStyleNone;
+                borders[index].LineStyle = Microsoft.Office.Interop.Excel.XlLineStyle.xlLineStyleNone;
             }
 
             // 单元格内容水平左对齐
-            blockRange.HorizontalAlignment = Excel.XlHAlign.xlHAlignLeft;
+            blockRange.HorizontalAlignment = Microsoft.Office.Interop.Excel.XlHAlign.xlHAlignLeft;
         }
         
         /// <summary>
@@ -191,21 +191,21 @@ namespace Miravik.Controls
         /// <param name="SheetName">工作表名称</param>
         /// <param name="isAdd">如果不存在是否自动创建</param>
         /// <returns>匹配的工作表对象，未找到则返回null</returns>
-        public static Excel.Worksheet RunSheet(string SheetName, bool isAdd)
+        public static Microsoft.Office.Interop.Excel.Worksheet RunSheet(string SheetName, bool isAdd)
         {
-            Excel.Application app = Miravik.Common.ExcelHandler.Instance?.xlApp;
+            Microsoft.Office.Interop.Excel.Application app = Miravik.Common.ExcelHandler.Instance?.xlApp;
             if (app == null) return null;
-            Excel.Workbook activeWorkbook = app.ActiveWorkbook;
+            Microsoft.Office.Interop.Excel.Workbook activeWorkbook = app.ActiveWorkbook;
             if (activeWorkbook == null) return null;
 
-            Excel.Sheets sheets = activeWorkbook.Sheets;
-            Excel.Worksheet worksheet = null;
+            Microsoft.Office.Interop.Excel.Sheets sheets = activeWorkbook.Sheets;
+            Microsoft.Office.Interop.Excel.Worksheet worksheet = null;
             
             // 遍历所有工作表，查找指定名称的工作表
             int sheetCount = sheets.Count;
             for (int i = 1; i <= sheetCount; i++)
             {
-                Excel.Worksheet sheet = sheets[i] as Excel.Worksheet;
+                Microsoft.Office.Interop.Excel.Worksheet sheet = sheets[i] as Microsoft.Office.Interop.Excel.Worksheet;
                 // Sheet names are matched without regard to case, which mirrors how Excel treats
                 // names that differ only in case.
                 if (sheet != null && string.Equals(sheet.Name, SheetName, StringComparison.OrdinalIgnoreCase))
@@ -219,12 +219,12 @@ namespace Miravik.Controls
             if (worksheet == null && isAdd)
             {
                 // 在第一个工作表之前插入新工作表
-                Excel.Worksheet activeSheetBefore = sheets[1] as Excel.Worksheet;
+                Microsoft.Office.Interop.Excel.Worksheet activeSheetBefore = sheets[1] as Microsoft.Office.Interop.Excel.Worksheet;
                 // A new sheet is always placed before the first sheet, so the index becomes the
                 // leftmost tab.
                 worksheet = sheets.Add(Before: activeSheetBefore,
                                      Count: 1,
-                                     Type: Excel.XlSheetType.xlWorksheet) as Excel.Worksheet;
+                                     Type: Microsoft.Office.Interop.Excel.XlSheetType.xlWorksheet) as Microsoft.Office.Interop.Excel.Worksheet;
                 if (worksheet != null)
                     worksheet.Name = SheetName;
             }
@@ -286,7 +286,7 @@ namespace Miravik.Controls
             // refreshed only when data will really be written.
             beforeWrite?.Invoke();
 
-            Excel.Worksheet worksheet = RunSheet("链接目录工作表", true);
+            Microsoft.Office.Interop.Excel.Worksheet worksheet = RunSheet("链接目录工作表", true);
             if (worksheet == null)
             {
                 MessageBox.Show("无法获取或创建链接目录工作表。");
@@ -294,7 +294,7 @@ namespace Miravik.Controls
             }
             
             // Excel 应用程序引用
-            Excel.Application eApp = Miravik.Common.ExcelHandler.Instance.xlApp;
+            Microsoft.Office.Interop.Excel.Application eApp = Miravik.Common.ExcelHandler.Instance.xlApp;
             
             // 保存原始设置
             bool originalScreenUpdating = eApp.ScreenUpdating;
@@ -347,7 +347,7 @@ namespace Miravik.Controls
                 }
 
                 // 批量写入（关闭屏幕渲染后速度极快，几万个单元格几秒完成）
-                Excel.Range dataRange = null;
+                Microsoft.Office.Interop.Excel.Range dataRange = null;
                 try
                 {
                     // Rows run from 3 to Count+2, so row 1 stays blank and row 2 holds the header.
@@ -372,7 +372,7 @@ namespace Miravik.Controls
                     // Excel date.
                     mtimeData[i, 0] = GetLastWriteTime(allPaths[i]);
                 }
-                Excel.Range mtimeRange = null;
+                Microsoft.Office.Interop.Excel.Range mtimeRange = null;
                 try
                 {
                     mtimeRange = CreateWorksheetRange(worksheet, 3, lastWriteColumn, allPaths.Count + 2, lastWriteColumn);
@@ -390,7 +390,7 @@ namespace Miravik.Controls
                 // 第4步：逐个单元格创建超链接（批量 Hyperlinks.Add 非常快）
                 // 关键：跳过图标标记列，只给名称列创建超链接
                 // ============================================================
-                Excel.Hyperlinks hyperlinks = null;
+                Microsoft.Office.Interop.Excel.Hyperlinks hyperlinks = null;
                 hyperlinks = worksheet.Hyperlinks;
                 
                 for (int i = 0; i < allPaths.Count; i++)
@@ -402,7 +402,7 @@ namespace Miravik.Controls
                     int itemRow = 3 + i;
                     int itemCol = 3 + level - 1;  // ⭐ 从C列(列3)开始写超链接
 
-                    Excel.Range cell = null;
+                    Microsoft.Office.Interop.Excel.Range cell = null;
                     try
                     {
                         cell = worksheet.Range[BuildCellAddress(itemRow, itemCol)];
@@ -418,10 +418,10 @@ namespace Miravik.Controls
                 }
                 
                 // 第5步：格式化表头和列宽
-                Excel.Range row2 = null;
-                Excel.Range headerRange = null;
-                Excel.Range allData = null;
-                Excel.Range headerFill = null;
+                Microsoft.Office.Interop.Excel.Range row2 = null;
+                Microsoft.Office.Interop.Excel.Range headerRange = null;
+                Microsoft.Office.Interop.Excel.Range allData = null;
+                Microsoft.Office.Interop.Excel.Range headerFill = null;
                 try
                 {
                     row2 = GetWorksheetRow(worksheet, 2);
@@ -448,10 +448,10 @@ namespace Miravik.Controls
 
                     // B列设为窄列(2.25) - 图标列不需要太宽
                     colLetter = GetColumnName(2 + maxDepth - 1);
-                    ((Excel.Range)worksheet.Columns[$"B:{colLetter}"]).ColumnWidth = 2.25;
+                    ((Microsoft.Office.Interop.Excel.Range)worksheet.Columns[$"B:{colLetter}"]).ColumnWidth = 2.25;
 
                     // 表头居中
-                    row2.HorizontalAlignment = Excel.XlHAlign.xlHAlignCenter;
+                    row2.HorizontalAlignment = Microsoft.Office.Interop.Excel.XlHAlign.xlHAlignCenter;
 
                     // 表头行区域（B2 到最后一列）
                     endCell = GetColumnName(lastWriteColumn) + "2";
@@ -490,7 +490,7 @@ namespace Miravik.Controls
                 // stack into outline levels.
                 foreach (var (startRow, endRow) in foldRanges)
                 {
-                    ((Excel.Range)worksheet.Rows[$"{startRow}:{endRow}"]).Group();
+                    ((Microsoft.Office.Interop.Excel.Range)worksheet.Rows[$"{startRow}:{endRow}"]).Group();
                 }
             }
             finally
@@ -502,16 +502,16 @@ namespace Miravik.Controls
             return true;
         }
 
-        private static void ClearWorksheetCells(Excel.Worksheet worksheet)
+        private static void ClearWorksheetCells(Microsoft.Office.Interop.Excel.Worksheet worksheet)
         {
             // Clear removes values, formats and hyperlinks, but it does not remove existing row
             // groupings or merged areas.
             worksheet.Cells?.Clear();
         }
 
-        private static void SetCellValue(Excel.Worksheet worksheet, int row, int column, object value)
+        private static void SetCellValue(Microsoft.Office.Interop.Excel.Worksheet worksheet, int row, int column, object value)
         {
-            Excel.Range cell = null;
+            Microsoft.Office.Interop.Excel.Range cell = null;
             try
             {
                 cell = worksheet.Range[BuildCellAddress(row, column)];
@@ -526,14 +526,14 @@ namespace Miravik.Controls
             }
         }
 
-        private static Excel.Range GetWorksheetRow(Excel.Worksheet worksheet, int row)
+        private static Microsoft.Office.Interop.Excel.Range GetWorksheetRow(Microsoft.Office.Interop.Excel.Worksheet worksheet, int row)
         {
-            return worksheet.Rows[row] as Excel.Range;
+            return worksheet.Rows[row] as Microsoft.Office.Interop.Excel.Range;
         }
 
-        private static void AutoFitWorksheetColumns(Excel.Worksheet worksheet, string address)
+        private static void AutoFitWorksheetColumns(Microsoft.Office.Interop.Excel.Worksheet worksheet, string address)
         {
-            Excel.Range range = null;
+            Microsoft.Office.Interop.Excel.Range range = null;
             try
             {
                 range = worksheet.Range[address];
@@ -550,7 +550,7 @@ namespace Miravik.Controls
             }
         }
 
-        private static Excel.Range CreateWorksheetRange(Excel.Worksheet worksheet,
+        private static Microsoft.Office.Interop.Excel.Range CreateWorksheetRange(Microsoft.Office.Interop.Excel.Worksheet worksheet,
                                                         int startRow,
                                                         int startColumn,
                                                         int endRow,

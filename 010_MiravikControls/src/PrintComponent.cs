@@ -17,8 +17,8 @@ namespace Miravik.Controls
         /// </summary>
         private const long MaxThinBorderCells = 200000;
 
-        private Excel.Application xlApp;
-        public PrintComponent(Excel.Application ExcelApp)
+        private Microsoft.Office.Interop.Excel.Application xlApp;
+        public PrintComponent(Microsoft.Office.Interop.Excel.Application ExcelApp)
         {
             this.xlApp = ExcelApp;
         }
@@ -27,7 +27,7 @@ namespace Miravik.Controls
         /// Returns (0, 0) for a null range, so callers can use the result in sums without their own
         /// null checks.
         /// </summary>
-        private static (int Rows, int Columns) GetRangeDimensions(Excel.Range range)
+        private static (int Rows, int Columns) GetRangeDimensions(Microsoft.Office.Interop.Excel.Range range)
         {
             var rows = range == null ? null : range.Rows;
             var columns = range == null ? null : range.Columns;
@@ -42,15 +42,15 @@ namespace Miravik.Controls
         /// 0. Returns null if nothing is selected, the result has several areas, or reading fails.
         /// On success the caller owns the returned range.
         /// </summary>
-        public Excel.Range GetUsedSelectionRange()
+        public Microsoft.Office.Interop.Excel.Range GetUsedSelectionRange()
         {
-            Excel.Range selection = null;
-            Excel.Range usedRange = null;
+            Microsoft.Office.Interop.Excel.Range selection = null;
+            Microsoft.Office.Interop.Excel.Range usedRange = null;
             bool ownsUsedRange = false;
 
             try
             {
-                selection = this.xlApp?.Selection as Excel.Range;
+                selection = this.xlApp?.Selection as Microsoft.Office.Interop.Excel.Range;
                 if (selection == null)
                 {
                     return null;
@@ -97,12 +97,12 @@ namespace Miravik.Controls
         /// Print area of the active sheet, or null if there is no worksheet, no print area is set,
         /// or reading it fails; errors are logged, never thrown.
         /// </summary>
-        public Excel.Range GetPrintAreaRange()
+        public Microsoft.Office.Interop.Excel.Range GetPrintAreaRange()
         {
-            Excel.Worksheet sheet = null;
+            Microsoft.Office.Interop.Excel.Worksheet sheet = null;
             try
             {
-                sheet = this.xlApp?.ActiveSheet as Excel.Worksheet;
+                sheet = this.xlApp?.ActiveSheet as Microsoft.Office.Interop.Excel.Worksheet;
                 return GetPrintAreaRange(sheet);
             }
             catch (Exception ex)
@@ -112,7 +112,7 @@ namespace Miravik.Controls
             }
         }
 
-        private Excel.Range GetPrintAreaRange(Excel.Worksheet sheet)
+        private Microsoft.Office.Interop.Excel.Range GetPrintAreaRange(Microsoft.Office.Interop.Excel.Worksheet sheet)
         {
             if (sheet == null)
             {
@@ -130,7 +130,7 @@ namespace Miravik.Controls
             return sheet.Range[printArea, Type.Missing];
         }
 
-        private static bool HasMultipleAreas(Excel.Range range)
+        private static bool HasMultipleAreas(Microsoft.Office.Interop.Excel.Range range)
         {
             var areas = range == null ? null : range.Areas;
             return areas != null && areas.Count > 1;
@@ -142,10 +142,10 @@ namespace Miravik.Controls
         /// </summary>
         private bool IsActiveSheetEmpty()
         {
-            Excel.Range usedRange = null;
+            Microsoft.Office.Interop.Excel.Range usedRange = null;
             try
             {
-                var sheet = this.xlApp?.ActiveSheet as Excel.Worksheet;
+                var sheet = this.xlApp?.ActiveSheet as Microsoft.Office.Interop.Excel.Worksheet;
                 usedRange = sheet?.UsedRange;
                 // UsedRange can cover cells that only hold formatting, so the values are counted
                 // instead of trusting its size.
@@ -163,21 +163,21 @@ namespace Miravik.Controls
         /// </summary>
         public void DefaultPrintBorder()
         {
-            Excel.Worksheet sheet = null;
-            Excel.Window window = null;
+            Microsoft.Office.Interop.Excel.Worksheet sheet = null;
+            Microsoft.Office.Interop.Excel.Window window = null;
             // Set before the try so that the finally block has a defined view to restore even if
             // reading window.View fails.
-            Excel.XlWindowView originalView = Excel.XlWindowView.xlNormalView;
-            Excel.Range printArea = null;
-            Excel.Range headRows = null;
-            Excel.Range bottomRange = null;
-            Excel.Range targetRange = null;
-            Excel.Range bottomRows = null;
-            Excel.Range intersect = null;
+            Microsoft.Office.Interop.Excel.XlWindowView originalView = Microsoft.Office.Interop.Excel.XlWindowView.xlNormalView;
+            Microsoft.Office.Interop.Excel.Range printArea = null;
+            Microsoft.Office.Interop.Excel.Range headRows = null;
+            Microsoft.Office.Interop.Excel.Range bottomRange = null;
+            Microsoft.Office.Interop.Excel.Range targetRange = null;
+            Microsoft.Office.Interop.Excel.Range bottomRows = null;
+            Microsoft.Office.Interop.Excel.Range intersect = null;
 
             try
             {
-                sheet = this.xlApp.ActiveSheet as Excel.Worksheet;
+                sheet = this.xlApp.ActiveSheet as Microsoft.Office.Interop.Excel.Worksheet;
                 if (sheet == null)
                 {
                     return;
@@ -208,9 +208,9 @@ namespace Miravik.Controls
 
                 // Page-break preview is turned on before HPageBreaks is read, and the user's view
                 // is put back in finally.
-                if (originalView != Excel.XlWindowView.xlPageBreakPreview)
+                if (originalView != Microsoft.Office.Interop.Excel.XlWindowView.xlPageBreakPreview)
                 {
-                    window.View = Excel.XlWindowView.xlPageBreakPreview;
+                    window.View = Microsoft.Office.Interop.Excel.XlWindowView.xlPageBreakPreview;
                 }
 
                 int headRowsCount = 0;
@@ -238,7 +238,7 @@ namespace Miravik.Controls
                         return;
                     }
 
-                    targetRange.Borders[Excel.XlBordersIndex.xlInsideHorizontal].Weight = Excel.XlBorderWeight.xlThin;
+                    targetRange.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlInsideHorizontal].Weight = Microsoft.Office.Interop.Excel.XlBorderWeight.xlThin;
                 }
 
                 int hPageBreakCount = GetHorizontalPageBreakCount(sheet);
@@ -262,7 +262,7 @@ namespace Miravik.Controls
                         intersect = this.xlApp.Intersect(printArea, bottomRows, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
                         if (intersect != null)
                         {
-                            intersect.Borders[Excel.XlBordersIndex.xlEdgeBottom].Weight = Excel.XlBorderWeight.xlMedium;
+                            intersect.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeBottom].Weight = Microsoft.Office.Interop.Excel.XlBorderWeight.xlMedium;
                         }
                     }
                     finally
@@ -316,7 +316,7 @@ namespace Miravik.Controls
         /// Uses CountLarge first because Count can overflow on very large ranges. If both fail,
         /// long.MaxValue is returned, so the size checks treat the range as too large.
         /// </summary>
-        private static long GetRangeCellCount(Excel.Range range, string rangeName)
+        private static long GetRangeCellCount(Microsoft.Office.Interop.Excel.Range range, string rangeName)
         {
             try
             {
@@ -343,7 +343,7 @@ namespace Miravik.Controls
         /// GetLowerBound and GetUpperBound. A single cell gives a scalar, counted as 0 or 1. On
         /// failure it returns 1 so the sheet is treated as non-empty.
         /// </summary>
-        private long CountNonEmptyCells(Excel.Range range)
+        private long CountNonEmptyCells(Microsoft.Office.Interop.Excel.Range range)
         {
             try
             {
@@ -379,7 +379,7 @@ namespace Miravik.Controls
             }
         }
 
-        private static int GetHorizontalPageBreakCount(Excel.Worksheet sheet)
+        private static int GetHorizontalPageBreakCount(Microsoft.Office.Interop.Excel.Worksheet sheet)
         {
             try
             {
@@ -392,7 +392,7 @@ namespace Miravik.Controls
             }
         }
 
-        private static int GetVerticalPageBreakCount(Excel.Worksheet sheet)
+        private static int GetVerticalPageBreakCount(Microsoft.Office.Interop.Excel.Worksheet sheet)
         {
             try
             {
@@ -409,7 +409,7 @@ namespace Miravik.Controls
         /// Index is 1-based, matching the HPageBreaks collection. Returns false for a missing
         /// location, a row of 0 or less, or a read error, so callers skip that break and carry on.
         /// </summary>
-        private static bool TryGetHorizontalPageBreakRow(Excel.Worksheet sheet, int index, out int row)
+        private static bool TryGetHorizontalPageBreakRow(Microsoft.Office.Interop.Excel.Worksheet sheet, int index, out int row)
         {
             row = 0;
 
@@ -431,7 +431,7 @@ namespace Miravik.Controls
             }
         }
 
-        private static bool TryGetVerticalPageBreakColumn(Excel.Worksheet sheet, int index, out int column)
+        private static bool TryGetVerticalPageBreakColumn(Microsoft.Office.Interop.Excel.Worksheet sheet, int index, out int column)
         {
             column = 0;
 
@@ -453,7 +453,7 @@ namespace Miravik.Controls
             }
         }
 
-        private static bool TryGetDocumentPageCount(Excel.Application app, out int pages)
+        private static bool TryGetDocumentPageCount(Microsoft.Office.Interop.Excel.Application app, out int pages)
         {
             pages = 0;
 
@@ -505,10 +505,10 @@ namespace Miravik.Controls
                 return;
             }
 
-            Excel.Worksheet sheet = null;
-            Excel.Range activeCell = null;
+            Microsoft.Office.Interop.Excel.Worksheet sheet = null;
+            Microsoft.Office.Interop.Excel.Range activeCell = null;
 
-            sheet = this.xlApp.ActiveSheet as Excel.Worksheet;
+            sheet = this.xlApp.ActiveSheet as Microsoft.Office.Interop.Excel.Worksheet;
             activeCell = this.xlApp.ActiveCell;
 
             if (sheet == null || activeCell == null)
@@ -628,7 +628,7 @@ namespace Miravik.Controls
         /// </summary>
         public void SetThinBorder()
         {
-            Excel.Range rg = GetUsedSelectionRange();
+            Microsoft.Office.Interop.Excel.Range rg = GetUsedSelectionRange();
             if (rg == null)
             {
                 return;
@@ -636,26 +636,26 @@ namespace Miravik.Controls
 
             // Left and right edges and diagonals are cleared. Only top, bottom and inside lines
             // get black hairlines, so the table has no vertical outer frame.
-            rg.Borders[Excel.XlBordersIndex.xlDiagonalDown].LineStyle = Excel.XlLineStyle.xlLineStyleNone;
-            rg.Borders[Excel.XlBordersIndex.xlDiagonalUp].LineStyle = Excel.XlLineStyle.xlLineStyleNone;
-            rg.Borders[Excel.XlBordersIndex.xlEdgeLeft].LineStyle = Excel.XlLineStyle.xlLineStyleNone;
-            rg.Borders[Excel.XlBordersIndex.xlEdgeTop].LineStyle = Excel.XlLineStyle.xlContinuous;
-            rg.Borders[Excel.XlBordersIndex.xlEdgeTop].ColorIndex = 1;
-            rg.Borders[Excel.XlBordersIndex.xlEdgeTop].TintAndShade = 0;
-            rg.Borders[Excel.XlBordersIndex.xlEdgeTop].Weight = Excel.XlBorderWeight.xlHairline;
-            rg.Borders[Excel.XlBordersIndex.xlEdgeBottom].LineStyle = Excel.XlLineStyle.xlContinuous;
-            rg.Borders[Excel.XlBordersIndex.xlEdgeBottom].ColorIndex = 1;
-            rg.Borders[Excel.XlBordersIndex.xlEdgeBottom].TintAndShade = 0;
-            rg.Borders[Excel.XlBordersIndex.xlEdgeBottom].Weight = Excel.XlBorderWeight.xlHairline;
-            rg.Borders[Excel.XlBordersIndex.xlEdgeRight].LineStyle = Excel.XlLineStyle.xlLineStyleNone;
-            rg.Borders[Excel.XlBordersIndex.xlInsideVertical].LineStyle = Excel.XlLineStyle.xlContinuous;
-            rg.Borders[Excel.XlBordersIndex.xlInsideVertical].ColorIndex = 1;
-            rg.Borders[Excel.XlBordersIndex.xlInsideVertical].TintAndShade = 0;
-            rg.Borders[Excel.XlBordersIndex.xlInsideVertical].Weight = Excel.XlBorderWeight.xlHairline;
-            rg.Borders[Excel.XlBordersIndex.xlInsideHorizontal].LineStyle = Excel.XlLineStyle.xlContinuous;
-            rg.Borders[Excel.XlBordersIndex.xlInsideHorizontal].ColorIndex = 1;
-            rg.Borders[Excel.XlBordersIndex.xlInsideHorizontal].TintAndShade = 0;
-            rg.Borders[Excel.XlBordersIndex.xlInsideHorizontal].Weight = Excel.XlBorderWeight.xlHairline;
+            rg.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlDiagonalDown].LineStyle = Microsoft.Office.Interop.Excel.XlLineStyle.xlLineStyleNone;
+            rg.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlDiagonalUp].LineStyle = Microsoft.Office.Interop.Excel.XlLineStyle.xlLineStyleNone;
+            rg.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeLeft].LineStyle = Microsoft.Office.Interop.Excel.XlLineStyle.xlLineStyleNone;
+            rg.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeTop].LineStyle = Microsoft.Office.Interop.Excel.XlLineStyle.xlContinuous;
+            rg.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeTop].ColorIndex = 1;
+            rg.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeTop].TintAndShade = 0;
+            rg.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeTop].Weight = Microsoft.Office.Interop.Excel.XlBorderWeight.xlHairline;
+            rg.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeBottom].LineStyle = Microsoft.Office.Interop.Excel.XlLineStyle.xlContinuous;
+            rg.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeBottom].ColorIndex = 1;
+            rg.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeBottom].TintAndShade = 0;
+            rg.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeBottom].Weight = Microsoft.Office.Interop.Excel.XlBorderWeight.xlHairline;
+            rg.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeRight].LineStyle = Microsoft.Office.Interop.Excel.XlLineStyle.xlLineStyleNone;
+            rg.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlInsideVertical].LineStyle = Microsoft.Office.Interop.Excel.XlLineStyle.xlContinuous;
+            rg.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlInsideVertical].ColorIndex = 1;
+            rg.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlInsideVertical].TintAndShade = 0;
+            rg.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlInsideVertical].Weight = Microsoft.Office.Interop.Excel.XlBorderWeight.xlHairline;
+            rg.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlInsideHorizontal].LineStyle = Microsoft.Office.Interop.Excel.XlLineStyle.xlContinuous;
+            rg.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlInsideHorizontal].ColorIndex = 1;
+            rg.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlInsideHorizontal].TintAndShade = 0;
+            rg.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlInsideHorizontal].Weight = Microsoft.Office.Interop.Excel.XlBorderWeight.xlHairline;
         }
     }
 }

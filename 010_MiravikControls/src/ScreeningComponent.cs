@@ -12,7 +12,7 @@ namespace Miravik.Controls
     {
         private const long MAX_SCREENING_CELLS = 200000;
 
-        private Excel.Application xlApp;
+        private Microsoft.Office.Interop.Excel.Application xlApp;
         public ScreeningComponent()
         {
             this.xlApp = ExcelHandler.Instance.xlApp;
@@ -22,7 +22,7 @@ namespace Miravik.Controls
         /// Gives back the fallback instead of throwing. When removeDollar is set, the fallback form
         /// is R1C1 while the normal form is A1, so the two formats do not match.
         /// </summary>
-        private static string GetSafeRangeAddress(Excel.Range range, bool removeDollar, string fallback = "")
+        private static string GetSafeRangeAddress(Microsoft.Office.Interop.Excel.Range range, bool removeDollar, string fallback = "")
         {
             if (range == null)
             {
@@ -31,7 +31,7 @@ namespace Miravik.Controls
 
             try
             {
-                var address = range.Address[Type.Missing, Type.Missing, Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing];
+                var address = range.Address[Type.Missing, Type.Missing, Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing];
                 if (address != null)
                 {
                     var addressText = Convert.ToString(address);
@@ -77,7 +77,7 @@ namespace Miravik.Controls
             return address;
         }
 
-        private static long GetRangeCellCount(Excel.Range range)
+        private static long GetRangeCellCount(Microsoft.Office.Interop.Excel.Range range)
         {
             if (range == null)
             {
@@ -117,16 +117,16 @@ namespace Miravik.Controls
         /// A given sourceRange is used as it is and is never released here. Without one, the
         /// visible used part of the selection is used and released afterwards.
         /// </summary>
-        public void CircleRepeatValue(Excel.Range sourceRange)
+        public void CircleRepeatValue(Microsoft.Office.Interop.Excel.Range sourceRange)
         {
-            Excel.Range rg = null;
-            Excel.Range usedRange = null;
-            Excel.Range firstRange = null;
+            Microsoft.Office.Interop.Excel.Range rg = null;
+            Microsoft.Office.Interop.Excel.Range usedRange = null;
+            Microsoft.Office.Interop.Excel.Range firstRange = null;
             bool ownsUsedRange = false;
 
             try
             {
-                rg = sourceRange ?? this.xlApp.Selection as Excel.Range;
+                rg = sourceRange ?? this.xlApp.Selection as Microsoft.Office.Interop.Excel.Range;
                 if (rg == null)
                 {
                     return;
@@ -176,7 +176,7 @@ namespace Miravik.Controls
                         return;
                     }
 
-                    TryCircleInvalid(this.xlApp.ActiveSheet as Excel.Worksheet);
+                    TryCircleInvalid(this.xlApp.ActiveSheet as Microsoft.Office.Interop.Excel.Worksheet);
                 }
             }
             finally
@@ -201,7 +201,7 @@ namespace Miravik.Controls
         /// The return value shows whether the area count could be read at all; hasSingleArea holds
         /// the answer itself. A count of 0 is reported as unreadable.
         /// </summary>
-        private static bool TryHasSingleArea(Excel.Range range, out bool hasSingleArea)
+        private static bool TryHasSingleArea(Microsoft.Office.Interop.Excel.Range range, out bool hasSingleArea)
         {
             hasSingleArea = false;
 
@@ -219,11 +219,11 @@ namespace Miravik.Controls
             }
         }
 
-        private static Excel.Range TryGetFirstCell(Excel.Range range)
+        private static Microsoft.Office.Interop.Excel.Range TryGetFirstCell(Microsoft.Office.Interop.Excel.Range range)
         {
             try
             {
-                return range?.Item[1, Type.Missing] as Excel.Range;
+                return range?.Item[1, Type.Missing] as Microsoft.Office.Interop.Excel.Range;
             }
             catch (Exception ex)
             {
@@ -232,14 +232,14 @@ namespace Miravik.Controls
             }
         }
 
-        private static bool TryApplyDuplicateValidation(Excel.Range range, string rangeAddress, string firstCellAddress)
+        private static bool TryApplyDuplicateValidation(Microsoft.Office.Interop.Excel.Range range, string rangeAddress, string firstCellAddress)
         {
             try
             {
                 // Any validation already on the range is removed first because Add fails when a
                 // rule is already there. That also means earlier user rules in the range are lost.
                 range.Validation.Delete();
-                range.Validation.Add(Excel.XlDVType.xlValidateCustom, Excel.XlDVAlertStyle.xlValidAlertStop, Excel.XlFormatConditionOperator.xlBetween, "=COUNTIF(" + rangeAddress + "," + firstCellAddress + ")=1", Type.Missing);
+                range.Validation.Add(Microsoft.Office.Interop.Excel.XlDVType.xlValidateCustom, Microsoft.Office.Interop.Excel.XlDVAlertStyle.xlValidAlertStop, Microsoft.Office.Interop.Excel.XlFormatConditionOperator.xlBetween, "=COUNTIF(" + rangeAddress + "," + firstCellAddress + ")=1", Type.Missing);
                 range.Validation.IgnoreBlank = true;
                 range.Validation.InCellDropdown = true;
                 range.Validation.InputTitle = string.Empty;
@@ -259,7 +259,7 @@ namespace Miravik.Controls
             }
         }
 
-        private static void TryCircleInvalid(Excel.Worksheet sheet)
+        private static void TryCircleInvalid(Microsoft.Office.Interop.Excel.Worksheet sheet)
         {
             if (sheet == null)
             {
@@ -283,7 +283,7 @@ namespace Miravik.Controls
         /// <returns>清除的重复值标记数量</returns>
         public int ClearCircleRepeateValue()
         {
-            Excel.Worksheet sheet = this.xlApp.ActiveSheet as Excel.Worksheet;
+            Microsoft.Office.Interop.Excel.Worksheet sheet = this.xlApp.ActiveSheet as Microsoft.Office.Interop.Excel.Worksheet;
 
             if (sheet == null)
             {
@@ -316,7 +316,7 @@ namespace Miravik.Controls
         /// <summary>
         /// Returns -1 as a "could not read" marker, distinct from a real 0.
         /// </summary>
-        private static int GetShapeCount(Excel.Worksheet sheet)
+        private static int GetShapeCount(Microsoft.Office.Interop.Excel.Worksheet sheet)
         {
             try
             {

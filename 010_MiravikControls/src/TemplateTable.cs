@@ -324,7 +324,7 @@ namespace Miravik.Controls
             string[] columnNumbers = new string[endColumnNumber - startColumnNumber + 1];
             for (int i = startColumnNumber; i <= endColumnNumber; i++)
             {
-                columnNumbers[i - startColumnNumber] = Beautify.IntToString(i);
+                columnNumbers[i - startColumnNumber] = CalculationSheetPart.IntToString(i);
             }
             return columnNumbers;
         }

@@ -6,7 +6,6 @@ using Microsoft.Office.Interop.Excel;
 using Microsoft.Web.WebView2.Core;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SunnyUI;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -9,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Miravik.Common;
 using Miravik.License;
+using Miravik.SQLite;
 using Miravik.SQLite.MetrologicalRule;
 using Newtonsoft.Json;
 using static Miravik.Common.MiravikInfo;
@@ -25,7 +26,7 @@ namespace Miravik.Controls.Menu
         private static readonly string CacheKey = "MetrologicalRules_CacheTime";
 
         private static readonly int CacheExpireHours = 48;
-        private static volatile List<MetrologicalRules> _metrologicalRules;
+        private static volatile List<Miravik.SQLite.MetrologicalRule.MetrologicalRules> _metrologicalRules;
         private static long _nextMenuLoadUtcTicks;
         private static long _nextJsonLoadUtcTicks;
         private static int _menuLoadInProgress;
@@ -37,12 +38,12 @@ namespace Miravik.Controls.Menu
             "</menu>";
 
         // 访问时触发后台加载，返回当前已加载的数据
-        public static List<MetrologicalRules> MetrologicalRules
+        public static List<Miravik.SQLite.MetrologicalRule.MetrologicalRules> MetrologicalRules
         {
             get
             {
                 WarmUpMenuAsync();
-                return _metrologicalRules ?? new List<MetrologicalRules>();
+                return _metrologicalRules ?? new List<Miravik.SQLite.MetrologicalRule.MetrologicalRules>();
             }
         }
 
@@ -131,11 +132,11 @@ namespace Miravik.Controls.Menu
             {
                 // 创建加密数据库
                 SqliteHelper.CreateEncryptedDatabaseIfNotExists(DatabasePath, password);
-                SqliteHelper.CreateTableIfNotExists<MetrologicalRules>(DatabasePath, password);
+                SqliteHelper.CreateTableIfNotExists<Miravik.SQLite.MetrologicalRule.MetrologicalRules>(DatabasePath, password);
 
                 // The read-back makes a wrong password or a corrupted file throw here, which sends
                 // the flow to the rebuild branch.
-                var _ = SqliteHelper.SelectAll<MetrologicalRules>(DatabasePath, password);
+                var _ = SqliteHelper.SelectAll<Miravik.SQLite.MetrologicalRule.MetrologicalRules>(DatabasePath, password);
 
                 // 检查并添加新字段（如果表已存在）
                 EnsureTableColumnsExist(password);
@@ -158,7 +159,7 @@ namespace Miravik.Controls.Menu
 
                 // 重新创建加密数据库
                 SqliteHelper.CreateEncryptedDatabaseIfNotExists(DatabasePath, password);
-                SqliteHelper.CreateTableIfNotExists<MetrologicalRules>(DatabasePath, password);
+                SqliteHelper.CreateTableIfNotExists<Miravik.SQLite.MetrologicalRule.MetrologicalRules>(DatabasePath, password);
                 EnsureTableColumnsExist(password);
             }
         }
@@ -182,7 +183,7 @@ namespace Miravik.Controls.Menu
                         if (tableExists.ExecuteScalar() == null)
                         {
                             // 如果表不存在，创建表
-                            SqliteHelper.CreateTableIfNotExists<MetrologicalRules>(DatabasePath, password);
+                            SqliteHelper.CreateTableIfNotExists<Miravik.SQLite.MetrologicalRule.MetrologicalRules>(DatabasePath, password);
 
                             // 再次检查表是否创建成功
                             using (var tableCheck = new System.Data.SQLite.SQLiteCommand(
@@ -271,19 +272,19 @@ namespace Miravik.Controls.Menu
             }
         }
 
-        private static List<MetrologicalRules> LoadFromLocalDatabase()
+        private static List<Miravik.SQLite.MetrologicalRule.MetrologicalRules> LoadFromLocalDatabase()
         {
             try
             {
                 InitializeDatabase();
                 var password = GetDatabasePassword();
-                var result = SqliteHelper.SelectAll<MetrologicalRules>(DatabasePath, password);
+                var result = SqliteHelper.SelectAll<Miravik.SQLite.MetrologicalRule.MetrologicalRules>(DatabasePath, password);
                 return result;
             }
             catch (Exception ex)
             {
                 LogHelper.Info("从本地数据库加载数据失败: " + ex.Message);
-                return new List<MetrologicalRules>();
+                return new List<Miravik.SQLite.MetrologicalRule.MetrologicalRules>();
             }
         }
 
@@ -293,7 +294,7 @@ namespace Miravik.Controls.Menu
         /// missing from the new list lose theirs.
         /// </summary>
         private static void SaveToLocalDatabase(
-     List<MetrologicalRules> rules)
+     List<Miravik.SQLite.MetrologicalRule.MetrologicalRules> rules)
         {
             try
             {
@@ -353,7 +354,7 @@ namespace Miravik.Controls.Menu
         /// Writes one rule by RuleId and inserts it when no row matches. The rule is read and
         /// written on every call, so a null rule ends in the catch.
         /// </summary>
-        private static void UpdateRuleInDatabase(MetrologicalRules rule)
+        private static void UpdateRuleInDatabase(Miravik.SQLite.MetrologicalRule.MetrologicalRules rule)
         {
             try
             {
@@ -413,7 +414,7 @@ namespace Miravik.Controls.Menu
         /// Uses a 5-second timeout and does not follow redirects. Any failure, including a
         /// non-success status, gives an empty list, which callers treat the same as no data.
         /// </summary>
-        private static List<MetrologicalRules> LoadFromOnlineApi()
+        private static List<Miravik.SQLite.MetrologicalRule.MetrologicalRules> LoadFromOnlineApi()
         {
             try
             {
@@ -433,7 +434,7 @@ namespace Miravik.Controls.Menu
                     // Rules without a FileName or FilePwd get a random value here.
                     // CompareAndMarkDataUpdates later replaces these with the local values when
                     // the rule is already stored.
-                    var onlineData = result?.data ?? new List<MetrologicalRules>();
+                    var onlineData = result?.data ?? new List<Miravik.SQLite.MetrologicalRule.MetrologicalRules>();
 
                     // 为每个规则生成唯一的文件名和密码
                     foreach (var rule in onlineData)
@@ -454,7 +455,7 @@ namespace Miravik.Controls.Menu
             catch (Exception ex)
             {
                 LogHelper.Info("从线上接口获取数据失败: " + ex.Message);
-                return new List<MetrologicalRules>();
+                return new List<Miravik.SQLite.MetrologicalRule.MetrologicalRules>();
             }
         }
         /// <summary>
@@ -462,11 +463,11 @@ namespace Miravik.Controls.Menu
         /// or its online EndEditTime is later; FileName, FilePwd and the access marks carry over
         /// from a local row with the same RuleId.
         /// </summary>
-        private static List<MetrologicalRules> CompareAndMarkDataUpdates(
-    List<MetrologicalRules> onlineData, List<MetrologicalRules> localData)
+        private static List<Miravik.SQLite.MetrologicalRule.MetrologicalRules> CompareAndMarkDataUpdates(
+    List<Miravik.SQLite.MetrologicalRule.MetrologicalRules> onlineData, List<Miravik.SQLite.MetrologicalRule.MetrologicalRules> localData)
         {
             if (onlineData == null || onlineData.Count == 0)
-                return onlineData ?? new List<MetrologicalRules>();
+                return onlineData ?? new List<Miravik.SQLite.MetrologicalRule.MetrologicalRules>();
 
             if (localData == null || localData.Count == 0)
             {
@@ -533,7 +534,7 @@ namespace Miravik.Controls.Menu
         }
 
         // 获取当前更新的数据数量
-        private static int GetUpdatedDataCount(List<MetrologicalRules> data)
+        private static int GetUpdatedDataCount(List<Miravik.SQLite.MetrologicalRule.MetrologicalRules> data)
         {
             return data?.Count(x => x.IsDataUpdated) ?? 0;
         }
@@ -546,9 +547,9 @@ namespace Miravik.Controls.Menu
 
 
         // 获取当前规则列表中所有有数据更新的条目
-        public static List<MetrologicalRules> GetUpdatedDataList()
+        public static List<Miravik.SQLite.MetrologicalRule.MetrologicalRules> GetUpdatedDataList()
         {
-            return _metrologicalRules?.Where(x => x.IsDataUpdated).ToList() ?? new List<MetrologicalRules>();
+            return _metrologicalRules?.Where(x => x.IsDataUpdated).ToList() ?? new List<Miravik.SQLite.MetrologicalRule.MetrologicalRules>();
         }
 
         // 检查是否有任何数据更新
@@ -616,10 +617,10 @@ namespace Miravik.Controls.Menu
         }
 
         // 获取最近访问的规则（按时间排序）
-        public static List<MetrologicalRules> GetRecentAccessRules(string type = null)
+        public static List<Miravik.SQLite.MetrologicalRule.MetrologicalRules> GetRecentAccessRules(string type = null)
         {
             if (_metrologicalRules == null || _metrologicalRules.Count == 0)
-                return new List<MetrologicalRules>();
+                return new List<Miravik.SQLite.MetrologicalRule.MetrologicalRules>();
 
             var query = _metrologicalRules.Where(r => r.IsRecord);
 
@@ -634,12 +635,12 @@ namespace Miravik.Controls.Menu
         }
 
         // 获取所有Type的最近访问规则
-        public static Dictionary<string, List<MetrologicalRules>> GetRecentAccessRulesByType()
+        public static Dictionary<string, List<Miravik.SQLite.MetrologicalRule.MetrologicalRules>> GetRecentAccessRulesByType()
         {
             if (_metrologicalRules == null || _metrologicalRules.Count == 0)
-                return new Dictionary<string, List<MetrologicalRules>>();
+                return new Dictionary<string, List<Miravik.SQLite.MetrologicalRule.MetrologicalRules>>();
 
-            var result = new Dictionary<string, List<MetrologicalRules>>();
+            var result = new Dictionary<string, List<Miravik.SQLite.MetrologicalRule.MetrologicalRules>>();
 
             var groupedByType = _metrologicalRules
                 .Where(r => r.IsRecord)
@@ -748,7 +749,7 @@ namespace Miravik.Controls.Menu
             {
                 InitializeDatabase();
                 var password = GetDatabasePassword();
-                var testData = SqliteHelper.SelectAll<MetrologicalRules>(DatabasePath, password);
+                var testData = SqliteHelper.SelectAll<Miravik.SQLite.MetrologicalRule.MetrologicalRules>(DatabasePath, password);
                 return true;
             }
             catch (Exception ex)
@@ -1078,7 +1079,7 @@ namespace Miravik.Controls.Menu
                     }
                     else if (_metrologicalRules == null)
                     {
-                        _metrologicalRules = new List<MetrologicalRules>();
+                        _metrologicalRules = new List<Miravik.SQLite.MetrologicalRule.MetrologicalRules>();
                     }
                 }
             }
@@ -1086,7 +1087,7 @@ namespace Miravik.Controls.Menu
             {
                 LogHelper.Info("加载计量规则数据失败: " + ex.Message);
                 if (_metrologicalRules == null)
-                    _metrologicalRules = new List<MetrologicalRules>();
+                    _metrologicalRules = new List<Miravik.SQLite.MetrologicalRule.MetrologicalRules>();
             }
         }
 
@@ -1150,7 +1151,7 @@ namespace Miravik.Controls.Menu
         }
 
         // 删除已更新的规则对应的本地数据库文件
-        private static void DeleteUpdatedRuleDatabaseFiles(List<MetrologicalRules> rules)
+        private static void DeleteUpdatedRuleDatabaseFiles(List<Miravik.SQLite.MetrologicalRule.MetrologicalRules> rules)
         {
             try
             {
@@ -1277,7 +1278,7 @@ namespace Miravik.Controls.Menu
         }
 
         // 生成按分组显示的菜单，公路组优先，最近访问项目优先显示
-        private static void GenerateGroupedMenuWithRecentPriority(StringBuilder stringBuilder, List<MetrologicalRules> rules)
+        private static void GenerateGroupedMenuWithRecentPriority(StringBuilder stringBuilder, List<Miravik.SQLite.MetrologicalRule.MetrologicalRules> rules)
         {
             // 按类型分组，公路类型优先
             var groupedRules = rules
@@ -1302,8 +1303,8 @@ namespace Miravik.Controls.Menu
                     .ToList();
                 var recentRuleIds = recentRules.Select(r => r.RuleId).ToHashSet();
 
-                var displayedRules = new List<MetrologicalRules>();
-                var moreRules = new List<MetrologicalRules>();
+                var displayedRules = new List<Miravik.SQLite.MetrologicalRule.MetrologicalRules>();
+                var moreRules = new List<Miravik.SQLite.MetrologicalRule.MetrologicalRules>();
 
                 // 首先添加最近访问的规则
                 displayedRules.AddRange(recentRules);

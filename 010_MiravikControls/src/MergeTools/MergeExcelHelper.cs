@@ -9,12 +9,11 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
-using System.Windows;
 using System.Windows.Forms;
-using Excel = Microsoft.Office.Interop.Excel;
 
 namespace Miravik.Controls.MergeTools
 {
+    using Excel = Microsoft.Office.Interop.Excel;
     /// <summary>
     /// 合并工具
     /// </summary>

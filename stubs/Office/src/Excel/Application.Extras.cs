@@ -1,6 +1,6 @@
 // Stands in for Microsoft Excel's interop Application extras (Office is a Windows host program that is
 // not available here): InputBox as a small modal dialog, Evaluate of addresses and plain arithmetic (no
-// worksheet functions, no recalculation), recent files, options and a record of print jobs.
+// other worksheet functions, no recalculation), recent files, options and a record of print jobs.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -114,7 +114,7 @@ namespace Microsoft.Office.Interop.Excel
         }
     }
 
-    /// <summary>Arithmetic of the stand-in Evaluate: numbers, + - * / ^ %, parentheses, cell references, PI().</summary>
+    /// <summary>Arithmetic of the stand-in Evaluate: numbers, + - * / ^ %, parentheses, cell references, PI(), ROUND().</summary>
     internal sealed class StubArithmetic
     {
         private readonly string _s;
@@ -122,6 +122,16 @@ namespace Microsoft.Office.Interop.Excel
         private int _i;
 
         public StubArithmetic(string s, Worksheet ws) { _s = s; _ws = ws; }
+
+        /// <summary>
+        /// The value a formula shows when it is written: plain arithmetic of numbers and current cell values is
+        /// worked out once (nothing is recalculated later); any other formula has no value (null).
+        /// </summary>
+        public static object TryValue(string body, Worksheet ws)
+        {
+            try { return new StubArithmetic(body, ws).Parse(); }
+            catch (Exception) { return null; }
+        }
 
         public double Parse()
         {
@@ -198,6 +208,18 @@ namespace Microsoft.Office.Interop.Excel
             {
                 _i += pi.Length;
                 return Math.PI;
+            }
+            Match round = Regex.Match(_s.Substring(_i), @"^ROUND\(", RegexOptions.IgnoreCase);
+            if (round.Success)
+            {
+                _i += round.Length;
+                double x = Sum();
+                if (!Eat(',')) throw new FormatException();
+                int digits = (int)Sum();
+                if (!Eat(')')) throw new FormatException();
+                if (digits >= 0) return Math.Round(x, Math.Min(15, digits), MidpointRounding.AwayFromZero);
+                double f = Math.Pow(10, -digits);
+                return Math.Round(x / f, MidpointRounding.AwayFromZero) * f;
             }
             Match cell = Regex.Match(_s.Substring(_i), @"^\$?[A-Za-z]{1,3}\$?\d{1,7}");
             if (cell.Success && _ws != null)

@@ -50,7 +50,7 @@ namespace Microsoft.Office.Interop.Excel
             {
                 Worksheet ws = ActiveWorksheet;
                 if (ws == null) return null;
-                return ws._selection ?? ws.RangeOf(ws._activeCell);
+                return ws._selectedObject ?? ws._selection ?? ws.RangeOf(ws._activeCell);
             }
         }
 

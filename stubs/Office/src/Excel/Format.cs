@@ -15,16 +15,24 @@ namespace Microsoft.Office.Interop.Excel
         private readonly string _p;
         internal Font(Range r, string prefix) { _r = r; _p = prefix; }
 
+        private readonly Dictionary<string, object> _bag;
+        internal Font(Dictionary<string, object> bag) { _bag = bag; _p = "Font."; }
+
         internal object Get(string name)
         {
+            if (_bag != null) return _bag.TryGetValue(_p + name, out object b) ? b : StubCell.DefaultOf(_p + name);
             object v = _r.GetProp(_p + name);
             if (v == null && _fallback != null) v = _r.GetProp(_fallback + name);
             return v;
         }
 
-        internal void Set(string name, object v) => _r.SetProp(_p + name, v);
+        internal void Set(string name, object v)
+        {
+            if (_bag != null) { _bag[_p + name] = StubCell.NormalizeProp(_p + name, v); return; }
+            _r.SetProp(_p + name, v);
+        }
 
-        public Application Application => _r.Application;
+        public Application Application => _r?.Application;
         public dynamic Parent => _r;
         public dynamic Name { get => Get("Name"); set => Set("Name", value); }
         public dynamic Size { get => Get("Size"); set => Set("Size", value); }
@@ -65,10 +73,24 @@ namespace Microsoft.Office.Interop.Excel
         private readonly Range _r;
         internal Interior(Range r) { _r = r; }
 
-        internal object Get(string name) => _r.GetProp("Interior." + name);
-        internal void Set(string name, object v) => _r.SetProp("Interior." + name, v);
+        internal object Get(string name)
+        {
+            if (_bag != null) return _bag.TryGetValue("Interior." + name, out object b) ? b : StubCell.DefaultOf("Interior." + name);
+            return _r.GetProp("Interior." + name);
+        }
 
-        public Application Application => _r.Application;
+        internal void Set(string name, object v)
+        {
+            if (_bag != null)
+            {
+                object n = StubCell.NormalizeProp("Interior." + name, v);
+                if (n == null) _bag.Remove("Interior." + name); else _bag["Interior." + name] = n;
+                return;
+            }
+            _r.SetProp("Interior." + name, v);
+        }
+
+        public Application Application => _r?.Application;
         public dynamic Parent => _r;
         public dynamic TintAndShade { get => Get("TintAndShade"); set => Set("TintAndShade", value); }
         public dynamic PatternColor { get => Get("PatternColor"); set => Set("PatternColor", value); }

@@ -139,6 +139,7 @@ namespace Microsoft.Office.Interop.Excel
                 if (Application != null)
                 {
                     Application._clipboard = this;
+                    Application._shapeClipboardList = null;
                     Application.CutCopyMode = XlCutCopyMode.xlCopy;
                 }
                 return true;
@@ -339,6 +340,18 @@ namespace Microsoft.Office.Interop.Excel
         private readonly Range _r;
         private readonly int _start;
         private readonly int _length;
+        private readonly Func<string> _getText;
+        private readonly Action<string> _setText;
+        private readonly Dictionary<string, object> _bag;
+
+        /// <summary>Characters of a shape's text (TextFrame.Characters); the font is the shape's.</summary>
+        internal Characters(Func<string> getText, Action<string> setText, Dictionary<string, object> bag, object start, object length)
+            : this(null, start, length)
+        {
+            _getText = getText;
+            _setText = setText;
+            _bag = bag;
+        }
 
         internal Characters(Range r, object start, object length)
         {
@@ -347,7 +360,7 @@ namespace Microsoft.Office.Interop.Excel
             _length = A1.IsMissing(length) ? -1 : Convert.ToInt32(length, CultureInfo.InvariantCulture);
         }
 
-        private string CellText => Convert.ToString((object)_r.Text, CultureInfo.CurrentCulture) ?? "";
+        private string CellText => _getText != null ? _getText() ?? "" : Convert.ToString((object)_r.Text, CultureInfo.CurrentCulture) ?? "";
         private bool Whole => _start <= 1 && (_length < 0 || _length >= CellText.Length);
 
         public int Count => Text.Length;
@@ -367,13 +380,14 @@ namespace Microsoft.Office.Interop.Excel
                 string t = CellText;
                 int s = Math.Min(Math.Max(0, _start - 1), t.Length);
                 int len = _length < 0 ? t.Length - s : Math.Min(_length, t.Length - s);
-                _r.Value = t.Substring(0, s) + value + t.Substring(s + len);
+                string text = t.Substring(0, s) + value + t.Substring(s + len);
+                if (_setText != null) _setText(text); else _r.Value = text;
             }
         }
 
         public dynamic Caption { get => Text; set => Text = value; }
 
-        public Font Font => Whole ? new Font(_r, "Font.") : new Font(_r, "Chars." + _start + "." + _length + ".Font.", "Font.");
+        public Font Font => _bag != null ? new Font(_bag) : Whole ? new Font(_r, "Font.") : new Font(_r, "Chars." + _start + "." + _length + ".Font.", "Font.");
 
         public dynamic Insert(string String)
         {

@@ -2,6 +2,8 @@
 // here): a rectangular area (or areas) of a stand-in worksheet, read and written in memory. COM
 // indexed properties (Range[..], Cells[r, c], Offset[..], Resize[..], Address[..]) are emulated with
 // small accessor objects so that call sites written against the interop assembly compile unchanged.
+// There is no calculation engine: a formula keeps its text, and only plain arithmetic gets a value
+// when it is written (StubArithmetic).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -332,7 +334,7 @@ namespace Microsoft.Office.Interop.Excel
                 if (s.Length > 1 && s[0] == '=')
                 {
                     cell.Formula = s;
-                    cell.Value = null;
+                    cell.Value = StubArithmetic.TryValue(s.Substring(1), _ws);
                     return;
                 }
                 cell.Formula = null;
@@ -912,6 +914,7 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic Select()
         {
             _ws.Activate();
+            _ws._selectedObject = null;
             _ws._selection = new Range(_ws, _areas);
             _ws._activeCell = new XlRect(First.R1, First.C1, First.R1, First.C1);
             _ws.Application?.RaiseSheetSelectionChange(_ws, this);

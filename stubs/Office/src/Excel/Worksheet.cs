@@ -248,7 +248,7 @@ namespace Microsoft.Office.Interop.Excel
             else
             {
                 int i = targetBook.SheetList.IndexOf(anchor);
-                targetBook.SheetList.Insert(Before != null ? i : i + 1, copy);
+                targetBook.SheetList.Insert(Before is Worksheet ? i : i + 1, copy);
             }
             targetBook._activeSheet = copy;
             targetBook.Activate();

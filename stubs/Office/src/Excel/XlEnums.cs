@@ -771,3 +771,12 @@ namespace Microsoft.Office.Interop.Excel
         xlFirst = 0, xlLast = 1, xlNext = 1, xlPrevious = 2, xlVisible = 12
     }
 }
+
+namespace Microsoft.Office.Interop.Excel
+{
+    public enum XlDynamicFilterCriteria
+    {
+        xlFilterToday = 1, xlFilterYesterday = 2, xlFilterTomorrow = 3, xlFilterThisWeek = 4, xlFilterLastWeek = 5, xlFilterNextWeek = 6,
+        xlFilterAboveAverage = 33, xlFilterBelowAverage = 34
+    }
+}

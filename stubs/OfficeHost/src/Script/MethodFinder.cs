@@ -1,0 +1,131 @@
+// Part of OfficeHost, the stand-in for Microsoft Office (a Windows-only host program): the script
+// command `call Namespace.Type.Method args…` runs a public static method of the add-in or its
+// libraries directly, as a VBA macro or a test would; this finds the type and method and converts
+// the words to the parameter types (@A1:B3 and the like are document references).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+
+namespace OfficeHost.Script
+{
+    internal static class MethodFinder
+    {
+        /// <summary>A type by full name in the loaded assemblies, then in the assemblies of the add-in's folder; "Outer.Inner" also finds nested types.</summary>
+        public static Type FindType(string fullName, string folder)
+        {
+            Type t = FindLoaded(fullName);
+            if (t != null)
+            {
+                return t;
+            }
+            foreach (string dll in Directory.GetFiles(folder, "*.dll").Concat(Directory.GetFiles(folder, "*.exe")))
+            {
+                try
+                {
+                    AssemblyName name = AssemblyName.GetAssemblyName(dll);
+                    if (AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == name.Name)) continue;
+                    Assembly.Load(name);
+                }
+                catch (BadImageFormatException)
+                {
+                    // a native library
+                }
+                catch (Exception)
+                {
+                    // an assembly that does not load here is not the one asked for
+                }
+                t = FindLoaded(fullName);
+                if (t != null)
+                {
+                    return t;
+                }
+            }
+            throw new TypeLoadException("找不到类型 " + fullName);
+        }
+
+        private static Type FindLoaded(string fullName)
+        {
+            var candidates = new List<string> { fullName };
+            // Nested types are named Outer+Inner by reflection.
+            string nested = fullName;
+            int dot;
+            while ((dot = nested.LastIndexOf('.')) > 0)
+            {
+                nested = nested.Substring(0, dot) + "+" + nested.Substring(dot + 1);
+                candidates.Add(nested);
+            }
+            foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies())
+            {
+                foreach (string candidate in candidates)
+                {
+                    Type t = a.GetType(candidate, false);
+                    if (t != null) return t;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>Picks the public static overload whose parameters take the words, and converts them.</summary>
+        public static object[] Bind(Type type, string name, List<string> words, Func<string, object> resolve, out MethodInfo chosen)
+        {
+            List<MethodInfo> methods = type.GetMethods(BindingFlags.Public | BindingFlags.Static)
+                .Where(m => m.Name == name && !m.IsGenericMethodDefinition)
+                .OrderBy(m => m.GetParameters().Length).ToList();
+            if (methods.Count == 0)
+            {
+                throw new MissingMethodException(type.FullName + " 没有公共静态方法 " + name);
+            }
+            var errors = new List<string>();
+            foreach (MethodInfo m in methods)
+            {
+                ParameterInfo[] ps = m.GetParameters();
+                int required = ps.Count(p => !p.IsOptional && !IsParams(p));
+                if (words.Count < required || (words.Count > ps.Length && !(ps.Length > 0 && IsParams(ps[ps.Length - 1]))))
+                {
+                    continue;
+                }
+                try
+                {
+                    var values = new object[ps.Length];
+                    for (int i = 0; i < ps.Length; i++)
+                    {
+                        if (IsParams(ps[i]))
+                        {
+                            Type element = ps[i].ParameterType.GetElementType();
+                            List<string> restWords = words.Skip(i).ToList();
+                            Array array = Array.CreateInstance(element, restWords.Count);
+                            for (int j = 0; j < restWords.Count; j++) array.SetValue(Convert(restWords[j], element, resolve), j);
+                            values[i] = array;
+                            break;
+                        }
+                        values[i] = i < words.Count ? Convert(words[i], ps[i].ParameterType, resolve) : ps[i].DefaultValue is DBNull ? null : ps[i].DefaultValue;
+                    }
+                    chosen = m;
+                    return values;
+                }
+                catch (Exception ex)
+                {
+                    errors.Add(m + ": " + (ex.InnerException ?? ex).Message);
+                }
+            }
+            throw new ArgumentException("参数与 " + type.FullName + "." + name + " 的重载不符 (" + words.Count + " 个参数)" +
+                (errors.Count > 0 ? ": " + string.Join("; ", errors) : ": " + string.Join("; ", methods.Select(m => m.ToString()))));
+        }
+
+        private static bool IsParams(ParameterInfo p)
+        {
+            return p.IsDefined(typeof(ParamArrayAttribute), false);
+        }
+
+        private static object Convert(string word, Type type, Func<string, object> resolve)
+        {
+            if (word.StartsWith("@", StringComparison.Ordinal) && word.Length > 1)
+            {
+                return ScriptValues.ConvertTo(resolve(word), type);
+            }
+            return ScriptValues.ConvertTo(word, type);
+        }
+    }
+}

@@ -1,0 +1,118 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Miravik.Common;
+using Xunit;
+using Excel = Microsoft.Office.Interop.Excel;
+
+namespace Miravik.Tests.Controls
+{
+    /// <summary>
+    /// 010's workers run against the one stand-in Excel application of the process
+    /// (ExcelHandler keeps the first one) and show WinForms dialogs; these tests run alone.
+    /// </summary>
+    [CollectionDefinition("MiravikControls", DisableParallelization = true)]
+    public class MiravikControlsCollection
+    {
+    }
+
+    /// <summary>
+    /// Answers the modal windows a worker opens, as a user would: each message box is recorded and
+    /// confirmed; a form for which an answer is queued gets that answer; any other form is closed.
+    /// Needs a display (xvfb-run).
+    /// </summary>
+    public sealed class ControlsUi : IDisposable
+    {
+        public readonly List<string> Messages = new List<string>();
+        private readonly Queue<Action<Form>> _answers = new Queue<Action<Form>>();
+
+        public ControlsUi()
+        {
+            Application.Idle += OnIdle;
+        }
+
+        public static Excel.Application App => ExcelHandler.Initialize(new Excel.Application()).xlApp;
+
+        /// <summary>A new workbook, active, with its first sheet filled row by row from <paramref name="rows"/>.</summary>
+        public static Excel.Worksheet NewSheet(params object[][] rows)
+        {
+            Excel.Workbook wb = App.Workbooks.Add();
+            Excel.Worksheet ws = (Excel.Worksheet)wb.Worksheets[1];
+            Fill(ws, 1, 1, rows);
+            ws.Activate();
+            return ws;
+        }
+
+        public static void Fill(Excel.Worksheet ws, int row, int column, params object[][] rows)
+        {
+            for (int r = 0; r < rows.Length; r++)
+                for (int c = 0; c < rows[r].Length; c++)
+                    if (rows[r][c] != null) ((Excel.Range)ws.Cells[row + r, column + c]).Value2 = rows[r][c];
+        }
+
+        public static object V(Excel.Worksheet ws, string address) => ws.Range[address].Value2;
+
+        /// <summary>Queues the answer for the next form that is not a message box.</summary>
+        public void Answer(Action<Form> answer) => _answers.Enqueue(answer);
+
+        /// <summary>Answers the stand-in Excel InputBox with <paramref name="text"/> (null: cancel).</summary>
+        public void AnswerInputBox(string text) => Answer(form =>
+        {
+            if (text == null) { form.DialogResult = DialogResult.Cancel; return; }
+            form.Controls.OfType<TextBox>().First().Text = text;
+            form.DialogResult = DialogResult.OK;
+        });
+
+        /// <summary>Answers the next folder browser with <paramref name="path"/>.</summary>
+        public void AnswerFolder(string path) => Answer(form =>
+        {
+            Field<FolderBrowserDialog>(form, "owner").SelectedPath = path;
+            form.DialogResult = DialogResult.OK;
+        });
+
+        /// <summary>Answers the next open-file dialog with <paramref name="paths"/>, as typed into its file name box.</summary>
+        public void AnswerFiles(params string[] paths) => Answer(form =>
+        {
+            var dialog = Field<FileDialog>(form, "owner");
+            var fields = typeof(FileDialog);
+            ((Control)fields.GetField("fileNameComboBox", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog)).Text =
+                string.Join(" ", paths.Select(p => "\"" + p + "\""));
+            ((Button)fields.GetField("openSaveButton", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog)).PerformClick();
+        });
+
+        /// <summary>Sets a form's child control (designer field) text.</summary>
+        public static void SetText(Form form, string field, string text) => Field<Control>(form, field).Text = text;
+
+        public static T Field<T>(object owner, string field) where T : class =>
+            (T)owner.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(owner);
+
+        private void OnIdle(object sender, EventArgs e)
+        {
+            foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+            {
+                if (!form.Visible || form.IsDisposed) continue;
+                if (form.GetType().Name == "MessageBoxForm")
+                {
+                    Messages.Add(Field<string>(form, "msgbox_text"));
+                    var buttons = (MessageBoxButtons)form.GetType().GetField("msgbox_buttons", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                    form.DialogResult = buttons == MessageBoxButtons.YesNo || buttons == MessageBoxButtons.YesNoCancel ? DialogResult.Yes : DialogResult.OK;
+                }
+                else if (_answers.Count > 0)
+                {
+                    _answers.Dequeue()(form);
+                }
+                else
+                {
+                    form.Close();
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            Application.Idle -= OnIdle;
+        }
+    }
+}
