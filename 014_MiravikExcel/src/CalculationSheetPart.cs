@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Miravik.Common;
-using Miravik.Controls.Unit;
 using Miravik.Model;
 using Miravik.Mix.Common;
 using Miravik.Mix.Component;

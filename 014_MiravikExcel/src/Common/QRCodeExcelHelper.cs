@@ -7,12 +7,13 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Miravik.Common;
 using Miravik.Mix.Common;
-using Excel = Microsoft.Office.Interop.Excel;
 using Microsoft.Office.Core;
 using System.Linq;
 
 namespace Miravik.Excel.Common
 {
+    using Excel = Microsoft.Office.Interop.Excel;
+
     public static class QRCodeExcelHelper
     {
         /// <summary>

@@ -2,7 +2,6 @@ using Miravik.Common;
 using Miravik.Mix;
 using Miravik.Mix.Common;
 using Miravik.Mix.Controls;
-using Miravik.Excel.Component.Logic;
 using Miravik.Excel.Properties;
 using Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json;

@@ -1,5 +1,4 @@
 using Miravik.Common;
-using Miravik.Excel.Component.Logic;
 using Miravik.Excel.Properties;
 using Microsoft.Office.Interop.Excel;
 using Miravik.Mix;

@@ -65,3 +65,16 @@ namespace Miravik.Excel.Component
         }
     }
 }
+
+namespace Miravik.Excel.Component
+{
+    /// <summary>
+    /// 数据移至B2 的判定结果：插入一行一列、无数据、或数据不从 A1 开始而跳过。
+    /// </summary>
+    public enum B2StartLayoutAction
+    {
+        InsertRowAndColumn,
+        NoData,
+        SkipNonA1Start
+    }
+}

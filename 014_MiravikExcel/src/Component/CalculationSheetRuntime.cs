@@ -11,7 +11,7 @@ using Miravik.Common;
 using Miravik.Mix.Controls;
 using Miravik.Mix.Common;
 using Miravik.Mix.Component;
-using static Miravik.Excel.Component.CalculationSheetPart;
+using static Miravik.Excel.CalculationSheetPart;
 
 namespace Miravik.Excel.Component
 {

@@ -13,7 +13,7 @@ namespace Miravik.Excel.Component
     /// Excel 动态链接库功能扩展类
     /// 提供额外的Excel操作功能，包括扫描、修改批注、管理作者等
     /// </summary>
-    internal class ExcelPlus
+    internal partial class ExcelPlus
     {
         #region 批注字体格式管理
 
@@ -685,59 +685,6 @@ namespace Miravik.Excel.Component
             {
                 LogHelper.Error($"创建指定类型形状时发生错误: {ex.Message}", ex);
                 return null;
-            }
-        }
-
-        /// <summary>
-        /// 安全地释放COM对象
-        /// </summary>
-        /// <param name="comObject">要释放的COM对象</param>
-        private static void ReleaseComObjectSafely(dynamic? comObject)
-        {
-            if (comObject == null)
-                return;
-
-            try
-            {
-                // Marshal.ReleaseComObject throws on an object that is not a COM object. That
-                // error is logged and swallowed, so releasing never breaks a cell's processing.
-                Marshal.ReleaseComObject(comObject);
-            }
-            catch (Exception ex)
-            {
-                LogHelper.Error($"释放COM对象时出错: {ex.Message}", ex);
-            }
-        }
-
-        /// <summary>
-        /// 获取正确的形状类型
-        /// </summary>
-        /// <param name="shapeType">形状类型代码</param>
-        /// <returns>正确的形状类型枚举值</returns>
-        private static Microsoft.Office.Core.MsoAutoShapeType GetCorrectShapeType(int shapeType)
-        {
-            // Excel批注支持的主要形状类型映射
-            switch (shapeType)
-            {
-                case 0: // 默认矩形
-                    return Microsoft.Office.Core.MsoAutoShapeType.msoShapeRectangle;
-                case 1: // 圆角矩形
-                    return Microsoft.Office.Core.MsoAutoShapeType.msoShapeRoundedRectangle;
-                case 2: // 椭圆
-                    return Microsoft.Office.Core.MsoAutoShapeType.msoShapeOval;
-                case 3: // 云形
-                    return Microsoft.Office.Core.MsoAutoShapeType.msoShapeCloud;
-                case 4: // 六边形
-                    return Microsoft.Office.Core.MsoAutoShapeType.msoShapeHexagon;
-                case 5: // 菱形
-                    return Microsoft.Office.Core.MsoAutoShapeType.msoShapeDiamond;
-                case 6: // 椭圆标注
-                    return Microsoft.Office.Core.MsoAutoShapeType.msoShapeOvalCallout;
-                case 7: // 云形标注
-                    return Microsoft.Office.Core.MsoAutoShapeType.msoShapeCloudCallout;
-                default:
-                    // 默认使用云形
-                    return Microsoft.Office.Core.MsoAutoShapeType.msoShapeCloud;
             }
         }
 

@@ -1,10 +1,7 @@
-using Miravik.Excel.Props;
-using MaterialDuo.Component;
 using System;
 using System.Drawing;
 using System.Web;
 using System.Windows.Forms;
-using AppContext = Miravik.Common.AppContext;
 using ExcelApp = Microsoft.Office.Interop.Excel.Application;
 
 namespace Miravik.Excel.Component {

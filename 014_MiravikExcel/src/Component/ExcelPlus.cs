@@ -1,7 +1,7 @@
 using Miravik.Common;
 using Miravik.Excel.Common;
 using Miravik.Mix.Common;
-using Miravik.Mix.Common.UnDoManager;
+using static Miravik.Mix.Common.UnDoManager;
 using System;
 using System.Collections.Generic;
 using System.IO;

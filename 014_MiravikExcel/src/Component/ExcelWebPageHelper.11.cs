@@ -1,6 +1,5 @@
 using Miravik.Excel.Common;
 using Miravik.Common;
-using Miravik.Excel.Component.SymptomReport;
 using Miravik.Controls.Excel;
 using Miravik.Excel.Controls;
 using Miravik.License;

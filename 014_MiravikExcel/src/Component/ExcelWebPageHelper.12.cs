@@ -4,8 +4,6 @@ using System;
 using System.Windows.Forms;
 using Microsoft.Office.Interop.Excel;
 using Miravik.Mix.Controls;
-using Miravik.Mix.Object;
-using Miravik.Mix.Model;
 using Miravik.Mix.Common;
 using Miravik.Common;
 using Application = Microsoft.Office.Interop.Excel.Application;
@@ -25,7 +23,7 @@ namespace Miravik.Excel.Component
         /// <summary>
         /// 处理批注工具相关操作
         /// </summary>
-        private async static Task<JToken> HandleCommentToolAction(string action, JToken payload, WebForm form)
+        private async static Task<JToken> HandleCommentToolAction(string action, JToken payload, WebViewUserControl form)
         {
             try
             {

@@ -6,15 +6,11 @@ using Microsoft.Web.WebView2.Core;
 using Miravik.Common;
 using FormsCtrl = Miravik.Mix.Controls;
 using Microsoft.Office.Interop.Excel;
-using Miravik.Excel.Forms;
-using Miravik.Mix.Controls.SpreadsheetColor;
 using Color = System.Drawing.Color;
 using Newtonsoft.Json.Linq;
 using Miravik.Mix.Common;
 using Excel = Microsoft.Office.Interop.Excel;
 using Miravik.Model;
-using Metal = Miravik.Mix.Controls.Metal;
-using Miravik.Model.DTO;
 
 namespace Miravik.Excel.Component
 {

@@ -7,16 +7,11 @@ using Microsoft.Web.WebView2.Core;
 using Miravik.Common;
 using FormsCtrl = Miravik.Mix.Controls;
 using Microsoft.Office.Interop.Excel;
-using Miravik.Excel.Forms;
-using Miravik.Mix.Controls.SpreadsheetColor;
 using Color = System.Drawing.Color;
 using Newtonsoft.Json.Linq;
 using Miravik.Mix.Common;
 using Excel = Microsoft.Office.Interop.Excel;
 using Miravik.Model;
-using Miravik.Model.DTO;
-using DataRow = Miravik.Model.DataRow;
-using Metal = Miravik.Mix.Controls.Metal;
 using System.Runtime.CompilerServices;
 namespace Miravik.Excel.Component
 {

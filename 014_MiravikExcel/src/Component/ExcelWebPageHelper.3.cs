@@ -7,8 +7,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Miravik.Common;
-using Miravik.Excel.Component.FormatPainter;
-using Miravik.Excel.Component.RangePlugin;
 using Miravik.Excel.Controls;
 using Miravik.Excel.RangeEngine;
 using Miravik.Mix;

@@ -2,7 +2,6 @@ using Miravik.Common;
 using Miravik.Controls;
 using Miravik.Excel.Common;
 using Miravik.Excel.Controls;
-using Miravik.Excel.Controls.Text;
 using Miravik.Excel.Properties;
 using Miravik.Mix;
 using Microsoft.Web.WebView2.WinForms;
@@ -22,7 +21,6 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using Miravik.Mix.Common;
-using Miravik.Mix.Model;
 
 namespace Miravik.Excel.Component
 {

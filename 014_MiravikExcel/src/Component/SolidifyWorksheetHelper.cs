@@ -3,8 +3,6 @@ using Miravik.Excel.RangeEngine;
 using Miravik.Mix;
 using Miravik.Mix.Common;
 using Miravik.Mix.Controls;
-using Miravik.Model.WPS.Excel;
-using Miravik.Model.WPS.Word;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

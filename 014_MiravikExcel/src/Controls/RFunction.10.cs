@@ -638,7 +638,7 @@ namespace Miravik.Excel.Controls
 
                 // No undo session is opened here; the final false argument is passed straight to
                 // NumberCalculator.
-                var result = NumberCalculator.PerformCalculation(app, targetUsedRange, operation, operand, useFormula, precision, resultDisplay, false);
+                var result = Miravik.Excel.RangeEngine.NumberCalculator.PerformCalculation(app, targetUsedRange, operation, operand, useFormula, precision, resultDisplay, false);
                 return result.Success ? "执行成功" : result.Message ?? "执行失败";
             }
             catch (Exception ex)
@@ -816,7 +816,7 @@ namespace Miravik.Excel.Controls
                     return "请先选择一个单元格范围";
                 }
 
-                var result = NumberCalculator.TextProcessorV2.ExtractText(
+                var result = Miravik.Excel.RangeEngine.NumberCalculator.TextProcessorV2.ExtractText(
                     app, targetUsedRange, extractOptions, caseSensitive, keepSpaces);
 
                 if (!result.Success)
@@ -910,7 +910,7 @@ namespace Miravik.Excel.Controls
                     return "请先选择一个单元格范围";
                 }
 
-                var result = NumberCalculator.TextProcessorV2.FilterText(
+                var result = Miravik.Excel.RangeEngine.NumberCalculator.TextProcessorV2.FilterText(
                     app, targetUsedRange, filterOptions, caseSensitive, keepSpaces);
 
                 if (!result.Success)

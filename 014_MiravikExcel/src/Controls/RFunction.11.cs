@@ -7,12 +7,8 @@ using System.Security.Cryptography;
 using System.Windows.Forms;
 using Miravik.Common;
 using Miravik.Excel.Component;
-using Miravik.Excel.Limitation;
 using Miravik.Mix.Common;
-using Miravik.Mix.Services;
-using Miravik.Mix.Properties;
 using Newtonsoft.Json.Linq;
-using miravikSysteminteractOfficeexcel;
 
 namespace Miravik.Excel.Controls
 {

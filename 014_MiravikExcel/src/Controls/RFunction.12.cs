@@ -1,10 +1,7 @@
 using Miravik.Common;
 using Miravik.Excel.Component;
-using Miravik.Excel.Home;
 using Miravik.Excel.RangeEngine;
 using Miravik.Mix.Common;
-using Miravik.Mix.Core.CrossSelect;
-using Miravik.Mix.Core.Rowfiltercols;
 using Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

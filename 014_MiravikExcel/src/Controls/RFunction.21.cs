@@ -24,7 +24,7 @@ namespace Miravik.Excel.Controls
     /// on every call, so callers own the instance they get back. The bool actions log any failure
     /// and report it only as false.
     /// </summary>
-    public static class 
+    public static partial class 
 RFunction
     {
         public static UserControl 创建文档()

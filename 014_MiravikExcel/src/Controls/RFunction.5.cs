@@ -17,7 +17,6 @@ using Microsoft.Office.Core;
 
 using System.Linq;
 using Miravik.Excel.Common;
-using Miravik.Excel.Models;
 using Miravik.Excel.RangeEngine;
 
 namespace Miravik.Excel.Controls

@@ -10,7 +10,6 @@ using Microsoft.Office.Interop.Excel;
 using Mix = Miravik.Mix.Common;
 using Miravik.Excel.Component;
 using Newtonsoft.Json;
-using Miravik.Model.flagDistribute;
 using Miravik.Excel.Common;
 using ExcelApplication = Microsoft.Office.Interop.Excel.Application;
 
@@ -338,7 +337,7 @@ namespace Miravik.Excel.Controls
         /// <returns>执行结果提示</returns>
         public static string NumberCalculatorExecute(string calcType, string formDataJson = "{}", string rangeAddress = null)
         {
-            return NumberCalculator.ExecuteNumberCalculationForAi(calcType, formDataJson, rangeAddress);
+            return Miravik.Excel.Controls.NumberCalculator.ExecuteNumberCalculationForAi(calcType, formDataJson, rangeAddress);
         }
         /// <summary>
         /// 添加数字AI执行函数 - 在选中区域数字后添加指定数值

@@ -1,5 +1,4 @@
 using Miravik.Common; 
-using Miravik.Controls.Controls; 
 using Miravik.License; 
 using Miravik.Mix; 
 using Miravik.Mix.Common; 

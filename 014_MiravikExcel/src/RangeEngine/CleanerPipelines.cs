@@ -5,11 +5,7 @@ using System.Linq;
 using Miravik.Common;
 using Miravik.Controls;
 using Miravik.Mix.Common;
-using Miravik.Mix.ExcelLocates;
-using Miravik.Mix.Common.UnDoManager;
-using Miravik.Mix.Common.UnDoMixs;
-using Miravik.PareahDacher;
-using static Miravik.Excel.Cell;
+using static Miravik.Mix.Common.UnDoManager;
 
 namespace Miravik.Excel.RangeEngine
 {

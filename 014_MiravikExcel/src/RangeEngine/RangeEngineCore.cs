@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using Miravik.Common;
 using Miravik.Model;
-using Miravik.Model.Forms;
 using Microsoft.Office.Interop.Excel;
 using Application = Microsoft.Office.Interop.Excel.Application;
 

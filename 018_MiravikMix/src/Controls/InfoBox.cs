@@ -2,7 +2,6 @@ using Miravik.Common;
 using Miravik.Mix.Common;
 using System;
 using System.Drawing;
-using System.Threading;
 using System.Windows.Forms;
 
 namespace Miravik.Mix.Controls
@@ -69,7 +68,7 @@ namespace Miravik.Mix.Controls
         }
 
         /// <summary>
-        /// 在 UI 线程上执行（WindowTask.UiInvoker），没有 UI 线程时在当前线程（需要时新建 STA 线程）执行。
+        /// 在 UI 线程上执行（WindowTask.UiInvoker），未设置时在当前线程执行。
         /// 异常只记日志，返回 fallback。
         /// </summary>
         private static T RunOnUi<T>(Func<T> show, T fallback)
@@ -80,19 +79,6 @@ namespace Miravik.Mix.Controls
                 if (invoker != null && !invoker.IsDisposed && invoker.IsHandleCreated && invoker.InvokeRequired)
                 {
                     return (T)invoker.Invoke(show);
-                }
-                if (Thread.CurrentThread.GetApartmentState() != ApartmentState.STA && Application.MessageLoop == false && invoker == null)
-                {
-                    T result = fallback;
-                    var thread = new Thread(() =>
-                    {
-                        try { result = show(); }
-                        catch (Exception ex) { LogHelper.Error("显示提示框失败: " + ex.Message, ex); }
-                    });
-                    thread.SetApartmentState(ApartmentState.STA);
-                    thread.Start();
-                    thread.Join();
-                    return result;
                 }
                 return show();
             }

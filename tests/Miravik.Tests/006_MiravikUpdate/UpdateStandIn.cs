@@ -120,16 +120,29 @@ namespace Miravik.Tests.MiravikUpdate
                 {
                     // No context from the test runner: the first window installs WinForms' own, as in a program.
                     SynchronizationContext.SetSynchronizationContext(null);
+                    // Mono's WinForms context posts through one control for the whole process, made on the
+                    // first window thread; a program has one such thread, a test run has many. Point it at
+                    // this thread while the window runs, so awaits in the window resume here.
+                    FieldInfo marshal = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
+                    object previous = marshal?.GetValue(null);
+                    var here = new Control();
+                    here.CreateControl();
+                    _ = here.Handle;
+                    marshal?.SetValue(null, here);
                     Form form = create();
                     var timer = new System.Windows.Forms.Timer { Interval = 200 };
                     var deadline = DateTime.Now.AddMilliseconds(timeoutMs);
+                    bool boxOpen = false;
                     timer.Tick += (s, e) =>
                     {
+                        bool wasOpen = boxOpen;
+                        boxOpen = false;
                         foreach (Form open in Application.OpenForms.Cast<Form>().ToList())
                         {
                             // Only this thread's message boxes: other tests may have windows open.
                             if (open == form || open.GetType().Name != "MessageBoxForm" || !open.Visible || open.InvokeRequired)
                                 continue;
+                            boxOpen = true;
                             FieldInfo text = open.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
                             boxes.Add((string)text?.GetValue(open) ?? open.Text);
                             // Mono's box lists its buttons in order (Yes, No / OK), and they may carry no DialogResult.
@@ -137,21 +150,23 @@ namespace Miravik.Tests.MiravikUpdate
                             Button answer = buttons.FirstOrDefault(b => b.DialogResult == DialogResult.Yes || b.DialogResult == DialogResult.OK)
                                 ?? buttons.FirstOrDefault();
                             answer?.PerformClick();
-                            if (boxes.Count == closeAfterBoxes)
-                                form.BeginInvoke(new Action(form.Close));
                         }
+                        // The window is closed from the main loop, once the last box's own loop has ended.
+                        if (!boxOpen && !wasOpen && closeAfterBoxes > 0 && boxes.Count >= closeAfterBoxes && form.Visible)
+                            form.Close();
                         if (DateTime.Now > deadline)
                         {
                             timer.Stop();
                             error = new TimeoutException("window still open; message boxes: " + string.Join(" | ", boxes));
-                            foreach (Form open in Application.OpenForms.Cast<Form>().ToList())
-                                open.Close();
+                            Application.ExitThread();
                         }
                     };
                     form.Shown += (s, e) => form.BeginInvoke(new Action(() => onShown(form)));
                     timer.Start();
                     Application.Run(form);
                     timer.Dispose();
+                    marshal?.SetValue(null, previous);
+                    here.Dispose();
                 }
                 catch (Exception ex)
                 {

@@ -33,7 +33,10 @@ namespace Miravik.Tests.Controls
             Application.Idle += OnIdle;
         }
 
-        public static Excel.Application App => ExcelHandler.Initialize(new Excel.Application()).xlApp;
+        private static Excel.Application _app;
+
+        /// <summary>The process's Excel application (the first one given to ExcelHandler).</summary>
+        public static Excel.Application App => _app ?? (_app = ExcelHandler.Initialize(new Excel.Application()).xlApp);
 
         /// <summary>A new workbook, active, with its first sheet filled row by row from <paramref name="rows"/>.</summary>
         public static Excel.Worksheet NewSheet(params object[][] rows)
@@ -77,6 +80,10 @@ namespace Miravik.Tests.Controls
         {
             var dialog = Field<FileDialog>(form, "owner");
             var fields = typeof(FileDialog);
+            // The dialog checks its current folder (the desktop, which a fresh machine may lack).
+            object view = fields.GetField("mwfFileView", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog);
+            view.GetType().GetMethod("ChangeDirectory", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance, null, new[] { typeof(object), typeof(string) }, null)
+                .Invoke(view, new object[] { null, System.IO.Path.GetDirectoryName(paths[0]) });
             ((Control)fields.GetField("fileNameComboBox", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog)).Text =
                 string.Join(" ", paths.Select(p => "\"" + p + "\""));
             ((Button)fields.GetField("openSaveButton", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog)).PerformClick();
@@ -90,16 +97,20 @@ namespace Miravik.Tests.Controls
 
         private void OnIdle(object sender, EventArgs e)
         {
-            foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+            var forms = Application.OpenForms.Cast<Form>().Where(f => f.Visible && !f.IsDisposed).ToList();
+            var boxes = forms.Where(f => f.GetType().Name == "MessageBoxForm").ToList();
+            foreach (Form box in boxes)
             {
-                if (!form.Visible || form.IsDisposed) continue;
-                if (form.GetType().Name == "MessageBoxForm")
-                {
-                    Messages.Add(Field<string>(form, "msgbox_text"));
-                    var buttons = (MessageBoxButtons)form.GetType().GetField("msgbox_buttons", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-                    form.DialogResult = buttons == MessageBoxButtons.YesNo || buttons == MessageBoxButtons.YesNoCancel ? DialogResult.Yes : DialogResult.OK;
-                }
-                else if (_answers.Count > 0)
+                Messages.Add(Field<string>(box, "msgbox_text"));
+                var buttons = (MessageBoxButtons)box.GetType().GetField("msgbox_buttons", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
+                box.DialogResult = buttons == MessageBoxButtons.YesNo || buttons == MessageBoxButtons.YesNoCancel ? DialogResult.Yes : DialogResult.OK;
+            }
+            // A message box may belong to the dialog underneath (the file dialog reports a missing
+            // folder while it opens): the dialog is answered once no message box is open.
+            if (boxes.Count > 0) return;
+            foreach (Form form in forms)
+            {
+                if (_answers.Count > 0)
                 {
                     _answers.Dequeue()(form);
                 }

@@ -1,5 +1,4 @@
 using Miravik.Common;
-using Miravik.Model.Common;
 using Miravik.Mix.Common;
 using Miravik.Mix.Controls;
 using Microsoft.Office.Interop.Excel;

@@ -13,6 +13,10 @@ namespace Microsoft.Office.Interop.Excel
     public delegate void AppEvents_WorkbookActivateEventHandler(Workbook Wb);
     public delegate void AppEvents_NewWorkbookEventHandler(Workbook Wb);
     public delegate void AppEvents_WorkbookOpenEventHandler(Workbook Wb);
+    public delegate void AppEvents_WorkbookNewSheetEventHandler(Workbook Wb, object Sh);
+    public delegate void AppEvents_WorkbookBeforeCloseEventHandler(Workbook Wb, ref bool Cancel);
+    public delegate void DocEvents_ChangeEventHandler(Range Target);
+    public delegate void DocEvents_SelectionChangeEventHandler(Range Target);
 
     public partial interface _Application
     {
@@ -149,9 +153,32 @@ namespace Microsoft.Office.Interop.Excel
         public event AppEvents_WorkbookActivateEventHandler WorkbookActivate;
         public event AppEvents_NewWorkbookEventHandler NewWorkbook;
         public event AppEvents_WorkbookOpenEventHandler WorkbookOpen;
+        public event AppEvents_WorkbookNewSheetEventHandler WorkbookNewSheet;
+        public event AppEvents_WorkbookBeforeCloseEventHandler WorkbookBeforeClose;
 
-        internal void RaiseSheetSelectionChange(Worksheet ws, Range target) { if (EnableEvents) SheetSelectionChange?.Invoke(ws, target); }
-        internal void RaiseSheetChange(Worksheet ws, Range target) { if (EnableEvents) SheetChange?.Invoke(ws, target); }
+        internal void RaiseSheetSelectionChange(Worksheet ws, Range target)
+        {
+            if (!EnableEvents) return;
+            ws.RaiseSelectionChange(target);
+            SheetSelectionChange?.Invoke(ws, target);
+        }
+
+        internal void RaiseSheetChange(Worksheet ws, Range target)
+        {
+            if (!EnableEvents) return;
+            ws.RaiseChange(target);
+            SheetChange?.Invoke(ws, target);
+        }
+
+        internal void RaiseWorkbookNewSheet(Workbook wb, Worksheet ws) { if (EnableEvents) WorkbookNewSheet?.Invoke(wb, ws); }
+
+        /// <summary>True when a handler cancelled the close.</summary>
+        internal bool RaiseWorkbookBeforeClose(Workbook wb)
+        {
+            bool cancel = false;
+            if (EnableEvents) WorkbookBeforeClose?.Invoke(wb, ref cancel);
+            return cancel;
+        }
         internal void RaiseSheetActivate(Worksheet ws) { if (EnableEvents) SheetActivate?.Invoke(ws); }
         internal void RaiseWorkbookActivate(Workbook wb) { if (EnableEvents) WorkbookActivate?.Invoke(wb); }
         internal void RaiseNewWorkbook(Workbook wb) { if (EnableEvents) NewWorkbook?.Invoke(wb); }

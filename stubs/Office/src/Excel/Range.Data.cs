@@ -34,6 +34,23 @@ namespace Microsoft.Office.Interop.Excel
             }
         }
 
+        /// <summary>Draws the outline of the range (top, bottom, left, right edges) with the given line.</summary>
+        public dynamic BorderAround(object LineStyle = null, XlBorderWeight Weight = XlBorderWeight.xlThin,
+            XlColorIndex ColorIndex = XlColorIndex.xlColorIndexAutomatic, object Color = null, object ThemeColor = null)
+        {
+            foreach (XlBordersIndex edge in new[] { XlBordersIndex.xlEdgeTop, XlBordersIndex.xlEdgeBottom, XlBordersIndex.xlEdgeLeft, XlBordersIndex.xlEdgeRight })
+            {
+                Border b = Borders[edge];
+                object style = A1.IsMissing(LineStyle) ? (int)XlLineStyle.xlContinuous : LineStyle;
+                b.LineStyle = style;
+                if (Convert.ToInt32(style, CultureInfo.InvariantCulture) == (int)XlLineStyle.xlLineStyleNone) continue;
+                b.Weight = Weight;
+                if (!A1.IsMissing(Color)) b.Color = Color;
+                else if (ColorIndex != XlColorIndex.xlColorIndexAutomatic) b.ColorIndex = ColorIndex;
+            }
+            return true;
+        }
+
         /// <summary>Removes comments/notes of the cells.</summary>
         public void ClearNotes() => ClearComments();
 

@@ -78,7 +78,10 @@ namespace Microsoft.Office.Interop.Excel
 
         public void Activate()
         {
-            Application?.Workbooks.SetActive(this);
+            if (Application == null) return;
+            bool changed = Application.Workbooks.Active != this;
+            Application.Workbooks.SetActive(this);
+            if (changed) Application.RaiseWorkbookActivate(this);
         }
 
         public void Save()
@@ -109,6 +112,7 @@ namespace Microsoft.Office.Interop.Excel
 
         public void Close(object SaveChanges = null, object Filename = null, object RouteWorkbook = null)
         {
+            if (Application != null && Application.RaiseWorkbookBeforeClose(this)) return;
             if (!A1.IsMissing(SaveChanges) && Convert.ToBoolean(SaveChanges, CultureInfo.InvariantCulture))
             {
                 if (!A1.IsMissing(Filename)) SaveAs(Filename);
@@ -248,7 +252,11 @@ namespace Microsoft.Office.Interop.Excel
             else if (After is Worksheet a) pos = _wb.SheetList.IndexOf(a) + 1;
             else pos = _wb._activeSheet == null ? 0 : _wb.SheetList.IndexOf(_wb._activeSheet);
             Worksheet last = null;
-            for (int i = 0; i < n; i++) last = _wb.AddSheet(pos);
+            for (int i = 0; i < n; i++)
+            {
+                last = _wb.AddSheet(pos);
+                _wb.Application?.RaiseWorkbookNewSheet(_wb, last);
+            }
             return last;
         }
 

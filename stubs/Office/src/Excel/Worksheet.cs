@@ -208,9 +208,16 @@ namespace Microsoft.Office.Interop.Excel
             if (Workbook != null)
             {
                 Workbook.Activate();
+                bool changed = Workbook._activeSheet != this;
                 Workbook._activeSheet = this;
+                if (changed) Application?.RaiseSheetActivate(this);
             }
         }
+
+        public event DocEvents_ChangeEventHandler Change;
+        public event DocEvents_SelectionChangeEventHandler SelectionChange;
+        internal void RaiseChange(Range target) => Change?.Invoke(target);
+        internal void RaiseSelectionChange(Range target) => SelectionChange?.Invoke(target);
 
         public void Select(object Replace = null) => Activate();
 
@@ -232,6 +239,7 @@ namespace Microsoft.Office.Interop.Excel
             Workbook targetBook;
             Worksheet anchor = (Before as Worksheet) ?? (After as Worksheet);
             if (anchor != null) targetBook = anchor.Workbook;
+            else if (!A1.IsMissing(Before) || !A1.IsMissing(After)) throw new System.Runtime.InteropServices.COMException("Copy 的位置必须是工作表。");
             else targetBook = Application.Workbooks.Add();
             var copy = new Worksheet(targetBook, targetBook.UniqueSheetName(Name));
             foreach (var kv in _cells) copy._cells[kv.Key] = kv.Value.Clone();
@@ -261,7 +269,7 @@ namespace Microsoft.Office.Interop.Excel
             Workbook.SheetList.Remove(this);
             Workbook = anchor.Workbook;
             int i = Workbook.SheetList.IndexOf(anchor);
-            Workbook.SheetList.Insert(Before != null ? i : i + 1, this);
+            Workbook.SheetList.Insert(!A1.IsMissing(Before) ? i : i + 1, this);
         }
 
         public void Calculate() { }

@@ -192,22 +192,11 @@ namespace Microsoft.Office.Interop.Excel
         xlTypePDF = 0,
         xlTypeXPS = 1,
     }
-    public enum XlFixedFormatQuality
-    {
-        xlQualityStandard = 0,
-        xlQualityMinimum = 1,
-    }
     public enum XlSaveAsAccessMode
     {
         xlExclusive = 3,
         xlNoChange = 1,
         xlShared = 2,
-    }
-    public enum XlSaveConflictResolution
-    {
-        xlLocalSessionChanges = 2,
-        xlOtherSessionChanges = 3,
-        xlUserResolution = 1,
     }
     public enum XlSortOrder
     {
@@ -234,18 +223,6 @@ namespace Microsoft.Office.Interop.Excel
     {
         xlSortNormal = 0,
         xlSortTextAsNumbers = 1,
-    }
-    public enum XlSortOn
-    {
-        SortOnValues = 0,
-        SortOnCellColor = 1,
-        SortOnFontColor = 2,
-        SortOnIcon = 3,
-    }
-    public enum XlSortType
-    {
-        xlSortLabels = 2,
-        xlSortValues = 1,
     }
     public enum XlFindLookIn
     {
@@ -359,53 +336,10 @@ namespace Microsoft.Office.Interop.Excel
         xlWBATExcel4MacroSheet = 3,
         xlWBATWorksheet = -4167,
     }
-    public enum XlMousePointer
-    {
-        xlDefault = -4143,
-        xlIBeam = 3,
-        xlNorthwestArrow = 1,
-        xlWait = 2,
-    }
     public enum XlCutCopyMode
     {
         xlCopy = 1,
         xlCut = 2,
-    }
-    public enum XlThemeColor
-    {
-        xlThemeColorDark1 = 1,
-        xlThemeColorLight1 = 2,
-        xlThemeColorDark2 = 3,
-        xlThemeColorLight2 = 4,
-        xlThemeColorAccent1 = 5,
-        xlThemeColorAccent2 = 6,
-        xlThemeColorAccent3 = 7,
-        xlThemeColorAccent4 = 8,
-        xlThemeColorAccent5 = 9,
-        xlThemeColorAccent6 = 10,
-        xlThemeColorHyperlink = 11,
-        xlThemeColorFollowedHyperlink = 12,
-    }
-    public enum XlRangeValueDataType
-    {
-        xlRangeValueDefault = 10,
-        xlRangeValueMSPersistXML = 12,
-        xlRangeValueXMLSpreadsheet = 11,
-    }
-    public enum XlAutoFillType
-    {
-        xlFillDefault = 0,
-        xlFillCopy = 1,
-        xlFillSeries = 2,
-        xlFillFormats = 3,
-        xlFillValues = 4,
-        xlFillDays = 5,
-        xlFillWeekdays = 6,
-        xlFillMonths = 7,
-        xlFillYears = 8,
-        xlLinearTrend = 9,
-        xlGrowthTrend = 10,
-        xlFlashFill = 11,
     }
     public enum XlOrientation
     {
@@ -428,16 +362,6 @@ namespace Microsoft.Office.Interop.Excel
         xlFilterIcon = 10,
         xlFilterDynamic = 11,
     }
-    public enum XlApplicationInternational
-    {
-        xlDecimalSeparator = 3,
-        xlThousandsSeparator = 4,
-        xlListSeparator = 5,
-        xlCountryCode = 1,
-        xlCountrySetting = 2,
-        xlDateOrder = 32,
-        xlDateSeparator = 17,
-    }
     public enum XlWindowView
     {
         xlNormalView = 1,
@@ -449,12 +373,6 @@ namespace Microsoft.Office.Interop.Excel
         xlNoRestrictions = 0,
         xlNoSelection = -4142,
         xlUnlockedCells = 1,
-    }
-    public enum XlPrintLocation
-    {
-        xlPrintInPlace = 16,
-        xlPrintNoComments = -4142,
-        xlPrintSheetEnd = 1,
     }
     public enum XlPageBreak
     {
@@ -471,12 +389,6 @@ namespace Microsoft.Office.Interop.Excel
     {
         xlSummaryOnLeft = -4131,
         xlSummaryOnRight = -4152,
-    }
-    public enum XlCommentDisplayMode
-    {
-        xlCommentAndIndicator = 1,
-        xlCommentIndicatorOnly = -1,
-        xlNoIndicator = 0,
     }
     public enum XlPlacement
     {
@@ -497,66 +409,6 @@ namespace Microsoft.Office.Interop.Excel
         xlDoughnut = -4120,
         xlRadar = -4151,
     }
-    public enum XlDataLabelPosition
-    {
-        xlLabelPositionAbove = 0,
-        xlLabelPositionBelow = 1,
-        xlLabelPositionCenter = -4108,
-        xlLabelPositionInsideEnd = 3,
-        xlLabelPositionOutsideEnd = 2,
-        xlLabelPositionBestFit = 5,
-    }
-    public enum XlLegendPosition
-    {
-        xlLegendPositionBottom = -4107,
-        xlLegendPositionCorner = 2,
-        xlLegendPositionLeft = -4131,
-        xlLegendPositionRight = -4152,
-        xlLegendPositionTop = -4160,
-    }
-    public enum XlRowCol
-    {
-        xlColumns = 2,
-        xlRows = 1,
-    }
-    public enum XlConsolidationFunction
-    {
-        xlAverage = -4106,
-        xlCount = -4112,
-        xlMax = -4136,
-        xlMin = -4139,
-        xlSum = -4157,
-        xlUnknown = 1000,
-    }
-    public enum XlLinkType
-    {
-        xlLinkTypeExcelLinks = 1,
-        xlLinkTypeOLELinks = 2,
-    }
-    public enum XlLinkInfoType
-    {
-        xlLinkInfoOLELinks = 2,
-        xlLinkInfoPublishers = 5,
-        xlLinkInfoSubscribers = 6,
-    }
-    public enum XlCreator
-    {
-        xlCreatorCode = 1480803660,
-    }
-    public enum XlCVError
-    {
-        xlErrDiv0 = 2007,
-        xlErrNA = 2042,
-        xlErrName = 2029,
-        xlErrNull = 2000,
-        xlErrNum = 2036,
-        xlErrRef = 2023,
-        xlErrValue = 2015,
-    }
-    public enum XlClipboardFormat
-    {
-        xlClipboardFormatText = 0,
-    }
     public enum XlPictureAppearance
     {
         xlPrinter = 2,
@@ -575,40 +427,6 @@ namespace Microsoft.Office.Interop.Excel
         xlSrcQuery = 3,
         xlSrcModel = 4,
     }
-    public enum XlCalculatedMemberType
-    {
-        xlCalculatedMember = 0,
-        xlCalculatedSet = 1,
-    }
-    public enum XlDisplayBlanksAs
-    {
-        xlInterpolated = 3,
-        xlNotPlotted = 1,
-        xlZero = 2,
-    }
-    public enum XlArrangeStyle
-    {
-        xlArrangeStyleCascade = 7,
-        xlArrangeStyleHorizontal = -4128,
-        xlArrangeStyleTiled = 1,
-        xlArrangeStyleVertical = -4166,
-    }
-    public enum XlBuiltInDialog
-    {
-        xlDialogOpen = 1,
-        xlDialogSaveAs = 5,
-        xlDialogPrint = 8,
-        xlDialogFormatCells = 1000,
-        xlDialogPageSetup = 7,
-        xlDialogPrinterSetup = 9,
-        xlDialogInsertPicture = 342,
-    }
-    public enum XlFillWith
-    {
-        xlFillWithAll = -4104,
-        xlFillWithContents = 2,
-        xlFillWithFormats = -4122,
-    }
     public enum XlRgbColor
     {
         rgbBlack = 0,
@@ -617,53 +435,6 @@ namespace Microsoft.Office.Interop.Excel
         rgbYellow = 65535,
         rgbBlue = 16711680,
         rgbGreen = 32768,
-    }
-    public enum XlTotalsCalculation
-    {
-        xlTotalsCalculationNone = 0,
-        xlTotalsCalculationSum = 1,
-    }
-    public enum XlUpdateLinks
-    {
-        xlUpdateLinksUserSetting = 1,
-        xlUpdateLinksNever = 2,
-        xlUpdateLinksAlways = 3,
-    }
-    public enum XlCorruptLoad
-    {
-        xlNormalLoad = 0,
-        xlRepairFile = 1,
-        xlExtractData = 2,
-    }
-    public enum XlPlatform
-    {
-        xlMacintosh = 1,
-        xlMSDOS = 3,
-        xlWindows = 2,
-    }
-    public enum XlTextParsingType
-    {
-        xlDelimited = 1,
-        xlFixedWidth = 2,
-    }
-    public enum XlTextQualifier
-    {
-        xlTextQualifierDoubleQuote = 1,
-        xlTextQualifierNone = -4142,
-        xlTextQualifierSingleQuote = 2,
-    }
-    public enum XlColumnDataType
-    {
-        xlGeneralFormat = 1,
-        xlTextFormat = 2,
-        xlMDYFormat = 3,
-        xlDMYFormat = 4,
-        xlYMDFormat = 5,
-        xlSkipColumn = 9,
-    }
-    public enum XlEditionOptionsOption
-    {
-        xlAutomaticUpdate = 4,
     }
     public enum XlFormControl
     {
@@ -677,81 +448,6 @@ namespace Microsoft.Office.Interop.Excel
         xlOptionButton = 7,
         xlScrollBar = 8,
         xlSpinner = 9,
-    }
-    public enum XlProtectedViewCloseReason
-    {
-        xlProtectedViewCloseNormal = 0,
-        xlProtectedViewCloseEdit = 1,
-        xlProtectedViewCloseForced = 2,
-    }
-    public enum XlDataBarFillType
-    {
-        xlDataBarFillSolid = 0,
-        xlDataBarFillGradient = 1,
-    }
-    public enum XlIconSet
-    {
-        xl3Arrows = 1,
-    }
-    public enum XlDupeUnique
-    {
-        xlUnique = 0,
-        xlDuplicate = 1,
-    }
-    public enum XlContainsOperator
-    {
-        xlContains = 0,
-        xlDoesNotContain = 1,
-        xlBeginsWith = 2,
-        xlEndsWith = 3,
-    }
-    public enum XlTabPosition
-    {
-        xlTabPositionFirst = 0,
-        xlTabPositionLast = 1,
-    }
-    public enum XlPivotTableSourceType
-    {
-        xlConsolidation = 3,
-        xlDatabase = 1,
-        xlExternal = 2,
-    }
-    public enum XlFormulaLabel
-    {
-        xlNoLabels = -4142,
-    }
-    public enum XlQuickAnalysisMode
-    {
-        xlLensOnly = 0,
-    }
-    public enum XlMSApplication
-    {
-        xlMicrosoftWord = 1,
-    }
-    public enum XlPTSelectionMode
-    {
-        xlDataAndLabel = 0,
-    }
-    public enum XlObjectSize
-    {
-        xlFitToPage = 2,
-        xlFullPage = 3,
-        xlScreenSize = 1,
-    }
-    public enum XlWindowType
-    {
-        xlChartAsWindow = 5,
-        xlChartInPlace = 4,
-        xlClipboard = 3,
-        xlInfo = -4129,
-        xlWorkbook = 1,
-    }
-    public enum XlPrintErrors
-    {
-        xlPrintErrorsBlank = 1,
-        xlPrintErrorsDash = 2,
-        xlPrintErrorsDisplayed = 0,
-        xlPrintErrorsNA = 3,
     }
     public enum XlOrder
     {

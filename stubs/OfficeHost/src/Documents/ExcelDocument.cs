@@ -64,7 +64,8 @@ namespace OfficeHost.Documents
                     {
                         string address = words.FirstOrDefault() ?? throw new ArgumentException("用法: select A1:B3");
                         App.get_Range(address).Select();
-                        output.WriteLine("  选中 " + ActiveSheet.Name + "!" + App.Selection.get_Address(false, false));
+                        string selected = App.Selection is Excel.Range sel ? sel.get_Address(false, false) : "";
+                        output.WriteLine("  选中 " + ActiveSheet.Name + "!" + selected);
                         return true;
                     }
                 case "sheet":
@@ -94,7 +95,7 @@ namespace OfficeHost.Documents
             }
         }
 
-        /// <summary>What typing into a cell does: "=…" becomes a formula, a number a number, other text stays text.</summary>
+        /// <summary>What typing into a cell does: "=…" becomes a formula, a number a number, other text stays text ('007 is handed on as Excel takes it: text 007).</summary>
         public void Put(string address, string text)
         {
             Excel.Range r = App.get_Range(address);
@@ -104,7 +105,7 @@ namespace OfficeHost.Documents
             }
             else
             {
-                r.Value2 = text.Length == 0 ? null : ScriptValues.ParseLiteral(text);
+                r.Value2 = text.Length == 0 ? null : text.StartsWith("'", StringComparison.Ordinal) ? text : ScriptValues.ParseLiteral(text);
             }
         }
 
@@ -188,7 +189,8 @@ namespace OfficeHost.Documents
             string address = Excel.A1.ColumnName(c) + r;
             Excel.Range cell = ws.get_Range(address);
             Excel.Range mergeArea = cell.MergeArea;
-            bool merged = (bool)(cell.MergeCells is bool m && m);
+            object mergeCells = cell.MergeCells;
+            bool merged = mergeCells is bool m && m;
             if (merged && (mergeArea.Row != r || mergeArea.Column != c))
             {
                 return null;
@@ -201,7 +203,8 @@ namespace OfficeHost.Documents
                 string text = Convert.ToString((object)cell.Text, CultureInfo.InvariantCulture);
                 if (text != ScriptValues.Show(value)) parts.Add("text=\"" + text + "\"");
             }
-            if (cell.HasFormula is bool hf && hf)
+            object hasFormula = cell.HasFormula;
+            if (hasFormula is bool hf && hf)
             {
                 parts.Add("formula=" + cell.Formula);
             }
@@ -219,7 +222,8 @@ namespace OfficeHost.Documents
             {
                 parts.Add("fill=" + ToHex(Convert.ToDouble((object)cell.Interior.Color, CultureInfo.InvariantCulture)));
             }
-            if (cell.Font.Bold is bool bold && bold)
+            object isBold = cell.Font.Bold;
+            if (isBold is bool bold && bold)
             {
                 parts.Add("bold");
             }
