@@ -8,8 +8,16 @@ namespace Miravik.Tests.Common
 {
     /// <summary>004's Excel jobs on a stand-in workbook: visible used range, thousand separator, one-step beautify.</summary>
     [Collection("MiravikControls")]
-    public class ExcelHelpersTests
+    public class ExcelHelpersTests : IDisposable
     {
+        private readonly string _dir = CommonRulesTests.NewDir();
+
+        public void Dispose()
+        {
+            IniFunction.FileName = null;
+            Directory.Delete(_dir, true);
+        }
+
         private static Excel.Application App => ExcelHandler.Initialize(new Excel.Application()).xlApp;
 
         private static Excel.Worksheet NewSheet(params object[][] rows)
@@ -22,9 +30,9 @@ namespace Miravik.Tests.Common
             return ws;
         }
 
-        private static string UseIni(string text)
+        private string UseIni(string text)
         {
-            string ini = Path.Combine(CommonRulesTests.NewDir(), "AppConfig.ini");
+            string ini = Path.Combine(_dir, "AppConfig.ini");
             File.WriteAllText(ini, text);
             IniFunction.FileName = ini;
             return ini;
