@@ -632,7 +632,7 @@ namespace Miravik.Excel.Common
         {
             // Only cells whose mask is true are written; other cells keep their current contents
             // even though newArr holds every value.
-            writer.WriteByMask(area, writeMask, values, strictSingleCellFallback: true);
+            writer.WriteByMask(area, writeMask, values);
         }
 
         private static bool ConfirmLargeTextEdit(Excel.Range range)

@@ -1,5 +1,6 @@
 using System;
 using Microsoft.Office.Interop.Excel;
+using Microsoft.Office.Core;
 
 namespace Miravik.Excel.Component
 {

@@ -35,7 +35,7 @@ namespace Miravik.Excel.Component {
                     return new { success = false, message = "批注加粗参数无效，请传入 true/false 或 0/1" };
                 }
 
-                targetRange = GetRangeByScope(Common.ExcelHandler.Instance.xlApp, scope, 200000L);
+                targetRange = GetRangeByScope(Miravik.Common.ExcelHandler.Instance.xlApp, scope, 200000L);
                 if (targetRange == null) {
                     return new { success = false, message = "无法获取目标范围" };
                 }

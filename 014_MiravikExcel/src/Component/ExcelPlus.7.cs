@@ -35,7 +35,7 @@ namespace Miravik.Excel.Component
                 }
 
                 // 1. 确定操作范围
-                operationRange = GetRangeByScope(Common.ExcelHandler.Instance.xlApp, scopeText, 200000L);
+                operationRange = GetRangeByScope(Miravik.Common.ExcelHandler.Instance.xlApp, scopeText, 200000L);
                 if (operationRange == null)
                 {
                     return new { success = false, message = "无法获取目标范围" };
@@ -125,7 +125,7 @@ namespace Miravik.Excel.Component
                 }
 
                 // 2. 确定操作范围
-                operationRange = GetRangeByScope(Common.ExcelHandler.Instance.xlApp, scopeText, 200000L);
+                operationRange = GetRangeByScope(Miravik.Common.ExcelHandler.Instance.xlApp, scopeText, 200000L);
                 if (operationRange == null)
                 {
                     return new { success = false, message = "无法获取目标范围" };
@@ -179,7 +179,7 @@ namespace Miravik.Excel.Component
                     catch (System.Exception cellEx)
                     {
                         // 跳过单个占位批注或其它不可读的批注单元格，避免中止整个范围处理。
-                        Common.LogHelper.Info("查找替换单元格批注失败，跳过该单元格: " + cellEx.Message);
+                        Miravik.Common.LogHelper.Info("查找替换单元格批注失败，跳过该单元格: " + cellEx.Message);
                     }
                     finally
                     {

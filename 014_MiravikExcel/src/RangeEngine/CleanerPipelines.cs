@@ -375,7 +375,7 @@ namespace Miravik.Excel.RangeEngine
 
                 // A single probe is shared by all areas so its sampling can be reused. 16 is the
                 // number of corner samples.
-                var probe = new SamplingLockedProbe(SampleCorners: 16);
+                var probe = new SamplingLockedProbe(step: 16);
 
                 for (int ai = 1; ai <= areaCount; ai++)
                 {
@@ -523,7 +523,7 @@ namespace Miravik.Excel.RangeEngine
                     var allAreas = new List<string>();
 
                     // 一个探针跨所有Area复用
-                    var probe = new SamplingLockedProbe(SampleCorners: 16);
+                    var probe = new SamplingLockedProbe(step: 16);
 
                     // 一套读取区域值与公式的服务
                     var reader = new RangeReader(ws);
@@ -630,7 +630,7 @@ namespace Miravik.Excel.RangeEngine
                 var allAreas = new List<string>();
                 var undoEntriesAll = new List<UnDoDiffEntry>();
 
-                var probe = new SamplingLockedProbe(SampleCorners: 16);
+                var probe = new SamplingLockedProbe(step: 16);
 
                 int areaCount = visible.Areas.Count;
                 for (int ai = 1; ai <= areaCount; ai++)
@@ -762,7 +762,7 @@ namespace Miravik.Excel.RangeEngine
                 if (visible == null) return false;
                 int areaCount = visible.Areas.Count;
 
-                var probe = new SamplingLockedProbe(SampleCorners: 16);
+                var probe = new SamplingLockedProbe(step: 16);
                 var allAreas = new List<string>();
 
                 var undoEntriesAll = new List<UnDoDiffEntry>();

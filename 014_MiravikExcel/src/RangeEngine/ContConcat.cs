@@ -2,11 +2,11 @@ namespace Miravik.Excel.RangeEngine
 
 {
 
-    public enum MergeMode { ByColumn, ByRow }
+    public enum MergeMode { ByColumn, ByRow, All }
 
-    public enum TraverseOrder { ColumnThenRow, RowThenColumn }
+    public enum TraverseOrder { ColumnThenRow, RowThenColumn, RowMajor = RowThenColumn, ColMajor = ColumnThenRow }
 
-    public enum SeparatorKind { None, Comma, Semicolon, Space, Tab, LineBreak, Custom }
+    public enum SeparatorKind { None, Comma, Semicolon, Space, Tab, LineBreak, Custom, Empty, NewLine = LineBreak }
 
     /// <summary>
     /// Options for merging cell contents. CustomSeparator is presumably used only when Separator is

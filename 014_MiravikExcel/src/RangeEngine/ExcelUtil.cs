@@ -52,7 +52,7 @@ namespace Miravik.Excel.RangeEngine
             return "$" + ColLetters(rc.C1) + "$" + rc.R1 + ":$" + ColLetters(rc.C2) + "$" + rc.R2;
         }
 
-        public static Microsoft.Office.Interop.Excel.Range TryVisible(Microsoft.Office.Interop.Excel.Range rng)
+        public static Microsoft.Office.Interop.Excel.Range TryVisible(this Microsoft.Office.Interop.Excel.Range rng)
         {
             return TryVisible(rng, MaxVisibleRangeCells);
         }

@@ -2,7 +2,7 @@ using System;
 
 namespace Miravik.Excel.RangeEngine
 {
-    public static class MaskComposer
+    public static partial class MaskComposer
     {
         /// <summary>
         /// Only double counts as a number, since Value2 returns all numbers as double. Text counts

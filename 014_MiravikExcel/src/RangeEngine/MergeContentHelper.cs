@@ -311,7 +311,7 @@ namespace Miravik.Excel.RangeEngine
                             // In All mode, the whole range gets one text in its top-left cell and
                             // is then merged as a single block.
                             mask[0, 0] = true; mergedValues[0, 0] = text;
-                            new RangeWriter(worksheet).WriteByMask(range, mask, mergedValues, clearOtherFormulas: true);
+                            new RangeWriter(worksheet).WriteByMask(range, mask, mergedValues);
 
                             // 写完后再 Merge（轻量操作），Merge 本身有独立保护
                             try { range.Merge(); } catch (Exception mergeEx) { LogHelper.Info($@"RangeEngineer merge visible area failed, continue next area: {mergeEx.Message}"); }
@@ -334,7 +334,7 @@ namespace Miravik.Excel.RangeEngine
                                 catch (Exception mergeEx) { LogHelper.Error($@"RangeEngineer merge row range failed, continue. Row offset: {r}, error: {mergeEx.Message}", mergeEx); }
                                 finally { if (rowRange != null) { RangeEngineer.ReleaseComObject(rowRange); } }
                             }
-                            new RangeWriter(worksheet).WriteByMask(range, mask, mergedValues, clearOtherFormulas: true);
+                            new RangeWriter(worksheet).WriteByMask(range, mask, mergedValues);
                             break;
                         }
                         case MergeMode.ByColumn:
@@ -351,7 +351,7 @@ namespace Miravik.Excel.RangeEngine
                                 catch (Exception mergeEx) { LogHelper.Error($@"RangeEngineer merge column range failed, continue. Column offset: {c}, error: {mergeEx.Message}", mergeEx); }
                                 finally { if (colRange != null) { RangeEngineer.ReleaseComObject(colRange); } }
                             }
-                            new RangeWriter(worksheet).WriteByMask(range, mask, mergedValues, clearOtherFormulas: true);
+                            new RangeWriter(worksheet).WriteByMask(range, mask, mergedValues);
                             break;
                         }
                         default:
@@ -647,7 +647,7 @@ namespace Miravik.Excel.RangeEngine
             var sb = new StringBuilder();
             bool first = true;
 
-            if (opt.Order == SequenceOrder.RowFirst)
+            if (opt.Order == TraverseOrder.RowMajor)
             {
                 for (var r = 0; r < rows; r++)
                     for (var c = 0; c < cols; c++)

@@ -207,11 +207,11 @@ namespace Miravik.Excel.RangeEngine
                                 {
                                     // Only cells set in the mask are written. Locked, non-numeric
                                     // and empty-but-unconverted cells keep their content.
-                                    writer.WriteByMask(visible, editableNumberMask, newFormulas, writeFormulas: true);
+                                    writer.WriteByMask(visible, editableNumberMask, newFormulas);
                                 }
                                 else
                                 {
-                                    writer.WriteByMask(visible, editableNumberMask, newValues, writeFormulas: true);
+                                    writer.WriteByMask(visible, editableNumberMask, newValues);
                                 }
                             }
 
@@ -553,7 +553,7 @@ namespace Miravik.Excel.RangeEngine
         }
     }
 
-    internal static class RangeEngineCom
+    internal static partial class RangeEngineCom
     {
         /// <summary>
         /// A null or non-COM object is ignored. Release errors are swallowed so cleanup can never
