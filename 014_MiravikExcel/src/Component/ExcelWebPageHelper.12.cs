@@ -238,7 +238,7 @@ namespace Miravik.Excel.Component
                         // The target range is resolved from the payload only to give the undo
                         // wrapper its scope, while the deletion itself is driven by the scope
                         // string read above. A missing "scope" key means "currentSelection".
-                        var deleteResult = ExecuteCommentMutationWithUndo(
+                        var deleteResult = ExecuteCommentMutationWithUndo<dynamic>(
                             ExcelHandler.Instance.xlApp,
                             payload,
                             ResolveCommentToolTargetRange(ExcelHandler.Instance.xlApp, payload, 200000L),
@@ -270,7 +270,7 @@ namespace Miravik.Excel.Component
                             SaveCommentConfig(payload["fullConfig"]);
                         }
 
-                        var pictureResult = ExecuteCommentMutationWithUndo(
+                        var pictureResult = ExecuteCommentMutationWithUndo<dynamic>(
                             ExcelHandler.Instance.xlApp,
                             payload,
                             ResolveCommentToolTargetRange(ExcelHandler.Instance.xlApp, payload, MAX_COMMENT_INSERT_CELLS),
@@ -308,7 +308,7 @@ namespace Miravik.Excel.Component
                         LogHelper.WriteLog("=== ToggleCommentVisibility 开始处理 ===");
                         LogHelper.WriteLog($"收到的payload: {JsonConvert.SerializeObject(payload)}");
 
-                        var toggleResult = ExecuteCommentMutationWithUndo(
+                        var toggleResult = ExecuteCommentMutationWithUndo<dynamic>(
                             ExcelHandler.Instance.xlApp,
                             payload,
                             ResolveCommentToolTargetRange(ExcelHandler.Instance.xlApp, payload, 200000L),
@@ -410,7 +410,7 @@ namespace Miravik.Excel.Component
                         LogHelper.WriteLog("=== ApplyCommentFormat 开始处理 ===");
                         LogHelper.WriteLog($"收到的payload: {JsonConvert.SerializeObject(payload)}");
 
-                        var formatResult = ExecuteCommentMutationWithUndo(
+                        var formatResult = ExecuteCommentMutationWithUndo<dynamic>(
                             ExcelHandler.Instance.xlApp,
                             payload,
                             ResolveCommentToolTargetRange(ExcelHandler.Instance.xlApp, payload, 200000L),
@@ -441,7 +441,7 @@ namespace Miravik.Excel.Component
                             SaveCommentConfig(payload["fullConfig"]);
                         }
 
-                        var findReplaceResult = ExecuteCommentMutationWithUndo(
+                        var findReplaceResult = ExecuteCommentMutationWithUndo<dynamic>(
                             ExcelHandler.Instance.xlApp,
                             payload,
                             ResolveCommentToolTargetRange(ExcelHandler.Instance.xlApp, payload, 200000L),
@@ -466,7 +466,7 @@ namespace Miravik.Excel.Component
                         LogHelper.WriteLog("=== ManageCommentAuthor 开始处理 ===");
                         LogHelper.WriteLog($"收到的payload: {JsonConvert.SerializeObject(payload)}");
 
-                        var authorManageResult = ExecuteCommentMutationWithUndo(
+                        var authorManageResult = ExecuteCommentMutationWithUndo<dynamic>(
                             ExcelHandler.Instance.xlApp,
                             payload,
                             ResolveCommentToolTargetRange(ExcelHandler.Instance.xlApp, payload, 200000L),
@@ -491,7 +491,7 @@ namespace Miravik.Excel.Component
                         LogHelper.WriteLog("=== ApplyCommentSize 开始处理 ===");
                         LogHelper.WriteLog($"收到的payload: {JsonConvert.SerializeObject(payload)}");
 
-                        var sizeResult = ExecuteCommentMutationWithUndo(
+                        var sizeResult = ExecuteCommentMutationWithUndo<dynamic>(
                             ExcelHandler.Instance.xlApp,
                             payload,
                             ResolveCommentToolTargetRange(ExcelHandler.Instance.xlApp, payload, 200000L),
@@ -561,7 +561,7 @@ namespace Miravik.Excel.Component
                             SaveCommentConfig(payload);
                         }
 
-                        var applyAllResult = ExecuteCommentMutationWithUndo(
+                        var applyAllResult = ExecuteCommentMutationWithUndo<dynamic>(
                             ExcelHandler.Instance.xlApp,
                             payload,
                             allFormatRange,

@@ -273,7 +273,7 @@ namespace Miravik.Excel.Controls
                             // handler may resume on another thread after the awaits.
                             bool fillSucceeded = await RunOnExcelStaAsync(() =>
                                 ExecuteUndoableOperation(
-                                    () => Miravik.Mix.Controls.SmartFunctions.Instance.AddTextNumberingAdvanced(startNumber, payload["data"].ToString(), interval, prefix, suffix, skipEmpty, resetCondition, resetText, resetStartNumber, addSpaceAfterNumber, ref errorMsg, cellForm),
+                                    () => Miravik.Mix.Controls.SmartFunctions.Instance.AddTextNumberingAdvanced(startNumber, payload["data"].ToString(), interval, prefix, suffix, skipEmpty, resetCondition, resetText, resetStartNumber, addSpaceAfterNumber, out errorMsg, cellForm),
                                     "撤销 智能填充序号 操作",
                                     "撤销 未完成的智能填充序号 操作",
                                     out fillUndoError));
@@ -292,7 +292,7 @@ namespace Miravik.Excel.Controls
                             string deleteUndoError = "";
                             bool deleteSucceeded = await RunOnExcelStaAsync(() =>
                                 ExecuteUndoableOperation(
-                                    () => Miravik.Mix.Controls.SmartFunctions.Instance.DelSerialnumberAdvanced(deletePrefix, deleteSuffix, ref errorMsg),
+                                    () => Miravik.Mix.Controls.SmartFunctions.Instance.DelSerialnumberAdvanced(deletePrefix, deleteSuffix, out errorMsg),
                                     "撤销 删除序号 操作",
                                     "撤销 未完成的删除序号 操作",
                                     out deleteUndoError));
@@ -326,7 +326,7 @@ namespace Miravik.Excel.Controls
                             string modifyUndoError = "";
                             bool modifySucceeded = await RunOnExcelStaAsync(() =>
                                 ExecuteUndoableOperation(
-                                    () => Miravik.Mix.Controls.SmartFunctions.Instance.ModifySerialnumberAdvanced(startNumber, payload["data"].ToString(), modifyInterval, modifyPrefix, modifySuffix, modifySkipEmpty, modifyResetCondition, modifyResetText, modifyResetStartNumber, modifyAddSpaceAfterNumber, ref errorMsg, cellForm),
+                                    () => Miravik.Mix.Controls.SmartFunctions.Instance.ModifySerialnumberAdvanced(startNumber, payload["data"].ToString(), modifyInterval, modifyPrefix, modifySuffix, modifySkipEmpty, modifyResetCondition, modifyResetText, modifyResetStartNumber, modifyAddSpaceAfterNumber, out errorMsg, cellForm),
                                     "撤销 修改序号文本 操作",
                                     "撤销 未完成的修改序号文本 操作",
                                     out modifyUndoError));
