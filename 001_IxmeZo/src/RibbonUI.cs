@@ -11,7 +11,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Miravik.License;
-using Miravik.Accessibility;
 using Miravik.Common;
 using Miravik.Controls;
 using Miravik.Controls.Menu;
@@ -26,8 +25,6 @@ using System.Drawing;
 using Miravik.Controls.OCR;
 using Miravik.Controls.Table;
 using Miravik.Model;
-using Miravik.Excel.Helper;
-using Miravik.Controls.OfficeMenu.Menu;
 
 namespace IxmeZo
 {

@@ -7,7 +7,7 @@ namespace Miravik.Excel.Component
     /// <summary>
     /// 批注工具用到的运行环境：当前 Excel、当前控件、消息框
     /// </summary>
-    internal static class Globals
+    internal static partial class Globals
     {
         public static MixContextInfo MixContext { get; } = new MixContextInfo();
 

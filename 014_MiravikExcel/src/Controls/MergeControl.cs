@@ -22,7 +22,6 @@ using static Miravik.Mix.Common.ExcelCommon;
 using static Miravik.Mix.Common.UnDoManager;
 using static Newtonsoft.Json.JsonConvert;
 using static System.Runtime.InteropServices.Marshal;
-using static System.Text.Encoding;
 using Application = Microsoft.Office.Interop.Excel.Application;
 using DataTable = System.Data.DataTable;
 using Range = Microsoft.Office.Interop.Excel.Range;
@@ -354,7 +353,7 @@ namespace Miravik.Excel.Controls
             {
                 return await RunOnExcelStaAsync(() =>
                 {
-                    var xlApp = Common.ExcelHandler.Instance.xlApp;
+                    var xlApp = Miravik.Common.ExcelHandler.Instance.xlApp;
                     switch (action)
                 {
                     case "GetRange":
@@ -558,7 +557,7 @@ namespace Miravik.Excel.Controls
             {
                 return await RunOnExcelStaAsync(() =>
                 {
-                    var xlApp = Common.ExcelHandler.Instance.xlApp;
+                    var xlApp = Miravik.Common.ExcelHandler.Instance.xlApp;
                     switch (action)
                 {
                     case "GetSelectedCellValue":
@@ -875,7 +874,7 @@ namespace Miravik.Excel.Controls
             {
                 return await RunOnExcelStaAsync(() =>
                 {
-                    var xlApp = Common.ExcelHandler.Instance.xlApp;
+                    var xlApp = Miravik.Common.ExcelHandler.Instance.xlApp;
                     switch (action)
                 {
                     case "PickRange":

@@ -506,7 +506,7 @@ namespace Miravik.Excel.Controls
                 string dim = (dimension ?? "row").Trim().ToLowerInvariant();
                 string defaultShift = dim == "column" ? "right" : "down";
                 string shiftMode = (shift ?? defaultShift).Trim().ToLowerInvariant();
-                if (IsStructureOperationTooLarge(targetRange, isColumn: dim == "column", structureCount: count))
+                if (IsStructureOperationTooLarge(targetRange, dim == "column", count))
                 {
                     return dim == "column" ? "目标列数或插入总列数过多，已跳过插入列" : "目标行数或插入总行数过多，已跳过插入行";
                 }
@@ -619,7 +619,7 @@ namespace Miravik.Excel.Controls
                 string dim = (dimension ?? "row").Trim().ToLowerInvariant();
                 string defaultShift = dim == "column" ? "left" : "up";
                 string shiftMode = (shift ?? defaultShift).Trim().ToLowerInvariant();
-                if (IsStructureOperationTooLarge(targetRange, isColumn: dim == "column", structureCount: count))
+                if (IsStructureOperationTooLarge(targetRange, dim == "column", count))
                 {
                     return dim == "column" ? "目标列数或删除总列数过多，已跳过删除列" : "目标行数或删除总行数过多，已跳过删除行";
                 }

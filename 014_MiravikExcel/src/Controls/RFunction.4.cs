@@ -226,7 +226,7 @@ namespace Miravik.Excel.Controls
                 EnsureUndoToken();
                 // Deletion uses the general target snapshot without outline or conditional
                 // formats, because only controls are removed.
-                SnapshotTargetRange(originalSelection, includeOutline: false, includeConditional: false);
+                SnapshotTargetRange(originalSelection, needRestoreConditionalFormatting: false);
                 Miravik.Excel.RangeEngine.CleanerPipelines.DeleteBinaryControls(Miravik.Common.ExcelHandler.Instance.xlApp, originalSelection, DataRangeFormats.BinaryCtr.RadioButton);
                 Miravik.Mix.Common.UnDoPack.Commit("撤销 删除单选框 操作");
             }
@@ -262,7 +262,7 @@ namespace Miravik.Excel.Controls
                     return;
 
                 EnsureUndoToken();
-                SnapshotTargetRange(originalSelection, includeOutline: false, includeConditional: false);
+                SnapshotTargetRange(originalSelection, needRestoreConditionalFormatting: false);
                 Miravik.Excel.RangeEngine.CleanerPipelines.DeleteBinaryControls(Miravik.Common.ExcelHandler.Instance.xlApp, originalSelection, DataRangeFormats.BinaryCtr.CheckBox);
                 Miravik.Mix.Common.UnDoPack.Commit("撤销 删除复选框 操作");
             }

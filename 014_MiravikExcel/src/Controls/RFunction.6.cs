@@ -50,7 +50,7 @@ namespace Miravik.Excel.Controls
                 }
                 // The undo snapshot is taken before any branch changes cells. Each path, including
                 // the WPS shortcut, ends with its own Commit.
-                SnapshotTargetRange(targetRange, replace: false, includeValue: true);
+                SnapshotTargetRange(targetRange, needRestoreConditionalFormatting: false);
 
                 // WPS takes its own conversion path and returns early, so the area loop below runs
                 // only in Excel.
@@ -184,7 +184,7 @@ namespace Miravik.Excel.Controls
                 }
                 // The snapshot includes values because this operation rewrites cell contents, not
                 // just formats.
-                SnapshotTargetRange(targetRange, replace: false, includeValue: true);
+                SnapshotTargetRange(targetRange, needRestoreConditionalFormatting: false);
 
                 if (MiravikInfo.IsWps())
                 {
@@ -287,7 +287,7 @@ namespace Miravik.Excel.Controls
                     return;
                 }
                 // Only formats change here, so values are left out of the snapshot.
-                SnapshotTargetRange(targetRange, replace: false, includeValue: false);
+                SnapshotTargetRange(targetRange, needRestoreConditionalFormatting: false, lite: true);
 
                 using (new ExcelAppContext(xlApp))
                 {
@@ -427,7 +427,7 @@ namespace Miravik.Excel.Controls
                 {
                     // Snapshot, format and commit all run inside the app context, so they act as
                     // one undoable step.
-                    SnapshotTargetRange(selection, replace: false, includeValue: true);
+                    SnapshotTargetRange(selection, needRestoreConditionalFormatting: false);
                     ExcelCommon.SetThousandSeparatorFormat(selection);
                     UnDoPack.Commit("撤销 显示为千分位 操作");
                 }
@@ -478,7 +478,7 @@ namespace Miravik.Excel.Controls
                 {
                     // Hiding changes only format and protection flags, so values are not
                     // snapshotted.
-                    SnapshotTargetRange(selection, replace: false, includeValue: false);
+                    SnapshotTargetRange(selection, needRestoreConditionalFormatting: false, lite: true);
                     // Three empty sections hide positive, negative and zero values and text alike.
                     // The value stays in the cell.
                     selection.NumberFormatLocal = ";;;";
@@ -578,7 +578,7 @@ namespace Miravik.Excel.Controls
                     RangeReader reader = new RangeReader(snapshotWorksheet);
 
                     object[,] sheetRange = reader.ReadValues(snapshotRange);
-                    bool[,] editableFlags = EditabilityMask.Build(snapshotRange, includeAllFillFunction: false);
+                    bool[,] editableFlags = EditabilityMask.Build(snapshotRange, strictMode: false);
                     int startRow = snapshotRange.Row;
                     int startColumn = snapshotRange.Column;
                     int rowCount = sheetRange.GetLength(0);

@@ -491,7 +491,7 @@ namespace Miravik.Excel.Controls
                     object[,] values = reader.ReadValues(targetRange);
                     // Cells marked not editable are written back with their original values, so
                     // they stay unchanged.
-                    bool[,] allowed = Miravik.Excel.RangeEngine.EditabilityMask.Build(targetRange);
+                    bool[,] allowed = Miravik.Excel.RangeEngine.EditabilityMask.Build(targetRange, false);
 
                     int startRow = targetRange.Row;
                     int startCol = targetRange.Column;
@@ -700,7 +700,7 @@ namespace Miravik.Excel.Controls
 
                     Miravik.Excel.RangeEngine.RangeReader reader = new(targetSheet);
                     object[,] values = reader.ReadValues(targetRange);
-                    bool[,] allowed = Miravik.Excel.RangeEngine.EditabilityMask.Build(targetRange);
+                    bool[,] allowed = Miravik.Excel.RangeEngine.EditabilityMask.Build(targetRange, false);
 
                     int startRow = targetRange.Row;
                     int startCol = targetRange.Column;

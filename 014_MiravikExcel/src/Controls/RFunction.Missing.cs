@@ -5,7 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Excel = Microsoft.Office.Interop.Excel;
+using _Excel = Microsoft.Office.Interop.Excel;
 
 namespace Miravik.Excel.Controls
 {
@@ -30,12 +30,12 @@ namespace Miravik.Excel.Controls
         /// <summary>
         /// captureRowHeight 为 false 时只做轻量快照（不含行高列宽）。
         /// </summary>
-        private static void SnapshotTargetRange(Excel.Range range, bool captureRowHeight)
+        private static void SnapshotTargetRange(_Excel.Range range, bool captureRowHeight)
         {
             SnapshotTargetRange(range, needRestoreConditionalFormatting: false, lite: !captureRowHeight);
         }
 
-        private static bool IsStructureOperationTooLarge(Excel.Range range, bool isColumn)
+        private static bool IsStructureOperationTooLarge(_Excel.Range range, bool isColumn)
         {
             return IsStructureOperationTooLarge(range, isColumn, 1);
         }
@@ -43,7 +43,7 @@ namespace Miravik.Excel.Controls
         /// <summary>
         /// 读取失败时按 0 处理，调用方据此拒绝越界的目标区域。
         /// </summary>
-        private static long GetRangeDimensionCountForAi(Excel.Range range, string dimensionName)
+        private static long GetRangeDimensionCountForAi(_Excel.Range range, string dimensionName)
         {
             return GetRangeDimensionCountForAi(range, dimensionName, 0L);
         }
@@ -52,32 +52,32 @@ namespace Miravik.Excel.Controls
 
         #region 区域
 
-        private static bool HasMultipleAreas(Excel.Range range)
+        private static bool HasMultipleAreas(_Excel.Range range)
             => (range?.Areas?.Count ?? 0) > 1;
 
-        private static bool HasSingleArea(Excel.Range range)
+        private static bool HasSingleArea(_Excel.Range range)
             => range?.Areas?.Count == 1;
 
-        private static int GetAreaCount(Excel.Range range)
+        private static int GetAreaCount(_Excel.Range range)
             => range?.Areas?.Count ?? 0;
 
-        private static Excel.Range GetArea(Excel.Range range, int areaIndex)
+        private static _Excel.Range GetArea(_Excel.Range range, int areaIndex)
             => range?.Areas?[areaIndex];
 
         /// <summary>
         /// 空区域返回 0 行 0 列。
         /// </summary>
-        private static (int rows, int cols) GetAreaDimensions(Excel.Range area)
+        private static (int rows, int cols) GetAreaDimensions(_Excel.Range area)
         {
-            Excel.Range rows = area?.Rows;
-            Excel.Range columns = area?.Columns;
+            _Excel.Range rows = area?.Rows;
+            _Excel.Range columns = area?.Columns;
             return (rows == null ? 0 : rows.Count, columns == null ? 0 : columns.Count);
         }
 
         /// <summary>
         /// 整个区域全部合并或全部未合并时返回对应值，混合状态返回 null。
         /// </summary>
-        private static bool? TryReadUniformMergeCells(Excel.Range range)
+        private static bool? TryReadUniformMergeCells(_Excel.Range range)
         {
             try
             {
@@ -94,7 +94,7 @@ namespace Miravik.Excel.Controls
         /// <summary>
         /// 释放区域对象；与任一“所有者”是同一引用时不释放。
         /// </summary>
-        private static void ReleaseRangeIfFresh(Excel.Range range, params Excel.Range[] owners)
+        private static void ReleaseRangeIfFresh(_Excel.Range range, params _Excel.Range[] owners)
         {
             if (range == null) return;
             if (owners != null && owners.Any(owner => object.ReferenceEquals(owner, range))) return;
@@ -105,7 +105,7 @@ namespace Miravik.Excel.Controls
 
         #region 工作表
 
-        private static void ReleaseAiWorksheet(Excel.Worksheet worksheet)
+        private static void ReleaseAiWorksheet(_Excel.Worksheet worksheet)
         {
             ReleaseComObject(worksheet);
         }
@@ -113,14 +113,14 @@ namespace Miravik.Excel.Controls
         /// <summary>
         /// 按名称查找工作表（先精确匹配，再忽略大小写）；未找到返回 null。
         /// </summary>
-        private static Excel.Worksheet FindAiWorksheetByName(Excel.Sheets sheets, string name)
+        private static _Excel.Worksheet FindAiWorksheetByName(_Excel.Sheets sheets, string name)
         {
             if (sheets == null || string.IsNullOrWhiteSpace(name)) return null;
             string trimmed = name.Trim();
-            Excel.Worksheet caseInsensitive = null;
+            _Excel.Worksheet caseInsensitive = null;
             foreach (object item in sheets)
             {
-                Excel.Worksheet ws = item as Excel.Worksheet;
+                _Excel.Worksheet ws = item as _Excel.Worksheet;
                 if (ws == null) continue;
                 if (string.Equals(ws.Name, trimmed, StringComparison.Ordinal))
                 {
@@ -140,7 +140,7 @@ namespace Miravik.Excel.Controls
         /// <summary>
         /// 隐藏给定名称的工作表后是否一个可见工作表都不剩。
         /// </summary>
-        private static bool WouldHideEveryVisibleWorksheet(Excel.Sheets sheets, IEnumerable<string> sheetNamesToHide)
+        private static bool WouldHideEveryVisibleWorksheet(_Excel.Sheets sheets, IEnumerable<string> sheetNamesToHide)
         {
             if (sheets == null || sheetNamesToHide == null) return false;
             var selectedNames = new HashSet<string>(sheetNamesToHide.Where(n => !string.IsNullOrWhiteSpace(n)), StringComparer.Ordinal);
@@ -148,9 +148,9 @@ namespace Miravik.Excel.Controls
 
             foreach (object item in sheets)
             {
-                Excel.Worksheet ws = item as Excel.Worksheet;
+                _Excel.Worksheet ws = item as _Excel.Worksheet;
                 if (ws != null
-                    && (int)ws.Visible == (int)Excel.XlSheetVisibility.xlSheetVisible
+                    && (int)ws.Visible == (int)_Excel.XlSheetVisibility.xlSheetVisible
                     && !selectedNames.Contains(ws.Name))
                 {
                     return false;
@@ -166,12 +166,12 @@ namespace Miravik.Excel.Controls
         /// <summary>
         /// WPS 下逐行设置数字格式（整块设置在 WPS 中容易失败），某行失败时改为逐格设置。
         /// </summary>
-        private static void SetNumberFormatWpsSafe(Excel.Worksheet worksheet, int rowCount, int colCount, int startRow, int startCol, string format, bool useLocal, string moduleName)
+        private static void SetNumberFormatWpsSafe(_Excel.Worksheet worksheet, int rowCount, int colCount, int startRow, int startCol, string format, bool useLocal, string moduleName)
         {
             if (worksheet == null || rowCount <= 0 || colCount <= 0) return;
             for (int r = 0; r < rowCount; r++)
             {
-                Excel.Range rowRange = null;
+                _Excel.Range rowRange = null;
                 try
                 {
                     rowRange = worksheet.Range[worksheet.Cells[startRow + r, startCol], worksheet.Cells[startRow + r, startCol + colCount - 1]];
@@ -182,10 +182,10 @@ namespace Miravik.Excel.Controls
                     LogHelper.Info($"{moduleName}：第 {startRow + r} 行设置格式失败，改为逐格设置: {ex.Message}");
                     for (int c = 0; c < colCount; c++)
                     {
-                        Excel.Range cell = null;
+                        _Excel.Range cell = null;
                         try
                         {
-                            cell = worksheet.Cells[startRow + r, startCol + c] as Excel.Range;
+                            cell = worksheet.Cells[startRow + r, startCol + c] as _Excel.Range;
                             if (useLocal) cell.NumberFormatLocal = format; else cell.NumberFormat = format;
                         }
                         catch (Exception cellEx)
@@ -208,7 +208,7 @@ namespace Miravik.Excel.Controls
         /// <summary>
         /// WPS 下逐行写入值；isValue2 为 true 写 Value2，否则写 Value。
         /// </summary>
-        private static void WriteValuesWpsSafe(Excel.Worksheet worksheet, object[,] values, int startRow, int startCol, bool isValue2, string moduleName)
+        private static void WriteValuesWpsSafe(_Excel.Worksheet worksheet, object[,] values, int startRow, int startCol, bool isValue2, string moduleName)
         {
             if (worksheet == null || values == null) return;
             int rowLower = values.GetLowerBound(0);
@@ -222,7 +222,7 @@ namespace Miravik.Excel.Controls
                 {
                     rowValues[0, c] = values[rowLower + r, colLower + c];
                 }
-                Excel.Range rowRange = null;
+                _Excel.Range rowRange = null;
                 try
                 {
                     rowRange = worksheet.Range[worksheet.Cells[startRow + r, startCol], worksheet.Cells[startRow + r, startCol + colCount - 1]];
@@ -243,7 +243,7 @@ namespace Miravik.Excel.Controls
         /// 只把掩码为 true 的单元格写回：掩码先压缩为矩形，再按合并区域切分，每个矩形写一次。
         /// values 与掩码按区域左上角的偏移对齐。
         /// </summary>
-        private static void WriteMaskedValueRects(Excel.Worksheet worksheet, Excel.Range area, bool[,] mask, object[,] values, int areaRow, int areaCol, bool isValue2, string moduleName)
+        private static void WriteMaskedValueRects(_Excel.Worksheet worksheet, _Excel.Range area, bool[,] mask, object[,] values, int areaRow, int areaCol, bool isValue2, string moduleName)
         {
             if (worksheet == null || mask == null || values == null) return;
             List<Rect> rects = AreaCompactor.Compress(mask, areaRow, areaCol);
@@ -267,7 +267,7 @@ namespace Miravik.Excel.Controls
                     WriteValuesWpsSafe(worksheet, slice, rect.R1, rect.C1, isValue2, moduleName);
                     continue;
                 }
-                Excel.Range sub = null;
+                _Excel.Range sub = null;
                 try
                 {
                     sub = worksheet.Range[worksheet.Cells[rect.R1, rect.C1], worksheet.Cells[rect.R2, rect.C2]];
@@ -287,14 +287,14 @@ namespace Miravik.Excel.Controls
         /// <summary>
         /// WPS 下的文本转数值：逐区域读取公式文本，跳过公式与日期文本，把能解析为数字的文本写回为数值。
         /// </summary>
-        private static void ConvertTextToNumberWpsSafe(Excel.Range targetRange)
+        private static void ConvertTextToNumberWpsSafe(_Excel.Range targetRange)
         {
-            Excel.Worksheet worksheet = targetRange.Worksheet;
+            _Excel.Worksheet worksheet = targetRange.Worksheet;
             RangeReader reader = new RangeReader(worksheet);
             int areaCount = GetAreaCount(targetRange);
             for (int areaIndex = 1; areaIndex <= areaCount; areaIndex++)
             {
-                Excel.Range area = GetArea(targetRange, areaIndex);
+                _Excel.Range area = GetArea(targetRange, areaIndex);
                 object[,] formulas = reader.ReadFormulas(area);
                 (int rowCount, int colCount) = GetAreaDimensions(area);
                 if (rowCount <= 0 || colCount <= 0) continue;
@@ -328,14 +328,14 @@ namespace Miravik.Excel.Controls
         /// <summary>
         /// WPS 下的数值转文本：先设文本格式，再把每个非空值按字符串写回。
         /// </summary>
-        private static void ConvertNumberToTextWpsSafe(Excel.Range targetRange)
+        private static void ConvertNumberToTextWpsSafe(_Excel.Range targetRange)
         {
-            Excel.Worksheet worksheet = targetRange.Worksheet;
+            _Excel.Worksheet worksheet = targetRange.Worksheet;
             RangeReader reader = new RangeReader(worksheet);
             int areaCount = GetAreaCount(targetRange);
             for (int areaIndex = 1; areaIndex <= areaCount; areaIndex++)
             {
-                Excel.Range area = GetArea(targetRange, areaIndex);
+                _Excel.Range area = GetArea(targetRange, areaIndex);
                 object[,] values = reader.ReadValues(area);
                 (int rowCount, int colCount) = GetAreaDimensions(area);
                 if (rowCount <= 0 || colCount <= 0) continue;
@@ -362,15 +362,15 @@ namespace Miravik.Excel.Controls
         /// 用上一行同列的值填充空白单元格（公式单元格不动），返回填充的单元格数。
         /// 区域首行的空白取区域上方一行的值；连续空白会依次向下延续。
         /// </summary>
-        private static int FillBlankCellsFromPreviousRow(Excel.Application app, Excel.Range range)
+        private static int FillBlankCellsFromPreviousRow(_Excel.Application app, _Excel.Range range)
         {
             if (range == null) return 0;
-            Excel.Worksheet worksheet = range.Worksheet;
+            _Excel.Worksheet worksheet = range.Worksheet;
             int filled = 0;
             int areaCount = GetAreaCount(range);
             for (int areaIndex = 1; areaIndex <= areaCount; areaIndex++)
             {
-                Excel.Range area = GetArea(range, areaIndex);
+                _Excel.Range area = GetArea(range, areaIndex);
                 (int rowCount, int colCount) = GetAreaDimensions(area);
                 if (rowCount <= 0 || colCount <= 0) continue;
                 int top = area.Row;
@@ -381,13 +381,13 @@ namespace Miravik.Excel.Controls
                     object previous = null;
                     if (top > 1)
                     {
-                        Excel.Range above = worksheet.Cells[top - 1, left + c] as Excel.Range;
+                        _Excel.Range above = worksheet.Cells[top - 1, left + c] as _Excel.Range;
                         previous = above?.Value2;
                         ReleaseComObject(above);
                     }
                     for (int r = 0; r < rowCount; r++)
                     {
-                        Excel.Range cell = worksheet.Cells[top + r, left + c] as Excel.Range;
+                        _Excel.Range cell = worksheet.Cells[top + r, left + c] as _Excel.Range;
                         try
                         {
                             object value = cell.Value2;
@@ -414,6 +414,130 @@ namespace Miravik.Excel.Controls
                 }
             }
             return filled;
+        }
+
+        #endregion
+            #region 智能编号 / 删除Excel密码
+
+        /// <summary>
+        /// 对当前选区执行智能编号：mode 为 fillNumber（添加）、modifyNumber（修改）、deleteNumber（删除），
+        /// 整个操作作为一次撤销；返回执行结果文字。
+        /// </summary>
+        private static string SmartTextNumberingExecute(string mode, int startNumber, int interval, string prefix, string suffix,
+            bool skipEmpty, string resetCondition, string resetText, int resetStartNumber, bool addSpaceAfterNumber, string style)
+        {
+            try
+            {
+                string errorMsg = "";
+                string undoError;
+                bool cellForm = SmartTextNumberingUserControl.cellForm;
+                var smart = Miravik.Mix.Controls.SmartFunctions.Instance;
+                bool succeeded;
+                switch (mode)
+                {
+                    case "fillNumber":
+                        succeeded = SmartTextNumberingUserControl.ExecuteUndoableOperation(
+                            () => smart.AddTextNumberingAdvanced(startNumber, style, interval, prefix, suffix, skipEmpty, resetCondition, resetText, resetStartNumber, addSpaceAfterNumber, out errorMsg, cellForm),
+                            "撤销 智能填充序号 操作",
+                            "撤销 未完成的智能填充序号 操作",
+                            out undoError);
+                        break;
+                    case "modifyNumber":
+                        succeeded = SmartTextNumberingUserControl.ExecuteUndoableOperation(
+                            () => smart.ModifySerialnumberAdvanced(startNumber, style, interval, prefix, suffix, skipEmpty, resetCondition, resetText, resetStartNumber, addSpaceAfterNumber, out errorMsg, cellForm),
+                            "撤销 修改序号文本 操作",
+                            "撤销 未完成的修改序号文本 操作",
+                            out undoError);
+                        break;
+                    case "deleteNumber":
+                        succeeded = SmartTextNumberingUserControl.ExecuteUndoableOperation(
+                            () => smart.DelSerialnumberAdvanced(prefix, suffix, out errorMsg),
+                            "撤销 删除序号 操作",
+                            "撤销 未完成的删除序号 操作",
+                            out undoError);
+                        break;
+                    default:
+                        return "未知的编号操作：" + mode;
+                }
+
+                if (succeeded) return "执行成功";
+                return string.IsNullOrWhiteSpace(undoError) ? errorMsg : undoError;
+            }
+            catch (Exception ex)
+            {
+                LogHelper.Error("智能编号执行失败", ex);
+                return ex.Message;
+            }
+        }
+
+        /// <summary>
+        /// 删除工作表保护（scope：activeSheet 当前工作表，allSheets 全部工作表）。
+        /// 只能解除未设密码（空密码）的保护；每个被解除的保护先记入撤销快照。
+        /// </summary>
+        private static string RemoveExcelPasswordExecute(string scope)
+        {
+            string token = null;
+            try
+            {
+                _Excel.Application app = ExcelHandler.Instance.xlApp;
+                _Excel.Workbook wb = app?.ActiveWorkbook;
+                if (wb == null) return "未找到当前工作簿";
+
+                var targets = new List<_Excel.Worksheet>();
+                if (scope == "allSheets")
+                {
+                    foreach (object item in wb.Worksheets)
+                    {
+                        if (item is _Excel.Worksheet ws) targets.Add(ws);
+                    }
+                }
+                else
+                {
+                    if (app.ActiveSheet is _Excel.Worksheet active) targets.Add(active);
+                }
+                if (targets.Count == 0) return "未找到工作表";
+
+                int unlocked = 0;
+                var failed = new List<string>();
+                foreach (_Excel.Worksheet ws in targets)
+                {
+                    if (!ws.ProtectContents) continue;
+                    if (token == null)
+                    {
+                        token = UnDoManager.Begin("IxmeZo");
+                        UnDoManager.token = token;
+                    }
+                    try
+                    {
+                        UnDoManager.SnapshotWorksheetProtection(token, ws, "", false);
+                        ws.Unprotect("");
+                        unlocked++;
+                    }
+                    catch (Exception ex)
+                    {
+                        LogHelper.Info("解除工作表保护失败：" + ws.Name + " " + ex.Message);
+                        failed.Add(ws.Name);
+                    }
+                }
+
+                if (token != null)
+                {
+                    UnDoManager.Commit(token, "撤销 删除Excel密码 操作");
+                }
+                if (unlocked == 0 && failed.Count == 0) return "工作表未设置保护";
+                string message = $"已解除 {unlocked} 个工作表的保护";
+                if (failed.Count > 0) message += $"，{failed.Count} 个工作表设有密码未能解除：" + string.Join("、", failed);
+                return message;
+            }
+            catch (Exception ex)
+            {
+                if (!string.IsNullOrEmpty(token))
+                {
+                    UnDoManager.Commit(token, "撤销 未完成的删除Excel密码 操作");
+                }
+                LogHelper.Error("删除Excel密码失败", ex);
+                return ex.Message;
+            }
         }
 
         #endregion

@@ -12,7 +12,7 @@ namespace Miravik.Excel.RangeEngine
     /// Writes values or formatting into the cells a boolean mask selects, one COM call per
     /// rectangle in Excel and one per cell under WPS.
     /// </summary>
-    public sealed class RangeWriter
+    public sealed partial class RangeWriter
     {
         private const int LargeWriteWarningRects = 1000;
 
@@ -27,10 +27,11 @@ namespace Miravik.Excel.RangeEngine
         /// The mask and newValues are indexed by offset from the target's top-left cell; newValues
         /// may have any lower bounds, since Slice2D rebases them.
         /// </summary>
-        public void WriteByMask(Range target, bool[,] writeMask, object[,] newValues, bool alignMerge = true)
+        public void WriteByMask(Range target, bool[,] writeMask, object[,] newValues, bool alignMerge = true, bool overwrite = true, bool clearContentsIfNull = true)
         {
             if (newValues == null)
                 throw new ArgumentNullException(nameof (newValues));
+            writeMask = RangeWriter.ApplyWriteOptions(target, writeMask, newValues, overwrite, clearContentsIfNull);
             // Under WPS the rectangle path is bypassed and each cell is written on its own.
             if (MiravikInfo.IsWps())
             {

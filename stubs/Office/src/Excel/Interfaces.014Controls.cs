@@ -22,3 +22,12 @@ namespace Microsoft.Office.Interop.Excel
         xlRTL = -5004
     }
 }
+
+namespace Microsoft.Office.Interop.Excel
+{
+    /// <summary>`Range.Characters.Count` without arguments: the characters of the whole cell text (RFunction.6).</summary>
+    public partial class RangeCharactersAccessor
+    {
+        public int Count => new Characters(_r, null, null).Count;
+    }
+}
