@@ -28,6 +28,8 @@ namespace Miravik.Excel.Component
             // 当前工作簿替换仅支持当前选区。
             if (string.Equals(options.CurrentDocumentScope, "selection", StringComparison.OrdinalIgnoreCase))
             {
+                // RangeReplace snapshots into UnDoManager.token, so the undo session is opened here.
+                UnDoManager.token = UnDoManager.Begin("IxmeZo");
                 string message = Miravik.Excel.Controls.RFunction.RangeReplace(options.FindText, options.ReplaceText, options.MatchCase, options.MatchWholeWord, null);
                 // Any host message without "成功" is shown as the status as it stands.
                 result.Status = message.Contains("成功") ? "已替换" : message;

@@ -188,7 +188,7 @@ namespace Miravik.Excel.Component
                 }
                 finally
                 {
-                    if (areas != null)
+                    if (areas != null && System.Runtime.InteropServices.Marshal.IsComObject(areas))
                     {
                         System.Runtime.InteropServices.Marshal.FinalReleaseComObject(areas);
                     }
@@ -209,7 +209,7 @@ namespace Miravik.Excel.Component
             }
             finally
             {
-                if (selection != null)
+                if (selection != null && System.Runtime.InteropServices.Marshal.IsComObject(selection))
                 {
                     // Runs on every return after the selection was taken, failures included.
                     System.Runtime.InteropServices.Marshal.FinalReleaseComObject(selection);
