@@ -15,7 +15,7 @@ namespace IxmeZo
     /// <summary>
     /// Excel 宿主的侧边栏宿主 & WebView2 焦点修复宿主
     /// </summary>
-    public class ExcelTaskPaneHost : ITaskPaneHost, IWebView2FocusFixHost
+    public partial class ExcelTaskPaneHost : ITaskPaneHost, IWebView2FocusFixHost
     {
         private bool isWebView2FocusFixEnabled;
 

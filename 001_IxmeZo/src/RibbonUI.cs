@@ -1546,7 +1546,7 @@ namespace IxmeZo
         public void BtnVBA_Click(IRibbonControl control)
         {
             // The tag is passed on as the VBA file to import.
-            HandleButtonClick(control, () => { new VBAHelper(Globals.ThisAddIn.Application).ImportVBAFile(control.Tag); }, false);
+            HandleButtonClick(control, () => { new Miravik.Controls.VBAHelper(Globals.ThisAddIn.Application).ImportVBAFile(control.Tag); }, false);
         }
         public void btnVBACode_Click(IRibbonControl control)
         {

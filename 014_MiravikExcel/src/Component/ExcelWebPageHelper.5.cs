@@ -909,7 +909,7 @@ namespace Miravik.Excel.Component
 
                 // Any other command gets a failure object instead of an exception, so the page
                 // always receives a reply.
-                return JToken.FromObject(new { success = false, message = "数据排序WebView未处理该请求。" });
+                return await HandleDataSortAction(command, payload, trace, form);
             });
 
             return form;

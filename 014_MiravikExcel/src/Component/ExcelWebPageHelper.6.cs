@@ -284,7 +284,7 @@ namespace Miravik.Excel.Component
                         case "LoadRowColumnChangeConfig":
                             return await HandleLoadRowColumnChangeConfig(payload, form);
                         default:
-                            return null;
+                            return await HandleRowColumnChangeAction(action, payload, id, form);
                     }
                 }
                 catch (Exception ex)

@@ -635,6 +635,7 @@ namespace Miravik.Excel.Controls
             {
                 throw new InvalidOperationException("无法获取当前工作表，请重新选择单元格后重试。");
             }
+            EnsureUndoToken();
 
             if (lite)
             {
