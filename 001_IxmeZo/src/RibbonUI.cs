@@ -849,7 +849,7 @@ namespace IxmeZo
                     else
                     {
                         //更多子菜单，包含具体函数名
-                        string clickedName = control.Tag;
+                        string clickedName = control.Tag?.Substring(control.Tag.IndexOf('*') + 1);
                         if (!string.IsNullOrEmpty(clickedName))
                         {
                             RFunction.UDFShow(clickedName);

@@ -31,7 +31,7 @@ namespace Miravik.Excel.Component
                 new Uri(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ExcelHtml", "UDFShow.html")).AbsoluteUri);
             form.RegisterHandler(async (action, payload, id) =>
             {
-                return null;
+                return await new ExcelWebPageHelper().ProcessWebMessageAsync(form, functionName, action, payload, id);
             });
             return form;
         }

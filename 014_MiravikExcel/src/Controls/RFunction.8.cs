@@ -1031,7 +1031,7 @@ namespace Miravik.Excel.Controls
         /// </summary>
         public static void GetFastCollection()
         {
-            FastCollection.GetFastCollection();
+            WindowTask.TriggerAdvancedQuery("我的功能", () => FastCollection.GetFastCollection(), TaskPaneSizeType.Small);
         }
 
         /// <summary>
