@@ -1,4 +1,4 @@
-using System;
+﻿using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -131,7 +131,7 @@ namespace Miravik.Excel.Component
                     return await HandleLoadCommentConfig(payload, form);
                 }
 
-                return null;
+                return await HandleCommentToolAction(action, payload, form);
             });
             return form;
         }
@@ -446,6 +446,8 @@ namespace Miravik.Excel.Component
             // 注册通用消息处理
             form.RegisterHandler(async (action, payload, id) =>
             {
+                if (action == "Apply") return await Apply(form, payload);
+                if (action == "Cancel") return await Cancel(form, payload);
                 return null;
             });
 

@@ -428,7 +428,8 @@ namespace Miravik.Excel.Component
             // Every request from this page is answered with null. The panel only hosts the
             // selector.
             uc.RegisterHandler(
-                (requestType, payload, token) => Task.FromResult<JToken>(null));
+                (requestType, payload, token) => Task.FromResult<JToken>(ConvertLinksToValues(requestType,
+                    payload?["keepFormula"]?.Value<bool>() ?? true, payload?["includeInternalFormulas"]?.Value<bool>() ?? false)));
             return uc;
         }
 
