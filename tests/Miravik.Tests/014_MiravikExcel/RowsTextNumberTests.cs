@@ -154,6 +154,31 @@ namespace Miravik.Tests.ExcelJobs
         }
 
         [Fact]
+        public void Row29_MiravikSymbols_InsertsTheClickedSymbolAndRemembersIt()
+        {
+            using (new ControlsUi())
+            {
+                Excel.Worksheet ws = ControlsUi.NewSheet(new object[] { "面积" });
+                ws.Range["A1"].Select();
+                string recent = System.IO.Path.Combine(Miravik.Common.MiravikInfo.CurrentPath, "Data", "RecentMiravikSymbols.Excel.json");
+                System.IO.File.Delete(recent);
+                var pane = (Control)typeof(RFunction).GetMethod("CreateSymbolsPane", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                    .Invoke(null, new object[] { new MiravikExcel::Miravik.Excel.Common.ExcelMiravikSymbolsHost() });
+
+                Button square = Descendants(pane).OfType<Button>().First(b => b.Text == "㎡");
+                square.PerformClick();
+                var clock = System.Diagnostics.Stopwatch.StartNew();
+                while (!System.IO.File.Exists(recent) && clock.ElapsedMilliseconds < 5000) Application.DoEvents();
+
+                Assert.Equal("面积㎡", ControlsUi.V(ws, "A1"));
+                Assert.Equal("[\"㎡\"]", System.IO.File.ReadAllText(recent));
+            }
+        }
+
+        private static System.Collections.Generic.IEnumerable<Control> Descendants(Control parent) =>
+            parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
+
+        [Fact]
         public void Row30_NumberCalculator_MultipliesTheSelectedNumbers()
         {
             using (new ControlsUi())
