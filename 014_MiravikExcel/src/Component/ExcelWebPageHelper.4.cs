@@ -425,8 +425,7 @@ namespace Miravik.Excel.Component
 
             var uc = new WebViewUserControl(url);
 
-            // Every request from this page is answered with null. The panel only hosts the
-            // selector.
+            // Each request names the range type; the reply is the number of formulas converted.
             uc.RegisterHandler(
                 (requestType, payload, token) => Task.FromResult<JToken>(ConvertLinksToValues(requestType,
                     payload?["keepFormula"]?.Value<bool>() ?? true, payload?["includeInternalFormulas"]?.Value<bool>() ?? false)));
