@@ -24,7 +24,7 @@ namespace Miravik.Mix.Common
     {
         public static UserControl Create(SaveAndCloseHost host)
         {
-            var uc = new WebViewUserControl(MiravikInfo.GetLocalUrl("Resources/html/SaveAndClose.html?host=" + host));
+            var uc = new WebViewUserControl(MiravikInfo.GetLocalUrl("Resources/html/SaveAndClose.html") + "?host=" + host);
             uc.RegisterHandler((action, payload, id) =>
             {
                 try
