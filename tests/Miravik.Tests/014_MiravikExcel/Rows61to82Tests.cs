@@ -196,8 +196,19 @@ namespace Miravik.Tests.ExcelJobs
     public class Rows61to82PaneTests
     {
         /// <summary>Posts { action, id, payload } as the page would and waits for the reply's payload.</summary>
+        /// <summary>Panes run their Excel work through ExcelStaDispatcher, which must belong to the thread that pumps (this test's).</summary>
+        internal static void BindDispatcherToThisThread()
+        {
+            var field = typeof(Miravik.Common.ExcelStaDispatcher).GetField("_instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            var dispatcher = (Miravik.Common.ExcelStaDispatcher)field.GetValue(null);
+            if (dispatcher != null && dispatcher.IsOnDispatcherThread) return;
+            field.SetValue(null, null);
+            Miravik.Common.ExcelStaDispatcher.Initialize(ControlsUi.App);
+        }
+
         internal static JToken Post(Control pane, string action, object payload, string replyType = null)
         {
+            BindDispatcherToThisThread();
             var web = pane is WebViewForm dialog ? dialog.WebView : ((WebViewUserControl)pane).WebView;
             pane.CreateControl();
             var clock = Stopwatch.StartNew();

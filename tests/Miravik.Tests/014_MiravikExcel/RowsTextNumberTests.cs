@@ -86,16 +86,6 @@ namespace Miravik.Tests.ExcelJobs
     [Collection("MiravikControls")]
     public class RowsTextNumberPaneTests
     {
-        /// <summary>These panes run their work through ExcelStaDispatcher, which must belong to the thread posting.</summary>
-        public RowsTextNumberPaneTests()
-        {
-            var field = typeof(Miravik.Common.ExcelStaDispatcher).GetField("_instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-            var dispatcher = (Miravik.Common.ExcelStaDispatcher)field.GetValue(null);
-            if (dispatcher != null && dispatcher.IsOnDispatcherThread) return;
-            field.SetValue(null, null);
-            Miravik.Common.ExcelStaDispatcher.Initialize(ControlsUi.App);
-        }
-
         /// <summary>The internal pane factories (activeSection null), as the RFunction entry calls them.</summary>
         private static Control Internal(string type, string factory) =>
             (Control)typeof(RFunction).Assembly.GetType("Miravik.Excel.Controls." + type).GetMethod(factory, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { null });
@@ -266,7 +256,7 @@ namespace Miravik.Tests.ExcelJobs
         [Fact]
         public void Row28_CharacterExtraction_WritesTheMatchedNumbersToTheTarget()
         {
-            using (new ControlsUi())
+            using (var ui = new ControlsUi())
             {
                 Excel.Worksheet ws = ControlsUi.NewSheet(new object[] { "编号123号" }, new object[] { "无" }, new object[] { "x45y" });
 
@@ -277,13 +267,14 @@ namespace Miravik.Tests.ExcelJobs
                 Assert.Equal("123", Convert.ToString(ControlsUi.V(ws, "B1")));
                 Assert.Null(ControlsUi.V(ws, "B2"));
                 Assert.Equal("45", Convert.ToString(ControlsUi.V(ws, "B3")));
+                WaitForAutoDetect(ui);
             }
         }
 
         [Fact]
         public void Row28_CharacterExtraction_AsksForTheTargetRange()
         {
-            using (new ControlsUi())
+            using (var ui = new ControlsUi())
             {
                 ControlsUi.NewSheet(new object[] { "a1" });
 
@@ -292,7 +283,16 @@ namespace Miravik.Tests.ExcelJobs
 
                 Assert.False((bool)reply["success"]);
                 Assert.Equal("目标区域不能为空", (string)reply["message"]);
+                WaitForAutoDetect(ui);
             }
+        }
+
+        /// <summary>The pane detects the selected range half a second after it is ready; that notice belongs to this test.</summary>
+        private static void WaitForAutoDetect(ControlsUi ui)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!ui.Messages.Contains("已自动检测区域") && clock.ElapsedMilliseconds < 5000) Application.DoEvents();
+            Assert.Contains("已自动检测区域", ui.Messages);
         }
     }
 }
