@@ -1005,7 +1005,7 @@ namespace Miravik.Excel.Component
                                 }
                             });
                     }
-                    return null;
+                    return await new ExcelWebPageHelper().ProcessInsertRowsColsRequest(UC, name, args as JObject, id);
                 });
 
                 return UC;

@@ -76,6 +76,7 @@ namespace Microsoft.Office.Interop.Excel
         /// <summary>Inserts blank cells (whole rows/columns, or shifting cells down/right) in place of the range.</summary>
         public dynamic Insert(object Shift = null, object CopyOrigin = null)
         {
+            if (IsWholeRows && InsertCutRows()) return true;
             foreach (XlRect a in _areas.OrderByDescending(x => x.R1).ThenByDescending(x => x.C1))
             {
                 if (IsWholeRows)
@@ -94,6 +95,25 @@ namespace Microsoft.Office.Interop.Excel
                 if (down) _ws.MoveCells((r, c) => r >= a.R1 && c >= a.C1 && c <= a.C2, a.RowCount, 0);
                 else _ws.MoveCells((r, c) => c >= a.C1 && r >= a.R1 && r <= a.R2, 0, a.ColumnCount);
             }
+            MarkDirty();
+            return true;
+        }
+
+        /// <summary>With whole rows of this sheet cut, inserts them here (Excel's "Insert Cut Cells"): the rows between move to close the gap.</summary>
+        private bool InsertCutRows()
+        {
+            Range cut = Application?._clipboard;
+            if (cut == null || cut._ws != _ws || !(Application.CutCopyMode is int mode) || mode != (int)XlCutCopyMode.xlCut || !cut.First.IsEntireRows) return false;
+            XlRect s = cut.First;
+            int n = s.RowCount, t = First.R1;
+            Application.CutCopyMode = 0;
+            if (t >= s.R1 && t <= s.R2 + 1) return true;
+            _ws.MoveCells((r, c) => r >= t, n, 0);
+            _ws.ShiftRowProperties(t, n);
+            int from = t < s.R1 ? s.R1 + n : s.R1;
+            _ws.MoveCells((r, c) => r >= from && r < from + n, t - from, 0);
+            _ws.MoveCells((r, c) => r >= from + n, -n, 0);
+            _ws.ShiftRowProperties(from + n, -n);
             MarkDirty();
             return true;
         }
