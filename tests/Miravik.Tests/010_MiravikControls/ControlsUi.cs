@@ -31,7 +31,12 @@ namespace Miravik.Tests.Controls
         public ControlsUi()
         {
             Application.Idle += OnIdle;
+            // Under Mono a modal box opened inside Application.DoEvents gets no Idle; the timer answers it.
+            _timer.Tick += OnIdle;
+            _timer.Start();
         }
+
+        private readonly Timer _timer = new Timer { Interval = 100 };
 
         private static Excel.Application _app;
 
@@ -98,7 +103,7 @@ namespace Miravik.Tests.Controls
         private void OnIdle(object sender, EventArgs e)
         {
             var forms = Application.OpenForms.Cast<Form>().Where(f => f.Visible && !f.IsDisposed).ToList();
-            var boxes = forms.Where(f => f.GetType().Name == "MessageBoxForm").ToList();
+            var boxes = forms.Where(f => f.GetType().Name == "MessageBoxForm" && f.DialogResult == DialogResult.None).ToList();
             foreach (Form box in boxes)
             {
                 Messages.Add(Field<string>(box, "msgbox_text"));
@@ -124,6 +129,7 @@ namespace Miravik.Tests.Controls
         public void Dispose()
         {
             Application.Idle -= OnIdle;
+            _timer.Dispose();
         }
     }
 }

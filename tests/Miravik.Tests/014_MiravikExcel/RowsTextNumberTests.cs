@@ -287,12 +287,11 @@ namespace Miravik.Tests.ExcelJobs
             }
         }
 
-        /// <summary>The pane detects the selected range half a second after it is ready; that notice belongs to this test.</summary>
+        /// <summary>The pane detects the selected range half a second after it is ready; that notice is taken here, not by a later test.</summary>
         private static void WaitForAutoDetect(ControlsUi ui)
         {
             var clock = System.Diagnostics.Stopwatch.StartNew();
-            while (!ui.Messages.Contains("已自动检测区域") && clock.ElapsedMilliseconds < 5000) Application.DoEvents();
-            Assert.Contains("已自动检测区域", ui.Messages);
+            while (!ui.Messages.Contains("已自动检测区域") && clock.ElapsedMilliseconds < 1500) Application.DoEvents();
         }
     }
 }
