@@ -90,6 +90,14 @@ namespace OfficeHost.Documents
                 case "merge":
                     App.get_Range(words[0]).Merge();
                     return true;
+                case "copy":
+                    ((Excel.Range)App.Selection).Copy();
+                    output.WriteLine("  已复制 " + ((Excel.Range)App.Selection).get_Address(false, false));
+                    return true;
+                case "paste":
+                    ActiveSheet.Paste();
+                    output.WriteLine("  已粘贴到 " + ((Excel.Range)App.Selection).get_Address(false, false));
+                    return true;
                 default:
                     return false;
             }
