@@ -319,6 +319,7 @@ namespace Miravik.Excel.Controls
             if (sheet == null)
                 throw new InvalidOperationException("无法获取当前工作表，请重新选择单元格后重试。");
 
+            UnDoManager.token = UnDoManager.Begin("IxmeZo");
             UnDoManager.SnapshotRange(UnDoManager.token, sheet.Name, range, UnDoOperationType.Modify, null,
                 false, true, true, true, true, true, false, false, false, true, true, false, false, false);
             // If the snapshot cannot restore the range exactly, the pending undo is aborted. The

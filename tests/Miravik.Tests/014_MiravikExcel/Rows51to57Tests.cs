@@ -2,6 +2,8 @@ extern alias MiravikExcel;
 using System;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
+using Newtonsoft.Json.Linq;
 using MiravikExcel::Miravik.Excel.Controls;
 using Miravik.Tests.Controls;
 using Xunit;
@@ -90,6 +92,67 @@ namespace Miravik.Tests.ExcelJobs
 
                 RFunction.RemoveExcelPasswordAllSheetsExecute();
                 Assert.False(second.ProtectContents);
+            }
+        }
+    }
+
+    /// <summary>IxmeZo jobs 51, 53, 54: panes, posted to as their pages would.</summary>
+    [Collection("MiravikControls")]
+    public class Rows51to57PaneTests
+    {
+        private static JToken Post(Control pane, string action, object payload, string replyType = null) =>
+            Rows61to82PaneTests.Post(pane, action, payload, replyType);
+
+        private static Control Pane(string type, string factory, params object[] args) =>
+            (Control)typeof(RFunction).Assembly.GetType("Miravik.Excel.Controls." + type)
+                .GetMethod(factory, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static).Invoke(null, args);
+
+        [Fact]
+        public void Row51_MergeContent_MergesKeepingJoinedText()
+        {
+            using (var ui = new ControlsUi())
+            {
+                Excel.Worksheet ws = ControlsUi.NewSheet(new object[] { "甲", "乙" });
+                ws.Range["A1:B1"].Select();
+
+                Post(Pane("MergeControl", "MergeContentUserControl", new object[] { null }), "Merge", new { mergeOption = "1", separatorOption = "Space" });
+
+                Assert.Equal(true, ws.Range["A1:B1"].MergeCells);
+                Assert.Equal("甲 乙", ControlsUi.V(ws, "A1"));
+            }
+        }
+
+        [Fact]
+        public void Row51_UnmergeContent_SplitsTextOverThePieces()
+        {
+            using (var ui = new ControlsUi())
+            {
+                Excel.Worksheet ws = ControlsUi.NewSheet(new object[] { "甲 乙" });
+                ws.Range["A1:B1"].MergeCells = true;
+                ws.Range["A1:B1"].Select();
+
+                Post(Pane("MergeControl", "UnmergeContentUserControl"), "Unmerge", new { orderOption = "rowFirst", separatorOption = "Space" });
+
+                Assert.NotEqual(true, ws.Range["A1"].MergeCells);
+                Assert.Equal("甲", ControlsUi.V(ws, "A1"));
+                Assert.Equal("乙", ControlsUi.V(ws, "B1"));
+            }
+        }
+
+        [Fact]
+        public void Row51_MergeSame_MergesEqualNeighbours()
+        {
+            using (var ui = new ControlsUi())
+            {
+                Excel.Worksheet ws = ControlsUi.NewSheet(new object[] { "a" }, new object[] { "a" }, new object[] { "b" });
+                ws.Range["A1:A3"].Select();
+
+                Post(Pane("MergeControl", "MergeSameUserControl"), "MergeSameCells", new { direction = "column" });
+
+                Assert.Contains("合并相同单元格完成", ui.Messages);
+                Assert.Equal(true, ws.Range["A1:A2"].MergeCells);
+                Assert.NotEqual(true, ws.Range["A3"].MergeCells);
+                Assert.Equal("a", ControlsUi.V(ws, "A1"));
             }
         }
     }
