@@ -155,5 +155,26 @@ namespace Miravik.Tests.ExcelJobs
                 Assert.Equal("a", ControlsUi.V(ws, "A1"));
             }
         }
+    
+        [Fact]
+        public void Row53_SheetManager_AddsAndRenamesSheets()
+        {
+            using (new ControlsUi())
+            {
+                Excel.Worksheet ws = ControlsUi.NewSheet(new object[] { 1.0 });
+                Excel.Workbook wb = (Excel.Workbook)ws.Parent;
+                int before = wb.Worksheets.Count;
+                Control pane = Pane("SheetManager", "GetSheetManager");
+
+                JToken refused = Post(pane, "AddSheets", new { method = "number", position = "back", count = 0 });
+                Assert.Equal("新增数量必须大于0", (string)refused["message"]);
+
+                Post(pane, "AddSheets", new { method = "number", position = "back", count = 2 });
+                Assert.Equal(before + 2, wb.Worksheets.Count);
+
+                Post(pane, "RenameSheets", new { startIndex = 1, endIndex = 1, method = "input", newName = "汇总_", namingMethod = "prefix" });
+                Assert.StartsWith("汇总_", ((Excel.Worksheet)wb.Worksheets[1]).Name);
+            }
+        }
     }
 }
