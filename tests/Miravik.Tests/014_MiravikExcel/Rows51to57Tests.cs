@@ -176,5 +176,28 @@ namespace Miravik.Tests.ExcelJobs
                 Assert.StartsWith("汇总_", ((Excel.Worksheet)wb.Worksheets[1]).Name);
             }
         }
+    
+        [Fact]
+        public void Row54_WorkbookNavigator_ListsSheetsAndActivatesOne()
+        {
+            using (new ControlsUi())
+            {
+                Excel.Worksheet first = ControlsUi.NewSheet(new object[] { 1.0 });
+                Excel.Workbook wb = (Excel.Workbook)first.Parent;
+                var second = (Excel.Worksheet)wb.Worksheets.Add(After: first);
+                second.Name = "导航目标";
+                first.Activate();
+                Control pane = MiravikExcel::Miravik.Excel.Component.ExcelWebPageHelper.WorkbookNavigatorUserControl();
+
+                JToken data = Post(pane, "GetWorkbooks", new { }, "WorkbooksDataResponse");
+                JToken book = data["workbooks"].First(b => (string)b["name"] == wb.Name);
+                JToken sheet = book["worksheets"].First(w => (string)w["name"] == "导航目标");
+
+                JToken reply = Post(pane, "ActivateWorksheet", new { workbookId = (string)book["id"], worksheetId = (string)sheet["id"] });
+
+                Assert.True((bool)reply["Success"]);
+                Assert.Equal("导航目标", ((Excel.Worksheet)ControlsUi.App.ActiveSheet).Name);
+            }
+        }
     }
 }
