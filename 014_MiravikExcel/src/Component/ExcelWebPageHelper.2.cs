@@ -426,6 +426,35 @@ namespace Miravik.Excel.Component
             string targetUrl = new Uri(htmlPath).AbsoluteUri;
 
             var UC = new WebViewUserControl(targetUrl);
+            UC.RegisterHandler(async (name, args, id) =>
+            {
+                switch (name)
+                {
+                    case "Workbooks_Worksheets":
+                        return await Task.Run(() =>
+                        {
+                            var data = GetWorkbooksData();
+                            return JToken.FromObject(new CallNetTask(true, data, ""));
+                        });
+                    case "ActivateWorkbook":
+                        return await Task.Run(() =>
+                        {
+                            string workbookId = args["workbookId"]?.ToString();
+                            var result = ActivateWorkbookById(workbookId);
+                            return JToken.FromObject(new CallNetTask(true, result, ""));
+                        });
+                    case "ActivateWorksheet":
+                        return await Task.Run(() =>
+                        {
+                            string workbookId = args["workbookId"]?.ToString();
+                            string worksheetId = args["worksheetId"]?.ToString();
+                            var result = ActivateWorksheetById(workbookId, worksheetId);
+                            return JToken.FromObject(new CallNetTask(true, result, ""));
+                        });
+                }
+                return JToken.FromObject(new CallNetTask(false, null, "未知操作: " + name));
+            });
+            // The page's fullest handler (GetWorkbooks/RefreshWorkbooks/Activate*) answers in place of the one above.
             UC.RegisterHandler((name, args, id) => ProcessActionMessage(name, args, id, UC));
 
             return UC;
