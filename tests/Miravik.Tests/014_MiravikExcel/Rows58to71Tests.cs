@@ -117,5 +117,54 @@ namespace Miravik.Tests.ExcelJobs
                 HistoryRecordHandler.ClearHistoryCache(null);
             }
         }
+
+        [Fact]
+        public void Row59_VBAMenu_ListsTheBasFilesOfTheVBADirectory()
+        {
+            string saved = Miravik.Common.IniFunction.FileName;
+            string root = Path.Combine(Path.GetTempPath(), "miravik-059-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(root);
+            string bas = Path.Combine(root, "Hello.bas");
+            File.WriteAllText(bas, "Attribute VB_Name = \"Hello\"\r\nSub Hello()\r\nEnd Sub\r\n");
+            File.WriteAllText(Path.Combine(root, "notes.txt"), "");
+            Miravik.Common.IniFunction.FileName = Path.Combine(root, "AppConfig.ini");
+            File.WriteAllText(Miravik.Common.IniFunction.FileName, "[MiravikGeneralSetting]\r\nVBADirectory=" + root + "\r\n");
+            try
+            {
+                var menu = System.Xml.Linq.XElement.Parse(Miravik.Controls.MenuHelper.GetVBAMenu());
+                var buttons = menu.Elements().Where(e => (string)e.Attribute("onAction") == "BtnVBA_Click").ToList();
+                Assert.Equal("Hello", (string)buttons.Single().Attribute("label"));
+                Assert.Equal(bas, (string)buttons.Single().Attribute("tag"));
+            }
+            finally
+            {
+                Miravik.Common.IniFunction.FileName = saved;
+                Directory.Delete(root, true);
+            }
+        }
+
+        [Fact]
+        public void Row59_ImportVBAFile_RefusesAMissingFile()
+        {
+            using (var ui = new ControlsUi())
+            {
+                ControlsUi.NewSheet();
+                new Miravik.Controls.VBAHelper(ControlsUi.App).ImportVBAFile(Path.Combine(Path.GetTempPath(), "missing-" + Guid.NewGuid().ToString("N") + ".bas"));
+                Assert.Equal("VBA bas文件不存在，请联系技术人员处理。", ui.Messages.Single());
+            }
+        }
+
+        [Fact]
+        public void Row60_UnprotectVbaProject_ReportsTheProjectAndOpensTheEditor()
+        {
+            using (var ui = new ControlsUi())
+            {
+                ControlsUi.NewSheet();
+                RFunction.UnprotectVbaProject();
+                Assert.Contains("可访问", ui.Messages.Single());
+                Assert.True(ControlsUi.App.VBE.MainWindow.Visible);
+                ControlsUi.App.VBE.MainWindow.Visible = false;
+            }
+        }
     }
 }
