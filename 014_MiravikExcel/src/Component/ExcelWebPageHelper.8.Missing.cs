@@ -76,6 +76,12 @@ namespace Miravik.Excel.Component
 
         #region 数字处理
 
+        [TagHelp(PostAction = "CancelProcessing", ChinaName = "取消处理", Channel = WebChannel.Excel)]
+        private static Task<JToken> CancelProcessing(string action, JObject payload, string id)
+        {
+            return ProcessNumbersAsync(action, payload, id);
+        }
+
         /// <summary>
         /// 记下本次处理所用的设置（类型、小数位、是否含公式），下次加载配置时回填
         /// </summary>
