@@ -2903,7 +2903,7 @@ namespace Miravik.Word.Component
                         if (TryParseTableDecimal(rawText, out var amount))
                         {
                             // 转换为大写金额
-                            string upperAmount = Miravik.Word.Common.RMBHelper.GetCnString(amount.ToString());
+                            string upperAmount = Miravik.Common.RMBHelper.GetCnString(amount.ToString());
                             
                             // 替换单元格内容
                             if (Miravik.Word.Common.WordHelper.TryReplaceCellText(cell, upperAmount))

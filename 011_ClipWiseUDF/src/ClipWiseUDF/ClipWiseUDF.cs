@@ -10,6 +10,7 @@ using ExcelDna.Integration;
 using ClipWiseUDF.NewUDFComponent;
 using Miravik.License;
 using Miravik.Common;
+using FormatterHelper = ClipWiseUDF.NewUDFComponent.FormatterHelper;
 using Newtonsoft.Json.Linq;
 
 namespace ClipWiseUDF
