@@ -71,7 +71,7 @@ namespace ClipWiseUDF
                         }
                         // Each area is released as soon as it has been read; the outer ranges are
                         // released in the finally block.
-                        Marshal.ReleaseComObject(area);
+                        Release(area);
                         continue;
                     }
 
@@ -95,13 +95,13 @@ namespace ClipWiseUDF
                                     if ((double)cell.Interior.Color == target)
                                         sum += vd;
                                 }
-                                finally { if (cell != null) Marshal.ReleaseComObject(cell); }
+                                finally { if (cell != null) Release(cell); }
                             }
                     }
                     finally
                     {
-                        if (topLeft != null) Marshal.ReleaseComObject(topLeft);
-                        Marshal.ReleaseComObject(area);
+                        if (topLeft != null) Release(topLeft);
+                        Release(area);
                     }
                 }
                 return sum;
@@ -110,9 +110,9 @@ namespace ClipWiseUDF
             catch { return ExcelError.ExcelErrorValue; }
             finally
             {
-                if (used != null) Marshal.ReleaseComObject(used);
-                if (rSum != null) Marshal.ReleaseComObject(rSum);
-                if (rRef != null) Marshal.ReleaseComObject(rRef);
+                if (used != null) Release(used);
+                if (rSum != null) Release(rSum);
+                if (rRef != null) Release(rRef);
             }
         }
 
@@ -163,13 +163,13 @@ namespace ClipWiseUDF
                                     cell = topLeft.get_Offset(r - 1, c - 1);
                                     if ((double)cell.Interior.Color == target) count++;
                                 }
-                                finally { if (cell != null) Marshal.ReleaseComObject(cell); }
+                                finally { if (cell != null) Release(cell); }
                             }
                     }
                     finally
                     {
-                        if (topLeft != null) Marshal.ReleaseComObject(topLeft);
-                        Marshal.ReleaseComObject(area);
+                        if (topLeft != null) Release(topLeft);
+                        Release(area);
                     }
                 }
                 // Excel receives worksheet numbers as doubles, so the count is returned as one.
@@ -179,12 +179,17 @@ namespace ClipWiseUDF
             catch { return ExcelError.ExcelErrorValue; }
             finally
             {
-                if (rCount != null) Marshal.ReleaseComObject(rCount);
-                if (rRef != null) Marshal.ReleaseComObject(rRef);
+                if (rCount != null) Release(rCount);
+                if (rRef != null) Release(rRef);
             }
         }
 
         // ---------- helpers ----------
+        private static void Release(object o)
+        {
+            if (o != null && Marshal.IsComObject(o)) Marshal.ReleaseComObject(o);
+        }
+
         private static Range RefToRange(object arg)
         {
             // Omitted or empty arguments give null, which the callers report as #REF!.

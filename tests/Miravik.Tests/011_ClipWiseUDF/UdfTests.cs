@@ -104,6 +104,23 @@ namespace Miravik.Tests.UdfJobs
         }
 
         [Fact]
+        public void Job8_SumAndCountByFillColour()
+        {
+            using (new ControlsUi())
+            {
+                Excel.Worksheet ws = ControlsUi.NewSheet(new object[] { 1.0, 2.0, 4.0 }, new object[] { "x" });
+                ExcelDnaUtil.Application = ControlsUi.App;
+                ws.Range["A1"].Interior.Color = 255;
+                ws.Range["C1"].Interior.Color = 255;
+                ws.Range["A2"].Interior.Color = 255;
+                var reference = new ExcelReference(1, 1, 0, 0, ws.Name);
+
+                Assert.Equal(5.0, ClipWiseUDF.EasyTableFunctions.颜色求和(reference, new ExcelReference(0, 1, 0, 2, ws.Name)));
+                Assert.Equal(3.0, ClipWiseUDF.EasyTableFunctions.颜色计数(reference, new ExcelReference(0, 1, 0, 2, ws.Name)));
+            }
+        }
+
+        [Fact]
         public void Job10to12_EngineeringFormulas()
         {
             Assert.Equal(3.14, Udf.螺旋筋(1, 0));
