@@ -152,19 +152,16 @@ namespace OfficeHost
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
 
             Assembly assembly = Assembly.LoadFrom(addInPath);
-            if (ExcelDnaAddIn.IsExcelDna(assembly))
-            {
-                return ExcelDnaAddIn.Run(assembly, output);
-            }
-            Type addInType = VstoAddIn.FindAddInType(assembly);
-            if (addInType == null)
+            bool excelDna = ExcelDnaAddIn.IsExcelDna(assembly);
+            Type addInType = excelDna ? null : VstoAddIn.FindAddInType(assembly);
+            if (addInType == null && !excelDna)
             {
                 output.WriteLine("! " + addInPath + " 中没有 VSTO 加载项类 (派生自 Microsoft.Office.Tools.AddInBase 或名为 ThisAddIn)");
                 return 65;
             }
-            IHostDocument document;
-            string ribbonId;
-            if (!CreateDocument(addInType, out document, out ribbonId, output))
+            IHostDocument document = excelDna ? ExcelDnaAddIn.Start(assembly, addInPath, output) : null;
+            string ribbonId = null;
+            if (!excelDna && !CreateDocument(addInType, out document, out ribbonId, output))
             {
                 return 65;
             }
@@ -173,10 +170,13 @@ namespace OfficeHost
             RibbonHost ribbon = null;
             try
             {
-                addIn = VstoAddIn.Create(addInType, document.Application);
-                ribbon = LoadRibbon(addIn, ribbonId, document, output);
-                addIn.RunStartup();
-                output.WriteLine("# 加载项已启动: " + addInType.FullName + (ribbon == null ? " (无功能区)" : ""));
+                if (!excelDna)
+                {
+                    addIn = VstoAddIn.Create(addInType, document.Application);
+                    ribbon = LoadRibbon(addIn, ribbonId, document, output);
+                    addIn.RunStartup();
+                    output.WriteLine("# 加载项已启动: " + addInType.FullName + (ribbon == null ? " (无功能区)" : ""));
+                }
             }
             catch (Exception ex)
             {

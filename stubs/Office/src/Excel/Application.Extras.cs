@@ -23,6 +23,9 @@ namespace Microsoft.Office.Interop.Excel
         /// <summary>Excel's error value #DIV/0!.</summary>
         public const int ErrDiv0 = -2146826281;
 
+        /// <summary>Set by the host: the value of a formula calling an add-in's worksheet function (sheet, row, column, formula), else null.</summary>
+        public Func<Worksheet, int, int, string, object> FormulaValue { get; set; }
+
         public XlDirection MoveAfterReturnDirection { get; set; } = XlDirection.xlDown;
         public bool MoveAfterReturn { get; set; } = true;
 

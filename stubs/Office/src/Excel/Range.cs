@@ -334,7 +334,7 @@ namespace Microsoft.Office.Interop.Excel
                 if (s.Length > 1 && s[0] == '=')
                 {
                     cell.Formula = s;
-                    cell.Value = StubArithmetic.TryValue(s.Substring(1), _ws);
+                    cell.Value = NormalizeValue(_ws.Application?.FormulaValue?.Invoke(_ws, r, c, s)) ?? StubArithmetic.TryValue(s.Substring(1), _ws);
                     return;
                 }
                 cell.Formula = null;
