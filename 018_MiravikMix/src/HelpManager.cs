@@ -12,7 +12,7 @@ namespace Miravik.Mix
     /// 各功能的帮助地址在 Resources\data\&lt;产品&gt;HelpLinks.json（{ 功能键: { "text": 文档地址, "video": 视频地址 } }，
     /// 产品为 MiravikInfo.GetTypeStr()：Table / Word / PPT / Cost），由帮助同步下载。
     /// </summary>
-    public static class HelpManager
+    public static partial class HelpManager
     {
         private static readonly object Sync = new object();
         private static JObject _helpLinks;

@@ -14,7 +14,7 @@ namespace Miravik.Mix
     /// <summary>
     /// 功能区上的网页与程序入口：帮助页、官网、会员、业务网页、关于，以及启动更新程序。
     /// </summary>
-    public static class WebPageHelper
+    public static partial class WebPageHelper
     {
         /// <summary>更新程序的文件名（在加载项目录中）。</summary>
         public const string UpdaterFileName = "Miravik.Update.exe";

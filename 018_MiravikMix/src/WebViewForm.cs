@@ -25,7 +25,8 @@ namespace Miravik.Mix
         /// <param name="maximizeBox">显示最大化按钮</param>
         /// <param name="sizable">可调整大小</param>
         /// <param name="draggable">页面可请求拖动窗口（dragWindow）</param>
-        public WebViewForm(string url, Size size, bool maximizeBox, bool sizable, bool draggable)
+        public WebViewForm(string url, Size size, bool maximizeBox, bool sizable, bool draggable,
+            Func<string, string, bool> allowMessage = null, Action<CoreWebView2> configureCore = null)
         {
             this.draggable = draggable;
             Text = MiravikInfo.ProductName ?? string.Empty;
@@ -39,7 +40,7 @@ namespace Miravik.Mix
             {
                 Icon = MiravikInfo.logo;
             }
-            bridge = new WebViewBridge(this, url);
+            bridge = new WebViewBridge(this, url, allowMessage, configureCore);
             bridge.DragRequested += OnDragRequested;
         }
 

@@ -21,9 +21,9 @@ namespace Miravik.Mix
         private readonly WebViewBridge bridge;
 
         /// <param name="url">file: 地址、绝对路径或相对安装目录的路径，或网站地址</param>
-        public WebViewUserControl(string url)
+        public WebViewUserControl(string url, Func<string, string, bool> allowMessage = null, Action<CoreWebView2> configureCore = null, bool business = false)
         {
-            bridge = new WebViewBridge(this, url);
+            bridge = new WebViewBridge(this, url, allowMessage, configureCore);
             bridge.PageActivated += () => TaskPaneWasActive = true;
         }
 

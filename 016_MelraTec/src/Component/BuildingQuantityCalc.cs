@@ -26,7 +26,7 @@ namespace MelraTec.Component
             if (saveConfig == null) throw new ArgumentNullException("saveConfig");
             try
             {
-                var pane = new Mix.WebViewUserControl(MiravikInfo.GetLocalUrl("CostHtml\\BuildingQuantityCalc.html"));
+                var pane = new Miravik.Mix.WebViewUserControl(MiravikInfo.GetLocalUrl("CostHtml\\BuildingQuantityCalc.html"));
                 int exporting = 0;
                 pane.RegisterHandler(async (action, payload, id) =>
                 {

@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using Miravik.Controls;
-using Miravik.SQLite.Component;
 using Miravik.Common;
 
 namespace MelraTec.Component

@@ -211,9 +211,9 @@ namespace MelraTec.Component
                         undoToken,
                         sheet.Name,
                         isRow: true,
-                        position: structurePosition,
+                        startIndex: structurePosition,
                         count: structureRows,
-                        beforeRow: true);
+                        isInsert: true);
                 }
                 string undoDefect;
                 // If the snapshot is incomplete, the operation stops here, before anything on the

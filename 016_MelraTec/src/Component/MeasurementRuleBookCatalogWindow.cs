@@ -124,7 +124,7 @@ namespace MelraTec.Component
 							case "BookHelp":
 								var helpResponse = JObject.FromObject(
 									CostCalculationHelpActions.OpenHelp(
-										"btnMeasurementRuleBook", "计量规则规范"));
+										"btnMeasurementRuleBook", "计量规则规范", null));
 								if (string.IsNullOrEmpty(id))
 									control.SendSafeMessage(
 										action + "Response", helpResponse);

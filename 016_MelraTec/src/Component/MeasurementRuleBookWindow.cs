@@ -27,12 +27,12 @@ namespace MelraTec.Component
         /// </summary>
         public static JArray ListBooks()
         {
-            return new MeasurementRuleBookRepository().ListBooks(includeManaged: true);
+            return new MeasurementRuleBookRepository().ListBooks(true);
         }
 
         public static JArray ListMenuBooks()
         {
-            return new MeasurementRuleBookRepository().ListBooks(includeManaged: false);
+            return new MeasurementRuleBookRepository().ListBooks(false);
         }
 
         public static WebViewUserControl Show(string bookId)
@@ -104,7 +104,7 @@ namespace MelraTec.Component
                             {
                                 await repository.RefreshCatalogAsync();
                                 var data = new JObject();
-                                data["books"] = await Task.Run(() => repository.ListBooks(includeManaged: true));
+                                data["books"] = await Task.Run(() => repository.ListBooks(true));
                                 response = Success(data);
                                 break;
                             }

@@ -61,7 +61,7 @@ namespace MelraTec.Component
             /// </summary>
             internal static QuotaRequestContext Capture()
             {
-                return License.License.RunInProductContext(StorageKey.Cost, CaptureForCost);
+                return Miravik.License.License.RunInProductContext(StorageKey.Cost, CaptureForCost);
             }
 
             private static QuotaRequestContext CaptureForCost()
@@ -135,7 +135,7 @@ namespace MelraTec.Component
             /// </summary>
             internal T ForProduct<T>(Func<T> action)
             {
-                return License.License.RunInProductContext(_product, action);
+                return Miravik.License.License.RunInProductContext(_product, action);
             }
 
             /// <summary>
@@ -788,7 +788,7 @@ namespace MelraTec.Component
                 {
                     // Checks for cancellation after Relogin returns, because Relogin itself does
                     // not take the token.
-                    bool refreshed = await License.License.Relogin(MiravikInfo.Version).ConfigureAwait(false);
+                    bool refreshed = await Miravik.License.License.Relogin(MiravikInfo.Version).ConfigureAwait(false);
                     if (cancellationToken.IsCancellationRequested)
                         cancellationToken.ThrowIfCancellationRequested();
                     if (!refreshed)

@@ -831,7 +831,7 @@ namespace MelraTec.Component
                 // for this catalog.
                 if (payload?.Value<bool?>("allowOnline") == true)
                     lock (_catalogGate) _explicitOnlineCatalogs.Add(catalogId);
-                var local = _local.ReadInstalled(catalogId, checkContent: false);
+                var local = _local.ReadInstalled(catalogId);
                 var indexed = _index.ReadInstalled(catalogId);
                 var source = ChooseSource(catalogId, local, indexed, payload);
                 JArray chapters;
@@ -885,7 +885,7 @@ namespace MelraTec.Component
                 // of 500 is served as 100.
                 var pageIndex = BoundedInt(payload, "pageIndex", 1, 1, 100000);
                 var pageSize = BoundedInt(payload, "pageSize", 50, 1, 100);
-                var local = _local.ReadInstalled(catalogId, checkContent: false);
+                var local = _local.ReadInstalled(catalogId);
                 var indexed = _index.ReadInstalled(catalogId);
                 var source = ChooseSource(catalogId, local, indexed, payload);
                 JObject response;
@@ -1151,7 +1151,7 @@ namespace MelraTec.Component
             private async Task<JObject> GetDetailAsync(Guid catalogId, Guid releaseId, Guid itemId)
             {
                 if (IsCatalogHidden(catalogId)) throw new InvalidOperationException("该定额库已隐藏或停用。");
-                var local = _local.ReadInstalled(catalogId, checkContent: false);
+                var local = _local.ReadInstalled(catalogId);
                 if (local != null && Guid.TryParse(local.Value<string>("versionId"), out var localRelease) && localRelease == releaseId)
                     return _local.Detail(catalogId, itemId, releaseId);
                 var indexed = _index.ReadInstalled(catalogId);
@@ -1617,8 +1617,8 @@ namespace MelraTec.Component
                 {
                     _remoteCatalogs.TryGetValue(catalogId, out catalog);
                 }
-                catalog = catalog == null ? (_local.ReadInstalled(catalogId, checkContent: false) ?? new JObject()) : (JObject)catalog.DeepClone();
-                var localSnapshot = _local.ReadInstalled(catalogId, checkContent: false);
+                catalog = catalog == null ? (_local.ReadInstalled(catalogId) ?? new JObject()) : (JObject)catalog.DeepClone();
+                var localSnapshot = _local.ReadInstalled(catalogId);
                 if (localSnapshot != null)
                 {
                     catalog["localReleaseId"] = localSnapshot.Value<string>("versionId");
@@ -1642,7 +1642,7 @@ namespace MelraTec.Component
                     // package, are refused.
                     while (true)
                     {
-                        var local = _local.ReadInstalled(catalogId, checkContent: false);
+                        var local = _local.ReadInstalled(catalogId);
                         var isLocalRelease = local != null && Guid.TryParse(local.Value<string>("versionId"), out var localRelease) && localRelease == releaseId;
                         // Re-read every page, so the source used can change if an install finishes
                         // during the export.

@@ -7,7 +7,7 @@ namespace Miravik.Mix.Common
     /// <summary>
     /// 功能区点击的功能归因：把控件 id 与标记（"分组*名称"）交给 Miravik.License.FeatureContext。
     /// </summary>
-    public static class FeatureInteraction
+    public static partial class FeatureInteraction
     {
         /// <summary>
         /// 生成功能上下文；名称取标记中 * 之后的部分（无标记时用控件 id）。

@@ -1,0 +1,10 @@
+namespace MelraTec.Component
+{
+    public class AcceptanceRateItem
+    {
+    }
+
+    public class FurnitureRateItem
+    {
+    }
+}

@@ -1,0 +1,19 @@
+// Stands in for Microsoft Excel's interop members used by 016 MelraTec: centimetre conversion,
+// the workbook's structure protection and chart sheets (never created here, so never in Sheets).
+namespace Microsoft.Office.Interop.Excel
+{
+    public partial class Application
+    {
+        public double CentimetersToPoints(double centimeters) => centimeters * 72.0 / 2.54;
+    }
+
+    public partial class Workbook
+    {
+        public bool ProtectStructure { get; set; }
+    }
+
+    public class Chart
+    {
+        public string Name { get; set; }
+    }
+}
