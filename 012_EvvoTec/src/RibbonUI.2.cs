@@ -3,25 +3,16 @@ using Miravik.Common;
 using Miravik.Controls;
 using Miravik.Controls.Menu;
 using MelraTec;
-using MelraTec.API;
-using MelraTec.DAO;
-using MelraTec.Enum;
-using MelraTec.WorkBook;
 using Miravik.License;
 using Miravik.Model;
 using Miravik.Mix;
 using Miravik.Mix.Common;
 using Miravik.Mix.Controls;
 using Miravik.SQLite;
-using Miravik.SQLite.Controls;
-using Miravik.SQLite.Enum;
 using Miravik.SQLite.MetrologicalRule;
-using Miravik.SQLite.Notice;
-using Miravik.SQLite.Work;
 using Excel = Microsoft.Office.Interop.Excel;
 using Microsoft.Office.Core;
 using Microsoft.Office.Tools;
-using Microsoft.Office.Tools.Ribbon;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -715,7 +706,7 @@ namespace EvvoTec
             // underscore or with a non-numeric part throws here, before the try block.
             int ruleId = Convert.ToInt32(control.Id.Split('_')[1]);
 
-            MetrologicalRules rule = MetrologicalRulesService.MetrologicalRules.FirstOrDefault(p => p.RuleId == ruleId);
+            Miravik.SQLite.MetrologicalRule.MetrologicalRules rule = MetrologicalRulesService.MetrologicalRules.FirstOrDefault(p => p.RuleId == ruleId);
             // A null rule means the rule list is not loaded yet or has changed since the menu was
             // built. The user is asked to reopen the menu rather than getting an error.
             if (rule == null)

@@ -18,8 +18,6 @@ using Miravik.Mix.Common;
 using Miravik.Mix.Controls;
 using Miravik.Mix.Components;
 using static Miravik.Mix.WebPageHelper;
-using Filter = Miravik.Excel.Filter;
-using Sort = Miravik.Excel.Sort;
 
 namespace EvvoTec
 {
@@ -416,7 +414,7 @@ namespace EvvoTec
         {
             HandleButtonClick(control, () =>
             {
-                Miravik.Mix.Components.Library.Show(() =>  ShowLoginRigster());
+                Miravik.Mix.Library.Show(() =>  ShowLoginRigster());
             });
         }
         public void btnBooks_Click(IRibbonControl control, string url)
@@ -841,7 +839,7 @@ namespace EvvoTec
             }
 
             //增加一个体验账户的功能，登录进去，HTML判断，必须是体验账号才进行下列流程。 对于支持体验账号的功能来说。
-            if (UserSession.IsExperience(ref experienceFlag, ref sRet))
+            if (UserSession.IsExperience(out experienceFlag, out sRet))
             {
                 if (!experienceFlag)
                 {

@@ -442,7 +442,7 @@ namespace EvvoTec
         /// </summary>
         /// <param name="range">Excel Range 对象</param>
         /// <returns>单元格数量</returns>
-        private static long GetRangeCellCount(Microsoft.Office.Interop.Excel.Range range, string rangeName, long fallback)
+        private static long GetRangeCellCount(Microsoft.Office.Interop.Excel.Range range, string rangeName, long fallback = 0)
         {
             if (range == null)
             {
@@ -473,10 +473,10 @@ namespace EvvoTec
         /// <summary>
         /// 获取行或列数量（避免重复写rangeName）
         /// </summary>
-        private static long GetRangeDimensionCount(Microsoft.Office.Interop.Excel.Range range, bool rows, string rangeName, long fallback)
+        private static long GetRangeDimensionCount(Microsoft.Office.Interop.Excel.Range range, bool isRow, string rangeName, long fallback = 0)
         {
             return GetRangeCellCount(
-                rows ? range?.Rows : range?.Columns,
+                isRow ? range?.Rows : range?.Columns,
                 rangeName,
                 fallback
             );

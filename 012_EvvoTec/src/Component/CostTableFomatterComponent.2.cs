@@ -1,6 +1,5 @@
 using Miravik.Common;
 using Microsoft.Office.Interop.Excel;
-using Microsoft.Office.Tools.Ribbon;
 using System;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;

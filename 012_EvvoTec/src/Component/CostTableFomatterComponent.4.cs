@@ -1,7 +1,6 @@
 using Miravik.Common;
 using Miravik.Controls;
 using Miravik.Excel;
-using Miravik.Model.Toone;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -1692,7 +1691,7 @@ namespace EvvoTec.Component
                     // used.
                     wSheet = (Worksheet)(wb.Worksheets["数据单整理"]);
                     string textstr3850 = string.Empty;
-                    textstr3850 = Miravik.Controls.Beautify.IntToString(intCol24) + intRow24;
+                    textstr3850 = Miravik.Excel.Beautify.IntToString(intCol24) + intRow24;
                     ((Worksheet)(wb.Worksheets["数据单整理"])).Visible = XlSheetVisibility.xlSheetVisible;
                     ((Worksheet)(wb.Worksheets[strSheetName])).Visible = XlSheetVisibility.xlSheetVeryHidden;//隐藏国标表
                     var recordp240 = wSheet.Name;

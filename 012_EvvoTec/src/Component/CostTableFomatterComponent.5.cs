@@ -21,7 +21,7 @@ namespace EvvoTec.Component
         {
             // Returns before touching the workbook when the legacy range helpers are not
             // available.
-            if (!this.IsLegacyFormatterRangeSupported()) return;
+            if (!IsLegacyFormatterRangeSupported()) return;
             Microsoft.Office.Interop.Excel.Application app = Globals.ThisAddIn.Application;
             string vCurSheetName = string.Empty;
             string tmpSheetName = string.Empty;
@@ -38,7 +38,7 @@ namespace EvvoTec.Component
 
                     // Convert.ToString turns an empty A1 into an empty string, which then fails
                     // the title check below.
-                    tmpSheetName = Convert.ToString(this.GetRangeValue(objWSheet, "A1"));
+                    tmpSheetName = Convert.ToString(GetRangeValue(objWSheet, "A1"));
                     // Timing starts after A1 is read. Only the cleanup itself counts toward the
                     // seconds shown at the end.
                     dtStart = DateTime.Now;
@@ -50,20 +50,20 @@ namespace EvvoTec.Component
                         return;
                     }
                     //loop through rows
-                    for (int i = this.GetUsedRangeRowCount(objWSheet); i >= 5; i--)
+                    for (int i = GetUsedRangeRowCount(objWSheet); i >= 5; i--)
                     {
-                        object vCellText1 = this.GetCellValue(objWSheet, i, 2);
-                        object vCellText2 = this.GetCellValue(objWSheet, i, 3);
-                        object vCellText3 = this.GetCellValue(objWSheet, i, 4);
-                        object vCellText4 = this.GetCellValue(objWSheet, i, 5);
+                        object vCellText1 = GetCellValue(objWSheet, i, 2);
+                        object vCellText2 = GetCellValue(objWSheet, i, 3);
+                        object vCellText3 = GetCellValue(objWSheet, i, 4);
+                        object vCellText4 = GetCellValue(objWSheet, i, 5);
 
                         // A row is removed when columns B to D are all blank, or when any of
                         // columns B to E holds the repeated column caption left over from page
                         // breaks in the export.
-                        if ((this.IsBlankValue(vCellText1) && this.IsBlankValue(vCellText2) && this.IsBlankValue(vCellText3))
-                    || this.ValueEqualsText(vCellText1, "工程或费用名称") || this.ValueEqualsText(vCellText2, "工程或费用名称") || this.ValueEqualsText(vCellText3, "工程或费用名称") || this.ValueEqualsText(vCellText4, "工程或费用名称"))
+                        if ((IsBlankValue(vCellText1) && IsBlankValue(vCellText2) && IsBlankValue(vCellText3))
+                    || ValueEqualsText(vCellText1, "工程或费用名称") || ValueEqualsText(vCellText2, "工程或费用名称") || ValueEqualsText(vCellText3, "工程或费用名称") || ValueEqualsText(vCellText4, "工程或费用名称"))
                         {
-                            this.DeleteWorksheetRow(objWSheet, i);
+                            DeleteWorksheetRow(objWSheet, i);
                         }
                     }
                     // Reset so that borders are skipped entirely when none of B4 to E4 holds the
@@ -75,61 +75,61 @@ namespace EvvoTec.Component
                     // amount is in E, and the border spans A:I. With the caption in C4, each of
                     // these moves one column to the right. If several cells match, the last
                     // matching block decides the border range.
-                    if (this.ValueEqualsText(this.GetRangeValue(objWSheet, "B4"), "工程或费用名称"))
+                    if (ValueEqualsText(GetRangeValue(objWSheet, "B4"), "工程或费用名称"))
                     {
                         // The last data row is found from the caption column, starting at the
                         // first data row 5.
-                        int vMaxRowB = this.GetLastDataRowByColumn(objWSheet, "B", 5);
-                        this.RewriteRangeValue(objWSheet, "D5:G" + vMaxRowB.ToString());
+                        int vMaxRowB = GetLastDataRowByColumn(objWSheet, "B", 5);
+                        RewriteRangeValue(objWSheet, "D5:G" + vMaxRowB.ToString());
 
                         // Accounting format: positives get thousands separators, negatives show in
                         // parentheses, zero shows as a dash, and text is padded.
-                        this.SetRangeNumberFormatLocal(objWSheet, "E5:E" + vMaxRowB, "_(* #,##0_);_(* (#,##0);_(* \"-\"??_);_(@_)");
+                        SetRangeNumberFormatLocal(objWSheet, "E5:E" + vMaxRowB, "_(* #,##0_);_(* (#,##0);_(* \"-\"??_);_(@_)");
                         borderRange = "A4:I" + vMaxRowB.ToString();
 
                         // Clears the header cells above the value columns. They shift together
                         // with the caption column, just like the ranges above.
-                        this.ClearWorksheetRange(objWSheet, "F3:G3");
+                        ClearWorksheetRange(objWSheet, "F3:G3");
                     }
-                    if (this.ValueEqualsText(this.GetRangeValue(objWSheet, "C4"), "工程或费用名称"))
+                    if (ValueEqualsText(GetRangeValue(objWSheet, "C4"), "工程或费用名称"))
                     {
-                        int vMaxRowC = this.GetLastDataRowByColumn(objWSheet, "C", 5);
-                        this.RewriteRangeValue(objWSheet, "E5:H" + vMaxRowC.ToString());
+                        int vMaxRowC = GetLastDataRowByColumn(objWSheet, "C", 5);
+                        RewriteRangeValue(objWSheet, "E5:H" + vMaxRowC.ToString());
 
-                        this.SetRangeNumberFormatLocal(objWSheet, "F5:F" + vMaxRowC, "_(* #,##0_);_(* (#,##0);_(* \"-\"??_);_(@_)");
+                        SetRangeNumberFormatLocal(objWSheet, "F5:F" + vMaxRowC, "_(* #,##0_);_(* (#,##0);_(* \"-\"??_);_(@_)");
                         borderRange = "A4:J" + vMaxRowC.ToString();
 
-                        this.ClearWorksheetRange(objWSheet, "G3:H3");
+                        ClearWorksheetRange(objWSheet, "G3:H3");
                         
                     }
-                    if (this.ValueEqualsText(this.GetRangeValue(objWSheet, "D4"), "工程或费用名称"))
+                    if (ValueEqualsText(GetRangeValue(objWSheet, "D4"), "工程或费用名称"))
                     {
-                        int vMaxRowD = this.GetLastDataRowByColumn(objWSheet, "D", 5);
-                        this.RewriteRangeValue(objWSheet, "F5:I" + vMaxRowD.ToString());
-                        this.SetRangeNumberFormatLocal(objWSheet, "G5:G" + vMaxRowD, "_(* #,##0_);_(* (#,##0);_(* \"-\"??_);_(@_)");
+                        int vMaxRowD = GetLastDataRowByColumn(objWSheet, "D", 5);
+                        RewriteRangeValue(objWSheet, "F5:I" + vMaxRowD.ToString());
+                        SetRangeNumberFormatLocal(objWSheet, "G5:G" + vMaxRowD, "_(* #,##0_);_(* (#,##0);_(* \"-\"??_);_(@_)");
                         borderRange = "A4:K" + vMaxRowD.ToString();
 
 
-                        this.ClearWorksheetRange(objWSheet, "H3:I3");
+                        ClearWorksheetRange(objWSheet, "H3:I3");
                     }
-                    if (this.ValueEqualsText(this.GetRangeValue(objWSheet, "E4"), "工程或费用名称"))
+                    if (ValueEqualsText(GetRangeValue(objWSheet, "E4"), "工程或费用名称"))
                     {
-                        int vMaxRowD = this.GetLastDataRowByColumn(objWSheet, "D", 5);
-                        int vMaxRowE = this.GetLastDataRowByColumn(objWSheet, "E", 5);
-                        this.RewriteRangeValue(objWSheet, "G5:J" + vMaxRowD.ToString());
-                        this.SetRangeNumberFormatLocal(objWSheet, "H5:H" + vMaxRowE, "_(* #,##0_);_(* (#,##0);_(* \"-\"??_);_(@_)");
+                        int vMaxRowD = GetLastDataRowByColumn(objWSheet, "D", 5);
+                        int vMaxRowE = GetLastDataRowByColumn(objWSheet, "E", 5);
+                        RewriteRangeValue(objWSheet, "G5:J" + vMaxRowD.ToString());
+                        SetRangeNumberFormatLocal(objWSheet, "H5:H" + vMaxRowE, "_(* #,##0_);_(* (#,##0);_(* \"-\"??_);_(@_)");
                         borderRange = "A4:L" + vMaxRowE.ToString();
-                        this.ClearWorksheetRange(objWSheet, "I3:J3");
+                        ClearWorksheetRange(objWSheet, "I3:J3");
                     }
                     // A null or empty range means no caption was found, so no border is applied.
                     if (!string.IsNullOrEmpty(borderRange))
                     {
                         // Thin weight is applied to the outer edges and the inner lines alike, so
                         // the whole grid gets thin lines.
-                        this.SetRangeBorderWeight(objWSheet, borderRange, Microsoft.Office.Interop.Excel.XlBorderWeight.xlThin, new XlBordersIndex[] { XlBordersIndex.xlEdgeLeft, XlBordersIndex.xlEdgeRight, XlBordersIndex.xlEdgeTop, XlBordersIndex.xlEdgeBottom, XlBordersIndex.xlInsideHorizontal, XlBordersIndex.xlInsideVertical }); //设置框线最粗为细线
+                        SetRangeBorderWeight(objWSheet, borderRange, Microsoft.Office.Interop.Excel.XlBorderWeight.xlThin, new XlBordersIndex[] { XlBordersIndex.xlEdgeLeft, XlBordersIndex.xlEdgeRight, XlBordersIndex.xlEdgeTop, XlBordersIndex.xlEdgeBottom, XlBordersIndex.xlInsideHorizontal, XlBordersIndex.xlInsideVertical }); //设置框线最粗为细线
                     }
                     // Row 5 is the first data row, matching the lower bound of the row loop.
-                    this.FreezeAtRow(app, app.ActiveSheet as Worksheet, "5:5");
+                    FreezeAtRow(app, app.ActiveSheet as Worksheet, "5:5");
                     // Sets the zoom on the active window, which shows the sheet being cleaned.
                     app.ActiveWindow.Zoom = 120;
                     dtEnd = DateTime.Now;
@@ -137,7 +137,7 @@ namespace EvvoTec.Component
                     MessageBox.Show(string.Format("表A.0.2-5 总概（预）算表（01表）整理完毕！\r\n\r\n总共花费{0}s.", vTimeSpan.TotalSeconds.ToString("f2")), MiravikInfo.ProductName);
                     break;
                 case "btnZH10-21-1":
-                    tmpSheetName = Convert.ToString(this.GetRangeValue(objWSheet, "A1"));
+                    tmpSheetName = Convert.ToString(GetRangeValue(objWSheet, "A1"));
                     dtStart = DateTime.Now;
                     // Both the estimate and the budget variant of the title are accepted, with the
                     // exact spacing between characters.
@@ -147,39 +147,39 @@ namespace EvvoTec.Component
                         return;
                     }
                     //loop through rows
-                    for (int i = this.GetUsedRangeRowCount(objWSheet); i >= 6; i--)
+                    for (int i = GetUsedRangeRowCount(objWSheet); i >= 6; i--)
                     {
-                        object vCellText1 = this.GetCellValue(objWSheet, i, 2);
-                        object vCellText2 = this.GetCellValue(objWSheet, i, 3);
-                        object vCellText3 = this.GetCellValue(objWSheet, i, 4);
-                        object vCellText4 = this.GetCellValue(objWSheet, i, 5);
-                        object vCellText7 = this.GetCellValue(objWSheet, i, 7);
-                        object vCellText10 = this.GetCellValue(objWSheet, i, 10);
+                        object vCellText1 = GetCellValue(objWSheet, i, 2);
+                        object vCellText2 = GetCellValue(objWSheet, i, 3);
+                        object vCellText3 = GetCellValue(objWSheet, i, 4);
+                        object vCellText4 = GetCellValue(objWSheet, i, 5);
+                        object vCellText7 = GetCellValue(objWSheet, i, 7);
+                        object vCellText10 = GetCellValue(objWSheet, i, 10);
 
                         // Column J holding this caption marks a repeated header row.
-                        if ((this.IsBlankValue(vCellText1) && this.IsBlankValue(vCellText2) && this.IsBlankValue(vCellText3)) || this.ValueEqualsText(vCellText10, "定额调整情况或分项算式")
+                        if ((IsBlankValue(vCellText1) && IsBlankValue(vCellText2) && IsBlankValue(vCellText3)) || ValueEqualsText(vCellText10, "定额调整情况或分项算式")
                         )
                         {
-                            this.DeleteWorksheetRow(objWSheet, i);
+                            DeleteWorksheetRow(objWSheet, i);
                         }
-                        else if (this.IsBlankValue(vCellText1) && this.IsBlankValue(vCellText3) && this.IsBlankValue(vCellText4) && this.IsBlankValue(vCellText7))
+                        else if (IsBlankValue(vCellText1) && IsBlankValue(vCellText3) && IsBlankValue(vCellText4) && IsBlankValue(vCellText7))
                         {
-                            this.DeleteWorksheetRow(objWSheet, i);
+                            DeleteWorksheetRow(objWSheet, i);
                         }
                     }
-                    this.ClearWorksheetRange(objWSheet, "J3:K3");
+                    ClearWorksheetRange(objWSheet, "J3:K3");
                     // The search for the last data row starts at 4, the first header row, so the
                     // border still covers the header even if little data remains.
-                    int vMaxRower = this.GetLastDataRowByColumn(objWSheet, "B", 4);
-                    this.SetRangeBorderWeight(objWSheet, "A4:L" + vMaxRower.ToString(), Microsoft.Office.Interop.Excel.XlBorderWeight.xlThin, new XlBordersIndex[] { XlBordersIndex.xlEdgeLeft, XlBordersIndex.xlEdgeRight, XlBordersIndex.xlEdgeTop, XlBordersIndex.xlEdgeBottom, XlBordersIndex.xlInsideHorizontal, XlBordersIndex.xlInsideVertical }); //设置框线最粗为细线
-                    this.FreezeAtRow(app, app.ActiveSheet as Worksheet, "6:6");
+                    int vMaxRower = GetLastDataRowByColumn(objWSheet, "B", 4);
+                    SetRangeBorderWeight(objWSheet, "A4:L" + vMaxRower.ToString(), Microsoft.Office.Interop.Excel.XlBorderWeight.xlThin, new XlBordersIndex[] { XlBordersIndex.xlEdgeLeft, XlBordersIndex.xlEdgeRight, XlBordersIndex.xlEdgeTop, XlBordersIndex.xlEdgeBottom, XlBordersIndex.xlInsideHorizontal, XlBordersIndex.xlInsideVertical }); //设置框线最粗为细线
+                    FreezeAtRow(app, app.ActiveSheet as Worksheet, "6:6");
                     dtEnd = DateTime.Now;
                     vTimeSpan = dtEnd.Subtract(dtStart);
                     MessageBox.Show(string.Format("表A.0.3-1 分项工程概算计算数据表（21-1表）！\r\n\r\n总共花费{0}s.", vTimeSpan.TotalSeconds.ToString("f2")), MiravikInfo.ProductName);
                     break;
                     
                 case "btnZH10-02":
-                    tmpSheetName = Convert.ToString(this.GetRangeValue(objWSheet, "A1"));
+                    tmpSheetName = Convert.ToString(GetRangeValue(objWSheet, "A1"));
                     dtStart = DateTime.Now;
                     if (tmpSheetName != "表A.0.2-6 人工、主要材料、施工机械台班数量汇总表" )
                     {
@@ -187,40 +187,40 @@ namespace EvvoTec.Component
                         return;
                     }
                     //loop through rows
-                    for (int i = this.GetUsedRangeRowCount(objWSheet); i >= 6; i--)
+                    for (int i = GetUsedRangeRowCount(objWSheet); i >= 6; i--)
                     {
-                        object vCellText1 = this.GetCellValue(objWSheet, i, 2);
-                        object vCellText2 = this.GetCellValue(objWSheet, i, 3);
-                        object vCellText3 = this.GetCellValue(objWSheet, i, 4);
+                        object vCellText1 = GetCellValue(objWSheet, i, 2);
+                        object vCellText2 = GetCellValue(objWSheet, i, 3);
+                        object vCellText3 = GetCellValue(objWSheet, i, 4);
 
                         // Column B holding the caption marks a repeated header row.
-                        if ((this.IsBlankValue(vCellText1) && this.IsBlankValue(vCellText2) && this.IsBlankValue(vCellText3))
-                            || this.ValueEqualsText(vCellText1, "规 格 名 称"))
+                        if ((IsBlankValue(vCellText1) && IsBlankValue(vCellText2) && IsBlankValue(vCellText3))
+                            || ValueEqualsText(vCellText1, "规 格 名 称"))
                         {
-                            this.DeleteWorksheetRow(objWSheet, i);
+                            DeleteWorksheetRow(objWSheet, i);
                         }
                     }
                     // Column M is deleted before column K. Deleting K first would shift M into L,
                     // and the second deletion would then remove the wrong column.
-                    this.DeleteWorksheetRange(objWSheet, "M:M", Microsoft.Office.Interop.Excel.XlDeleteShiftDirection.xlShiftToLeft);
-                    this.DeleteWorksheetRange(objWSheet, "K:K", Microsoft.Office.Interop.Excel.XlDeleteShiftDirection.xlShiftToLeft);
+                    DeleteWorksheetRange(objWSheet, "M:M", Microsoft.Office.Interop.Excel.XlDeleteShiftDirection.xlShiftToLeft);
+                    DeleteWorksheetRange(objWSheet, "K:K", Microsoft.Office.Interop.Excel.XlDeleteShiftDirection.xlShiftToLeft);
                     // After the two deletions, J and K are the last value columns and are given
                     // the same width.
-                    this.SetColumnWidth(objWSheet, "J:K", 9.63);
+                    SetColumnWidth(objWSheet, "J:K", 9.63);
 
-                    int vMaxRower1 = this.GetLastDataRowByColumn(objWSheet, "B", 6);
+                    int vMaxRower1 = GetLastDataRowByColumn(objWSheet, "B", 6);
                     // Values are rewritten from column E through N on the data rows, starting at
                     // row 6.
-                    this.RewriteRangeValue(objWSheet, "E6:N" + vMaxRower1.ToString());
-                    this.SetRangeBorderWeight(objWSheet, "A4:N" + vMaxRower1.ToString(), Microsoft.Office.Interop.Excel.XlBorderWeight.xlThin, new XlBordersIndex[] { XlBordersIndex.xlEdgeLeft, XlBordersIndex.xlEdgeRight, XlBordersIndex.xlEdgeTop, XlBordersIndex.xlEdgeBottom, XlBordersIndex.xlInsideHorizontal, XlBordersIndex.xlInsideVertical }); //设置框线最粗为细线
-                    this.FreezeAtRow(app, objWSheet, "6:6");
+                    RewriteRangeValue(objWSheet, "E6:N" + vMaxRower1.ToString());
+                    SetRangeBorderWeight(objWSheet, "A4:N" + vMaxRower1.ToString(), Microsoft.Office.Interop.Excel.XlBorderWeight.xlThin, new XlBordersIndex[] { XlBordersIndex.xlEdgeLeft, XlBordersIndex.xlEdgeRight, XlBordersIndex.xlEdgeTop, XlBordersIndex.xlEdgeBottom, XlBordersIndex.xlInsideHorizontal, XlBordersIndex.xlInsideVertical }); //设置框线最粗为细线
+                    FreezeAtRow(app, objWSheet, "6:6");
                     dtEnd = DateTime.Now;
                     vTimeSpan = dtEnd.Subtract(dtStart);
                     MessageBox.Show(string.Format("表A.0.2-6 人工、主要材料、施工机械台班数量汇总表（02表）整理完毕！\r\n\r\n总共花费{0}s.", vTimeSpan.TotalSeconds.ToString("f2")), MiravikInfo.ProductName);
                     break;
 
                 case "btnZH10-03":
-                    tmpSheetName = Convert.ToString(this.GetRangeValue(objWSheet, "A1"));
+                    tmpSheetName = Convert.ToString(GetRangeValue(objWSheet, "A1"));
                     dtStart = DateTime.Now;
                     if (tmpSheetName != "表A.0.2-7 建筑安装工程费计算表")
                     {
@@ -228,40 +228,40 @@ namespace EvvoTec.Component
                         return;
                     }
                     //loop through rows
-                    for (int i = this.GetUsedRangeRowCount(objWSheet); i >= 7; i--)
+                    for (int i = GetUsedRangeRowCount(objWSheet); i >= 7; i--)
                     {
-                        object vCellText1 = this.GetCellValue(objWSheet, i, 1);
-                        object vCellText2 = this.GetCellValue(objWSheet, i, 2);
-                        object vCellText3 = this.GetCellValue(objWSheet, i, 3);
-                        object vCellText4 = this.GetCellValue(objWSheet, i, 4);
-                        object vCellText7 = this.GetCellValue(objWSheet, i, 7);
+                        object vCellText1 = GetCellValue(objWSheet, i, 1);
+                        object vCellText2 = GetCellValue(objWSheet, i, 2);
+                        object vCellText3 = GetCellValue(objWSheet, i, 3);
+                        object vCellText4 = GetCellValue(objWSheet, i, 4);
+                        object vCellText7 = GetCellValue(objWSheet, i, 7);
 
                         // Besides blank rows and repeated captions, the row that numbers the
                         // columns 1, 2, 3 ... 7 is also removed. Only columns A, B, C and G are
                         // compared to identify it.
-                        if ((this.IsBlankValue(vCellText2) && this.IsBlankValue(vCellText3) && this.IsBlankValue(vCellText4)) || this.ValueEqualsText(vCellText3, "工程名称")||
-                            (this.ValueEqualsText(vCellText1, "1") && this.ValueEqualsText(vCellText2, "2") && this.ValueEqualsText(vCellText3, "3") && this.ValueEqualsText(vCellText7, "7")))
+                        if ((IsBlankValue(vCellText2) && IsBlankValue(vCellText3) && IsBlankValue(vCellText4)) || ValueEqualsText(vCellText3, "工程名称")||
+                            (ValueEqualsText(vCellText1, "1") && ValueEqualsText(vCellText2, "2") && ValueEqualsText(vCellText3, "3") && ValueEqualsText(vCellText7, "7")))
                         {
-                            this.DeleteWorksheetRow(objWSheet, i);
+                            DeleteWorksheetRow(objWSheet, i);
                         }
                     }
                     // Clears the header cells above the value columns of this layout.
-                    this.ClearWorksheetRange(objWSheet, "N3:Q3");
+                    ClearWorksheetRange(objWSheet, "N3:Q3");
 
-                    int vMaxRower2 = this.GetLastDataRowByColumn(objWSheet, "C", 7);
-                    this.RewriteRangeValue(objWSheet, "E7:S" + vMaxRower2.ToString());
+                    int vMaxRower2 = GetLastDataRowByColumn(objWSheet, "C", 7);
+                    RewriteRangeValue(objWSheet, "E7:S" + vMaxRower2.ToString());
                     // Columns F to R hold amounts and get the accounting format. Column S is
                     // rewritten but keeps its format.
-                    this.SetRangeNumberFormatLocal(objWSheet, "F7:R" + vMaxRower2, "_(* #,##0_);_(* (#,##0);_(* \"-\"??_);_(@_)");
-                    this.SetRangeBorderWeight(objWSheet, "A4:S" + vMaxRower2.ToString(), Microsoft.Office.Interop.Excel.XlBorderWeight.xlThin, new XlBordersIndex[] { XlBordersIndex.xlEdgeLeft, XlBordersIndex.xlEdgeRight, XlBordersIndex.xlEdgeTop, XlBordersIndex.xlEdgeBottom, XlBordersIndex.xlInsideHorizontal, XlBordersIndex.xlInsideVertical }); //设置框线最粗为细线
-                    this.FreezeAtRow(app, objWSheet, "7:7");
+                    SetRangeNumberFormatLocal(objWSheet, "F7:R" + vMaxRower2, "_(* #,##0_);_(* (#,##0);_(* \"-\"??_);_(@_)");
+                    SetRangeBorderWeight(objWSheet, "A4:S" + vMaxRower2.ToString(), Microsoft.Office.Interop.Excel.XlBorderWeight.xlThin, new XlBordersIndex[] { XlBordersIndex.xlEdgeLeft, XlBordersIndex.xlEdgeRight, XlBordersIndex.xlEdgeTop, XlBordersIndex.xlEdgeBottom, XlBordersIndex.xlInsideHorizontal, XlBordersIndex.xlInsideVertical }); //设置框线最粗为细线
+                    FreezeAtRow(app, objWSheet, "7:7");
                     dtEnd = DateTime.Now;
                     vTimeSpan = dtEnd.Subtract(dtStart);
                     MessageBox.Show(string.Format("表A.0.2-7 建筑安装工程费计算表（03表）整理\r\n\r\n总共花费{0}s.", vTimeSpan.TotalSeconds.ToString("f2")), MiravikInfo.ProductName);
                     break;
 
                 case "btnZH10-03-1":
-                    tmpSheetName = Convert.ToString(this.GetRangeValue(objWSheet, "A1"));
+                    tmpSheetName = Convert.ToString(GetRangeValue(objWSheet, "A1"));
                     dtStart = DateTime.Now;
                     // Same cleanup as the 03 table, but for the layout whose title has no table
                     // number.
@@ -271,34 +271,34 @@ namespace EvvoTec.Component
                         return;
                     }
                     //loop through rows
-                    for (int i = this.GetUsedRangeRowCount(objWSheet); i >= 7; i--)
+                    for (int i = GetUsedRangeRowCount(objWSheet); i >= 7; i--)
                     {
-                        object vCellText1 = this.GetCellValue(objWSheet, i, 1);
-                        object vCellText2 = this.GetCellValue(objWSheet, i, 2);
-                        object vCellText3 = this.GetCellValue(objWSheet, i, 3);
-                        object vCellText4 = this.GetCellValue(objWSheet, i, 4);
-                        object vCellText7 = this.GetCellValue(objWSheet, i, 7);
+                        object vCellText1 = GetCellValue(objWSheet, i, 1);
+                        object vCellText2 = GetCellValue(objWSheet, i, 2);
+                        object vCellText3 = GetCellValue(objWSheet, i, 3);
+                        object vCellText4 = GetCellValue(objWSheet, i, 4);
+                        object vCellText7 = GetCellValue(objWSheet, i, 7);
 
-                        if ((this.IsBlankValue(vCellText2) && this.IsBlankValue(vCellText3) && this.IsBlankValue(vCellText4)) || this.ValueEqualsText(vCellText3, "工程名称")||
-                            (this.ValueEqualsText(vCellText1, "1") && this.ValueEqualsText(vCellText2, "2") && this.ValueEqualsText(vCellText3, "3") && this.ValueEqualsText(vCellText7, "7")))
+                        if ((IsBlankValue(vCellText2) && IsBlankValue(vCellText3) && IsBlankValue(vCellText4)) || ValueEqualsText(vCellText3, "工程名称")||
+                            (ValueEqualsText(vCellText1, "1") && ValueEqualsText(vCellText2, "2") && ValueEqualsText(vCellText3, "3") && ValueEqualsText(vCellText7, "7")))
                         {
-                            this.DeleteWorksheetRow(objWSheet, i);
+                            DeleteWorksheetRow(objWSheet, i);
                         }
                     }
-                    this.ClearWorksheetRange(objWSheet, "N3:Q3");
+                    ClearWorksheetRange(objWSheet, "N3:Q3");
 
-                    int vMaxRower21 = this.GetLastDataRowByColumn(objWSheet, "C", 7);
-                    this.RewriteRangeValue(objWSheet, "E7:S" + vMaxRower21.ToString());
-                    this.SetRangeNumberFormatLocal(objWSheet, "F7:R" + vMaxRower21, "_(* #,##0_);_(* (#,##0);_(* \"-\"??_);_(@_)");
-                    this.SetRangeBorderWeight(objWSheet, "A4:S" + vMaxRower21.ToString(), Microsoft.Office.Interop.Excel.XlBorderWeight.xlThin, new XlBordersIndex[] { XlBordersIndex.xlEdgeLeft, XlBordersIndex.xlEdgeRight, XlBordersIndex.xlEdgeTop, XlBordersIndex.xlEdgeBottom, XlBordersIndex.xlInsideHorizontal, XlBordersIndex.xlInsideVertical }); //设置框线最粗为细线
-                    this.FreezeAtRow(app, objWSheet, "7:7");
+                    int vMaxRower21 = GetLastDataRowByColumn(objWSheet, "C", 7);
+                    RewriteRangeValue(objWSheet, "E7:S" + vMaxRower21.ToString());
+                    SetRangeNumberFormatLocal(objWSheet, "F7:R" + vMaxRower21, "_(* #,##0_);_(* (#,##0);_(* \"-\"??_);_(@_)");
+                    SetRangeBorderWeight(objWSheet, "A4:S" + vMaxRower21.ToString(), Microsoft.Office.Interop.Excel.XlBorderWeight.xlThin, new XlBordersIndex[] { XlBordersIndex.xlEdgeLeft, XlBordersIndex.xlEdgeRight, XlBordersIndex.xlEdgeTop, XlBordersIndex.xlEdgeBottom, XlBordersIndex.xlInsideHorizontal, XlBordersIndex.xlInsideVertical }); //设置框线最粗为细线
+                    FreezeAtRow(app, objWSheet, "7:7");
                     dtEnd = DateTime.Now;
                     vTimeSpan = dtEnd.Subtract(dtStart);
                     MessageBox.Show(string.Format("表建筑安装工程费计算表（03-1表）整理\r\n\r\n总共花费{0}s.", vTimeSpan.TotalSeconds.ToString("f2")), MiravikInfo.ProductName);
                     break;
 
                 case "btnZH10-03-3":
-                    tmpSheetName = Convert.ToString(this.GetRangeValue(objWSheet, "A1"));
+                    tmpSheetName = Convert.ToString(GetRangeValue(objWSheet, "A1"));
                     dtStart = DateTime.Now;
                     if (tmpSheetName != "表A.0.2-7 建筑安装工程费计算表")
                     {
@@ -306,36 +306,36 @@ namespace EvvoTec.Component
                         return;
                     }
                     //loop through rows
-                    for (int i = this.GetUsedRangeRowCount(objWSheet); i >= 7; i--)
+                    for (int i = GetUsedRangeRowCount(objWSheet); i >= 7; i--)
                     {
-                        object vCellText1 = this.GetCellValue(objWSheet, i, 1);
-                        object vCellText2 = this.GetCellValue(objWSheet, i, 2);
-                        object vCellText3 = this.GetCellValue(objWSheet, i, 3);
-                        object vCellText4 = this.GetCellValue(objWSheet, i, 4);
-                        object vCellText7 = this.GetCellValue(objWSheet, i, 7);
+                        object vCellText1 = GetCellValue(objWSheet, i, 1);
+                        object vCellText2 = GetCellValue(objWSheet, i, 2);
+                        object vCellText3 = GetCellValue(objWSheet, i, 3);
+                        object vCellText4 = GetCellValue(objWSheet, i, 4);
+                        object vCellText7 = GetCellValue(objWSheet, i, 7);
 
-                        if ((this.IsBlankValue(vCellText2) && this.IsBlankValue(vCellText3) && this.IsBlankValue(vCellText4)) || this.ValueEqualsText(vCellText3, "工程名称")||
-                            (this.ValueEqualsText(vCellText1, "1") && this.ValueEqualsText(vCellText2, "2") && this.ValueEqualsText(vCellText3, "3") && this.ValueEqualsText(vCellText7, "7")))
+                        if ((IsBlankValue(vCellText2) && IsBlankValue(vCellText3) && IsBlankValue(vCellText4)) || ValueEqualsText(vCellText3, "工程名称")||
+                            (ValueEqualsText(vCellText1, "1") && ValueEqualsText(vCellText2, "2") && ValueEqualsText(vCellText3, "3") && ValueEqualsText(vCellText7, "7")))
                         {
-                            this.DeleteWorksheetRow(objWSheet, i);
+                            DeleteWorksheetRow(objWSheet, i);
                         }
                     }
                     // This layout is one column wider, so every address runs one column further
                     // right than in the 03 case (O:R, through T).
-                    this.ClearWorksheetRange(objWSheet, "O3:R3");
+                    ClearWorksheetRange(objWSheet, "O3:R3");
 
-                    int vMaxRower3 = this.GetLastDataRowByColumn(objWSheet, "C", 7);
-                    this.RewriteRangeValue(objWSheet, "E7:T" + vMaxRower3.ToString());
-                    this.SetRangeNumberFormatLocal(objWSheet, "F7:T" + vMaxRower3, "_(* #,##0_);_(* (#,##0);_(* \"-\"??_);_(@_)");
-                    this.SetRangeBorderWeight(objWSheet, "A4:T" + vMaxRower3.ToString(), Microsoft.Office.Interop.Excel.XlBorderWeight.xlThin, new XlBordersIndex[] { XlBordersIndex.xlEdgeLeft, XlBordersIndex.xlEdgeRight, XlBordersIndex.xlEdgeTop, XlBordersIndex.xlEdgeBottom, XlBordersIndex.xlInsideHorizontal, XlBordersIndex.xlInsideVertical }); //设置框线最粗为细线
-                    this.FreezeAtRow(app, objWSheet, "7:7");
+                    int vMaxRower3 = GetLastDataRowByColumn(objWSheet, "C", 7);
+                    RewriteRangeValue(objWSheet, "E7:T" + vMaxRower3.ToString());
+                    SetRangeNumberFormatLocal(objWSheet, "F7:T" + vMaxRower3, "_(* #,##0_);_(* (#,##0);_(* \"-\"??_);_(@_)");
+                    SetRangeBorderWeight(objWSheet, "A4:T" + vMaxRower3.ToString(), Microsoft.Office.Interop.Excel.XlBorderWeight.xlThin, new XlBordersIndex[] { XlBordersIndex.xlEdgeLeft, XlBordersIndex.xlEdgeRight, XlBordersIndex.xlEdgeTop, XlBordersIndex.xlEdgeBottom, XlBordersIndex.xlInsideHorizontal, XlBordersIndex.xlInsideVertical }); //设置框线最粗为细线
+                    FreezeAtRow(app, objWSheet, "7:7");
                     dtEnd = DateTime.Now;
                     vTimeSpan = dtEnd.Subtract(dtStart);
                     MessageBox.Show(string.Format("表A.0.2-7 建筑安装工程费计算表（03-3表）整理\r\n\r\n总共花费{0}s.", vTimeSpan.TotalSeconds.ToString("f2")), MiravikInfo.ProductName);
                     break;
 
                 case "btnZH10-02-1":
-                    tmpSheetName = Convert.ToString(this.GetRangeValue(objWSheet, "A1"));
+                    tmpSheetName = Convert.ToString(GetRangeValue(objWSheet, "A1"));
                     dtStart = DateTime.Now;
                     if (tmpSheetName != "表A.0.2-4 总预算人工、主要材料、施工机械台班数量汇总表")
                     {
@@ -343,40 +343,40 @@ namespace EvvoTec.Component
                         return;
                     }
                     //loop through rows
-                    for (int i = this.GetUsedRangeRowCount(objWSheet); i >= 6; i--)
+                    for (int i = GetUsedRangeRowCount(objWSheet); i >= 6; i--)
                     {
-                        object vCellText1 = this.GetCellValue(objWSheet, i, 2);
-                        object vCellText2 = this.GetCellValue(objWSheet, i, 3);
-                        object vCellText3 = this.GetCellValue(objWSheet, i, 4);
+                        object vCellText1 = GetCellValue(objWSheet, i, 2);
+                        object vCellText2 = GetCellValue(objWSheet, i, 3);
+                        object vCellText3 = GetCellValue(objWSheet, i, 4);
 
-                        if ((this.IsBlankValue(vCellText1) && this.IsBlankValue(vCellText2) && this.IsBlankValue(vCellText3))
-                            || this.ValueEqualsText(vCellText1, "规 格 名 称"))
+                        if ((IsBlankValue(vCellText1) && IsBlankValue(vCellText2) && IsBlankValue(vCellText3))
+                            || ValueEqualsText(vCellText1, "规 格 名 称"))
                         {
-                            this.DeleteWorksheetRow(objWSheet, i);
+                            DeleteWorksheetRow(objWSheet, i);
                         }
                     }
                     // M before K, as in the 02 case, so the second deletion still hits the
                     // intended column.
-                    this.DeleteWorksheetRange(objWSheet, "M:M", Microsoft.Office.Interop.Excel.XlDeleteShiftDirection.xlShiftToLeft);
-                    this.DeleteWorksheetRange(objWSheet, "K:K", Microsoft.Office.Interop.Excel.XlDeleteShiftDirection.xlShiftToLeft);
-                    this.SetColumnWidth(objWSheet, "J:K", 9.63);
+                    DeleteWorksheetRange(objWSheet, "M:M", Microsoft.Office.Interop.Excel.XlDeleteShiftDirection.xlShiftToLeft);
+                    DeleteWorksheetRange(objWSheet, "K:K", Microsoft.Office.Interop.Excel.XlDeleteShiftDirection.xlShiftToLeft);
+                    SetColumnWidth(objWSheet, "J:K", 9.63);
                     // Clears J2, which sits in the header area above the value columns after the
                     // column deletions.
-                    this.ClearWorksheetRange(objWSheet, "J2:J2");
+                    ClearWorksheetRange(objWSheet, "J2:J2");
                     
-                    int vMaxRower12 = this.GetLastDataRowByColumn(objWSheet, "B", 6);
+                    int vMaxRower12 = GetLastDataRowByColumn(objWSheet, "B", 6);
                     // The border and the rewrite stop at column K, the last column left after the
                     // deletions.
-                    this.RewriteRangeValue(objWSheet, "E6:K" + vMaxRower12.ToString());
-                    this.SetRangeBorderWeight(objWSheet, "A4:K" + vMaxRower12.ToString(), Microsoft.Office.Interop.Excel.XlBorderWeight.xlThin, new XlBordersIndex[] { XlBordersIndex.xlEdgeLeft, XlBordersIndex.xlEdgeRight, XlBordersIndex.xlEdgeTop, XlBordersIndex.xlEdgeBottom, XlBordersIndex.xlInsideHorizontal, XlBordersIndex.xlInsideVertical }); //设置框线最粗为细线
-                    this.FreezeAtRow(app, objWSheet, "6:6");
+                    RewriteRangeValue(objWSheet, "E6:K" + vMaxRower12.ToString());
+                    SetRangeBorderWeight(objWSheet, "A4:K" + vMaxRower12.ToString(), Microsoft.Office.Interop.Excel.XlBorderWeight.xlThin, new XlBordersIndex[] { XlBordersIndex.xlEdgeLeft, XlBordersIndex.xlEdgeRight, XlBordersIndex.xlEdgeTop, XlBordersIndex.xlEdgeBottom, XlBordersIndex.xlInsideHorizontal, XlBordersIndex.xlInsideVertical }); //设置框线最粗为细线
+                    FreezeAtRow(app, objWSheet, "6:6");
                     dtEnd = DateTime.Now;
                     vTimeSpan = dtEnd.Subtract(dtStart);
                     MessageBox.Show(string.Format("表A.0.2-6 人工、主要材料、施工机械台班数量汇总表（02表）整理完毕！\r\n\r\n总共花费{0}s.", vTimeSpan.TotalSeconds.ToString("f2")), MiravikInfo.ProductName);
                     break;
 
                 case "btnZH10-QD-5.1":
-                    tmpSheetName = Convert.ToString(this.GetRangeValue(objWSheet, "A1"));
+                    tmpSheetName = Convert.ToString(GetRangeValue(objWSheet, "A1"));
                     dtStart = DateTime.Now;
                     // The current title is shown in the message below so the user can see which
                     // table was selected.
@@ -386,42 +386,42 @@ namespace EvvoTec.Component
                         return;
                     }
                     //loop through rows
-                    for (int i = this.GetUsedRangeRowCount(objWSheet); i >= 6; i--)
+                    for (int i = GetUsedRangeRowCount(objWSheet); i >= 6; i--)
                     {
-                        object vCellText1 = this.GetCellValue(objWSheet, i, 1);
-                        object vCellText2 = this.GetCellValue(objWSheet, i, 2);
-                        object vCellText3 = this.GetCellValue(objWSheet, i, 3);
-                        object vCellText4 = this.GetCellValue(objWSheet, i, 4);
-                        object vCellText5 = this.GetCellValue(objWSheet, i, 5);
+                        object vCellText1 = GetCellValue(objWSheet, i, 1);
+                        object vCellText2 = GetCellValue(objWSheet, i, 2);
+                        object vCellText3 = GetCellValue(objWSheet, i, 3);
+                        object vCellText4 = GetCellValue(objWSheet, i, 4);
+                        object vCellText5 = GetCellValue(objWSheet, i, 5);
 
                         // A row is removed when A, D and E are all blank, when column B repeats
                         // the item-name caption, or when B, C and D are all blank.
-                        if ((this.IsBlankValue(vCellText1) && this.IsBlankValue(vCellText4) && 
-                            this.IsBlankValue(vCellText5)) 
-                            || this.ValueEqualsText(vCellText2, "子  目  名  称")
-                            || (this.IsBlankValue(vCellText2) && this.IsBlankValue(vCellText3) && this.IsBlankValue(vCellText4)))
+                        if ((IsBlankValue(vCellText1) && IsBlankValue(vCellText4) && 
+                            IsBlankValue(vCellText5)) 
+                            || ValueEqualsText(vCellText2, "子  目  名  称")
+                            || (IsBlankValue(vCellText2) && IsBlankValue(vCellText3) && IsBlankValue(vCellText4)))
                         {
-                            this.DeleteWorksheetRow(objWSheet, i);
+                            DeleteWorksheetRow(objWSheet, i);
                         }
                     }
 
                     // Rows 2 and 3 are removed after the loop, so the loop's row numbers were
                     // still valid while it ran. The header then moves up two rows, which is why
                     // the addresses below start at rows 2 and 3.
-                    this.DeleteWorksheetRange(objWSheet, "2:3");
+                    DeleteWorksheetRange(objWSheet, "2:3");
                     // The last row is taken separately for A and B. Column A bounds the value
                     // rewrite, while column B bounds the amount format and the border.
-                    int vMaxRower51A = this.GetLastDataRowByColumn(objWSheet, "A", 3);
-                    int vMaxRower51 = this.GetLastDataRowByColumn(objWSheet, "B", 3);
-                    this.RewriteRangeValue(objWSheet, "D3:F" + vMaxRower51A.ToString());
-                    this.SetRangeNumberFormatLocal(objWSheet, "F3:F" + vMaxRower51, "_(* #,##0_);_(* (#,##0);_(* \"-\"??_);_(@_)");
+                    int vMaxRower51A = GetLastDataRowByColumn(objWSheet, "A", 3);
+                    int vMaxRower51 = GetLastDataRowByColumn(objWSheet, "B", 3);
+                    RewriteRangeValue(objWSheet, "D3:F" + vMaxRower51A.ToString());
+                    SetRangeNumberFormatLocal(objWSheet, "F3:F" + vMaxRower51, "_(* #,##0_);_(* (#,##0);_(* \"-\"??_);_(@_)");
                     borderRange = "A2:F" + vMaxRower51.ToString();
-                    this.SetRangeBorderWeight(objWSheet, borderRange, Microsoft.Office.Interop.Excel.XlBorderWeight.xlThin, new XlBordersIndex[] { XlBordersIndex.xlEdgeLeft, XlBordersIndex.xlEdgeRight, XlBordersIndex.xlEdgeTop, XlBordersIndex.xlEdgeBottom, XlBordersIndex.xlInsideHorizontal, XlBordersIndex.xlInsideVertical }); //设置框线最粗为细线
+                    SetRangeBorderWeight(objWSheet, borderRange, Microsoft.Office.Interop.Excel.XlBorderWeight.xlThin, new XlBordersIndex[] { XlBordersIndex.xlEdgeLeft, XlBordersIndex.xlEdgeRight, XlBordersIndex.xlEdgeTop, XlBordersIndex.xlEdgeBottom, XlBordersIndex.xlInsideHorizontal, XlBordersIndex.xlInsideVertical }); //设置框线最粗为细线
                     // The line style is set as well as the weight, so that missing borders in this
                     // table become solid lines.
-                    this.SetRangeBorderLineStyle(objWSheet, borderRange, Microsoft.Office.Interop.Excel.XlLineStyle.xlContinuous, new XlBordersIndex[] { XlBordersIndex.xlEdgeLeft, XlBordersIndex.xlEdgeRight, XlBordersIndex.xlEdgeTop, XlBordersIndex.xlEdgeBottom, XlBordersIndex.xlInsideHorizontal, XlBordersIndex.xlInsideVertical });
+                    SetRangeBorderLineStyle(objWSheet, borderRange, Microsoft.Office.Interop.Excel.XlLineStyle.xlContinuous, new XlBordersIndex[] { XlBordersIndex.xlEdgeLeft, XlBordersIndex.xlEdgeRight, XlBordersIndex.xlEdgeTop, XlBordersIndex.xlEdgeBottom, XlBordersIndex.xlInsideHorizontal, XlBordersIndex.xlInsideVertical });
                     // Row 3 is the first data row after the two-row deletion.
-                    this.FreezeAtRow(app, objWSheet, "3:3");
+                    FreezeAtRow(app, objWSheet, "3:3");
                     app.ActiveWindow.Zoom = 120;
                     dtEnd = DateTime.Now;
                     vTimeSpan = dtEnd.Subtract(dtStart);
@@ -430,7 +430,7 @@ namespace EvvoTec.Component
 
                 case "btnZH10-04":
 
-                    tmpSheetName = Convert.ToString(this.GetRangeValue(objWSheet, "A1"));
+                    tmpSheetName = Convert.ToString(GetRangeValue(objWSheet, "A1"));
                     dtStart = DateTime.Now;
                     // This table has no row cleanup. Only the header cells are cleared, then
                     // values, borders and the freeze are applied.
@@ -439,12 +439,12 @@ namespace EvvoTec.Component
                         MessageBox.Show("请选择正确的表格！", MiravikInfo.ProductName);
                         return;
                     }
-                    this.ClearWorksheetRange(objWSheet, "R3:W3");
+                    ClearWorksheetRange(objWSheet, "R3:W3");
                     // Data starts at row 8, below the seven-row header.
-                    int vMaxRower4 = this.GetLastDataRowByColumn(objWSheet , "B", 8);
-                    this.RewriteRangeValue(objWSheet, "C8:Y" + vMaxRower4.ToString());
-                    this.SetRangeBorderWeight(objWSheet, "A4:Y" + vMaxRower4.ToString(), Microsoft.Office.Interop.Excel.XlBorderWeight.xlThin, new XlBordersIndex[] { XlBordersIndex.xlEdgeLeft, XlBordersIndex.xlEdgeRight, XlBordersIndex.xlEdgeTop, XlBordersIndex.xlEdgeBottom, XlBordersIndex.xlInsideHorizontal, XlBordersIndex.xlInsideVertical }); //设置框线最粗为细线
-                    this.FreezeAtRow(app, objWSheet, "8:8");
+                    int vMaxRower4 = GetLastDataRowByColumn(objWSheet , "B", 8);
+                    RewriteRangeValue(objWSheet, "C8:Y" + vMaxRower4.ToString());
+                    SetRangeBorderWeight(objWSheet, "A4:Y" + vMaxRower4.ToString(), Microsoft.Office.Interop.Excel.XlBorderWeight.xlThin, new XlBordersIndex[] { XlBordersIndex.xlEdgeLeft, XlBordersIndex.xlEdgeRight, XlBordersIndex.xlEdgeTop, XlBordersIndex.xlEdgeBottom, XlBordersIndex.xlInsideHorizontal, XlBordersIndex.xlInsideVertical }); //设置框线最粗为细线
+                    FreezeAtRow(app, objWSheet, "8:8");
                     dtEnd = DateTime.Now;
                     vTimeSpan = dtEnd.Subtract(dtStart);
                     MessageBox.Show(string.Format("表A.0.2-8 综合费率计算表（04表）整理\r\n\r\n总共花费{0}s.", vTimeSpan.TotalSeconds.ToString("f2")), MiravikInfo.ProductName);

@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using Excel = Microsoft.Office.Interop.Excel;
 using Miravik.Common;
 using Miravik.Controls;
+using Beautify = Miravik.Excel.Beautify;
 
 
 namespace EvvoTec.Component

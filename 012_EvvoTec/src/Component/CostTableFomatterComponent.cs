@@ -1,7 +1,5 @@
 using MelraTec;
 using Miravik.Excel;
-using Miravik.FormatModule;
-using EvvoTec.Resources;
 using System;
 using System.Windows.Forms;
 using Excel = Microsoft.Office.Interop.Excel;
@@ -10,12 +8,6 @@ namespace EvvoTec.Component
 {
     public partial class CostTableFomatterComponent
     {
-        /// <summary>
-        /// These limits apply to the current selection.
-        /// </summary>
-        private const long MaxLegacyFormatterCells = 200000;
-        private const long MaxLegacyFormatterRows = 5000;
-        private const long MaxLegacyFormatterColumns = 1000;
 
         private Excel.Application xlApp;
 

@@ -1,6 +1,6 @@
 using Miravik.Common;
 using Miravik.Controls;
-using Miravik.Model.Toone;
+using Beautify = Miravik.Excel.Beautify;
 using Microsoft.Office.Interop.Excel;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
 using System;
 using Microsoft.Office.Core;
-using Microsoft.VisualStudio.Tools.Applications.Runtime;
 using Miravik.Common;
 using Excel = Microsoft.Office.Interop.Excel;
 using System.Windows.Forms;

@@ -1,0 +1,45 @@
+using System;
+using System.Windows.Forms;
+using Office = Microsoft.Office.Core;
+using Miravik.Common;
+
+namespace EvvoTec
+{
+    public partial class RibbonUI
+    {
+        /// <summary>
+        /// 同 HandleButtonClick；deferScreenUpdating 时执行期间关闭屏幕刷新。
+        /// </summary>
+        private void HandleButtonClick(Office.IRibbonControl control, Action action, bool deferScreenUpdating)
+        {
+            HandleButtonClick(control, () =>
+            {
+                var app = Globals.ThisAddIn.Application;
+                if (!deferScreenUpdating || app == null)
+                {
+                    action();
+                    return;
+                }
+                bool screenUpdating = app.ScreenUpdating;
+                app.ScreenUpdating = false;
+                try
+                {
+                    action();
+                }
+                finally
+                {
+                    app.ScreenUpdating = screenUpdating;
+                }
+            });
+        }
+
+        /// <summary>
+        /// 大范围操作前请用户确认；返回 false 时不做任何修改。
+        /// </summary>
+        private static bool ConfirmLargeWorksheetOperation(string operationName, long cellCount, long rowCount, long columnCount)
+        {
+            string message = $"{operationName}将处理 {cellCount:N0} 个单元格（{rowCount:N0} 行 × {columnCount:N0} 列），可能需要较长时间。{Environment.NewLine}是否继续？";
+            return MessageBox.Show(message, MiravikInfo.ProductName, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
+        }
+    }
+}
