@@ -202,8 +202,7 @@ namespace EvvoTec {
     }
 
     public void ShowSettings(string forceShowPage) {
-      SettingsPanel settingPanel = new SettingsPanel(ribbon, forceShowPage);
-      settingPanel.ShowDialog();
+      AppSettingsDialog.ShowCost(ribbon, forceShowPage);
     }
 
     public void btnEngineeringModel_Click(Office.IRibbonControl control) {//工程建模Excel
