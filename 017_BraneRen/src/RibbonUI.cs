@@ -23,7 +23,6 @@ using Miravik.PowerPoint.Controls;
 using Miravik.Model;
 using Miravik.License;
 using Application = Microsoft.Office.Interop.PowerPoint.Application;
-using BraneRen.Common;
 namespace BraneRen
 {
     [ComVisible(true)]

@@ -13,7 +13,6 @@ using Miravik.PowerPoint.Properties;
 using Miravik.Mix;
 using Miravik.Mix.Controls;
 using Newtonsoft.Json.Linq;
-using Miravik.Mix.Helpers;
 
 namespace Miravik.PowerPoint.Controls
 {
@@ -54,7 +53,7 @@ namespace Miravik.PowerPoint.Controls
             }
             catch (Exception ex)
             {
-                Common.LogHelper.Error("打开 PPT 素材收藏失败: " + ex.Message, ex);
+                Miravik.Common.LogHelper.Error("打开 PPT 素材收藏失败: " + ex.Message, ex);
                 InfoBox.ShowError("打开素材收藏失败：" + ex.Message);
             }
         }
@@ -152,7 +151,7 @@ namespace Miravik.PowerPoint.Controls
             }
             catch (Exception ex)
             {
-                Common.LogHelper.Error("PPT 素材收藏操作失败 action=" + action + ": " + ex.Message, ex);
+                Miravik.Common.LogHelper.Error("PPT 素材收藏操作失败 action=" + action + ": " + ex.Message, ex);
                 return Task.FromResult(JToken.FromObject(new { success = false, message = ex.Message }));
             }
         }

@@ -2,20 +2,9 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Net.Http;
-using System.Speech.Synthesis;
 using System.Windows.Forms;
-using Miravik.Common.Helper;
-using Miravik.Common.Utils;
-using Miravik.License.Kernel;
-using Miravik.Metal;
 using Miravik.Mix;
 using Miravik.Mix.Controls;
-using Miravik.PowerPoint.MixLib;
-using Miravik.PowerPoint.MixLib.Controls;
-using Miravik.PowerPoint.MixLib.Controls.Mask;
-using Miravik.PowerPoint.MixLib.Pget;
-using Miravik.PowerPoint.Server;
-using Miravik.User;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.PowerPoint;
 using Microsoft.Web.WebView2.Core;
@@ -26,11 +15,8 @@ using File = System.IO.File;
 using Shape = Microsoft.Office.Interop.PowerPoint.Shape;
 using Rectangle = System.Drawing.Rectangle;
 using Size = System.Drawing.Size;
-using Miravik.PowerPoint.Doo;
-using Miravik.Mix.Mask;
 using MessageBoxIcon = System.Windows.Forms.MessageBoxIcon;
 using Miravik.PowerPoint.Common;
-using Mix;
 
 namespace Miravik.PowerPoint.Controls
 {

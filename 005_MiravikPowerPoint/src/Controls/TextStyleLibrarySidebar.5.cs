@@ -1,23 +1,14 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using Miravik.Common.Script;
-using Miravik.Common.SQL;
-using Miravik.Common.Tool;
 using Miravik.License;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.PowerPoint;
 using Miravik.PowerPoint.Controls;
-using Miravik.Common.Download.Entitys;
-using Miravik.PowerPoint.Utils;
-using Miravik.Common.Collections;
-using Miravik.Common.Extensions;
-using Miravik.Mix.HuaWeiConsume;
 using Miravik.Model;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using Application = Microsoft.Office.Interop.PowerPoint.Application;
-using CommonApi = Miravik.Common.Common.CommonApi;
 
 
 namespace Miravik.PowerPoint.Controls

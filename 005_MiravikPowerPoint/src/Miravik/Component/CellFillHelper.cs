@@ -7,7 +7,7 @@ namespace Miravik.Component
 {
     public static class CellFillHelper
     {
-        public static void SetCellBackgroundRobust(PowerPoint.FillFormat fill, Color color)
+        public static void SetCellBackgroundRobust(Microsoft.Office.Interop.PowerPoint.FillFormat fill, Color color)
         {
             int r = color.R, g = color.G, b = color.B;
             // Office RGB packs red in the low byte: red 255, green 128, blue 0 gives 0x0080FF.
