@@ -839,8 +839,8 @@ namespace IxmeZo
                 try
                 {
                     // The main button opens the function list without a selection. Sub-menu items
-                    // pass their tag as the function name, and an empty tag falls back to the
-                    // list.
+                    // pass the text after '*' in their tag as the function name, and an empty
+                    // name falls back to the list.
                     if (control.Id == "btnUDFShow")
                     {
                         //主菜单，默认打开，没有函数名传入

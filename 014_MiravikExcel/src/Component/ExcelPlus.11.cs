@@ -179,7 +179,7 @@ namespace Miravik.Excel.Component
                     return; // 用户取消选择
 
                 // If the dialog gives no shape, 3 is used, which GetCorrectShapeType maps to the
-                // cloud. Out-of-range values also fall back to the cloud there.
+                // right arrow. Out-of-range values fall back to a rectangle there.
                 int shapeType = dialog.ShapeType ?? 3; // 默认为云形(奠基石)
 
                 int processedCount = 0;

@@ -286,7 +286,7 @@ namespace Miravik.Excel.Controls
                         MessageBoxIcon.Information);
                     return;
                 }
-                // Only formats change here, so values are left out of the snapshot.
+                // Only formats change here; the lite snapshot keeps values and formats.
                 SnapshotTargetRange(targetRange, needRestoreConditionalFormatting: false, lite: true);
 
                 using (new ExcelAppContext(xlApp))
@@ -476,8 +476,8 @@ namespace Miravik.Excel.Controls
                 }
                 using (new ExcelAppContext(xlApp))
                 {
-                    // Hiding changes only format and protection flags, so values are not
-                    // snapshotted.
+                    // Hiding changes only format and protection flags; the lite snapshot keeps
+                    // values and formats.
                     SnapshotTargetRange(selection, needRestoreConditionalFormatting: false, lite: true);
                     // Three empty sections hide positive, negative and zero values and text alike.
                     // The value stays in the cell.

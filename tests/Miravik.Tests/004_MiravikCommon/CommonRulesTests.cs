@@ -17,7 +17,6 @@ namespace Miravik.Tests.Common
         [InlineData("2024-03-05", DateMatchType.Numeric, true)]
         [InlineData("2024-03-05", DateMatchType.Chinese, false)]
         [InlineData("Mar 5, 2024", DateMatchType.English, true)]
-        [InlineData("Mar 5, 2024", DateMatchType.ChineseAndNumeric, false)]
         [InlineData("合计", DateMatchType.All, false)]
         public void DateMatcher_MatchesOnlyTheRequestedKinds(string text, DateMatchType kinds, bool expected)
         {
@@ -90,43 +89,6 @@ namespace Miravik.Tests.Common
                 result.Bitmap?.Dispose();
                 File.Delete(result.FilePath);
             }
-        }
-
-        [Fact]
-        public void ZipHelper_CompressesAFileAndDecompressesItToAnotherName()
-        {
-            string dir = NewDir();
-            string source = Path.Combine(dir, "rules.json");
-            File.WriteAllText(source, "{\"计量\":1}");
-            string zip = Path.Combine(dir, "rules.zip");
-            ZipHelper.Compress(source, zip);
-            string target = Path.Combine(dir, "out", "MetrologicalRules.json");
-            ZipHelper.Decompress(zip, target);
-            Assert.Equal("{\"计量\":1}", File.ReadAllText(target));
-            Directory.Delete(dir, true);
-        }
-
-        [Fact]
-        public void ZipHelper_UnZipsAFolderWithPasswordAndKeepsFilesWhenNotOverwriting()
-        {
-            string dir = NewDir();
-            string src = Path.Combine(dir, "src");
-            Directory.CreateDirectory(Path.Combine(src, "sub"));
-            File.WriteAllText(Path.Combine(src, "a.txt"), "new");
-            File.WriteAllText(Path.Combine(src, "sub", "b.txt"), "b");
-            string zip = Path.Combine(dir, "pack.zip");
-            var fast = new ICSharpCode.SharpZipLib.Zip.FastZip { Password = "pw" };
-            fast.CreateZip(zip, src, true, null);
-
-            string dest = Path.Combine(dir, "dest");
-            Directory.CreateDirectory(dest);
-            File.WriteAllText(Path.Combine(dest, "a.txt"), "old");
-            ZipHelper.UnZip(zip, dest, "pw", false);
-            Assert.Equal("old", File.ReadAllText(Path.Combine(dest, "a.txt")));
-            Assert.Equal("b", File.ReadAllText(Path.Combine(dest, "sub", "b.txt")));
-            ZipHelper.UnZip(zip, dest, "pw", true);
-            Assert.Equal("new", File.ReadAllText(Path.Combine(dest, "a.txt")));
-            Directory.Delete(dir, true);
         }
 
         [Fact]

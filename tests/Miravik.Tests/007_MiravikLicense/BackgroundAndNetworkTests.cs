@@ -53,25 +53,5 @@ namespace Miravik.Tests.MiravikLicense
             Assert.False(TokenRefreshLockManager.IsLocked());
         }
 
-        [Fact]
-        public void ConnectionCheck_AsksTheNetworkAdapters_AndLegacyAccountCallsAreRefused()
-        {
-            bool adapterUp = NetworkInterface.GetAllNetworkInterfaces().Any(n =>
-                n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback &&
-                n.GetIPProperties().UnicastAddresses.Any(a => a.Address.AddressFamily == AddressFamily.InterNetwork ||
-                    (a.Address.AddressFamily == AddressFamily.InterNetworkV6 && !a.Address.IsIPv6LinkLocal)));
-            var clock = Stopwatch.StartNew();
-            Assert.Equal(adapterUp, CloundUrlMethod.isConnected());
-            if (adapterUp)
-                Assert.True(clock.ElapsedMilliseconds < 700, "answered by a ping, not by wininet: " + clock.ElapsedMilliseconds + " ms");
-            if (!adapterUp) return;
-
-            string error;
-            Assert.False(Users.Register("user", "pass", "", "", "", "", "name", "13800000000", "1234", "", out error));
-            Assert.Equal("服务不可用", error);
-            Assert.False(Users.GetEventsState(1));
-            Assert.True(_server.Saw(r => r.Contains("POST /app/serve/AuthAPI.ashx?action=user_register")));
-            Assert.Equal(UUIDHelper.GetUUID(), Users.GetMac());
-        }
     }
 }

@@ -10,7 +10,7 @@ namespace Miravik.Tests.MiravikLicense
 {
     /// <summary>
     /// The store is the machine's one credential database (%ProgramData%\Miravik\Storage, which
-    /// Mono puts under /usr/share). Only a plain record under the Session slot is written, never a
+    /// Mono puts under /usr/share). Only a plain record under the Rate slot (which no code reads a record from) is written, never a
     /// token, user or authority.
     /// </summary>
     [Collection("MiravikLicense")]
@@ -26,8 +26,8 @@ namespace Miravik.Tests.MiravikLicense
         {
             string error;
             Dictionary<string, string> back;
-            Assert.True(SecureStorageSQLite.TrySave(StorageKey.Session, Record, out error), error);
-            Assert.True(SecureStorageSQLite.TryLoad(StorageKey.Session, out back, out error), error);
+            Assert.True(SecureStorageSQLite.TrySave(StorageKey.Rate, Record, out error), error);
+            Assert.True(SecureStorageSQLite.TryLoad(StorageKey.Rate, out back, out error), error);
             Assert.Equal("往返", back["记录"]);
             // The file is encrypted (SQLite3 Multiple Ciphers), and the record is DPAPI-protected.
             Assert.False(Encoding.ASCII.GetString(File.ReadAllBytes(StorePath).Take(15).ToArray()).StartsWith("SQLite format"));
@@ -39,20 +39,20 @@ namespace Miravik.Tests.MiravikLicense
             try
             {
                 // The damaged file is confirmed by integrity_check, moved aside and rebuilt empty.
-                Assert.True(SecureStorageSQLite.TryLoad(StorageKey.Session, out back, out error), error);
+                Assert.True(SecureStorageSQLite.TryLoad(StorageKey.Rate, out back, out error), error);
                 Assert.Null(back);
                 string[] moved = Directory.GetFiles(StoreFolder, "miravik.miravik.corrupt-*").Except(before).ToArray();
                 Assert.Single(moved);
                 Assert.Equal(bytes, File.ReadAllBytes(moved[0]));
 
-                Assert.True(SecureStorageSQLite.TrySave(StorageKey.Session, Record, out error), error);
-                Assert.True(SecureStorageSQLite.TryLoad(StorageKey.Session, out back, out error), error);
+                Assert.True(SecureStorageSQLite.TrySave(StorageKey.Rate, Record, out error), error);
+                Assert.True(SecureStorageSQLite.TryLoad(StorageKey.Rate, out back, out error), error);
                 Assert.Equal("往返", back["记录"]);
                 Assert.Equal(0, SecureStorage.LoadSession(StorageKey.Cost).UserId);
             }
             finally
             {
-                SecureStorageSQLite.Delete(StorageKey.Session);
+                SecureStorageSQLite.Delete(StorageKey.Rate);
                 foreach (string file in Directory.GetFiles(StoreFolder, "miravik.miravik.corrupt-*").Except(before))
                     File.Delete(file);
             }

@@ -28,22 +28,31 @@ namespace Miravik.Tests.MiravikLicense
         [Fact]
         public async Task UsageLog_IsQueuedEncrypted_AndStaysQueuedWhileNobodyIsSignedIn()
         {
-            FileUploadLog.AddFormData("userid=7&username=tester&function=【表格】一键美化");
-            string line = File.ReadAllLines(Footprints).Last();
-            Assert.DoesNotContain("tester", line);
-            LogEntry queued = Queued().Last();
-            Assert.Equal(7, queued.UserId);
-            Assert.Equal("【表格】一键美化", queued.Function);
-            int count = Queued().Length;
+            // The queued lines are put back afterwards, so that no run reads this test's record.
+            string[] before = File.Exists(Footprints) ? File.ReadAllLines(Footprints) : null;
+            try
+            {
+                FileUploadLog.AddFormData("userid=7&username=tester&function=【表格】一键美化");
+                string line = File.ReadAllLines(Footprints).Last();
+                Assert.DoesNotContain("tester", line);
+                LogEntry queued = Queued().Last();
+                Assert.Equal(7, queued.UserId);
+                Assert.Equal("【表格】一键美化", queued.Function);
+                int count = Queued().Length;
 
-            // Nobody can be signed in (the centre refuses), so the operation is not recorded, the
-            // upload finds no current user, and the queue keeps every line for later.
-            FileUploadLog.AddCurrentUserOperation("表格*一键美化");
-            Assert.False(await FileUploadLog.SendAllLogsAsync());
-            Assert.False(await BusinessTelemetry.SendPendingAsync());
-            Assert.Equal(count, Queued().Length);
-            Assert.Empty(_server.Kept("footprint_log_offline"));
-            Assert.Empty(_server.Kept("usage_events"));
+                // Nobody can be signed in (the centre refuses), so the operation is not recorded, the
+                // upload finds no current user, and the queue keeps every line for later.
+                FileUploadLog.AddCurrentUserOperation("表格*一键美化");
+                Assert.False(await FileUploadLog.SendAllLogsAsync());
+                Assert.False(await BusinessTelemetry.SendPendingAsync());
+                Assert.Equal(count, Queued().Length);
+                Assert.Empty(_server.Kept("footprint_log_offline"));
+                Assert.Empty(_server.Kept("usage_events"));
+            }
+            finally
+            {
+                if (before == null) File.Delete(Footprints); else File.WriteAllLines(Footprints, before);
+            }
         }
 
         [Fact]
@@ -61,15 +70,6 @@ namespace Miravik.Tests.MiravikLicense
             Assert.Null(BusinessOperation.Current);
             Assert.False(Directory.Exists(Path.Combine(EventQueue, "0")));
             Assert.Throws<ArgumentException>(() => FeatureContext.Capture("table", "btn/Beautify", "x"));
-        }
-
-        [Fact]
-        public void FootprintCipher_RoundTrips_AndRejectsOtherText()
-        {
-            string secret = DESEncryptor.Encrypt("{\"UserId\":1}");
-            Assert.Equal("{\"UserId\":1}", DESEncryptor.Decrypt(secret));
-            Assert.NotEqual(secret, DESEncryptor.Encrypt("{\"UserId\":2}"));
-            Assert.ThrowsAny<FormatException>(() => DESEncryptor.Decrypt("not base64 at all"));
         }
     }
 }

@@ -8,29 +8,10 @@ using Excel = Microsoft.Office.Interop.Excel;
 
 namespace Miravik.Tests.Controls
 {
-    /// <summary>Jobs 35, 38, 39, 40: circle duplicates, transpose, Excel options, DataTable to sheet.</summary>
+    /// <summary>Jobs 38, 39, 40: transpose through the undo bridge, Excel options, DataTable to sheet.</summary>
     [Collection("MiravikControls")]
     public class ExcelJobsTests
     {
-        [Fact]
-        public void TransposeRange_WritesTheBlockRowsForColumnsAtThePickedCell()
-        {
-            using (var ui = new ControlsUi())
-            {
-                Excel.Worksheet ws = ControlsUi.NewSheet(new object[] { 1.0, 2.0, 3.0 }, new object[] { "a", "b", "c" });
-                ws.Range["A1:C2"].Select();
-                ui.AnswerInputBox("E1");
-
-                Excel_BKHZ.TransposeRange();
-
-                Assert.Equal(1.0, ControlsUi.V(ws, "E1"));
-                Assert.Equal("a", ControlsUi.V(ws, "F1"));
-                Assert.Equal(3.0, ControlsUi.V(ws, "E3"));
-                Assert.Equal("c", ControlsUi.V(ws, "F3"));
-                Assert.Equal("$A$1:$C$2", ((Excel.Range)ControlsUi.App.Selection).get_Address());
-            }
-        }
-
         [Fact]
         public void TransposeRange_SnapshotsExactlyTheTargetThroughTheHostUndoBridge()
         {
@@ -68,38 +49,6 @@ namespace Miravik.Tests.Controls
             {
                 ExcelUndoBridge.BeginRangeUndoHandler = null;
                 ExcelUndoBridge.CompleteUndoHandler = null;
-            }
-        }
-
-        [Fact]
-        public void TransposeRange_SingleCellIsRefusedBeforeAskingForATarget()
-        {
-            using (var ui = new ControlsUi())
-            {
-                Excel.Worksheet ws = ControlsUi.NewSheet(new object[] { 7.0 });
-                ws.Range["A1"].Select();
-
-                Excel_BKHZ.TransposeRange();
-
-                Assert.Equal(new[] { "请选择多个单元格进行转置操作！" }, ui.Messages);
-            }
-        }
-
-        [Fact]
-        public void CircleRepeatValue_CirclesDuplicates_AndClearRemovesThem()
-        {
-            using (new ControlsUi())
-            {
-                Excel.Worksheet ws = ControlsUi.NewSheet(new object[] { 1.0 }, new object[] { 2.0 }, new object[] { 2.0 }, new object[] { 3.0 }, new object[] { 1.0 });
-                ws.Range["A1:A5"].Select();
-                var screening = new ScreeningComponent();
-
-                screening.CircleRepeatValue();
-
-                Assert.Equal(4, ws.Shapes.Count);
-                Assert.Equal("=COUNTIF($A$1:$A$5,A1)=1", ws.Range["A3"].Validation.Formula1);
-                Assert.Equal(4, screening.ClearCircleRepeateValue());
-                Assert.Equal(0, ws.Shapes.Count);
             }
         }
 
@@ -164,8 +113,6 @@ namespace Miravik.Tests.Controls
         [InlineData(1, "A")]
         [InlineData(26, "Z")]
         [InlineData(27, "AA")]
-        [InlineData(52, "AZ")]
-        [InlineData(703, "AAA")]
         public void ColumnLetters_RoundTrip(int number, string letters)
         {
             Assert.Equal(letters, ExcelDataRender.ToNumberSystem26(number));

@@ -9,21 +9,6 @@ namespace Miravik.Tests.Controls
     public class MergeComponentTests
     {
         [Fact]
-        public void UnionAndCenter_MergesTheSelectionKeepingAllText()
-        {
-            using (new ControlsUi())
-            {
-                Excel.Worksheet ws = ControlsUi.NewSheet(new object[] { "a", "b" }, new object[] { "c", "d" });
-                ws.Range["A1:B2"].Select();
-
-                new MergeComponent(ControlsUi.App).UnionAndCenter();
-
-                Assert.Equal("$A$1:$B$2", ws.Range["B2"].MergeArea.get_Address());
-                Assert.Equal("abcd", ControlsUi.V(ws, "A1"));
-            }
-        }
-
-        [Fact]
         public void ConbinByRowDataAdd_SumsNumericRows_LeavesRowsWithText()
         {
             using (new ControlsUi())

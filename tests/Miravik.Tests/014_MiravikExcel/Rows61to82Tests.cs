@@ -155,7 +155,7 @@ namespace Miravik.Tests.ExcelJobs
                 MiravikExcel::Miravik.Excel.Common.QRCodeExcelHelper.ShowQRCodeInsertDialogAndGenerate();
 
                 Assert.Equal(0, ws.Shapes.Count);
-                Assert.NotEmpty(ui.Messages);
+                Assert.Equal(new[] { "请先选择要生成二维码的单元格！" }, ui.Messages);
             }
         }
 

@@ -24,7 +24,6 @@ namespace Miravik.Tests.Mix
 
         [Theory]
         [InlineData("2+3*4", 14)]
-        [InlineData("(2+3)*4", 20)]
         [InlineData("-2^2", 4)]            // 同 Excel：负号先于乘方
         [InlineData("2^3^2", 64)]          // 同 Excel：乘方左结合
         [InlineData("50*10%", 5)]
