@@ -454,7 +454,7 @@ namespace Miravik.Excel.Component
                         return await RangeSortList.GetListData(payload);
 
                     default:
-                        return null;
+                        return await HandleRangeSortMessageAsync(action, payload, id, userControl);
                 }
             });
             return userControl;

@@ -226,6 +226,23 @@ namespace Miravik.Tests.ExcelJobs
             }
         }
             [Fact]
+        public void Row37_RangeSort_PageActions_SelectColumnThenExecuteSort()
+        {
+            using (new ControlsUi())
+            {
+                Excel.Worksheet ws = ControlsUi.NewSheet(new object[] { "x", 3.0 }, new object[] { "y", 1.0 }, new object[] { "z", 2.0 });
+                ws.Range["B1:B3"].Select();
+                var pane = ExcelWebPageHelper.RangeSortUserControl();
+
+                JToken column = Rows61to82PaneTests.Post(pane, "SelectColumn", new { });
+                JToken reply = Rows61to82PaneTests.Post(pane, "ExecuteSort",
+                    new { sortRange = "A1:B3", sortColumn = (string)column["columnLetter"], sortType = "number", sortOrder = "descending" });
+
+                Assert.True((bool)reply["success"], (string)reply["message"]);
+                Assert.Equal(new object[] { "x", "z", "y" }, new[] { "A1", "A2", "A3" }.Select(a => ControlsUi.V(ws, a)));
+            }
+        }
+            [Fact]
         public void Row37_RangeSort_Sort_OrdersRowsByTheChosenColumn()
         {
             using (new ControlsUi())
