@@ -589,7 +589,7 @@ namespace Miravik.Excel.Component
                 Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ExcelHtml", "AddSubMultDivision.html")).AbsoluteUri);
             form.RegisterHandler(async (command, payload, trace) =>
             {
-                return await HandleAddSubMultDivisionCalculate(payload);
+                return await HandleAddSubMultDivisionCalculate(command, payload);
             });
             return form;
         }

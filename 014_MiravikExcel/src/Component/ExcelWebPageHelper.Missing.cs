@@ -111,10 +111,10 @@ namespace Miravik.Excel.Component
             return Task.FromResult(ResultToken(message));
         }
 
-        /// <summary>加减乘除：交给数值运算工具的 PerformCalculation</summary>
-        private static Task<JToken> HandleAddSubMultDivisionCalculate(JObject payload)
+        /// <summary>加减乘除：页面的操作（PerformCalculation、Save/LoadCalculatorSettings）交给数值运算工具</summary>
+        private static Task<JToken> HandleAddSubMultDivisionCalculate(string action, JObject payload)
         {
-            return new ExcelWebPageHelper().ProcessNumberCalculatorActionAsync("PerformCalculation", payload ?? new JObject(), null);
+            return new ExcelWebPageHelper().ProcessNumberCalculatorActionAsync(action, payload ?? new JObject(), null);
         }
 
         /// <summary>文本提取及过滤：mode 为 filter 时过滤，否则提取</summary>

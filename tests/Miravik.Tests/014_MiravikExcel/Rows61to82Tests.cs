@@ -463,12 +463,37 @@ namespace Miravik.Tests.ExcelJobs
                 Excel.Worksheet ws = ControlsUi.NewSheet(new object[] { 2.0, 3.5 });
                 ws.Range["A1:B1"].Select();
 
-                JToken reply = Post(ExcelWebPageHelper.AddSubMultDivisionUserControl(), "calculate",
+                JToken reply = Post(ExcelWebPageHelper.AddSubMultDivisionUserControl(), "PerformCalculation",
                     new { operation = "multiply", operand = 3, precision = 2 });
 
                 Assert.True((bool)reply["success"], (string)reply["message"]);
                 Assert.Equal(6.0, Convert.ToDouble(ControlsUi.V(ws, "A1")));
                 Assert.Equal(10.5, Convert.ToDouble(ControlsUi.V(ws, "B1")));
+            }
+        }
+
+        [Fact]
+        public void Row82_AddSubMultDivision_SavesAndLoadsTheCalculatorSettings()
+        {
+            using (new ControlsUi())
+            {
+                Excel.Worksheet ws = ControlsUi.NewSheet(new object[] { 2.0 });
+                ws.Range["A1"].Select();
+                var pane = ExcelWebPageHelper.AddSubMultDivisionUserControl();
+                JToken kept = Post(pane, "LoadCalculatorSettings", new { })["settings"];
+                try
+                {
+                    Assert.True((bool)Post(pane, "SaveCalculatorSettings", new { settings = new { operandValue = "7", useFormula = true } })["success"]);
+
+                    JToken loaded = Post(pane, "LoadCalculatorSettings", new { })["settings"];
+                    Assert.Equal("7", (string)loaded["operandValue"]);
+                    Assert.True((bool)loaded["useFormula"]);
+                    Assert.Equal(2.0, ControlsUi.V(ws, "A1"));
+                }
+                finally
+                {
+                    Post(pane, "SaveCalculatorSettings", new { settings = kept });
+                }
             }
         }
 
@@ -480,7 +505,7 @@ namespace Miravik.Tests.ExcelJobs
                 Excel.Worksheet ws = ControlsUi.NewSheet(new object[] { 2.0 });
                 ws.Range["A1"].Select();
 
-                JToken reply = Post(ExcelWebPageHelper.AddSubMultDivisionUserControl(), "calculate",
+                JToken reply = Post(ExcelWebPageHelper.AddSubMultDivisionUserControl(), "PerformCalculation",
                     new { operation = "divide", operand = 0 });
 
                 Assert.False((bool)reply["success"]);
