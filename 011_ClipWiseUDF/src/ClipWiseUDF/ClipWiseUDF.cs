@@ -172,9 +172,9 @@ namespace ClipWiseUDF
         /// </summary>
         /// 
         /// <param name="CalculationExpression">要计算的数学表达式，支持中英文符号混输。例如：3＋5×2、10÷2＋π、100－20‰</param>
-        /// <returns>返回计算后的数值结果（Double 类型）</returns>
+        /// <returns>返回计算后的数值结果（Double 类型）；Excel 算不出时返回其错误值（如 #DIV/0!）</returns>
         [ExcelFunction(Name = "计算", Description = "将文本表达式的结果进行计算，支持中英文符号自动转换，例如：\"3＋5×2\"、\"10÷2＋π\"、\"100－20‰\"。", Category = "大眼夹", HelpTopic = "https://help.example/udf/yaybl224pev2wki9")]
-        public static double 计算([ExcelArgument(Description = "要计算的数学表达式，支持中英文符号混输。例如：3＋5×2、10÷2＋π、100－20‰", Name = "公式表达式")] string CalculationExpression)
+        public static object 计算([ExcelArgument(Description = "要计算的数学表达式，支持中英文符号混输。例如：3＋5×2、10÷2＋π、100－20‰", Name = "公式表达式")] string CalculationExpression)
         {
             // The symbols are rewritten into Excel formula syntax and evaluated by Excel itself,
             // so any valid worksheet formula text also works. Both upper-case and lower-case x
@@ -206,9 +206,11 @@ namespace ClipWiseUDF
             // 替换千分数 ‰ 
             fx = fx.Replace("‰", "/1000");
             xlApp = (Microsoft.Office.Interop.Excel.Application)ExcelDnaUtil.Application;
-            // Evaluate returns an object. An Excel error result (an int code) will not convert to
-            // double and will throw.
-            return xlApp.Evaluate(fx);
+            // Evaluate gives an Excel error as its int code (#DIV/0! is -2146826281, low word 2007);
+            // it is returned as that error value, not converted to a number.
+            dynamic value = xlApp.Evaluate(fx);
+            if (value is int code) return (ExcelError)((code & 0xFFFF) - 2000);
+            return (double)value;
         }
 
         /// <summary>

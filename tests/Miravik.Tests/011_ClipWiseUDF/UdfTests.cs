@@ -66,6 +66,18 @@ namespace Miravik.Tests.UdfJobs
         }
 
         [Fact]
+        public void Job3_Expression_ExcelCannotEvaluate_GivesItsErrorValue()
+        {
+            using (new ControlsUi())
+            {
+                ControlsUi.NewSheet(new object[] { 1.0 });
+                ExcelDnaUtil.Application = ControlsUi.App;
+
+                Assert.Equal(ExcelError.ExcelErrorDiv0, Udf.计算("1÷0"));
+            }
+        }
+
+        [Fact]
         public void Job4_SetFunctions_SpillAColumn()
         {
             var unique = (object[,])Udf.唯一值(Column("a", "b", "a"), ExcelMissing.Value, ExcelMissing.Value,
@@ -118,6 +130,13 @@ namespace Miravik.Tests.UdfJobs
                 Assert.Equal(5.0, ClipWiseUDF.EasyTableFunctions.颜色求和(reference, new ExcelReference(0, 1, 0, 2, ws.Name)));
                 Assert.Equal(3.0, ClipWiseUDF.EasyTableFunctions.颜色计数(reference, new ExcelReference(0, 1, 0, 2, ws.Name)));
             }
+        }
+
+        [Fact]
+        public void Job12_Density_ReadsTheMaterialTable()
+        {
+            Assert.Equal(7.85, Udf.密度("钢材"));
+            Assert.Equal(ExcelError.ExcelErrorNA, Udf.密度("木星"));
         }
 
         [Fact]
