@@ -1,12 +1,14 @@
 """Stand-in for the product's business endpoints (electronic specifications, table-beauty and
 measurement-rule recents, measurement-rule list and catalogue, smart-quantity models, OCR, book
-titles) that 010_MiravikControls, 004_MiravikCommon and 007_MiravikLicense call on MiravikInfo.Domain.
+titles, highway quotas) that 010_MiravikControls, 004_MiravikCommon, 007_MiravikLicense and
+011_ClipWiseUDF call on MiravikInfo.Domain.
 
 Not the real service. It answers from the files under <data>/business/ and keeps what users send
 (pins, recent lists, uploaded models) under <data>/received/, computed from what is asked; it
-checks no token, because the sign-in stand-in never issues one (every call site here goes
-through BusinessApiRequest, which refuses to send without a signed-in token, so the add-ins
-reach none of these endpoints; they can be called directly, e.g. with curl).
+checks no token, because the sign-in stand-in never issues one (every call site here but the
+two highway-quota actions, which 011_ClipWiseUDF's 公路定额 asks without one, goes through
+BusinessApiRequest, which refuses to send without a signed-in token, so the add-ins reach no
+other endpoint here; they can be called directly, e.g. with curl).
 
     GET  serve/SpecificationsAPI.ashx?action=Get_Electronic_Specifications
              -> business/specifications.json, every ESURL made absolute on this server
@@ -26,8 +28,12 @@ reach none of these endpoints; they can be called directly, e.g. with curl).
     POST serve/FunctionAPI.ashx?action=UploadUserModel  multipart "file" (zip of one .EMD) -> kept
     POST serve/OCRApi.ashx?action=GetUserOCRTotal|Image2Sheet -> the OCR service is unavailable here
     GET  SqliteDB/<name>.json                           -> business/SqliteDB/<name>.json
+    POST serve/FunctionAPI.ashx?action=SeleDEZM         -> {"data":[{DEZMCode, DEZMName, UnitName, UnitRate}]}
+    POST serve/FunctionAPI.ashx?action=WastageBasePrice -> {"StatusCode":200,"data":[{DEZMCode, GLJID, Wastage}]}
+             both from business/highway_quota.json (a few sample highway quotas under their 8-digit
+             codes with the consumption of each 工料机 ID; the amounts are examples, not a quota book)
 
-Other FunctionAPI actions (SoftwareUpdate: update_api.py; quota queries) are not answered here.
+Other FunctionAPI actions (SoftwareUpdate: update_api.py; the other quota queries) are not answered here.
 """
 import datetime
 import email.parser
@@ -335,6 +341,17 @@ def _upload_user_model(req):
     return _text(200, "模型上传成功（%s，%d 个模型）。" % (filename, models))
 
 
+# ---------- highway quotas (公路定额) ----------
+
+def _highway_quota(req, action):
+    quotas = _read_json(_business(req, "highway_quota.json"), [])
+    if action == "seledezm":
+        return _json(200, {"data": [{k: q.get(k, "") for k in ("DEZMCode", "DEZMName", "UnitName", "UnitRate")} for q in quotas]})
+    # One row per quota and 工料机 ID: the client keys the consumption on DEZMCode + GLJID.
+    rows = [{"DEZMCode": q["DEZMCode"], "GLJID": g["GLJID"], "Wastage": g["Wastage"]} for q in quotas for g in q.get("GLJ") or []]
+    return _json(200, {"StatusCode": 200, "data": rows})
+
+
 def _function_api(req):
     action = (req.query.get("action") or "").lower()
     if action == "downloadrulejson":
@@ -343,7 +360,9 @@ def _function_api(req):
         return _download_model(req)
     if action == "uploadusermodel":
         return _upload_user_model(req)
-    return None  # SoftwareUpdate is update_api's; the quota queries are not stood in for
+    if action in ("seledezm", "wastagebaseprice"):
+        return _highway_quota(req, action)
+    return None  # SoftwareUpdate is update_api's; the other quota queries are not stood in for
 
 
 # ---------- OCR (no recognition engine here) ----------
