@@ -6,7 +6,8 @@ MIRAVIK_ALLOW_INSECURE_ACCOUNT_TEST=1 for plain http on 127.0.0.1). Sign-in and 
 refuse: discovery is published so that the desktop client can start its browser flow, but the
 authorize page refuses and never redirects with a code, the key set is empty (no identity token
 could ever be validated), the token endpoint answers invalid_grant, userinfo and every
-api/account call answer 401, getpermissions grants no feature and checkpermission answers false.
+api/account call answer 401, getpermissions grants no feature, checkpermission answers false and
+each legacy AuthAPI.ashx account action answers the status its client reads as a refusal.
 Nothing here issues a code, a token, a role or a licence.
 
 Usage footprints (AuthAPI.ashx?action=Footprint_log_offline), usage events
@@ -171,9 +172,10 @@ def _legacy_auth(req):
         if not files:
             return (400, "text/plain; charset=utf-8", "未收到文件。")
         return (200, "text/plain; charset=utf-8", "数据上传成功!")
-    # Registration, verification codes, password changes, invitation codes, events and free uses
-    # all belong to the account service, which this stand-in refuses.
-    return _json(200, {"status": 0, "msg": "服务不可用"})
+    # Sign-in, registration, verification codes, password changes, invitation codes, events and
+    # free uses all belong to the account service, which this stand-in refuses, each in the status
+    # its client reads as a refusal: user_login takes 0 as signed in, the others take 1 as done.
+    return _json(200, {"status": 1 if action.lower() == "user_login" else 0, "msg": "服务不可用"})
 
 
 def _log_api(req):

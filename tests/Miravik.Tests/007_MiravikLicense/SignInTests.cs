@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Miravik.License;
@@ -91,6 +92,18 @@ namespace Miravik.Tests.MiravikLicense
             Assert.False(await NativeOidcAuthClient.ValidateSessionAsync(held));
             Assert.True(_server.Saw(r => r.Contains("GET /app/connect/userinfo ") && r.Contains(" 401 ")));
             Assert.False(UserSession.IsLoggedIn);
+        }
+
+        [Fact]
+        public void PasswordSignIn_IsRefusedByTheStandIn()
+        {
+            // The legacy password sign-in behind Users.Login's gate, called directly.
+            var relogin = typeof(Users).GetMethod("ReloginSession", BindingFlags.NonPublic | BindingFlags.Static);
+            object[] args = { new UserInfo { Account = "user", Password = "pass" }, null, "7.1.0.1", StorageKey.Miravik, null };
+
+            Assert.False((bool)relogin.Invoke(null, args));
+            Assert.Equal("服务不可用", args[4]);
+            Assert.True(_server.Saw(r => r.Contains("POST /app/serve/AuthAPI.ashx?action=user_login ")));
         }
 
         [Fact]
