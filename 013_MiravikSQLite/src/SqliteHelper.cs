@@ -169,6 +169,12 @@ namespace Miravik.SQLite
                 using (SQLiteConnection conn = new SQLiteConnection($"Data Source={databasePath};Password={password};Version=3;"))
                 {
                     conn.Open();
+                    // Opening does not read the file; reading the schema does, and fails for a wrong
+                    // password or a file without one.
+                    using (SQLiteCommand cmd = new SQLiteCommand("SELECT count(*) FROM sqlite_master", conn))
+                    {
+                        cmd.ExecuteScalar();
+                    }
                     return true; // 能连接说明密码正确
                 }
             }
@@ -734,7 +740,7 @@ namespace Miravik.SQLite
                     if (value != DBNull.Value)
                     {
                         // 类型转换
-                        object convertedValue = Convert.ChangeType(value, property.PropertyType);
+                        object convertedValue = Convert.ChangeType(value, Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType);
                         property.SetValue(entity, convertedValue);
                     }
                 }
@@ -861,7 +867,9 @@ namespace Miravik.SQLite
         private static string GetSqliteType(Type type)
         {
             // Integer types map to INTEGER, floating types and decimal to REAL, and bool to
-            // INTEGER. Everything else, DateTime included, is stored as TEXT.
+            // INTEGER, nullable ones as their underlying type. Everything else, DateTime included,
+            // is stored as TEXT.
+            type = Nullable.GetUnderlyingType(type) ?? type;
             if (type == typeof(int) || type == typeof(long) || type == typeof(short) || type == typeof(byte))
                 return "INTEGER";
             if (type == typeof(float) || type == typeof(double) || type == typeof(decimal))

@@ -76,9 +76,27 @@ namespace Miravik.Tests.SQLite
             SqliteHelper.ChangePassword(db, "pw1", "pw2");
             Assert.ThrowsAny<Exception>(() => SqliteHelper.SelectAll<MetrologicalRules>(db, "pw1"));
             Assert.Equal("加密", SqliteHelper.SelectAll<MetrologicalRules>(db, "pw2").Single().Name);
+            Assert.False(SqliteHelper.IsDatabaseEncrypted(db, "pw1"));
 
             SqliteHelper.RemovePassword(db, "pw2");
             Assert.Equal("加密", SqliteHelper.SelectAll<MetrologicalRules>(db).Single().Name);
+            Assert.False(SqliteHelper.IsDatabaseEncrypted(db, "pw2"));
+        }
+
+        public class Reading
+        {
+            public int Id { get; set; }
+            public int? Count { get; set; }
+        }
+
+        [Fact]
+        public void NullableProperty_IsStoredAsItsTypeAndReadBack()
+        {
+            SqliteHelper.CreateTableIfNotExists<Reading>(db);
+            SqliteHelper.InsertBatch(db, new[] { new Reading { Count = 5 }, new Reading() });
+
+            Assert.Equal(new int?[] { 5, null }, SqliteHelper.SelectAll<Reading>(db).Select(r => r.Count));
+            Assert.Equal("integer", SqliteHelper.SelectScalarToSql(db, "SELECT typeof(Count) FROM reading WHERE Id = 1"));
         }
     }
 }
