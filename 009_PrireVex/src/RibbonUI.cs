@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Windows.Forms;
 using Word = Microsoft.Office.Interop.Word;
 using Microsoft.Office.Core;
-using Microsoft.Office.Tools.Ribbon;
 using System.IO;
 using Application = Microsoft.Office.Interop.Word.Application;
 using System.Threading.Tasks;
@@ -1710,7 +1709,7 @@ namespace PrireVex
         {
             HandleButtonClick(control, () =>
             {
-                Miravik.Mix.Components.Library.Show(new Action(() =>
+                Miravik.Mix.Library.Show(new Action(() =>
                 {
                     this.ShowLoginRigster();
                 }) );

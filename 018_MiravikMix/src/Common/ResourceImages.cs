@@ -76,6 +76,25 @@ namespace Miravik.Mix.Common
             });
         }
 
+        /// <summary>delayMilliseconds 毫秒后在后台读取程序集中以前缀开头的全部 .png 图标。</summary>
+        public void PrewarmAllEmbeddedImages(int delayMilliseconds)
+        {
+            Assembly assembly = _assembly;
+            string prefix = _prefix;
+            if (assembly == null) return;
+            Task.Run(async () =>
+            {
+                await Task.Delay(delayMilliseconds).ConfigureAwait(false);
+                foreach (string name in assembly.GetManifestResourceNames())
+                {
+                    if (name.StartsWith(prefix, StringComparison.Ordinal) && name.EndsWith(".png", StringComparison.OrdinalIgnoreCase))
+                    {
+                        _cache.GetOrAdd(name, Load);
+                    }
+                }
+            });
+        }
+
         /// <summary>按初始化时的前缀取图标。</summary>
         public Bitmap GetImage(string id, string ext = ".png")
         {

@@ -13,7 +13,8 @@ namespace Miravik.Mix.Common
     public enum SaveAndCloseHost
     {
         Excel,
-        PowerPoint
+        PowerPoint,
+        Word
     }
 
     /// <summary>
@@ -59,6 +60,11 @@ namespace Miravik.Mix.Common
                 var app = ExcelHelper.Application ?? throw new InvalidOperationException("未找到Excel应用程序");
                 documents = app.Workbooks;
             }
+            else if (host == SaveAndCloseHost.Word)
+            {
+                var app = WordHandler.Instance.wordApp ?? throw new InvalidOperationException("未找到Word应用程序");
+                documents = app.Documents;
+            }
             else
             {
                 dynamic app = Marshal.GetActiveObject("PowerPoint.Application");
@@ -72,7 +78,7 @@ namespace Miravik.Mix.Common
                 if (save) doc.Save();
                 if (close)
                 {
-                    if (host == SaveAndCloseHost.Excel) doc.Close(save);
+                    if (host != SaveAndCloseHost.PowerPoint) doc.Close(save);
                     else doc.Close();
                 }
             }

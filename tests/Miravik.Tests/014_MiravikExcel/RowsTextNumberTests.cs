@@ -152,8 +152,7 @@ namespace Miravik.Tests.ExcelJobs
                 ws.Range["A1"].Select();
                 string recent = System.IO.Path.Combine(Miravik.Common.MiravikInfo.CurrentPath, "Data", "RecentMiravikSymbols.Excel.json");
                 System.IO.File.Delete(recent);
-                var pane = (Control)typeof(RFunction).GetMethod("CreateSymbolsPane", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
-                    .Invoke(null, new object[] { new MiravikExcel::Miravik.Excel.Common.ExcelMiravikSymbolsHost() });
+                Control pane = Miravik.Mix.Controls.MiravikSymbols.MiravikSymbolsPane.Create(new MiravikExcel::Miravik.Excel.Common.ExcelMiravikSymbolsHost());
 
                 Button square = Descendants(pane).OfType<Button>().First(b => b.Text == "㎡");
                 square.PerformClick();
