@@ -81,7 +81,7 @@ namespace Miravik.Word.Controls
         /// </summary>
         public static Task UnprotectVbaProject()
         {
-            return WordStaHandler.Instance.InvokeOnSTAAsync(() =>
+            return RunAsync("UnprotectVbaProject", "VBA工程解密", () => WordStaHandler.Instance.InvokeOnSTAAsync(() =>
             {
                 WordApplication app = WordStaHandler.Instance.GetApplication();
                 if (app == null || app.Documents.Count == 0)
@@ -101,7 +101,7 @@ namespace Miravik.Word.Controls
                     LogHelper.Error("访问VBA工程失败", ex);
                     InfoBox.ShowWarning("无法访问VBA工程：" + ex.Message);
                 }
-            });
+            }));
         }
 
         #endregion
