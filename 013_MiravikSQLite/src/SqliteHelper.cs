@@ -39,7 +39,7 @@ namespace Miravik.SQLite
     /// <summary>
     /// SQLite数据库操作类，支持泛型操作
     /// </summary>
-    public static class SqliteHelper
+    public static partial class SqliteHelper
     {
         #region 数据库连接
 
@@ -717,7 +717,7 @@ namespace Miravik.SQLite
         /// <typeparam name="T">实体类型</typeparam>
         /// <param name="reader">数据读取器</param>
         /// <returns>实体对象</returns>
-        private static T MapToEntity<T>(SQLiteDataReader reader)
+        internal static T MapToEntity<T>(SQLiteDataReader reader)
         {
             // T needs a public parameterless constructor, otherwise Activator throws before any
             // column is read.

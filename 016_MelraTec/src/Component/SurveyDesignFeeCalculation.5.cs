@@ -45,8 +45,8 @@ namespace MelraTec.Component
         {
             var table = SqliteHelper.SelectToSql(DatabasePath,
                 "SELECT ChargeAmountWan, BasePriceWan FROM DesignBasePrice WHERE StandardCode = @Code ORDER BY ChargeAmountWan",
-                dbOptions: null,
-                para: new Dictionary<string, object> { ["@Code"] = StandardCode });
+                password: null,
+                parameters: new Dictionary<string, object> { ["@Code"] = StandardCode });
             var points = new List<DesignBasePoint>();
             foreach (DataRow row in table.Rows)
             {
@@ -216,8 +216,8 @@ namespace MelraTec.Component
 SELECT Code, Name, Unit, Stage, Complexity, BasePriceWan, Basis FROM DesignWorkloadBasePrice
 WHERE StandardCode = @StandardCode AND ProfileCode = @ProfileCode AND Code = @Code AND Stage = @Stage AND Complexity = @Complexity
 ORDER BY SortNo, Id",
-                dbOptions: null,
-                para: new Dictionary<string, object>
+                password: null,
+                parameters: new Dictionary<string, object>
                 {
                     ["@StandardCode"] = StandardCode,
                     ["@ProfileCode"] = profileCode ?? string.Empty,
@@ -258,8 +258,8 @@ ORDER BY SortNo, Id",
 SELECT Unit FROM DesignWorkloadBasePrice
 WHERE StandardCode = @StandardCode AND ProfileCode = @ProfileCode AND Code = @Code
 ORDER BY SortNo, Id",
-                dbOptions: null,
-                para: new Dictionary<string, object>
+                password: null,
+                parameters: new Dictionary<string, object>
                 {
                     ["@StandardCode"] = StandardCode,
                     ["@ProfileCode"] = profileCode ?? string.Empty,

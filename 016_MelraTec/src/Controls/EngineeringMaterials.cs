@@ -43,7 +43,7 @@ namespace MelraTec.Controls
            // key, and "Bridge" is returned trimmed as is.
            var initialKey = ExtractInitialKey(key);
 
-           var form = new WebViewForm(url, WindowSizeType.Size80_80, isshowstatus: false, enablemix: true, readystarMax: true)
+           var form = new WebViewForm(url, WindowSizeType.Size80_80, false, true, true)
            {
                Text = "易造价工程资料库"
            };

@@ -460,7 +460,7 @@ namespace MelraTec.Controls
         {
             // The request runs inside the cost-engineering product context, so the license and
             // session lookups below resolve for that product.
-            return License.License.RunInProductContext(
+            return Miravik.License.License.RunInProductContext(
                 StorageKey.CostEngineering,
                 () => SendMetrologicalRequestCoreAsync(method, url, jsonBody, expectedUserId, legacyToken));
         }
@@ -784,7 +784,7 @@ namespace MelraTec.Controls
                             new SQLiteParameter("@ListSubheadings", DbType.String) { Value = ((MetrologicalRuleData)item).ListSubheadings },
                             new SQLiteParameter("@ListName", DbType.String) { Value = ((MetrologicalRuleData)item).ListName },
                             new SQLiteParameter("@FullName", DbType.String) { Value = ((MetrologicalRuleData)item).FullName }
-                        }
+                        }, password
                     );
                 });
 
@@ -906,10 +906,8 @@ WHERE ID IS NULL OR KeyID IS NULL OR KeyID='' OR
                 {
                     throw new Exception("无法获取数据库路径");
                 }
-                // The password key falls back to FileName the same way the path does, so both
-                // point at the same database.
-                var regionId = !string.IsNullOrEmpty(RegionId) ? RegionId : FileName;
-                var password = PasswordManager.GetDatabasePassword(regionId);
+                // 与建库及其他查询相同，用打开窗口时传入的数据库密码。
+                var password = FilePwd;
 
                 // 查询节点详情
                 var detailResult = SqliteHelper.ExecuteDataTable(databasePath,
@@ -997,8 +995,7 @@ WHERE ID IS NULL OR KeyID IS NULL OR KeyID='' OR
                     if (selection == null) return false;
                     // The fill uses the current Excel selection as its target; a null selection
                     // ends the call without writing.
-                    success = FillComObjectHelper.FillSelectionWithMultipleChildren(
-                        selection, "MetrologicalRuleData", "ParentID", "Id", selectedNodes);
+                    success = ProcessBatchNodesAsync((Range)selection, selectedNodes).GetAwaiter().GetResult();
                     if (success)
                     {
                         LogHelper.Info($"成功处理 {selectedNodes.Count} 个多选节点");

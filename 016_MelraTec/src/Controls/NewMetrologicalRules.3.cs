@@ -1,8 +1,6 @@
 using Miravik.Common;
 using Miravik.Excel.RangeEngine;
 using MelraTec.Common;
-using Miravik.Model.CommonDTO;
-using Miravik.Model.LimsDTO;
 using Miravik.Mix;
 using Newtonsoft.Json;
 using Microsoft.Office.Interop.Excel;

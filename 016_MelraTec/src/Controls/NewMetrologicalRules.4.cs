@@ -4,12 +4,6 @@ using System.Data.OleDb;
 using Excel = Microsoft.Office.Interop.Excel;
 using Microsoft.Office.Interop.Excel;
 using Miravik.Model;
-using MelraTec.Infrastructure;
-using MelraTec.Services;
-using MelraTec.Infrastructure;
-using MelraTec.Services;
-using MelraTec.Places;
-using MelraTec.Import;
 
 
 namespace MelraTec.Controls
@@ -101,7 +95,8 @@ namespace MelraTec.Controls
                     // The mask is 1 by 6 to match headerArray and headerRange, and all three
                     // shapes must stay equal.
                     bool[,] writeMask = CreateWriteMask(1, headers.Length);
-                    writer.WriteByMask(headerRange, writeMask, headerArray, autoFit: true);
+                    writer.WriteByMask(headerRange, writeMask, headerArray);
+                    headerRange.Columns.AutoFit();
                 }
                 finally
                 {

@@ -52,7 +52,7 @@ namespace MelraTec.Controls
             }
         }
 
-        private static async Task<List<Miravik.SQLite.MetrologicalRule.MetrologicalRuleData>> GetBatchRuleDataFromDatabaseAsync(List<string> nodeIds, Miravik.Mix.ProgressForm progressForm)
+        private static async Task<List<Miravik.SQLite.MetrologicalRule.MetrologicalRuleData>> GetBatchRuleDataFromDatabaseAsync(List<string> nodeIds, Miravik.Mix.ProgressForm progressForm = null)
         {
             try
             {
@@ -126,9 +126,9 @@ namespace MelraTec.Controls
                 
                 // 注意：这里要合并父级和子级
                 // 先获取父级（如果有），然后添加当前规则
-                if (!string.IsNullOrEmpty(currentRule.ParentId) && currentRule.ParentId != "0" && currentRule.ParentId != ruleId)
+                if (!string.IsNullOrEmpty(currentRule.ParentID) && currentRule.ParentID != "0" && currentRule.ParentID != ruleId)
                 {
-                    var parentNodes = await GetParentNodesFromDatabase(dbPath, FilePwd, currentRule.ParentId);
+                    var parentNodes = await GetParentNodesFromDatabase(dbPath, FilePwd, currentRule.ParentID);
                     // 注意顺序：父级排在前面
                     results.AddRange(parentNodes);
                     results.Add(currentRule);
@@ -358,7 +358,7 @@ namespace MelraTec.Controls
                 for (int i = 0; i < Math.Min(20, sortedRuleDataList.Count); i++) // 打印前20条
                 {
                     var rule = sortedRuleDataList[i];
-                    LogHelper.Info($"排序后 索引{i}: KeyId={rule.KeyId}, ParentId={rule.ParentId}, Path={rule.Path}, ListName={rule.ListName}");
+                    LogHelper.Info($"排序后 索引{i}: KeyId={rule.KeyId}, ParentID={rule.ParentID}, ListName={rule.ListName}");
                 }
 
                 // 插入数据 - 需要在Excel线程操作
@@ -394,13 +394,13 @@ namespace MelraTec.Controls
 
                                     // A root rule (empty ParentId or "0") produces no parent here.
                                     // It falls through to the placeholder built below.
-                                    if (currentRule != null && !string.IsNullOrEmpty(currentRule.ParentId) && currentRule.ParentId != "0")
+                                    if (currentRule != null && !string.IsNullOrEmpty(currentRule.ParentID) && currentRule.ParentID != "0")
                                     {
                                         // 查找父级規則
                                         var parentRule = SqliteHelper.SelectByProperty<Miravik.SQLite.MetrologicalRule.MetrologicalRuleData>(
                                             dbPath,
                                             "KeyId",
-                                            currentRule.ParentId,
+                                            currentRule.ParentID,
                                             FilePwd)?.FirstOrDefault();
 
                                         if (parentRule != null)
@@ -412,8 +412,8 @@ namespace MelraTec.Controls
                                             // 如果找不到父级的精确记录，创建一个简单的父级对象
                                             return new Miravik.SQLite.MetrologicalRule.MetrologicalRuleData
                                             {
-                                                KeyId = currentRule.ParentId,
-                                                ListName = currentRule.ParentId + " (无数据)",
+                                                KeyId = currentRule.ParentID,
+                                                ListName = currentRule.ParentID + " (无数据)",
                                                 Unit = ""
                                             };
                                         }

@@ -496,6 +496,10 @@ namespace MelraTec.Controls
             public bool Success { get; set; }
             public bool IsCancelled { get; set; }
             public string Message { get; set; }
+            // InsertToListAsync 写作小写字段；与上面同一份结果。
+            public bool success { get => Success; set => Success = value; }
+            public string message { get => Message; set => Message = value; }
+            public int insertedItems { get; set; }
         }
 
         /// <summary>

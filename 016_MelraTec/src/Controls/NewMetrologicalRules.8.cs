@@ -23,6 +23,7 @@ using Type = System.Type;
 using Convert = System.Convert;
 using StringBuilder = System.Text.StringBuilder;
 using Range = Microsoft.Office.Interop.Excel.Range;
+using MetrologicalRule = Miravik.SQLite.MetrologicalRule;
 using Workbook = Microsoft.Office.Interop.Excel.Workbook;
 using Excel = Microsoft.Office.Interop.Excel;
 using Worksheet = Microsoft.Office.Interop.Excel.Worksheet;
@@ -50,7 +51,7 @@ namespace MelraTec.Controls
         /// false 维持历史行为，先弹 InputBox 让用户点选插入点
         /// </param>
         /// <returns>操作结果</returns>
-        public async Task<OperationResult> InsertWorkItemNodeAsync(
+        private async Task<OperationResult> InsertWorkItemNodeAsync(
             System.Collections.Generic.List<object> selectedNodes,
             bool isSingleNodeMode = false,
             bool useCurrentCell = false)
@@ -207,7 +208,7 @@ namespace MelraTec.Controls
 
                 // 插入数据
                 if (InsertListDataToExcelWithHeader(
-                        startCell, worksheet, analysisInfo, list, parentList, onlyIn: false))
+                        startCell, worksheet, analysisInfo, list, parentList, includeHeader: false))
                 {
                     // 连续插入时，将选择移到起始单元格的下一行，便于追加下一条规则
                     if (useCurrentCell)

@@ -181,55 +181,6 @@ namespace MelraTec.Controls
         }
 
         /// <summary>
-        /// 从数据库获取节点详情数据（用于构建单位）
-        /// </summary>
-        /// <param name="nodeId">节点ID</param>
-        /// <returns>节点详情数据</returns>
-        private static async Task<(string ListSubheadings, string ListName, string Unit, string Characteristic, string MeasurementRule, string WorkContentList)>
-            GetNodeDetailDataFromDatabaseAsync(string nodeId)
-        {
-            try
-            {
-                // 获取数据库路径
-                string databasePath = GetCurrentRuleDatabasePath();
-                
-                if (!File.Exists(databasePath))
-                {
-                    LogHelper.Warning("数据库文件不存在: " + databasePath);
-                    // A missing database returns all-null fields rather than throwing; callers
-                    // must treat null as "no data".
-                    return (null, null, null, null, null, null);
-                }
-
-                // 从数据库获取节点数据
-                var nodeData = SqliteHelper.SelectByProperty<Miravik.SQLite.MetrologicalRule.MetrologicalRuleData>(databasePath, "KeyId", nodeId, FilePwd);
-                
-                if (nodeData != null && nodeData.Any())
-                {
-                    var data = nodeData.First();
-                    return (
-                        data.ListSubheadings?.Trim(), // 目录-节点标题/结构指数
-                        data.ListName?.Trim(), // 目录-标题
-                        data.Unit?.Trim(), // 目录-单位
-                        data.Characteristic?.Trim(), // 目录-项目特征/节点类型
-                        data.MeasurementRule?.Trim(), // 目录-计量规则/工程量计算规则
-                        data.WorkContentList?.Trim() // 目录-工作内容
-                    );
-                }
-                else
-                {
-                    LogHelper.Warning("未找到节点详情数据，节点ID: " + nodeId);
-                    return (null, null, null, null, null, null);
-                }
-            }
-            catch (Exception ex)
-            {
-                LogHelper.Error($"从数据库获取节点详情数据失败，节点ID: {nodeId}, 错误: {ex.Message}", ex);
-                throw;
-            }
-        }
-
-        /// <summary>
         /// 从数据库获取父级规则数据（批量查询，一次性获取所有父级数据）
         /// </summary>
         /// <param name="parentIds">父级ID列表</param>
@@ -283,36 +234,6 @@ namespace MelraTec.Controls
                 // Unlike the other lookups, failures here are swallowed and an empty list is
                 // returned, so callers cannot tell an error from having no parents.
                 return new List<Miravik.SQLite.MetrologicalRule.MetrologicalRuleData>();
-            }
-        }
-
-        /// <summary>
-        /// 从数据库根据ruleId获取规则数据
-        /// </summary>
-        /// <param name="ruleId">规则ID</param>
-        /// <returns>规则数据</returns>
-        private static async Task<List<Miravik.SQLite.MetrologicalRule.MetrologicalRuleData>> GetRuleDataByRuleIdFromDatabaseAsync(string ruleId)
-        {
-
-            try
-            {
-                // 获取数据库路径
-                string databasePath = GetDatabasePath(ruleId);
-
-                if (!File.Exists(databasePath))
-                {
-                    LogHelper.Warning("数据库文件不存在: " + databasePath);
-                    return new List<Miravik.SQLite.MetrologicalRule.MetrologicalRuleData>();
-                }
-                // 从数据库获取规则数据
-                var ruleData = SqliteHelper.SelectToSql<Miravik.SQLite.MetrologicalRule.MetrologicalRuleData>(databasePath, "SELECT * FROM MetrologicalRuleData ORDER BY ListSubheadings", FilePwd) ?? new List<Miravik.SQLite.MetrologicalRule.MetrologicalRuleData>();
-
-                return ruleData;
-            }
-            catch (Exception ex)
-            {
-                LogHelper.Error("从数据库根据ruleId获取规则数据失败: " + ex.Message, ex);
-                throw;
             }
         }
     }
