@@ -235,6 +235,7 @@ namespace MelraTec.Component
         /// </summary>
         private static SurveyDesignInput GetDefaultParameters(string stageCode, string profileCode)
         {
+            EnsureDatabase();
             var profile = GetProfileDefinition(profileCode);
             var stage = GetStageDefinition(string.IsNullOrWhiteSpace(stageCode) ? profile.DefaultStageCode : stageCode);
             var input = new SurveyDesignInput
@@ -302,7 +303,7 @@ namespace MelraTec.Component
                 return profile.ConstructionDrawingRatio;
             if (string.Equals(stage.DesignStage, "TwoStage", StringComparison.OrdinalIgnoreCase))
             {
-                double ratio = profile.PreliminaryRatio + profile.TenderRatio + profile.ConstructionDrawingRatio * TwoStageConstructionDrawingFactor;
+                double ratio = Round(profile.PreliminaryRatio + profile.TenderRatio + profile.ConstructionDrawingRatio * TwoStageConstructionDrawingFactor, 6);
                 if (ratio > 0) return ratio;
             }
             return stage.DesignRatio;
