@@ -1,6 +1,5 @@
 using System.Windows.Forms;
 using Word = Microsoft.Office.Interop.Word;
-using Miravik.Word.Forms;
 
 namespace Miravik.Word.Component
 {

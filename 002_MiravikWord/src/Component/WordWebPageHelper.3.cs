@@ -12,7 +12,6 @@ using Word = Microsoft.Office.Interop.Word;
 using Excel = Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Ioc;
 using Miravik.Word.Properties;
 using Button = System.Windows.Forms.Button;
 using Color = System.Drawing.Color;
@@ -20,12 +19,9 @@ using Control = System.Windows.Forms.Control;
 using Path = System.IO.Path;
 using UserControl = System.Windows.Forms.UserControl;
 using System.Media;
-using Miravik.OpenAI;
-using Miravik.Word.Models;
 using System.ComponentModel;
 using Miravik.Common;
 using Miravik.Word.Common;
-using Miravik.Word.Model;
 using System.IO.Compression;
 using Newtonsoft.Json.Serialization;
 using Miravik.Mix;
@@ -33,7 +29,6 @@ using Miravik.Mix.Common;
 using Miravik.Mix.Controls;
 using System.Linq.Expressions;
 using Microsoft.Office.Interop.Word;
-using ContextMenuAttributes;
 namespace Miravik.Word.Component
 {
     public partial class WordWebPageHelper

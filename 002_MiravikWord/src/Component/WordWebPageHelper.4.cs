@@ -12,7 +12,6 @@ using Miravik.Word.Data;
 using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Web.WebView2.Core;
 using Miravik.Common;
-using ComboBoxItem = Miravik.Mix.ComboBoxItem;
 using Microsoft.Office.Interop.Word;
 using System.Net.Http;
 

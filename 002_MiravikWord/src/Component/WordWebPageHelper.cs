@@ -4,7 +4,6 @@ using Miravik.Mix.Common;
 using Miravik.Mix.Controls;
 using Miravik.Model;
 using Miravik.Word.Common;
-using Miravik.Word.Helper;
 using Miravik.Word.Properties;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Word;

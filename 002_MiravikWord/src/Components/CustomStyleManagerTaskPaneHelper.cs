@@ -8,8 +8,6 @@ using System.Security.Policy;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Miravik.Common;
-using Miravik.Common.BLL;
-using Miravik.Enterprise.BLL;
 using Miravik.Mix;
 using Miravik.Mix.Common;
 using Miravik.Mix.Controls;

@@ -16,7 +16,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using static AutoFormatHandler;
+using static Miravik.Word.Components.AutoFormatHandler;
 
 namespace Miravik.Word.Components
 {

@@ -1,4 +1,3 @@
-using Miravik.Model.Calc;
 using Microsoft.Office.Interop.Word;
 using Microsoft.Vbe.Interop;
 using Newtonsoft.Json.Linq;

@@ -7,7 +7,6 @@ using Microsoft.Office.Interop.Word;
 using Microsoft.Office.Core;
 using Miravik.Common;
 using Miravik.Word.Common;
-using Miravik.Mix.ExtensionMethod;
 
 namespace Miravik.Word.Controls.ChineseGovDocs
 {

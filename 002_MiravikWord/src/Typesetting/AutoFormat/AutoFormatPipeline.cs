@@ -402,7 +402,7 @@ namespace Miravik.Word.Typesetting.AutoFormat
         /// <summary>
         /// 在 STA 宿主线程中解析活动 Word；不执行 UI/DoEvents，供 MiraVik.Ai 等宿主线程调用。
         /// </summary>
-        public static Application AcquireActiveWordApplication()
+        public static Microsoft.Office.Interop.Word.Application AcquireActiveWordApplication()
         {
             return FormatPipelineSupport.AcquireActiveWordApplication();
         }

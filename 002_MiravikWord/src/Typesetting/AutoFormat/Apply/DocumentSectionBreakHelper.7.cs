@@ -8,7 +8,6 @@ using Miravik.Word.Typesetting.AutoFormat.Models;
 using Structure = Miravik.Word.Typesetting.AutoFormat.Models.DocumentStructure;
 using Analysis = Miravik.Word.Typesetting.AutoFormat.Models.ParagraphAnalysis;
 using Role = Miravik.Word.Typesetting.AutoFormat.Models.ParagraphRole;
-using Miravik.Word.Typesetting.AutoFormat.Native;
 using Options = Miravik.Word.Typesetting.AutoFormat.Models.FormatOptions;
 
 namespace Miravik.Word.Typesetting.AutoFormat.Apply

@@ -8,14 +8,6 @@ namespace Miravik.Word.Typesetting.AutoFormat.Apply
 {
     using Word = Microsoft.Office.Interop.Word;
 
-    public enum BodySectionBreakOutcome
-    {
-        NotApplicable = 0,
-        AlreadyAtSectionStart,
-        InsertedAtStart,
-        InsertedAtEndOfFrontMatter
-    }
-
     public static partial class DocumentSectionBreakHelper
     {
         /// <summary>

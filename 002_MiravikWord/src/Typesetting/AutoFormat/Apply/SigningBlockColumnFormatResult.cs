@@ -2,11 +2,8 @@ using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Word;
 using Miravik.Common;
 using Miravik.Word.Common;
-using Miravik.Word.Typesetting.AutoFormat.Constants;
 using Miravik.Word.Typesetting.AutoFormat.Detection;
 using Miravik.Word.Typesetting.AutoFormat.Models;
-using Settings = Miravik.Word.Typesetting.AutoFormat.TypesettingService.Settings;
-using ServiceResult = Miravik.Word.Typesetting.AutoFormat.TypesettingService.ServiceResult;
 
 namespace Miravik.Word.Typesetting.AutoFormat.Apply
 {

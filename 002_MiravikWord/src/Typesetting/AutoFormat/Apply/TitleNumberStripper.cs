@@ -3,7 +3,6 @@ using Miravik.Common;
 using Miravik.Word.Typesetting.AutoFormat.Common;
 using Miravik.Word.Typesetting.AutoFormat.Detection;
 using Models = Miravik.Word.Typesetting.AutoFormat.Models;
-using WordConstants = Miravik.Word.Typesetting.AutoFormat.Common.WordConstants;
 
 namespace Miravik.Word.Typesetting.AutoFormat.Apply
 {
