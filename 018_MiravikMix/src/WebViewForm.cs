@@ -15,7 +15,7 @@ namespace Miravik.Mix
     /// <summary>
     /// 承载一个 HTML 页面的独立窗口，消息约定与 WebViewUserControl 相同（见 WebViewBridge）。
     /// </summary>
-    public class WebViewForm : Form
+    public partial class WebViewForm : Form
     {
         private readonly WebViewBridge bridge;
         private readonly bool draggable;

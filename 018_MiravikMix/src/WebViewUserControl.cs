@@ -10,7 +10,7 @@ namespace Miravik.Mix
     /// <summary>
     /// 承载一个本地/网站 HTML 页面的用户控件（任务窗格或窗体内使用），消息约定见 WebViewBridge。
     /// </summary>
-    public class WebViewUserControl : UserControl
+    public partial class WebViewUserControl : UserControl
     {
         /// <summary>
         /// 页面获得过焦点（TASK_PANE_ACTIVE / MIRAVIK_FOCUS_WEBVIEW / WebView2 获得焦点）；

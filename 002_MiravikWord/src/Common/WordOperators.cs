@@ -12,7 +12,7 @@ namespace Miravik.Word.Common
     /// <summary>
     /// Word 操作工具类（静态方法工具类）
     /// </summary>
-    public class WordOperators
+    public partial class WordOperators
     {
         /// <summary>
         /// 获取用于段落格式化的 Paragraphs。
@@ -1161,7 +1161,7 @@ namespace Miravik.Word.Common
             // Preferred fonts are walked in reverse and each one found is moved to the front, so
             // they end up in the order of the array. Preferred fonts that are not installed are
             // never added.
-            foreach (string preferredFont in preferredFonts.Reverse())
+            foreach (string preferredFont in Enumerable.Reverse(preferredFonts))
             {
                 int existingIndex = fonts.FindIndex(f => string.Equals(f, preferredFont, StringComparison.OrdinalIgnoreCase));
                 if (existingIndex >= 0)

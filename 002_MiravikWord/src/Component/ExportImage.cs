@@ -46,7 +46,7 @@ namespace Miravik.Word.Component
                 }
 
                 string htmlPath = ResolveHtmlPath();
-                _dialog = new WebViewForm(htmlPath, new Size(906, 628), canResize: false, draggable: true, defaultButton: true)
+                _dialog = new WebViewForm(htmlPath, new Size(906, 628), false, true, true)
                 {
                     Text = "导出图片",
                     StartPosition = FormStartPosition.CenterScreen

@@ -98,7 +98,7 @@ namespace Miravik.Word.Typesetting.AutoFormat
                 {
                     StyleApplier.RestorePreservedParagraphFormat(
                         p.Paragraph,
-                        p.PreservedBodyListParagraphFormat);
+                        p.PreservedBodyListParagraphFormat, false);
                 }
                 catch (Exception ex)
                 {

@@ -951,8 +951,8 @@ namespace Miravik.Word.Typesetting.AutoFormat.Apply
                         anchors,
                         structure,
                         options,
-                        coverSectionInserted: true,
-                        tocEndSectionInserted: true);
+                        skipCoverBecauseJustInserted: true,
+                        skipTocBecauseJustInserted: true);
                     if (anchors.HasManualToc && anchors.HasBodyTitle)
                     {
                         int tocEndExclusive = anchors.TocLastEntryRangeEnd > 0

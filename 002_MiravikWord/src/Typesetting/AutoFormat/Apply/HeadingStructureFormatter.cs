@@ -26,7 +26,7 @@ namespace Miravik.Word.Typesetting.AutoFormat.Apply
 
                 // The merged config is used here, while manual restyling loads the default config,
                 // so the two entry points can resolve different templates for the same name.
-                FormatConfig config = FormatTemplateLoader.LoadMergedConfig();
+                FormatTemplateConfig config = FormatTemplateLoader.LoadMergedConfig();
                 FormatTemplate template = FormatTemplateLoader.ResolveTemplate(config, options.TemplateName);
                 if (template == null)
                     return StructureDetectionFormatResult.Fail("未找到一键排版样式组。");

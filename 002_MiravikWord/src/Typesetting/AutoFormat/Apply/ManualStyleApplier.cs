@@ -222,7 +222,7 @@ namespace Miravik.Word.Typesetting.AutoFormat.Apply
 
         public static FormatTemplate LoadTemplate(string templateName)
         {
-            FormatConfig config = FormatTemplateLoader.LoadDefaultConfig();
+            FormatTemplateConfig config = FormatTemplateLoader.LoadDefaultConfig();
             return FormatTemplateLoader.ResolveTemplate(config, templateName);
         }
 

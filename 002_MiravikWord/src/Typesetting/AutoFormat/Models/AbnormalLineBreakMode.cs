@@ -6,6 +6,7 @@ namespace Miravik.Word.Typesetting.AutoFormat.Models
  public enum AbnormalLineBreakMode
  {
  None,
+ Off = None,
  Smart,
  ConvertToParagraph,
  MergeText

@@ -14,6 +14,7 @@ namespace Miravik.Word.Typesetting.AutoFormat.Models
  Heading2 =12,
  Heading3 =13,
  Heading4 =14,
+ DefinitionDocAnalysisHeadingCandidate =15,
  SignatureName =21,
  SignatureDate =22,
  SignatureLabel =23,
