@@ -5,7 +5,7 @@ using System.Text;
 namespace Miravik.Common
 {
     /// <summary>数值转中文大写 / 英文（不带单位），如 123.45 → 壹佰贰拾叁点肆伍 / One Hundred Twenty-Three Point Four Five。</summary>
-    public static class RMBHelper
+    public static partial class RMBHelper
     {
         private const string CnDigits = "零壹贰叁肆伍陆柒捌玖";
         private static readonly string[] CnUnits = { "", "拾", "佰", "仟" };

@@ -750,7 +750,7 @@ namespace Miravik.Word.Component
                         return Newtonsoft.Json.Linq.JToken.FromObject(new { success = true, codes = publicCodes });
 
                     case "savePublicCode":
-                        var savePublicResult = WordWebPageHelper.SavePublicCodeToLibrary(payload);
+                        var savePublicResult = WordWebPageHelper.SavePublicCodeToMyLibrary(payload);
                         return savePublicResult;
 
                     // 权限检查API

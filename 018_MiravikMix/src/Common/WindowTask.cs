@@ -40,13 +40,13 @@ namespace Miravik.Mix.Common
         public static Control UiInvoker { get; set; }
 
         /// <summary>显示 taskId 对应的窗格（不存在则用 viewFactory 创建）。</summary>
-        public static void Show(string _TaskId, Func<UserControl> _ViewFunc,
-            TaskPaneSizeType _SizeType = TaskPaneSizeType.Wide,
-            MsoCTPDockPosition _DockPosition = MsoCTPDockPosition.msoCTPDockPositionRight,
-            MsoCTPDockPositionRestrict _DockPositionRestrict = MsoCTPDockPositionRestrict.msoCTPDockPositionRestrictNone,
-            int _Width = 0, bool _visible = false)
+        public static void Show(string taskId, Func<UserControl> viewFactory,
+            TaskPaneSizeType model = TaskPaneSizeType.Wide,
+            MsoCTPDockPosition dock = MsoCTPDockPosition.msoCTPDockPositionRight,
+            MsoCTPDockPositionRestrict restrict = MsoCTPDockPositionRestrict.msoCTPDockPositionRestrictNone,
+            int width = 0, bool visible = false)
         {
-            TriggerAdvancedQuery(_TaskId, _ViewFunc, _SizeType, _DockPosition, _DockPositionRestrict, _Width, _visible);
+            TriggerAdvancedQuery(taskId, viewFactory, model, dock, restrict, width, visible);
         }
 
         /// <summary>

@@ -33,16 +33,16 @@ namespace Miravik.Word.Controls.ChineseGovDocs
         {
             // 显示Web界面的任务窗格
             WindowTask.Show(
-                _TaskId: "字体转换",
-                _ViewFunc: () =>
+                "字体转换",
+                () =>
                 {
                     return FontConversionUserControl();
                 },
-                _SizeType: TaskPaneSizeType.NarrowPane,
-                _DockPosition: Microsoft.Office.Core.MsoCTPDockPosition.msoCTPDockPositionRight,
-                _DockPositionRestrict: Microsoft.Office.Core.MsoCTPDockPositionRestrict.msoCTPDockPositionRestrictNone,
-                _Width: 0,
-                _visible: false
+                TaskPaneSizeType.NarrowPane,
+                Microsoft.Office.Core.MsoCTPDockPosition.msoCTPDockPositionRight,
+                Microsoft.Office.Core.MsoCTPDockPositionRestrict.msoCTPDockPositionRestrictNone,
+                0,
+                false
             );
         }
 
