@@ -15,7 +15,7 @@ namespace Miravik.Word.Component
     /// restores state in finally blocks, releases every COM object it takes, and finishes with a
     /// summary notice.
     /// </summary>
-    public static class Cleaner
+    public static partial class Cleaner
     {
         public static void RemoveHeaderBottomBorder(Word.Document doc)
         {

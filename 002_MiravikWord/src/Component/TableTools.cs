@@ -22,7 +22,7 @@ namespace Miravik.Word.Component
     /// 4. 表格样式 - 支持三线表等专业样式设置
     /// 5. 表格边框 - 支持自定义边框样式和粗细
     /// </summary>
-    public static class TableTools
+    public static partial class TableTools
     {
         /// <summary>
         /// 无界面导出当前文档中的表格。

@@ -209,7 +209,7 @@ namespace Miravik.Word.Component
                         string hText = BuildWordHeaderTextForColumn(table, hStart, hEnd, col, textCache);
                         // A header match decides the kind. Sample inference is used only when the
                         // header text gives no match.
-                        if (!BeautifulTableColumnHeaderClassifier.TryClassifyByHeader(hText, cfg, ref kind))
+                        if (!BeautifulTableColumnHeaderClassifier.TryClassifyByHeader(hText, cfg, out kind))
                         {
                             kind = WordInferColumnKindFromSample(
                                 table, col, dataStartRow, dataEndRow, inferRows, cfg, textCache);

@@ -19,7 +19,7 @@ namespace Miravik.Word.Components
     /// subtitle, heading levels and body, and applies numbering, styles and page settings. The
     /// static fields are filled by LoadParams and are shared by every call.
     /// </summary>
-    public static class AutoFormatHandler
+    public static partial class AutoFormatHandler
     {
         // 标题类型正则列表
         private static List<TitleTypePattern> _titleTypes;

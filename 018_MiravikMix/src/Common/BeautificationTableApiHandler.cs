@@ -57,7 +57,7 @@ namespace Miravik.Mix.Common
         /// <summary>样式列表：Data 为 { total, pageIndex, pageSize, list }。</summary>
         public class LoadStylesResult : ApiResult
         {
-            public JObject Data { get; set; }
+            public JToken Data { get; set; }
         }
 
         public class FavoritesResult : ApiResult
