@@ -14,7 +14,7 @@ namespace Miravik.Word.Typesetting.AutoFormat.Apply
     /// 落到已被左右锁定表格排乱导致的「顶格/有页边距却被识别为浮动」图也可转嵌入并居中。
     /// 独立于 FigureBoxNormalizer，避免误触图注重建。
     /// </summary>
-    public static class BodyFloatingPictureInliner
+    public static partial class BodyFloatingPictureInliner
     {
         /// <summary>
         /// 图注抽屉链路末的兜底重跑:对 <see cref="Models.FormatSummary.BodyFloatingPictureAnchorListIndices"/>

@@ -476,7 +476,7 @@ namespace Miravik.Word.Typesetting.AutoFormat.Apply
 
             // The final attempt scans forward from the detected manual table of contents header,
             // with the same position and plausibility checks.
-            if (ManualTableOfContentsDetector.TryLocateManualTocPartsInDocument(doc, out var tocHeader, out var tocLast)
+            if (ManualTableOfContentsDetector.TryLocateManualTocPartsInDocument(doc, out var tocHeader, out Word.Paragraph tocLast)
                 && tocHeader != null
                 && ManualTableOfContentsDetector.TryFindBodyTitleParagraphForTocReplace(doc, tocHeader, structure, out var titleAfterScan)
                 && titleAfterScan != null
