@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 
 namespace Miravik.Word.Common
 {
-    public class ErrorInfo
+    public partial class ErrorInfo
     {
         public string UserId { get; set; }        // 用户ID
         public string RequestUrl { get; set; }    // 请求URL
