@@ -12,7 +12,6 @@ using Miravik.Word.Data;
 using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Web.WebView2.Core;
 using Miravik.Common;
-using ComboBoxItem = Miravik.Mix.ComboBoxItem;
 using Microsoft.Office.Interop.Word;
 using System.Net.Http;
 
@@ -751,7 +750,7 @@ namespace Miravik.Word.Component
                         return Newtonsoft.Json.Linq.JToken.FromObject(new { success = true, codes = publicCodes });
 
                     case "savePublicCode":
-                        var savePublicResult = WordWebPageHelper.SavePublicCodeToLibrary(payload);
+                        var savePublicResult = WordWebPageHelper.SavePublicCodeToMyLibrary(payload);
                         return savePublicResult;
 
                     // 权限检查API
