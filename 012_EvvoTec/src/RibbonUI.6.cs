@@ -19,7 +19,7 @@ namespace EvvoTec
     {
         private static readonly System.Threading.SynchronizationContext uiContext = new WindowsFormsSynchronizationContext();
 
-        private async void Ribbon_Load(Microsoft.Office.Core.IRibbonUI ribbonUI)
+        public async void Ribbon_Load(Microsoft.Office.Core.IRibbonUI ribbonUI)
         {
             try
             {
@@ -76,6 +76,7 @@ namespace EvvoTec
                 ExcelHandler.Initialize(Globals.ThisAddIn.Application);
                 UnDoManager.PrepareNativeUndoBridge(Globals.ThisAddIn.Application);
                 ExcelStaHandler.Initialize(Globals.ThisAddIn.Application);
+                tabFomOldComponent = new Component.CostTableFomatterComponent(Globals.ThisAddIn.Application);
                 RibbonUI.startTime = DateTime.Now;
 
                 userInfo = UserSession.CurrentUser;

@@ -8,29 +8,26 @@ namespace EvvoTec
     public partial class RibbonUI
     {
         /// <summary>
-        /// 同 HandleButtonClick；deferScreenUpdating 时执行期间关闭屏幕刷新。
+        /// 执行按钮功能；deferScreenUpdating 时执行期间关闭屏幕刷新，结束后恢复原状态。
         /// </summary>
-        private void HandleButtonClick(Office.IRibbonControl control, Action action, bool deferScreenUpdating)
+        private static void RunWithScreenUpdating(Action action, bool deferScreenUpdating)
         {
-            HandleButtonClick(control, () =>
+            var app = deferScreenUpdating ? Globals.ThisAddIn.Application : null;
+            if (app == null)
             {
-                var app = Globals.ThisAddIn.Application;
-                if (!deferScreenUpdating || app == null)
-                {
-                    action();
-                    return;
-                }
-                bool screenUpdating = app.ScreenUpdating;
-                app.ScreenUpdating = false;
-                try
-                {
-                    action();
-                }
-                finally
-                {
-                    app.ScreenUpdating = screenUpdating;
-                }
-            });
+                action?.Invoke();
+                return;
+            }
+            bool screenUpdating = app.ScreenUpdating;
+            app.ScreenUpdating = false;
+            try
+            {
+                action?.Invoke();
+            }
+            finally
+            {
+                app.ScreenUpdating = screenUpdating;
+            }
         }
 
         /// <summary>

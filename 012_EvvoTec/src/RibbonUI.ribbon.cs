@@ -239,7 +239,7 @@ namespace EvvoTec
         }
 
 
-        private void HandleButtonClick(Office.IRibbonControl control, Action action, bool needLogin = true, string permissionTag = null)
+        private void HandleButtonClick(Office.IRibbonControl control, Action action, bool needLogin = true, string permissionTag = null, bool deferScreenUpdating = false)
         {
             // One context is captured per click. Its outcome is recorded as exactly one of
             // blocked, attempted then failed, or cancelled, or nothing when Ctrl help is shown.
@@ -276,7 +276,7 @@ namespace EvvoTec
                 // 执行实际功能
                 using (businessOperation.Enter())
                 {
-                    action?.Invoke();
+                    RunWithScreenUpdating(action, deferScreenUpdating);
                 }
 
                 // 功能执行成功后，添加到历史记录并更新菜单

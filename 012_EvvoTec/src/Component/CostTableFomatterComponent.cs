@@ -24,13 +24,13 @@ namespace EvvoTec.Component
             {
                 return;
             }
-            // Each prefix ends in a separator, so "btnTW10-" never matches the "btnTW1" branches.
-            // An id matching no prefix does nothing, and a null id throws here.
+            // The 2009 and 2018 prefixes end in a separator; the 2008 ids (btnTW01 … btnTWClearTemplate)
+            // are the other "btnTW" ids. An id matching no prefix does nothing, and a null id throws here.
             if (controlId.StartsWith("btnTW9-"))
             {
                 Toone9(controlId);
             }
-            else if (controlId.StartsWith("btnTW8-"))
+            else if (controlId.StartsWith("btnTW") && !controlId.StartsWith("btnTW10-"))
             {
                 Toone8(controlId);
             }

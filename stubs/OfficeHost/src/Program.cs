@@ -66,7 +66,8 @@ namespace OfficeHost
             {
                 var setup = new AppDomainSetup
                 {
-                    ApplicationBase = addInFolder,
+                    // VSTO's BaseDirectory ends with a separator; add-ins append "Resources\…", "AppConfig.ini" to it.
+                    ApplicationBase = addInFolder + Path.DirectorySeparatorChar,
                     ApplicationName = Path.GetFileNameWithoutExtension(addIn)
                 };
                 if (File.Exists(addIn + ".config"))
