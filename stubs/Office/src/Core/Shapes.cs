@@ -16,14 +16,15 @@ namespace Microsoft.Office.Core
         msoShapeFlowchartProcess = 61, msoShapeFlowchartDocument = 67, msoShapeFlowchartSequentialAccessStorage = 85,
         msoShape4pointStar = 91, msoShape5pointStar = 92, msoShape8pointStar = 93, msoShape16pointStar = 94, msoShape24pointStar = 95,
         msoShapeVerticalScroll = 101, msoShapeHorizontalScroll = 102, msoShapeWave = 103, msoShapeDoubleWave = 104,
-        msoShapeRectangularCallout = 105, msoShapeRoundedRectangularCallout = 106, msoShapeOvalCallout = 107, msoShapeCloudCallout = 108
+        msoShapeRectangularCallout = 105, msoShapeRoundedRectangularCallout = 106, msoShapeOvalCallout = 107, msoShapeCloudCallout = 108,
+        msoShapePentagon = 51, msoShapeChevron = 52, msoShapeNotPrimitive = 138, msoShapeCloud = 179
     }
 
     public enum MsoShapeType
     {
         msoShapeTypeMixed = -2, msoAutoShape = 1, msoCallout = 2, msoChart = 3, msoComment = 4, msoFreeform = 5, msoGroup = 6,
         msoEmbeddedOLEObject = 7, msoFormControl = 8, msoLine = 9, msoLinkedOLEObject = 10, msoLinkedPicture = 11,
-        msoOLEControlObject = 12, msoPicture = 13, msoPlaceholder = 14, msoTextEffect = 15, msoMedia = 16, msoTextBox = 17, msoTable = 19
+        msoOLEControlObject = 12, msoPicture = 13, msoPlaceholder = 14, msoTextEffect = 15, msoMedia = 16, msoTextBox = 17, msoTable = 19, msoSmartArt = 24
     }
 
     public enum MsoScaleFrom { msoScaleFromTopLeft = 0, msoScaleFromMiddle = 1, msoScaleFromBottomRight = 2 }
@@ -121,18 +122,18 @@ namespace Microsoft.Office.Core
 
         public int Start => _start;
         public int Length => Span().len;
-        public Font2 Font { get; } = new Font2();
-        public ParagraphFormat2 ParagraphFormat { get; } = new ParagraphFormat2();
+        public Font2 Font { get; internal set; } = new Font2();
+        public ParagraphFormat2 ParagraphFormat { get; internal set; } = new ParagraphFormat2();
 
         public TextRange2 get_Characters(int Start = -1, int Length = -1) =>
-            new TextRange2(_get, _set, _start + Math.Max(1, Start) - 1, Length);
+            Derived(new TextRange2(_get, _set, _start + Math.Max(1, Start) - 1, Length));
 
         public TextRange2 InsertAfter(string NewText = "")
         {
             var sp = Span();
             string t = _get() ?? "";
             _set(t.Substring(0, sp.s + sp.len) + NewText + t.Substring(sp.s + sp.len));
-            return new TextRange2(_get, _set, sp.s + sp.len + 1, (NewText ?? "").Length);
+            return Derived(new TextRange2(_get, _set, sp.s + sp.len + 1, (NewText ?? "").Length));
         }
 
         public void Delete() => Text = "";
@@ -140,15 +141,15 @@ namespace Microsoft.Office.Core
 
     public partial class Font2
     {
-        public MsoTriState Bold { get; set; } = MsoTriState.msoFalse;
-        public MsoTriState Italic { get; set; } = MsoTriState.msoFalse;
-        public float Size { get; set; } = 11;
-        public string Name { get; set; } = "等线";
-        public string NameFarEast { get; set; } = "等线";
+        public virtual MsoTriState Bold { get; set; } = MsoTriState.msoFalse;
+        public virtual MsoTriState Italic { get; set; } = MsoTriState.msoFalse;
+        public virtual float Size { get; set; } = 11;
+        public virtual string Name { get; set; } = "等线";
+        public virtual string NameFarEast { get; set; } = "等线";
     }
 
     public partial class ParagraphFormat2
     {
-        public MsoParagraphAlignment Alignment { get; set; } = MsoParagraphAlignment.msoAlignLeft;
+        public virtual MsoParagraphAlignment Alignment { get; set; } = MsoParagraphAlignment.msoAlignLeft;
     }
 }
