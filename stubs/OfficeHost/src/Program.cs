@@ -217,7 +217,7 @@ namespace OfficeHost
         private static bool CreateDocument(Type addInType, out IHostDocument document, out string ribbonId, TextWriter output)
         {
             Type appType = VstoAddIn.ApplicationTypeOf(addInType);
-            string ns = appType?.Namespace ?? "Microsoft.Office.Interop.Excel";
+            string ns = appType?.Namespace ?? VstoAddIn.InteropNamespaceOfFactory(addInType) ?? "Microsoft.Office.Interop.Excel";
             document = null;
             ribbonId = null;
             if (ns == "Microsoft.Office.Interop.Excel")
@@ -226,8 +226,13 @@ namespace OfficeHost
                 ribbonId = "Microsoft.Excel.Workbook";
                 return true;
             }
-            // Word (Microsoft.Word.Document) and PowerPoint (Microsoft.PowerPoint.Presentation)
-            // documents would be further IHostDocument implementations.
+            if (ns == "Microsoft.Office.Interop.PowerPoint")
+            {
+                document = new PowerPointDocument(new Microsoft.Office.Interop.PowerPoint.Application());
+                ribbonId = "Microsoft.PowerPoint.Presentation";
+                return true;
+            }
+            // Word (Microsoft.Word.Document) documents would be a further IHostDocument implementation.
             output.WriteLine("! " + ns + " 的宿主尚未实现 (目前只有 Excel)");
             return false;
         }
@@ -260,6 +265,10 @@ namespace OfficeHost
                 excel.SheetActivate += sh => window.MarkDocumentDirty();
                 excel.WorkbookActivate += wb => window.MarkDocumentDirty();
                 excel.NewWorkbook += wb => window.MarkDocumentDirty();
+            }
+            if (document.Application is Microsoft.Office.Interop.PowerPoint.Application powerPoint)
+            {
+                powerPoint.WindowSelectionChange += sel => window.MarkDocumentDirty();
             }
         }
 

@@ -62,13 +62,14 @@ namespace Microsoft.Office.Interop.PowerPoint
         private readonly Tags _tags = new Tags();
         private ActionSettings _actions;
 
-        internal Shape(ShapeTree tree, MsoShapeType type, float left, float top, float width, float height, string kind)
+        /// <summary>A shape of a tree; a background (counted false) takes no id, so the first shape is "矩形 1" with id 2 as in PowerPoint.</summary>
+        internal Shape(ShapeTree tree, MsoShapeType type, float left, float top, float width, float height, string kind, bool counted = true)
         {
             Tree = tree;
             Type = type;
             _left = left; _top = top; _width = width; _height = height;
-            Id = tree.NextId();
-            Name = tree.DefaultName(kind, Id);
+            Id = counted ? tree.NextId() : 0;
+            Name = counted ? tree.DefaultName(kind, Id) : kind;
         }
 
         public int Id { get; internal set; }
@@ -344,7 +345,7 @@ namespace Microsoft.Office.Interop.PowerPoint
             var c = (Shape)MemberwiseClone();
             c.Tree = tree;
             c.GroupShape = null;
-            c.Id = tree.NextId();
+            c.Id = Id == 0 ? 0 : tree.NextId();
             c.Name = name ?? Name;
             c.Body = Body?.Clone();
             c._textFrame = null;

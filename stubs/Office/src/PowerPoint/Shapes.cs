@@ -82,6 +82,14 @@ namespace Microsoft.Office.Interop.PowerPoint
                 case MsoAutoShapeType.msoShapeParallelogram: return "平行四边形";
                 case MsoAutoShapeType.msoShapeHeart: return "心形";
                 case MsoAutoShapeType.msoShapeCloud: return "云形";
+                case MsoAutoShapeType.msoShape5pointStar: return "星形: 五角";
+                case MsoAutoShapeType.msoShapeRightArrow: return "箭头: 右";
+                case MsoAutoShapeType.msoShapeLeftArrow: return "箭头: 左";
+                case MsoAutoShapeType.msoShapeUpArrow: return "箭头: 上";
+                case MsoAutoShapeType.msoShapeDownArrow: return "箭头: 下";
+                case MsoAutoShapeType.msoShapeCan: return "圆柱体";
+                case MsoAutoShapeType.msoShapeCube: return "立方体";
+                case MsoAutoShapeType.msoShapeTrapezoid: return "梯形";
                 default: return "任意多边形";
             }
         }

@@ -103,7 +103,7 @@ namespace Microsoft.Office.Interop.PowerPoint
             _isNotes = notes;
             Tree = new ShapeTree(this, p);
             SlideID = notes ? 0 : p.NextSlideId();
-            BackgroundShape = new Shape(Tree, MsoShapeType.msoAutoShape, 0, 0, 0, 0, "背景") { AutoShapeType = MsoAutoShapeType.msoShapeRectangle };
+            BackgroundShape = new Shape(Tree, MsoShapeType.msoAutoShape, 0, 0, 0, 0, "背景", false) { AutoShapeType = MsoAutoShapeType.msoShapeRectangle };
             BackgroundShape.FillD.Fore.SetRgb(ColorData.Pack(255, 255, 255));
             BackgroundShape.LineD.Visible = false;
         }
@@ -392,7 +392,7 @@ namespace Microsoft.Office.Interop.PowerPoint
         {
             Design = design;
             Tree = new ShapeTree(this, design.Presentation);
-            BackgroundShape = new Shape(Tree, MsoShapeType.msoAutoShape, 0, 0, 0, 0, "背景") { AutoShapeType = MsoAutoShapeType.msoShapeRectangle };
+            BackgroundShape = new Shape(Tree, MsoShapeType.msoAutoShape, 0, 0, 0, 0, "背景", false) { AutoShapeType = MsoAutoShapeType.msoShapeRectangle };
             BackgroundShape.FillD.Fore.SetRgb(ColorData.Pack(255, 255, 255));
             BackgroundShape.LineD.Visible = false;
         }
@@ -484,7 +484,7 @@ namespace Microsoft.Office.Interop.PowerPoint
             Name = name;
             Kind = kind;
             Tree = new ShapeTree(this, master.Design.Presentation);
-            BackgroundShape = new Shape(Tree, MsoShapeType.msoAutoShape, 0, 0, 0, 0, "背景") { AutoShapeType = MsoAutoShapeType.msoShapeRectangle };
+            BackgroundShape = new Shape(Tree, MsoShapeType.msoAutoShape, 0, 0, 0, 0, "背景", false) { AutoShapeType = MsoAutoShapeType.msoShapeRectangle };
             BackgroundShape.FillD.Fore.SetRgb(ColorData.Pack(255, 255, 255));
             BackgroundShape.LineD.Visible = false;
         }

@@ -50,7 +50,7 @@ namespace Microsoft.Office.Interop.PowerPoint
 
         internal CellData NewCell(int row)
         {
-            var s = new Shape(Owner.Tree, MsoShapeType.msoAutoShape, 0, 0, 0, 0, "单元格") { AutoShapeType = MsoAutoShapeType.msoShapeRectangle, Body = new TextBody() };
+            var s = new Shape(Owner.Tree, MsoShapeType.msoAutoShape, 0, 0, 0, 0, "单元格", false) { AutoShapeType = MsoAutoShapeType.msoShapeRectangle, Body = new TextBody() };
             s.LineD.Visible = false;
             s.FillD.Fore.SetRgb(row == 0 ? ColorData.Pack(0x44, 0x72, 0xC4) : row % 2 == 1 ? ColorData.Pack(0xCF, 0xD5, 0xEA) : ColorData.Pack(0xE9, 0xEB, 0xF5));
             s.Body.Default.Color.SetRgb(row == 0 ? ColorData.Pack(255, 255, 255) : 0);

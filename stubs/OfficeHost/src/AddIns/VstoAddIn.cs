@@ -83,6 +83,18 @@ namespace OfficeHost.AddIns
             return null;
         }
 
+        /// <summary>
+        /// The interop namespace of the Office application whose VSTO factory the add-in's constructor takes
+        /// (Microsoft.Office.Tools.PowerPoint.ApplicationFactory → Microsoft.Office.Interop.PowerPoint), or null.
+        /// </summary>
+        public static string InteropNamespaceOfFactory(Type addInType)
+        {
+            const string tools = "Microsoft.Office.Tools.";
+            string ns = addInType.GetConstructors(AnyInstance).SelectMany(c => c.GetParameters())
+                .Select(p => p.ParameterType.Namespace).FirstOrDefault(n => n != null && n.StartsWith(tools, StringComparison.Ordinal));
+            return ns == null ? null : "Microsoft.Office.Interop." + ns.Substring(tools.Length);
+        }
+
         /// <summary>VSTO asks the add-in for its ribbon through CreateRibbonExtensibilityObject (protected).</summary>
         public IRibbonExtensibility CreateRibbonExtensibility()
         {
