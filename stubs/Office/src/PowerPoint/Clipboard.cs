@@ -1,8 +1,8 @@
 // Stands in for Microsoft PowerPoint's clipboard and format painter (PowerPoint is a Windows host program
 // that is not available here): Copy/Cut of shapes, slides and text keep copies here, Paste puts copies
 // back, PasteSpecial as PNG/JPG/bitmap/metafile pastes one picture of the copied shapes; PickUp/Apply
-// carry fill, line, shadow, 3-D and font from one shape to others. A picture put on the system
-// clipboard (Clipboard.SetImage) is pasted as a picture when no shapes were copied after it.
+// carry fill, line, shadow, 3-D and font from one shape to others. The system clipboard is left alone
+// (under Mono a picture put there is not read back).
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -25,46 +25,22 @@ namespace Microsoft.Office.Interop.PowerPoint
         {
             _clipShapes = shapes.Select(s => s.CloneInto(_clipTree, s.Name)).ToList();
             ClipboardText = null;
-            ClearSystemClipboard();
         }
 
         internal void SetTextClipboard(TextRange range)
         {
             ClipboardText = range.Text;
             _clipShapes = null;
-            try { System.Windows.Forms.Clipboard.SetText(range.Text.Length > 0 ? range.Text : " "); } catch (Exception) { }
-        }
-
-        private static void ClearSystemClipboard()
-        {
-            try { System.Windows.Forms.Clipboard.Clear(); } catch (Exception) { }
-        }
-
-        private static Image SystemClipboardImage()
-        {
-            try { return System.Windows.Forms.Clipboard.ContainsImage() ? System.Windows.Forms.Clipboard.GetImage() : null; }
-            catch (Exception) { return null; }
         }
 
         internal ShapeRange PasteShapesInto(Shapes target, PpPasteDataType dataType)
         {
             if (_clipShapes == null || _clipShapes.Count == 0)
             {
-                Image image = SystemClipboardImage();
-                if (image == null)
-                {
-                    if (!string.IsNullOrEmpty(ClipboardText))
-                    {
-                        Shape box = target.AddTextbox(MsoTextOrientation.msoTextOrientationHorizontal, 100, 100, 400, 40);
-                        box.TextFrame.TextRange.Text = ClipboardText;
-                        return new ShapeRange(new List<Shape> { box });
-                    }
-                    throw new COMException("剪贴板为空，无法粘贴。");
-                }
-                string file = Path.Combine(Path.GetTempPath(), "pptstub_clip_" + Guid.NewGuid().ToString("N") + ".png");
-                image.Save(file, System.Drawing.Imaging.ImageFormat.Png);
-                try { return new ShapeRange(new List<Shape> { target.AddPicture(file, MsoTriState.msoFalse, MsoTriState.msoTrue, 0, 0) }); }
-                finally { File.Delete(file); }
+                if (string.IsNullOrEmpty(ClipboardText)) throw new COMException("剪贴板为空，无法粘贴。");
+                Shape box = target.AddTextbox(MsoTextOrientation.msoTextOrientationHorizontal, 100, 100, 400, 40);
+                box.TextFrame.TextRange.Text = ClipboardText;
+                return new ShapeRange(new List<Shape> { box });
             }
             bool asPicture = dataType != PpPasteDataType.ppPasteDefault && dataType != PpPasteDataType.ppPasteShape
                 && dataType != PpPasteDataType.ppPasteHTML && dataType != PpPasteDataType.ppPasteRTF && dataType != PpPasteDataType.ppPasteText;
