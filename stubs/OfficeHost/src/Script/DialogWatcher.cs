@@ -18,15 +18,34 @@ namespace OfficeHost.Script
         private readonly TextWriter _out;
         private readonly Queue<string> _answers = new Queue<string>();
         private readonly HashSet<Form> _answered = new HashSet<Form>();
+        private readonly System.Threading.Timer _otherThreads;
 
         public DialogWatcher(TextWriter output)
         {
             _out = output;
+            // A dialog shown on an add-in's own UI thread (PowerPoint's and Word's STA handler threads) is
+            // answered on that thread, also while the host's thread waits for it.
+            _otherThreads = new System.Threading.Timer(s => AnswerOnOtherThreads(), null, 200, 200);
+        }
+
+        private void AnswerOnOtherThreads()
+        {
+            try
+            {
+                foreach (Form form in Others().Where(f => f.InvokeRequired && f.IsHandleCreated))
+                {
+                    form.BeginInvoke(new Action(() => AnswerOne(form)));
+                }
+            }
+            catch (Exception ex) when (ex is InvalidOperationException || ex is ObjectDisposedException)
+            {
+                // The list of open forms changed meanwhile: the next tick looks again.
+            }
         }
 
         public void QueueAnswer(string button)
         {
-            _answers.Enqueue(button);
+            lock (_answered) _answers.Enqueue(button);
         }
 
         private static IEnumerable<Form> Others()
@@ -41,11 +60,20 @@ namespace OfficeHost.Script
 
         public void AnswerOpenDialogs()
         {
-            foreach (Form form in Others())
+            foreach (Form form in Others().Where(f => !f.InvokeRequired))
             {
-                if (!form.Modal || !form.Visible || HasPage(form) || _answered.Contains(form))
+                AnswerOne(form);
+            }
+            lock (_answered) _answered.RemoveWhere(f => f.IsDisposed || !f.Visible);
+        }
+
+        private void AnswerOne(Form form)
+        {
+            lock (_answered)
+            {
+                if (form.IsDisposed || !form.Modal || !form.Visible || HasPage(form) || _answered.Contains(form))
                 {
-                    continue;
+                    return;
                 }
                 _answered.Add(form);
                 List<Button> buttons = Buttons(form);
@@ -62,7 +90,6 @@ namespace OfficeHost.Script
                     if (form.DialogResult == DialogResult.None) form.DialogResult = DialogResult.OK;
                 }
             }
-            _answered.RemoveWhere(f => f.IsDisposed || !f.Visible);
         }
 
         /// <summary>At the end of a script: every window the add-in left open is closed.</summary>
