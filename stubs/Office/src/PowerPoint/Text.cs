@@ -297,7 +297,8 @@ namespace Microsoft.Office.Interop.PowerPoint
             if (start <= 0) return new TextRange(Body, Shape, S, L, spans);
             if (spans.Count == 0) return Sub(S + L, 0);
             int first = Math.Min(start, spans.Count) - 1;
-            int count = length <= 0 ? 1 : Math.Min(length, spans.Count - first);
+            if (length == 0) return Sub(spans[first].start, 0);
+            int count = length < 0 ? 1 : Math.Min(length, spans.Count - first);
             var picked = spans.GetRange(first, count);
             return new TextRange(Body, Shape, picked[0].start, picked[count - 1].start + picked[count - 1].length - picked[0].start, picked);
         }
