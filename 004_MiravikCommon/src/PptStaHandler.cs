@@ -35,7 +35,7 @@ namespace Miravik.Common
 							try
 							{
 								// 标记线程为STA
-								Thread.CurrentThread.SetApartmentState(ApartmentState.STA);
+								if (Thread.CurrentThread.GetApartmentState() != ApartmentState.STA) Thread.CurrentThread.SetApartmentState(ApartmentState.STA);
 								// 初始化实例
 								instance = new PptStaHandler(application);
 								// 创建调用控件并绑定当前STA线程
