@@ -322,7 +322,7 @@ namespace MelraTec.Component
 
         /// <summary>
         /// 勘察收费基价（万元/km）：按阶段、等级（或项目代码）、复杂程度取；
-        /// “初测+定测”没有合并行时取初测与定测之和；无复杂程度分级的项目取该阶段的任一行。
+        /// “初测+定测”没有合并行时取初测与定测之和；无复杂程度分级的项目（含相加的初测、定测）取该阶段的任一行。
         /// </summary>
         private static double GetSurveyBasePrice(string stage, string roadGrade, string complexity)
         {
@@ -348,7 +348,7 @@ namespace MelraTec.Component
             double? value = Find(stage, true);
             if (value == null && string.Equals(stage, "Both", StringComparison.OrdinalIgnoreCase))
             {
-                double? chuCe = Find("ChuCe", true), dingCe = Find("DingCe", true);
+                double? chuCe = Find("ChuCe", true) ?? Find("ChuCe", false), dingCe = Find("DingCe", true) ?? Find("DingCe", false);
                 if (chuCe != null && dingCe != null) value = chuCe + dingCe;
             }
             if (value == null) value = Find(stage, false);

@@ -513,7 +513,7 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         // ---- formats ----
-        public dynamic NumberFormat { get => GetProp("NumberFormat"); set => SetProp("NumberFormat", value); }
+        public dynamic NumberFormat { get => GetProp("NumberFormat"); set => SetNumberFormats(value); }
         public dynamic NumberFormatLocal { get => GetProp("NumberFormat"); set => SetProp("NumberFormat", value); }
         public dynamic HorizontalAlignment { get => GetProp("HorizontalAlignment"); set => SetProp("HorizontalAlignment", value); }
         public dynamic VerticalAlignment { get => GetProp("VerticalAlignment"); set => SetProp("VerticalAlignment", value); }

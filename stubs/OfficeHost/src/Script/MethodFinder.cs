@@ -67,15 +67,19 @@ namespace OfficeHost.Script
             return null;
         }
 
-        /// <summary>Picks the public static overload whose parameters take the words, and converts them.</summary>
+        /// <summary>
+        /// Picks the overload whose parameters take the words, and converts them: static methods, public or not (a
+        /// worker that a ribbon callback runs inline is a private helper), and instance methods of a type with a
+        /// parameterless constructor, which the caller runs on a new instance.
+        /// </summary>
         public static object[] Bind(Type type, string name, List<string> words, Func<string, object> resolve, out MethodInfo chosen)
         {
-            List<MethodInfo> methods = type.GetMethods(BindingFlags.Public | BindingFlags.Static)
-                .Where(m => m.Name == name && !m.IsGenericMethodDefinition)
+            List<MethodInfo> methods = type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance)
+                .Where(m => m.Name == name && !m.IsGenericMethodDefinition && (m.IsStatic || type.GetConstructor(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null) != null))
                 .OrderBy(m => m.GetParameters().Length).ToList();
             if (methods.Count == 0)
             {
-                throw new MissingMethodException(type.FullName + " 没有公共静态方法 " + name);
+                throw new MissingMethodException(type.FullName + " 没有可调用的方法 " + name);
             }
             var errors = new List<string>();
             foreach (MethodInfo m in methods)

@@ -224,7 +224,7 @@ namespace OfficeHost.Script
             object result;
             try
             {
-                result = method.Invoke(null, values);
+                result = method.Invoke(method.IsStatic ? null : Activator.CreateInstance(type, true), values);
             }
             catch (TargetInvocationException ex) when (ex.InnerException != null)
             {
@@ -236,6 +236,12 @@ namespace OfficeHost.Script
                 _pendingTask = task;
                 _pendingLabel = qualified;
                 _pendingSince = DateTime.UtcNow;
+                return;
+            }
+            // A pane the method returned is docked as the ribbon's own WindowTask.Show would, titled by the type's name.
+            if (result is UserControl pane && !pane.IsDisposed && _window.TaskPanes.Add(pane, type.Name))
+            {
+                _out.WriteLine("  = 窗格 \"" + type.Name + "\" (" + pane.GetType().FullName + ")");
                 return;
             }
             _out.WriteLine("  = " + (method.ReturnType == typeof(void) ? "(void)" : ScriptValues.Show(result)));
