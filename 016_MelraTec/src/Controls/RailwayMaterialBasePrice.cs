@@ -235,8 +235,9 @@ namespace MelraTec.Controls
         private static string GetText(JToken payload, string name)
         {
             // A JSON null token yields its ToString text, not an empty string; only an absent key
-            // gives "".
-            return payload != null && payload[name] != null ? payload[name].ToString() : "";
+            // gives "". Keys match in any case: the rows come back as the search gave them (camelCase).
+            JToken value = (payload as JObject)?.GetValue(name, StringComparison.OrdinalIgnoreCase);
+            return value != null ? value.ToString() : "";
         }
 
         private static void ReleaseOwnedComObject(object value)

@@ -98,6 +98,14 @@ namespace OfficeHost.Documents
                     ActiveSheet.Paste();
                     output.WriteLine("  已粘贴到 " + ((Excel.Range)App.Selection).get_Address(false, false));
                     return true;
+                case "saveas":
+                    {
+                        // saveas <path>: File > Save As for the active workbook (jobs that write beside it need a saved one).
+                        string path = Path.GetFullPath(rest.Trim().Trim('"'));
+                        App.ActiveWorkbook.SaveAs(path);
+                        output.WriteLine("  已保存 " + path);
+                        return true;
+                    }
                 default:
                     return false;
             }

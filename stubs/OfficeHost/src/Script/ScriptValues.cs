@@ -1,11 +1,12 @@
 // Part of OfficeHost, the stand-in for Microsoft Office and the VSTO runtime (Windows-only host
 // programs): turns the words of a script line into the values a called method takes (numbers,
-// booleans, enums, JSON objects, document references such as @A1:B3), and values back into text.
+// booleans, enums, JSON objects, document references such as @A1:B3, delegates), and values back into text.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Reflection;
 using System.Text;
 
@@ -89,6 +90,19 @@ namespace OfficeHost.Script
             if (type.IsByRef)
             {
                 type = type.GetElementType();
+            }
+            // A delegate parameter (a pane's settings getter and saver): Func<T> gives the word's value,
+            // Action<T> prints what it is handed.
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Func<>))
+            {
+                Type result = type.GetGenericArguments()[0];
+                return Expression.Lambda(type, Expression.Constant(ConvertTo(value, result), result)).Compile();
+            }
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Action<>))
+            {
+                ParameterExpression p = Expression.Parameter(type.GetGenericArguments()[0]);
+                return Expression.Lambda(type, Expression.Call(typeof(Console).GetMethod("WriteLine", new[] { typeof(string), typeof(object) }),
+                    Expression.Constant("  [已保存] {0}"), Expression.Convert(p, typeof(object))), p).Compile();
             }
             if (value == null || (value is string n && n == "null" && !type.IsValueType))
             {
