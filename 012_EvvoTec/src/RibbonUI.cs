@@ -564,7 +564,8 @@ namespace EvvoTec {
           // it shows the new entry.
           Miravik.Controls.Menu.MetrologicalRules.Instance.AddRule(title + "@" + bookUrl);
           ribbon.InvalidateControl("btnMetrologicalRules");
-          NewMetrologicalRules.ShowMetrologicalRulesForm(bookUrl, false); 
+          var _ucRules = NewMetrologicalRules.ShowMetrologicalRulesForm(bookUrl, false);
+          WindowTask.Show(title, () => _ucRules);
         }
         catch (Exception ex) {
           ExceptionHandler.LogException(new ErrorInfo {

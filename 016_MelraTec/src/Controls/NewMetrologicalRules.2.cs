@@ -312,7 +312,7 @@ namespace MelraTec.Controls
         {
             try
             {
-                var selectedNodes = payload["selectedNodes"]?.ToObject<List<object>>()
+                var selectedNodes = payload["selectedNodes"]?.ToObject<List<Dictionary<string, object>>>()?.Cast<object>().ToList()
                     ?? new List<object>();
                 // 优先使用前端传来的计量规则ID，如果没有则使用当前 RegionId
                 var ruleId = payload["regionId"]?.ToString() ?? "";

@@ -38,6 +38,8 @@ namespace OfficeHost.Script
         private DateTime _pendingSince;
         private int _depth;
         private bool _finishing;
+        // What the last `call` returned (a task's result once it ended): the argument @last.
+        private object _last;
 
         public ScriptRunner(string scriptPath, IHostDocument document, RibbonHost ribbon, HostWindow window, string addInFolder, TextWriter output)
         {
@@ -220,7 +222,8 @@ namespace OfficeHost.Script
             string name = qualified.Substring(dot + 1);
             List<string> args = words.Skip(1).ToList();
             MethodInfo method;
-            object[] values = MethodFinder.Bind(type, name, args, _document.Resolve, out method);
+            object[] values = MethodFinder.Bind(type, name, args,
+                w => string.Equals(w, "@last", StringComparison.OrdinalIgnoreCase) ? _last : _document.Resolve(w), out method);
             object result;
             try
             {
@@ -238,6 +241,7 @@ namespace OfficeHost.Script
                 _pendingSince = DateTime.UtcNow;
                 return;
             }
+            _last = result;
             _out.WriteLine("  = " + (method.ReturnType == typeof(void) ? "(void)" : ScriptValues.Show(result)));
         }
 
@@ -264,7 +268,8 @@ namespace OfficeHost.Script
             {
                 PropertyInfo resultProperty = task.GetType().GetProperty("Result");
                 bool hasResult = resultProperty != null && task.GetType().IsGenericType && task.GetType().GetGenericArguments()[0].Name != "VoidTaskResult";
-                _out.WriteLine("  = " + (hasResult ? ScriptValues.Show(resultProperty.GetValue(task)) : "(完成)"));
+                _last = hasResult ? resultProperty.GetValue(task) : null;
+                _out.WriteLine("  = " + (hasResult ? ScriptValues.Show(_last) : "(完成)"));
             }
             _pendingTask = null;
             return true;

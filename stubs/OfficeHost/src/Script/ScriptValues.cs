@@ -98,6 +98,11 @@ namespace OfficeHost.Script
             {
                 return value;
             }
+            // A factory parameter (Func<T>) given a value (@last): a factory that hands back that value.
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Func<>) && type.GetGenericArguments()[0].IsInstanceOfType(value))
+            {
+                return System.Linq.Expressions.Expression.Lambda(type, System.Linq.Expressions.Expression.Constant(value, type.GetGenericArguments()[0])).Compile();
+            }
             Type underlying = Nullable.GetUnderlyingType(type) ?? type;
             string text = value as string;
             if (text == null)
