@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Miravik.Common;
@@ -6,7 +7,10 @@ using Newtonsoft.Json.Linq;
 
 namespace Miravik.Mix.Knowledge
 {
-    /// <summary>知识库阅读任务窗格：页面按 docId 打开文档，阅读设置经 load/save 保存在加载项设置中。</summary>
+    /// <summary>
+    /// 知识库阅读任务窗格：页面按 docId 打开随插件发布的文档（PublishHtml\Knowledge\{docId}.json，章节与条目），
+    /// 阅读设置经 load/save 保存在加载项设置中。
+    /// </summary>
     public static class KnowledgeReaderPage
     {
         public static UserControl Create(string docId, string title, string controlId, string productKey,
@@ -18,10 +22,17 @@ namespace Miravik.Mix.Knowledge
                 switch (action)
                 {
                     case "GetDocument":
+                        string path = Path.Combine(MiravikInfo.CurrentPath, "PublishHtml", "Knowledge", docId + ".json");
+                        if (!File.Exists(path))
+                        {
+                            return Task.FromResult<JToken>(new JObject { ["success"] = false, ["message"] = "未找到文档：" + title });
+                        }
                         return Task.FromResult<JToken>(new JObject
                         {
+                            ["success"] = true,
                             ["docId"] = docId, ["title"] = title, ["controlId"] = controlId,
-                            ["product"] = productKey, ["config"] = loadConfig?.Invoke() ?? ""
+                            ["product"] = productKey, ["config"] = loadConfig?.Invoke() ?? "",
+                            ["document"] = JObject.Parse(File.ReadAllText(path))
                         });
                     case "SaveConfig":
                         saveConfig?.Invoke(payload?["config"]?.ToString() ?? "");

@@ -82,7 +82,7 @@ namespace OfficeHost.Script
         /// <summary>
         /// Converts a value to a parameter type: values of the type pass through; text becomes a
         /// number, bool, enum, or anything with a static Parse(string) (JObject, JToken, DateTime…);
-        /// "null" gives null.
+        /// "null" gives null (a value type's default).
         /// </summary>
         public static object ConvertTo(object value, Type type)
         {
@@ -90,7 +90,7 @@ namespace OfficeHost.Script
             {
                 type = type.GetElementType();
             }
-            if (value == null || (value is string n && n == "null" && !type.IsValueType))
+            if (value == null || (value is string n && n == "null"))
             {
                 return type.IsValueType ? Activator.CreateInstance(type) : null;
             }
