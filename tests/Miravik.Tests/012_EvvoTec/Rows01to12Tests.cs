@@ -263,6 +263,15 @@ namespace Miravik.Tests.CostJobs
                 JToken outline = Post(pane, "GetBookOutline", new { requestId = 1 });
                 Assert.False((bool)outline["success"]);
                 Assert.Contains("请先登录易造价后查询定额。", (string)outline["message"]);
+
+                // The catalogue opens a listed book (the ribbon's OpenMeasurementRuleBook) and refuses one it does not list.
+                string opened = null;
+                WebViewUserControl catalog = MeasurementRuleBookCatalogWindow.Show(id => opened = id, () => null, value => { });
+                Assert.True((bool)Post(catalog, "OpenRuleBook", new { bookId = "gb50854-2013" })["success"]);
+                Pump(200);
+                Assert.Equal("gb50854-2013", opened);
+                Assert.False((bool)Post(catalog, "OpenRuleBook", new { bookId = "gb99999" })["success"]);
+                Assert.Contains(boxes.Messages, m => m.Contains("所选规范版本已不存在，请刷新目录。"));
             }
         }
 
