@@ -83,7 +83,7 @@ namespace OfficeHost.Script
         /// <summary>
         /// Converts a value to a parameter type: values of the type pass through; text becomes a
         /// number, bool, enum, or anything with a static Parse(string) (JObject, JToken, DateTime…);
-        /// "null" gives null.
+        /// "null" gives null (a value type's default).
         /// </summary>
         public static object ConvertTo(object value, Type type)
         {
@@ -91,7 +91,7 @@ namespace OfficeHost.Script
             {
                 type = type.GetElementType();
             }
-            // A delegate parameter (a pane's settings getter and saver): Func<T> gives the word's value,
+            // A delegate parameter (a pane's settings getter and saver, or a factory given @last): Func<T> gives the value,
             // Action<T> prints what it is handed.
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Func<>))
             {
@@ -104,7 +104,7 @@ namespace OfficeHost.Script
                 return Expression.Lambda(type, Expression.Call(typeof(Console).GetMethod("WriteLine", new[] { typeof(string), typeof(object) }),
                     Expression.Constant("  [已保存] {0}"), Expression.Convert(p, typeof(object))), p).Compile();
             }
-            if (value == null || (value is string n && n == "null" && !type.IsValueType))
+            if (value == null || (value is string n && n == "null"))
             {
                 return type.IsValueType ? Activator.CreateInstance(type) : null;
             }
