@@ -226,9 +226,14 @@ namespace OfficeHost
                 ribbonId = "Microsoft.Excel.Workbook";
                 return true;
             }
-            // Word (Microsoft.Word.Document) and PowerPoint (Microsoft.PowerPoint.Presentation)
-            // documents would be further IHostDocument implementations.
-            output.WriteLine("! " + ns + " 的宿主尚未实现 (目前只有 Excel)");
+            if (ns == "Microsoft.Office.Interop.Word")
+            {
+                document = new WordDocument(new Microsoft.Office.Interop.Word.Application());
+                ribbonId = "Microsoft.Word.Document";
+                return true;
+            }
+            // PowerPoint (Microsoft.PowerPoint.Presentation) documents would be a further IHostDocument implementation.
+            output.WriteLine("! " + ns + " 的宿主尚未实现 (目前只有 Excel、Word)");
             return false;
         }
 

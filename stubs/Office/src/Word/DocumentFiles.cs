@@ -669,11 +669,6 @@ namespace Microsoft.Office.Interop.Word
                     case "h6":
                         EndBlock();
                         if (!close) para = new ParaFormat { Style = builder.StyleNamed("Heading " + tag.Substring(1)) };
-                        else
-                        {
-                            pending = true;
-                            EndBlock();
-                        }
                         break;
                     case "p":
                     case "div":
