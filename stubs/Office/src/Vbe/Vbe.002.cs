@@ -1,36 +1,58 @@
-// Stands in for the VBA editor's interop (Microsoft.Vbe.Interop, part of the Office host program, not
-// available here): which procedure a line of a code module belongs to, as the VBA code cleaner of
-// 002_MiravikWord asks (CodeModule.ProcOfLine), found from the module's Sub/Function/Property lines.
+// Stands in for Microsoft.Vbe.Interop members used by 002 MiravikWord (running a macro file): the
+// procedure that contains a given line of a module's code text.
 using System;
 using System.Text.RegularExpressions;
 
 namespace Microsoft.Vbe.Interop
 {
-    public enum vbext_ProcKind { vbext_pk_Proc = 0, vbext_pk_Let = 1, vbext_pk_Set = 2, vbext_pk_Get = 3 }
+    public enum vbext_ProcKind
+    {
+        vbext_pk_Proc = 0,
+        vbext_pk_Let = 1,
+        vbext_pk_Set = 2,
+        vbext_pk_Get = 3
+    }
 
     public partial class CodeModule
     {
-        private static readonly Regex Declaration = new Regex(
-            @"^\s*(?:(?:Public|Private|Friend)\s+)?(?:Static\s+)?(Sub|Function|Property\s+(Get|Let|Set))\s+([A-Za-z_\u4e00-\u9fff][\w\u4e00-\u9fff]*)",
+        private static readonly Regex ProcedureStart = new Regex(
+            @"^\s*(?:(?:Public|Private|Friend)\s+)?(?:Static\s+)?(?<kind>Sub|Function|Property\s+(?<prop>Get|Let|Set))\s+(?<name>[A-Za-z_][A-Za-z0-9_]*)",
             RegexOptions.IgnoreCase);
 
-        private static readonly Regex EndLine = new Regex(@"^\s*End\s+(Sub|Function|Property)\b", RegexOptions.IgnoreCase);
+        private static readonly Regex ProcedureEnd = new Regex(@"^\s*End\s+(?:Sub|Function|Property)\b", RegexOptions.IgnoreCase);
 
-        /// <summary>The name of the procedure holding line Line (1-based), or "" in the declarations part.</summary>
+        /// <summary>
+        /// Name of the procedure that contains line Line (1-based), or an empty string when the line is
+        /// in the declarations section; ProcKind tells a property accessor from a Sub/Function.
+        /// </summary>
         public string get_ProcOfLine(int Line, out vbext_ProcKind ProcKind)
         {
             ProcKind = vbext_ProcKind.vbext_pk_Proc;
-            for (int i = Math.Min(Line, Text.Count) - 1; i >= 0; i--)
+            if (Line < 1 || Line > Text.Count)
             {
-                if (i < Line - 1 && EndLine.IsMatch(Text[i])) return "";
-                Match m = Declaration.Match(Text[i]);
-                if (!m.Success) continue;
-                string kind = m.Groups[2].Value.ToLowerInvariant();
-                ProcKind = kind == "get" ? vbext_ProcKind.vbext_pk_Get : kind == "let" ? vbext_ProcKind.vbext_pk_Let
-                    : kind == "set" ? vbext_ProcKind.vbext_pk_Set : vbext_ProcKind.vbext_pk_Proc;
-                return m.Groups[3].Value;
+                throw new ArgumentOutOfRangeException(nameof(Line));
             }
-            return "";
+
+            for (int i = Line - 1; i >= 0; i--)
+            {
+                if (i < Line - 1 && ProcedureEnd.IsMatch(Text[i]))
+                {
+                    return string.Empty;
+                }
+
+                Match m = ProcedureStart.Match(Text[i]);
+                if (m.Success)
+                {
+                    switch (m.Groups["prop"].Value.ToLowerInvariant())
+                    {
+                        case "get": ProcKind = vbext_ProcKind.vbext_pk_Get; break;
+                        case "let": ProcKind = vbext_ProcKind.vbext_pk_Let; break;
+                        case "set": ProcKind = vbext_ProcKind.vbext_pk_Set; break;
+                    }
+                    return m.Groups["name"].Value;
+                }
+            }
+            return string.Empty;
         }
     }
 }

@@ -1,6 +1,5 @@
 // Stands in for the VSTO runtime's Microsoft.Office.Tools.Word (a Windows-only part of the Office host):
-// the factory a Word add-in's ThisAddIn is constructed with. The stand-in host (stubs/OfficeHost) hands
-// it over and it makes the add-in's task pane collection.
+// the factory VSTO hands to a Word add-in's ThisAddIn constructor, which makes its task pane collection.
 using System;
 
 namespace Microsoft.Office.Tools.Word
