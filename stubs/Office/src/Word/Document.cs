@@ -112,25 +112,7 @@ namespace Microsoft.Office.Interop.Word
         /// <summary>Recomputes the estimated page layout (this stand-in lays pages out by an estimate of line heights).</summary>
         public void Repaginate() => Layout.Invalidate(this);
 
-        public int ComputeStatistics(WdStatistic Statistic, object IncludeFootnotesAndEndnotes = null)
-        {
-            string text = MainStory.Slice(0, MainStory.Length, false);
-            switch (Statistic)
-            {
-                case WdStatistic.wdStatisticPages:
-                    return Layout.Of(this).PageCount;
-                case WdStatistic.wdStatisticParagraphs:
-                    return MainStory.ParagraphEnds(0, MainStory.Length).Count(m => MainStory.ParagraphStartAt(m) < m);
-                case WdStatistic.wdStatisticCharacters:
-                    return text.Count(c => !char.IsWhiteSpace(c) && c != '\a' && c != '\f');
-                case WdStatistic.wdStatisticCharactersWithSpaces:
-                    return text.Count(c => c != '\r' && c != '\a' && c != '\f');
-                case WdStatistic.wdStatisticLines:
-                    return Layout.Of(this).LineCount;
-                default:
-                    return Content.Words.Count;
-            }
-        }
+        public int ComputeStatistics(WdStatistic Statistic, object IncludeFootnotesAndEndnotes = null) => Statistics.Of(Content, Statistic);
 
         public int ComputeStatistics(WdStatistic Statistic, ref object IncludeFootnotesAndEndnotes) => ComputeStatistics(Statistic, IncludeFootnotesAndEndnotes);
 
@@ -326,6 +308,51 @@ namespace Microsoft.Office.Interop.Word
                 if (pos >= r.Start && (pos < r.End || (r.End == r.Start && pos == r.Start))) list.Add(new Shape(this, d));
             }
             return list;
+        }
+    }
+
+    /// <summary>Word's statistics of a range, counted as Word counts them (a CJK character is a word).</summary>
+    internal static class Statistics
+    {
+        internal static int Of(Range r, WdStatistic statistic)
+        {
+            Story s = r.Story;
+            string text = s.Slice(r.Start, r.End, false);
+            switch (statistic)
+            {
+                case WdStatistic.wdStatisticPages:
+                    return s.Doc == null || s != s.Doc.MainStory ? 1
+                        : Layout.Of(s.Doc).PageOf(s, Math.Max(r.Start, r.End - 1)) - Layout.Of(s.Doc).PageOf(s, r.Start) + 1;
+                case WdStatistic.wdStatisticParagraphs:
+                    return s.ParagraphEnds(r.Start, r.End).Count(m => s.ParagraphStartAt(m) < m);
+                case WdStatistic.wdStatisticCharacters:
+                    return text.Count(c => !char.IsWhiteSpace(c) && c >= ' ');
+                case WdStatistic.wdStatisticCharactersWithSpaces:
+                    return text.Count(c => c >= ' ' || c == '\t');
+                case WdStatistic.wdStatisticLines:
+                    return s.Doc == null ? 1 : Layout.Of(s.Doc).LineCount;
+                default:
+                    int words = 0;
+                    bool inWord = false;
+                    foreach (char c in text)
+                    {
+                        if (c >= 0x2E80 && char.IsLetter(c))
+                        {
+                            words++;
+                            inWord = false;
+                        }
+                        else if (char.IsLetterOrDigit(c))
+                        {
+                            if (!inWord) words++;
+                            inWord = true;
+                        }
+                        else if (char.IsWhiteSpace(c) || c < ' ')
+                        {
+                            inWord = false;
+                        }
+                    }
+                    return words;
+            }
         }
     }
 

@@ -543,6 +543,21 @@ namespace Microsoft.Office.Interop.Word
         public Borders Borders => new Borders(_t.BordersForWrite, _t.BordersForRead, null);
 
         public Shading Shading => new Shading(_t);
+
+        /// <summary>Removes direct paragraph formatting: the paragraphs look as their style says (list numbering stays).</summary>
+        public void Reset() => _t.Set(p =>
+        {
+            p.Alignment = null;
+            p.LeftIndent = p.RightIndent = p.FirstLineIndent = null;
+            p.CharacterUnitLeftIndent = p.CharacterUnitRightIndent = p.CharacterUnitFirstLineIndent = null;
+            p.LineSpacingRule = null;
+            p.LineSpacing = p.SpaceBefore = p.SpaceAfter = p.LineUnitBefore = null;
+            p.SpaceBeforeAuto = null;
+            p.OutlineLevel = null;
+            p.PageBreakBefore = p.KeepWithNext = p.KeepTogether = p.WidowControl = null;
+            p.Borders = null;
+            p.Shading = null;
+        });
     }
 
     /// <summary>The borders of paragraphs, cells or a table; Borders[WdBorderType] is one side.</summary>

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using Word = Microsoft.Office.Interop.Word;
 
 namespace Microsoft.Office.Interop.Word
 {
@@ -491,6 +492,44 @@ namespace Microsoft.Office.Interop.Word
 
         public void InsertFile(string FileName, ref object Range, ref object ConfirmConversions, ref object Link, ref object Attachment)
             => InsertFile(FileName, Range, ConfirmConversions, Link, Attachment);
+
+        /// <summary>Counts words, characters or paragraphs of the range (pages and lines from the page estimate).</summary>
+        public int ComputeStatistics(WdStatistic Statistic) => Statistics.Of(this, Statistic);
+
+        /// <summary>
+        /// Converts between simplified and traditional Chinese in place, character by character
+        /// (Auto: towards the form the text holds fewer of); formatting stays.
+        /// </summary>
+        public void TCSCConverter(WdTCSCConverterDirection WdTCSCConverterDirection = WdTCSCConverterDirection.wdTCSCConverterDirectionAuto,
+            bool CommonTerms = false, bool UseVariants = false)
+        {
+            var toTraditional = new Dictionary<char, char>();
+            var toSimplified = new Dictionary<char, char>();
+            for (int i = 0; i < TcscTable.SimplifiedFrom.Length; i++) toTraditional[TcscTable.SimplifiedFrom[i]] = TcscTable.TraditionalTo[i];
+            for (int i = 0; i < TcscTable.TraditionalFrom.Length; i++) toSimplified[TcscTable.TraditionalFrom[i]] = TcscTable.SimplifiedTo[i];
+            Word.WdTCSCConverterDirection direction = WdTCSCConverterDirection;
+            if (direction == Word.WdTCSCConverterDirection.wdTCSCConverterDirectionAuto)
+            {
+                int simplified = 0, traditional = 0;
+                for (int i = StartPos; i < EndPos; i++)
+                {
+                    if (toTraditional.ContainsKey(Story.Text[i])) simplified++;
+                    if (toSimplified.ContainsKey(Story.Text[i])) traditional++;
+                }
+                direction = traditional > simplified ? Word.WdTCSCConverterDirection.wdTCSCConverterDirectionTCSC : Word.WdTCSCConverterDirection.wdTCSCConverterDirectionSCTC;
+            }
+            Dictionary<char, char> map = direction == Word.WdTCSCConverterDirection.wdTCSCConverterDirectionSCTC ? toTraditional : toSimplified;
+            bool changed = false;
+            for (int i = StartPos; i < EndPos && i < Story.Length; i++)
+            {
+                if (map.TryGetValue(Story.Text[i], out char c))
+                {
+                    Story.Text[i] = c;
+                    changed = true;
+                }
+            }
+            if (changed) Story.Touch();
+        }
 
         public override string ToString() => Text;
     }

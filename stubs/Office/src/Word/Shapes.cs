@@ -33,6 +33,7 @@ namespace Microsoft.Office.Interop.Word
         internal float LineWeight = 0.75f;
         internal int LineColor;
         internal bool LineVisible = true;
+        internal readonly List<ShapeData> Children = new List<ShapeData>();
     }
 
     public partial class Shapes : IEnumerable
@@ -144,6 +145,11 @@ namespace Microsoft.Office.Interop.Word
 
         public LineFormat Line => new LineFormat(Data);
 
+        /// <summary>The shapes of a group.</summary>
+        public GroupShapes GroupItems => Data.Type == MsoShapeType.msoGroup
+            ? new GroupShapes(Data.Children.Select(c => new Shape(_doc, c)).ToList())
+            : throw new System.Runtime.InteropServices.COMException("此形状不是组合。");
+
         /// <summary>Changes the order of shapes; bringing a shape in front of the text also makes it float above it.</summary>
         public void ZOrder(MsoZOrderCmd ZOrderCmd)
         {
@@ -187,6 +193,25 @@ namespace Microsoft.Office.Interop.Word
         private readonly List<Shape> _shapes;
 
         internal ShapeRange(List<Shape> shapes) { _shapes = shapes; }
+
+        public int Count => _shapes.Count;
+
+        [IndexerName("_Default")]
+        public Shape this[object Index] => _shapes[Convert.ToInt32(Index) - 1];
+
+        public void Delete()
+        {
+            foreach (Shape s in _shapes) s.Delete();
+        }
+
+        public IEnumerator GetEnumerator() => _shapes.GetEnumerator();
+    }
+
+    public partial class GroupShapes : IEnumerable
+    {
+        private readonly List<Shape> _shapes;
+
+        internal GroupShapes(List<Shape> shapes) { _shapes = shapes; }
 
         public int Count => _shapes.Count;
 

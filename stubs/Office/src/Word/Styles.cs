@@ -191,6 +191,13 @@ namespace Microsoft.Office.Interop.Word
             set => NextStyle = _doc.Styles.Resolve(value);
         }
 
+        /// <summary>Numbers the paragraphs of this style at a level of the template (as ListLevel.LinkedStyle does).</summary>
+        public void LinkToListTemplate(ListTemplate ListTemplate, object ListLevelNumber = null)
+        {
+            int level = ListLevelNumber == null || ListLevelNumber is System.Reflection.Missing ? 1 : Convert.ToInt32(ListLevelNumber);
+            ListTemplate.ListLevels[level].LinkedStyle = NameLocal;
+        }
+
         /// <summary>The table part of a table style.</summary>
         public TableStyle Table => Type == WdStyleType.wdStyleTypeTable ? new TableStyle(this) : null;
 

@@ -57,7 +57,7 @@ namespace Microsoft.Office.Interop.Word
 
     public enum WdExportRange { wdExportAllDocument = 0, wdExportSelection = 1, wdExportCurrentPage = 2, wdExportFromTo = 3 }
 
-    public enum WdFieldType { wdFieldEmpty = -1, wdFieldTOC = 13, wdFieldNumPages = 26, wdFieldPage = 33, wdFieldHyperlink = 88 }
+    public enum WdFieldType { wdFieldEmpty = -1, wdFieldTOC = 13, wdFieldNumPages = 26, wdFieldPage = 33, wdFieldSectionPages = 47, wdFieldHyperlink = 88 }
 
     public enum WdFindWrap { wdFindStop = 0, wdFindContinue = 1, wdFindAsk = 2 }
 
@@ -75,9 +75,13 @@ namespace Microsoft.Office.Interop.Word
         wdHorizontalPositionRelativeToPage = 5, wdVerticalPositionRelativeToPage = 6, wdWithInTable = 12
     }
 
-    public enum WdInlineShapeType { wdInlineShapeEmbeddedOLEObject = 1, wdInlineShapeLinkedOLEObject = 2, wdInlineShapePicture = 3, wdInlineShapeLinkedPicture = 4 }
+    public enum WdInlineShapeType
+    {
+        wdInlineShapeEmbeddedOLEObject = 1, wdInlineShapeLinkedOLEObject = 2, wdInlineShapePicture = 3, wdInlineShapeLinkedPicture = 4,
+        wdInlineShapeChart = 12
+    }
 
-    public enum WdKey { wdNoKey = 255, wdKeyShift = 256, wdKeyControl = 512, wdKeyAlt = 1024 }
+    public enum WdKey { wdKey0 = 48, wdNoKey = 255, wdKeyShift = 256, wdKeyControl = 512, wdKeyAlt = 1024 }
 
     public enum WdKeyCategory { wdKeyCategoryNil = -1, wdKeyCategoryDisable = 0, wdKeyCategoryCommand = 1, wdKeyCategoryStyle = 5 }
 
@@ -188,6 +192,8 @@ namespace Microsoft.Office.Interop.Word
     }
 
     public enum WdTaskPanes { wdTaskPaneFormatting = 0, wdTaskPaneDocumentProtection = 6 }
+
+    public enum WdTCSCConverterDirection { wdTCSCConverterDirectionSCTC = 0, wdTCSCConverterDirectionTCSC = 1, wdTCSCConverterDirectionAuto = 2 }
 
     public enum WdTrailingCharacter { wdTrailingTab = 0, wdTrailingSpace = 1, wdTrailingNone = 2 }
 
