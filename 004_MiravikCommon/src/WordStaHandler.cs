@@ -51,7 +51,7 @@ namespace Miravik.Common
                         {
                             try
                             {
-                                System.Threading.Thread.CurrentThread.SetApartmentState(System.Threading.ApartmentState.STA);
+                                if (System.Threading.Thread.CurrentThread.GetApartmentState() != System.Threading.ApartmentState.STA) System.Threading.Thread.CurrentThread.SetApartmentState(System.Threading.ApartmentState.STA);
                                 
                                 // 创建实例，但不依赖当前线程上下文
                                 instance = new WordStaHandler(application);

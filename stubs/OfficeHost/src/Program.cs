@@ -210,7 +210,11 @@ namespace OfficeHost
             {
                 Report(output, "加载项关闭失败", ex);
             }
-            return runner != null && runner.Failures > 0 ? 1 : 0;
+            int code = runner != null && runner.Failures > 0 ? 1 : 0;
+            // Office ends its process when it closes, whatever threads an add-in left running
+            // (Word add-ins keep an STA thread of their own).
+            Environment.Exit(code);
+            return code;
         }
 
         /// <summary>The document of the Office application the add-in is written for (its Application member's type).</summary>

@@ -336,8 +336,19 @@ namespace Microsoft.Office.Interop.Word
                 if (c == '\r') ci.Para = paraOfHere.Clone();
                 infos.Add(ci);
             }
+            bool atMark = IsMark(pos);
             Text.Insert(pos, text);
             Info.InsertRange(pos, infos);
+            // New paragraphs put at the end of a paragraph come after it: the paragraph keeps its
+            // mark (and so stays the same Paragraph), the new ones get the new marks.
+            int firstNew = text.IndexOf('\r');
+            if (atMark && firstNew >= 0)
+            {
+                int old = pos + text.Length;
+                CharInfo kept = Info[old];
+                Info[old] = Info[pos + firstNew];
+                Info[pos + firstNew] = kept;
+            }
             Shift(pos, text.Length);
             Changed();
             return text.Length;

@@ -82,11 +82,19 @@ namespace OfficeHost.Script
             return s.Length >= 2 && s.StartsWith("\"", StringComparison.Ordinal) && s.EndsWith("\"", StringComparison.Ordinal) ? s.Substring(1, s.Length - 2) : s;
         }
 
-        /// <summary>Writes text as a new last paragraph (into the last one while it is empty), the cursor after it.</summary>
+        // The document's text right after "type" left an empty paragraph, so that the next "type" keeps it.
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Word.Document, string> TypedEmpty =
+            new System.Runtime.CompilerServices.ConditionalWeakTable<Word.Document, string>();
+
+        /// <summary>
+        /// Writes text as a new last paragraph, the cursor after it. An empty last paragraph (of a blank
+        /// document, or after a table) is written into, unless "type" itself left it empty.
+        /// </summary>
         public static Word.Paragraph TypeParagraph(Word.Document doc, string text)
         {
             Word.Paragraph last = doc.Paragraphs.Last;
-            if (last.Range.Text != "\r")
+            bool typedEmpty = TypedEmpty.TryGetValue(doc, out string after) && after == doc.Content.Text;
+            if (last.Range.Text != "\r" || typedEmpty)
             {
                 doc.Content.InsertParagraphAfter();
                 last = doc.Paragraphs.Last;
@@ -96,6 +104,8 @@ namespace OfficeHost.Script
             r.Text = text;
             r.Collapse(Word.WdCollapseDirection.wdCollapseEnd);
             r.Select();
+            TypedEmpty.Remove(doc);
+            if (text.Length == 0) TypedEmpty.Add(doc, doc.Content.Text);
             return last;
         }
 
