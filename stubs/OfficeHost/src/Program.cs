@@ -211,7 +211,11 @@ namespace OfficeHost
             {
                 Report(output, "加载项关闭失败", ex);
             }
-            return runner != null && runner.Failures > 0 ? 1 : 0;
+            int code = runner != null && runner.Failures > 0 ? 1 : 0;
+            // Office ends its process when it closes, whatever threads an add-in left running
+            // (Word add-ins keep an STA thread of their own).
+            Environment.Exit(code);
+            return code;
         }
 
         /// <summary>The document of the Office application the add-in is written for (its Application member's type).</summary>
@@ -233,8 +237,13 @@ namespace OfficeHost
                 ribbonId = "Microsoft.PowerPoint.Presentation";
                 return true;
             }
-            // Word (Microsoft.Word.Document) documents would be a further IHostDocument implementation.
-            output.WriteLine("! " + ns + " 的宿主尚未实现 (目前只有 Excel)");
+            if (ns == "Microsoft.Office.Interop.Word")
+            {
+                document = new WordDocument(new Microsoft.Office.Interop.Word.Application());
+                ribbonId = "Microsoft.Word.Document";
+                return true;
+            }
+            output.WriteLine("! " + ns + " 的宿主尚未实现 (目前只有 Excel、Word、PowerPoint)");
             return false;
         }
 
