@@ -9,8 +9,9 @@ namespace Miravik.Mix
 {
     /// <summary>
     /// 各宿主的设置窗口（本地页面 Resources\html\AppSettings.html#&lt;宿主&gt;/&lt;页&gt;）。关闭后刷新功能区并调用 onChanged。
+    /// 易造价的设置即 AppConfig.ini 的各节（AppSettingsDialog.Cost.cs）。
     /// </summary>
-    public static class AppSettingsDialog
+    public static partial class AppSettingsDialog
     {
         public static void ShowExcel(IRibbonUI ribbon, string page, Action onChanged = null)
         {
@@ -19,7 +20,7 @@ namespace Miravik.Mix
 
         public static void ShowCost(IRibbonUI ribbon, string page, Action onChanged = null)
         {
-            Show("cost", page, ribbon, onChanged, null, null);
+            Show("cost", page, ribbon, onChanged, LoadCostSettings, SaveCostSettings);
         }
 
         public static void ShowPowerPoint(IRibbonUI ribbon)

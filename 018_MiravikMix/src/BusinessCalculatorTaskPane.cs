@@ -11,17 +11,20 @@ namespace Miravik.Mix
 
     public enum BusinessDataPage { Indicator, Noun, Material, File }
 
-    /// <summary>统一登录站点上的计算器与数据管理页面，在任务窗格中打开。</summary>
+    /// <summary>
+    /// 统一登录站点上的计算器与数据管理页面，在任务窗格中打开。业务页地址只能是不带查询串的相对路径
+    /// （BrowserIdentityPolicy.GetBusinessPageUri），所以计算器与数据页的名称放在路径里。
+    /// </summary>
     public static class BusinessCalculatorTaskPane
     {
         public static void Show(string title, BusinessCalculatorId id)
         {
-            Open(title, "apps/calculator/index.html?id=" + id, TaskPaneSizeType.Wide);
+            Open(title, "apps/calculator/" + id.ToString().ToLowerInvariant() + "/index.html", TaskPaneSizeType.Wide);
         }
 
         public static void ShowDataPage(string title, BusinessDataPage page, TaskPaneSizeType size)
         {
-            Open(title, "apps/data/index.html?page=" + page, size);
+            Open(title, "apps/data/" + page.ToString().ToLowerInvariant() + "/index.html", size);
         }
 
         private static async void Open(string title, string relativePage, TaskPaneSizeType size)

@@ -6,7 +6,8 @@ MIRAVIK_ALLOW_INSECURE_ACCOUNT_TEST=1 for plain http on 127.0.0.1). Sign-in and 
 refuse: discovery is published so that the desktop client can start its browser flow, but the
 authorize page refuses and never redirects with a code, the key set is empty (no identity token
 could ever be validated), the token endpoint answers invalid_grant, userinfo and every
-api/account call answer 401, getpermissions grants no feature, checkpermission answers false and
+api/account call answer 401 (but the public api/account/config, which cost_misc_api.py
+answers), getpermissions grants no feature, checkpermission answers false and
 each legacy AuthAPI.ashx account action answers the status its client reads as a refusal.
 Nothing here issues a code, a token, a role or a licence.
 
@@ -213,7 +214,7 @@ def handle(req):
     if rest == "connect/token":
         return (400, "application/json", '{"error":"invalid_grant"}', {"Cache-Control": "no-store"})
     if rest in ("connect/userinfo", "connect/endsession", "connect/revocation", "api/userinfo/getuserrole") \
-            or rest.startswith("api/account/"):
+            or (rest.startswith("api/account/") and rest != "api/account/config"):
         return _unauthorized()
     if rest == "serve/unifiedauthhandler.ashx":
         return _unified_auth(req)

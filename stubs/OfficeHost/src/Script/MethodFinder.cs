@@ -67,7 +67,11 @@ namespace OfficeHost.Script
             return null;
         }
 
-        /// <summary>Picks the public static overload whose parameters take the words, and converts them.</summary>
+        /// <summary>
+        /// Picks the public static overload whose parameters take the words, and converts them; a
+        /// worker that a ribbon callback reaches as a private or instance method (a VBA macro or a
+        /// test would call it the same way) is taken when no public static one is named so.
+        /// </summary>
         public static object[] Bind(Type type, string name, List<string> words, Func<string, object> resolve, out MethodInfo chosen)
         {
             List<MethodInfo> methods = type.GetMethods(BindingFlags.Public | BindingFlags.Static)
@@ -75,7 +79,13 @@ namespace OfficeHost.Script
                 .OrderBy(m => m.GetParameters().Length).ToList();
             if (methods.Count == 0)
             {
-                throw new MissingMethodException(type.FullName + " 没有公共静态方法 " + name);
+                methods = type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance)
+                    .Where(m => m.Name == name && !m.IsGenericMethodDefinition)
+                    .OrderBy(m => m.GetParameters().Length).ToList();
+            }
+            if (methods.Count == 0)
+            {
+                throw new MissingMethodException(type.FullName + " 没有方法 " + name);
             }
             var errors = new List<string>();
             foreach (MethodInfo m in methods)
@@ -112,6 +122,28 @@ namespace OfficeHost.Script
             }
             throw new ArgumentException("参数与 " + type.FullName + "." + name + " 的重载不符 (" + words.Count + " 个参数)" +
                 (errors.Count > 0 ? ": " + string.Join("; ", errors) : ": " + string.Join("; ", methods.Select(m => m.ToString()))));
+        }
+
+        /// <summary>
+        /// The object an instance method runs on: the add-in's live ribbon object when the method is
+        /// its own, else a new one made with the constructor whose parameters the host's
+        /// Application fills (the add-in's components take it so).
+        /// </summary>
+        public static object InstanceFor(Type type, object ribbonObject, object application)
+        {
+            if (ribbonObject != null && type.IsInstanceOfType(ribbonObject))
+            {
+                return ribbonObject;
+            }
+            foreach (ConstructorInfo ctor in type.GetConstructors().OrderByDescending(c => c.GetParameters().Length))
+            {
+                ParameterInfo[] ps = ctor.GetParameters();
+                if (ps.All(p => application != null && p.ParameterType.IsInstanceOfType(application)))
+                {
+                    return ctor.Invoke(ps.Select(p => application).ToArray());
+                }
+            }
+            throw new MissingMethodException(type.FullName + " 没有可由宿主创建的构造函数");
         }
 
         private static bool IsParams(ParameterInfo p)

@@ -224,7 +224,8 @@ namespace OfficeHost.Script
             object result;
             try
             {
-                result = method.Invoke(null, values);
+                object target = method.IsStatic ? null : MethodFinder.InstanceFor(type, _ribbon?.Callbacks.Target, _document.Resolve("@app"));
+                result = method.Invoke(target, values);
             }
             catch (TargetInvocationException ex) when (ex.InnerException != null)
             {
