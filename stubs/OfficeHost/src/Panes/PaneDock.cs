@@ -36,6 +36,15 @@ namespace OfficeHost.Panes
             }
         }
 
+        /// <summary>Adds a pane control to the add-in's CustomTaskPanes and shows it (script command call); false without a collection.</summary>
+        public bool Add(UserControl control, string title)
+        {
+            if (!(_panes() is CustomTaskPaneCollection panes)) return false;
+            panes.Add(control, title).Visible = true;
+            Sync();
+            return true;
+        }
+
         /// <summary>Brings the docked frames in line with the collection: new panes framed, removed ones taken out, Visible/dock/width applied.</summary>
         public void Sync()
         {

@@ -68,24 +68,18 @@ namespace OfficeHost.Script
         }
 
         /// <summary>
-        /// Picks the public static overload whose parameters take the words, and converts them; a
-        /// worker that a ribbon callback reaches as a private or instance method (a VBA macro or a
-        /// test would call it the same way) is taken when no public static one is named so.
+        /// Picks the overload whose parameters take the words, and converts them: static methods, public or not (a
+        /// worker that a ribbon callback runs inline is a private helper), and instance methods of a type with a
+        /// parameterless constructor or one taking the Application, which the caller runs on a new instance.
         /// </summary>
         public static object[] Bind(Type type, string name, List<string> words, Func<string, object> resolve, out MethodInfo chosen)
         {
-            List<MethodInfo> methods = type.GetMethods(BindingFlags.Public | BindingFlags.Static)
-                .Where(m => m.Name == name && !m.IsGenericMethodDefinition)
+            List<MethodInfo> methods = type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance)
+                .Where(m => m.Name == name && !m.IsGenericMethodDefinition && (m.IsStatic || ConstructorFor(type) != null))
                 .OrderBy(m => m.GetParameters().Length).ToList();
             if (methods.Count == 0)
             {
-                methods = type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance)
-                    .Where(m => m.Name == name && !m.IsGenericMethodDefinition)
-                    .OrderBy(m => m.GetParameters().Length).ToList();
-            }
-            if (methods.Count == 0)
-            {
-                throw new MissingMethodException(type.FullName + " 没有方法 " + name);
+                throw new MissingMethodException(type.FullName + " 没有可调用的方法 " + name);
             }
             var errors = new List<string>();
             foreach (MethodInfo m in methods)
@@ -125,25 +119,22 @@ namespace OfficeHost.Script
         }
 
         /// <summary>
-        /// The object an instance method runs on: the add-in's live ribbon object when the method is
-        /// its own, else a new one made with the constructor whose parameters the host's
-        /// Application fills (the add-in's components take it so).
+        /// The constructor an instance method's object is made with: the parameterless one, else one
+        /// that takes only the host's Application (the add-in's components are made so, e.g.
+        /// new CostTableFomatterComponent(Globals.ThisAddIn.Application)).
         /// </summary>
-        public static object InstanceFor(Type type, object ribbonObject, object application)
+        private static ConstructorInfo ConstructorFor(Type type)
         {
-            if (ribbonObject != null && type.IsInstanceOfType(ribbonObject))
-            {
-                return ribbonObject;
-            }
-            foreach (ConstructorInfo ctor in type.GetConstructors().OrderByDescending(c => c.GetParameters().Length))
-            {
-                ParameterInfo[] ps = ctor.GetParameters();
-                if (ps.All(p => application != null && p.ParameterType.IsInstanceOfType(application)))
-                {
-                    return ctor.Invoke(ps.Select(p => application).ToArray());
-                }
-            }
-            throw new MissingMethodException(type.FullName + " 没有可由宿主创建的构造函数");
+            return type.GetConstructor(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null)
+                ?? type.GetConstructors().FirstOrDefault(c => c.GetParameters().Length == 1 && c.GetParameters()[0].ParameterType.FullName != null
+                    && c.GetParameters()[0].ParameterType.FullName.EndsWith(".Application", StringComparison.Ordinal));
+        }
+
+        /// <summary>A new object of the type for an instance method, given the host's Application.</summary>
+        public static object NewInstance(Type type, object application)
+        {
+            ConstructorInfo ctor = ConstructorFor(type);
+            return ctor.GetParameters().Length == 0 ? ctor.Invoke(null) : ctor.Invoke(new[] { application });
         }
 
         private static bool IsParams(ParameterInfo p)

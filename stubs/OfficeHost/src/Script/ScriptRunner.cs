@@ -224,8 +224,7 @@ namespace OfficeHost.Script
             object result;
             try
             {
-                object target = method.IsStatic ? null : MethodFinder.InstanceFor(type, _ribbon?.Callbacks.Target, _document.Resolve("@app"));
-                result = method.Invoke(target, values);
+                result = method.Invoke(method.IsStatic ? null : MethodFinder.NewInstance(type, _document.Resolve("@app")), values);
             }
             catch (TargetInvocationException ex) when (ex.InnerException != null)
             {
@@ -237,6 +236,12 @@ namespace OfficeHost.Script
                 _pendingTask = task;
                 _pendingLabel = qualified;
                 _pendingSince = DateTime.UtcNow;
+                return;
+            }
+            // A pane the method returned is docked as the ribbon's own WindowTask.Show would, titled by the type's name.
+            if (result is UserControl pane && !pane.IsDisposed && _window.TaskPanes.Add(pane, type.Name))
+            {
+                _out.WriteLine("  = 窗格 \"" + type.Name + "\" (" + pane.GetType().FullName + ")");
                 return;
             }
             _out.WriteLine("  = " + (method.ReturnType == typeof(void) ? "(void)" : ScriptValues.Show(result)));
