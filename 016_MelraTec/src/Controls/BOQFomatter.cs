@@ -328,6 +328,8 @@ namespace MelraTec.Controls
                 }
 
                 LogHelper.Info($"清单编号整理：写入 outputRange={SafeAddress(writeTarget)}");
+                // 编号按文本写入，否则 "020101" 这样的一段编号会被表格转成数字 20101。
+                writeTarget.NumberFormat = "@";
                 writeTarget.Value2 = outputArray;
                 UnDoManager.Commit(undoToken, "撤销 清单编号整理 操作");
                 undoToken = null;
