@@ -211,6 +211,33 @@ namespace Miravik.Tests.EvvoTec
         }
 
         [Fact]
+        public void Row35_InventoryDataManagement_ListsTheBundledBoqListsNewestFirst_AndFiltersByName()
+        {
+            // No ControlsUi here: it would close the list window as a stray form.
+            using (var form = new global::EvvoTec.QD_InventoryDataManagementList())
+            {
+                form.Show();
+                Application.DoEvents();
+                var grid = ControlsUi.Field<DataGridView>(form, "grid");
+                var status = ControlsUi.Field<System.Windows.Forms.Label>(form, "lblStatus");
+                Func<string, object[]> column = name => grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[name].Value).ToArray();
+
+                Assert.Equal("共 3 条清单", status.Text);
+                Assert.Equal(new object[] { "第2合同段", "第1合同段", "A标段" }, column("标段名称"));
+                Assert.Equal(new object[] { 2L, 3L, 1L }, column("子目数"));
+                Assert.Equal("河南省", column("工程所在地")[0]);
+
+                ControlsUi.SetText(form, "txtKeyword", "国道");
+                ControlsUi.Field<Button>(form, "btnSearch").PerformClick();
+                Assert.Equal(new object[] { "示例国道改建工程" }, column("项目名称"));
+
+                ControlsUi.SetText(form, "txtKeyword", "隧道");
+                ControlsUi.Field<Button>(form, "btnSearch").PerformClick();
+                Assert.Equal("共 0 条清单", status.Text);
+            }
+        }
+
+        [Fact]
         public void Row36_RecentFunctions_ListTheLastUngatedClickAndRunItAgain()
         {
             string config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
