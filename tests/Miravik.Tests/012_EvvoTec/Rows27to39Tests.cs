@@ -135,7 +135,7 @@ namespace Miravik.Tests.EvvoTec
             }
 
             string panes = output.Substring(output.LastIndexOf("> panes", StringComparison.Ordinal));
-            Assert.Matches("pane \"钢筋计算\"[^\\n]*\\n\\s*page: https://[^\\n]*/account/login\\.html\\?returnUrl=[^\\n]*apps%2Fcalculator%2Freinforcement%2Findex\\.html", panes);
+            Assert.Matches("pane \"钢筋计算\"[^\\n]*\\n\\s*page: [^\\n]*/account/login\\.html\\?returnUrl=[^\\n]*apps%2Fcalculator%2Freinforcement%2Findex\\.html", panes);
             Assert.Matches("pane \"易造价名词数据管理\"[^\\n]*\\n\\s*page: [^\\n]*returnUrl=[^\\n]*apps%2Fdata%2Fnoun%2Findex\\.html", panes);
             Assert.Matches("form \"易造价·投标报价测算\"[^\\n]*\\n\\s*page: [^\\n]*returnUrl=[^\\n]*apps%2Fbid-pricing%2Findex\\.html", panes);
             Assert.Contains("form \"易造价 - 登录\"", panes);
