@@ -70,12 +70,12 @@ namespace OfficeHost.Script
         /// <summary>
         /// Picks the overload whose parameters take the words, and converts them: static methods, public or not (a
         /// worker that a ribbon callback runs inline is a private helper), and instance methods of a type with a
-        /// parameterless constructor, which the caller runs on a new instance.
+        /// parameterless constructor or one taking the Application, which the caller runs on a new instance.
         /// </summary>
         public static object[] Bind(Type type, string name, List<string> words, Func<string, object> resolve, out MethodInfo chosen)
         {
             List<MethodInfo> methods = type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance)
-                .Where(m => m.Name == name && !m.IsGenericMethodDefinition && (m.IsStatic || type.GetConstructor(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null) != null))
+                .Where(m => m.Name == name && !m.IsGenericMethodDefinition && (m.IsStatic || ConstructorFor(type) != null))
                 .OrderBy(m => m.GetParameters().Length).ToList();
             if (methods.Count == 0)
             {
@@ -116,6 +116,25 @@ namespace OfficeHost.Script
             }
             throw new ArgumentException("参数与 " + type.FullName + "." + name + " 的重载不符 (" + words.Count + " 个参数)" +
                 (errors.Count > 0 ? ": " + string.Join("; ", errors) : ": " + string.Join("; ", methods.Select(m => m.ToString()))));
+        }
+
+        /// <summary>
+        /// The constructor an instance method's object is made with: the parameterless one, else one
+        /// that takes only the host's Application (the add-in's components are made so, e.g.
+        /// new CostTableFomatterComponent(Globals.ThisAddIn.Application)).
+        /// </summary>
+        private static ConstructorInfo ConstructorFor(Type type)
+        {
+            return type.GetConstructor(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null)
+                ?? type.GetConstructors().FirstOrDefault(c => c.GetParameters().Length == 1 && c.GetParameters()[0].ParameterType.FullName != null
+                    && c.GetParameters()[0].ParameterType.FullName.EndsWith(".Application", StringComparison.Ordinal));
+        }
+
+        /// <summary>A new object of the type for an instance method, given the host's Application.</summary>
+        public static object NewInstance(Type type, object application)
+        {
+            ConstructorInfo ctor = ConstructorFor(type);
+            return ctor.GetParameters().Length == 0 ? ctor.Invoke(null) : ctor.Invoke(new[] { application });
         }
 
         private static bool IsParams(ParameterInfo p)

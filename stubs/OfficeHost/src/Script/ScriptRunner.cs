@@ -227,7 +227,7 @@ namespace OfficeHost.Script
             object result;
             try
             {
-                result = method.Invoke(method.IsStatic ? null : Activator.CreateInstance(type, true), values);
+                result = method.Invoke(method.IsStatic ? null : MethodFinder.NewInstance(type, _document.Resolve("@app")), values);
             }
             catch (TargetInvocationException ex) when (ex.InnerException != null)
             {
