@@ -15,11 +15,10 @@ namespace Miravik.Tests.PrireVex
     [Collection("Registry")]
     public class AddInStartTests
     {
-        private const string NotYetBuilt = "PrireVex (009) and Miravik.Word (002) are not in Miravik.sln yet";
         private static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
         private static readonly string AddInFolder = Path.Combine(Root, "009_PrireVex", "bin", "Debug");
 
-        [Fact(Skip = NotYetBuilt)]
+        [Fact]
         public void RibbonXml_EveryCallbackExistsInRibbonUIWithTheRibbonSignature()
         {
             Assembly addIn = Assembly.LoadFrom(Path.Combine(AddInFolder, "PrireVex.dll"));
@@ -86,7 +85,7 @@ namespace Miravik.Tests.PrireVex
             }
         }
 
-        [Fact(Skip = NotYetBuilt + "; OfficeHost does not host Word yet")]
+        [Fact]
         public void Start_ReadsSettings_GatedClickOnlyAsksToSignIn_UngatedButtonRuns()
         {
             string output = RunScript(

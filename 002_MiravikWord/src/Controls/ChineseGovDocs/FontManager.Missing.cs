@@ -9,17 +9,11 @@ namespace Miravik.Word.Controls.ChineseGovDocs
 {
     public partial class FontManager
     {
-        /// <summary>首次调用 Word（冷启动）失败时最多尝试的次数。</summary>
-        private const int ComColdStartAttempts = 3;
-
-        /// <summary>两次尝试之间的等待（毫秒）。</summary>
-        private const int ComColdStartRetryDelayMs = 300;
-
         /// <summary>
-        /// 执行 action；Word 刚启动时的 COM 调用失败（被拒绝、对象未就绪）会稍等后重试，
-        /// 用完次数后抛出最后一次的异常。
+        /// 执行 action；Word 刚启动时的 COM 调用失败（被拒绝、对象未就绪）会等待 delayMs 毫秒后重试，
+        /// 共尝试 attempts 次，用完次数后抛出最后一次的异常。
         /// </summary>
-        private static JToken RetryOnComColdStartFailure(Func<JToken> action)
+        private static JToken RetryOnComColdStartFailure(Func<JToken> action, int attempts, int delayMs)
         {
             for (int attempt = 1; ; attempt++)
             {
@@ -27,10 +21,10 @@ namespace Miravik.Word.Controls.ChineseGovDocs
                 {
                     return action();
                 }
-                catch (Exception ex) when (attempt < ComColdStartAttempts && IsComColdStartFailure(ex))
+                catch (Exception ex) when (attempt < attempts && IsComColdStartFailure(ex))
                 {
                     LogHelper.Warn($"Word 调用失败，第 {attempt} 次重试: {ex.Message}");
-                    Thread.Sleep(ComColdStartRetryDelayMs);
+                    Thread.Sleep(delayMs);
                 }
             }
         }

@@ -329,7 +329,7 @@ namespace Miravik.Word.Typesetting.AutoFormat
 
             var summary = new FormatSummary { Success = false };
             var sw = System.Diagnostics.Stopwatch.StartNew();
-            Application app = null;
+            Microsoft.Office.Interop.Word.Application app = null;
             // running tracks whether EnterFormatRun succeeded, so a rejected reentrant call does
             // not release another run's guard.
             bool running = false;
