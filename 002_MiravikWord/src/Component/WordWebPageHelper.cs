@@ -708,20 +708,8 @@ namespace Miravik.Word.Component
             // 初始化主题
             InitializeWebPageTheme(form);
 
-            // 注册消息处理器
-            form.RegisterHandler(async (action, payload, id) =>
-            {
-                switch (action)
-                {
-                    case "LoadConfig":
-                        // The configuration reaches the page only through this LoadConfig reply.
-                        // The ready callback below therefore does nothing.
-                        return await HandleLoadRMBConverterConfig(payload, form);
-                    
-                    default:
-                        throw new Exception($"金额转换器操作失败: {action}");
-                }
-            });
+            // 注册消息处理器：LoadConfig、ConvertAmount、PreviewConversionSamples、GetDocumentInfo（WordWebPageHelper.6）
+            form.RegisterHandler((action, payload, id) => HandleConvertAmount(action, payload, form));
 
             // 设置页面加载完成后的回调
             form.AddOnReadyActionAsync(async (web) =>
