@@ -43,8 +43,9 @@ namespace Miravik.Word.Typesetting.AutoFormat
         internal static void PumpMessagesIfDue()
         {
             // No pumping on other threads, on re-entry from a message dispatched inside the pump,
-            // or before initialisation.
-            if (!AutoFormatPipeline.IsCurrentFormatRunThread
+            // before initialisation, or off Windows (no ole32/user32 to pump with).
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT
+                || !AutoFormatPipeline.IsCurrentFormatRunThread
                 || _messagePumpActive
                 || _messagePumpDocument == null)
                 return;
