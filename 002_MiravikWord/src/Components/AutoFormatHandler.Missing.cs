@@ -9,10 +9,11 @@ namespace Miravik.Word.Components
     {
         /// <summary>
         /// 模板样式键（英文别名）对应的 Word 样式名；其他键本身就是 Word 样式名（如“标题 1”“正文”）。
+        /// 文档标题段落套用“标题 8”（见 GetStyleLevel），所以 title 写入“标题 8”。
         /// </summary>
         private static readonly Dictionary<string, string> TemplateStyleAliases = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
-            ["title"] = "标题",
+            ["title"] = "标题 8",
             ["subtitle"] = "副标题",
             ["heading1"] = "标题 1",
             ["heading2"] = "标题 2",
@@ -46,7 +47,25 @@ namespace Miravik.Word.Components
 
             LogHelper.Info($"应用样式组 {templateName}（自定义={isCustom}，最多 {maxLevels} 级），共 {paragraphs?.Count ?? 0} 个段落");
             ApplyTemplateStylesToWordStyles(doc, template);
+            ClearReplacedManualNumbering(paragraphs, imageParaCount, paraList);
             ApplyStylesToParagraphs(doc, paragraphs, template, imageParaCount, paraList);
+        }
+
+        /// <summary>
+        /// 标题将由列表自动编号：编号类型不在 PreserveManualNumberingTypes 中的标题段落先去掉手动编号（如“一、”“（一）”），
+        /// 以免与自动编号重复。段落 i 对应 paraList[i + skipped]。
+        /// </summary>
+        private static void ClearReplacedManualNumbering(List<ParagraphStructure> paragraphs, int skipped, List<Microsoft.Office.Interop.Word.Paragraph> paraList)
+        {
+            if (paragraphs == null || paraList == null) return;
+            for (int i = 0; i < paragraphs.Count && i + skipped < paraList.Count; i++)
+            {
+                string type = paragraphs[i].NumberingType;
+                if (!string.IsNullOrEmpty(type) && !PreserveManualNumberingTypes.Contains(type))
+                {
+                    ClearManualNumbering(paraList[i + skipped]);
+                }
+            }
         }
 
         private static TemplateParams FindTemplate(string templateName, bool isCustom)
