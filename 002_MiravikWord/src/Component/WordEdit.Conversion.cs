@@ -102,6 +102,23 @@ namespace Miravik.Word.Component
 
             bool toPercent = mode != "percent2number";
             Regex regex = toPercent ? PlainNumberRegex : PercentNumberRegex;
+            // Like the conversion: selected whole cells are previewed cell by cell.
+            foreach (Word.Cell cell in WordHelper.GetCompleteSelectedTableCells(app.Selection))
+            {
+                string cellText = (cell.Range.Text ?? string.Empty).TrimEnd('\r', '\a').Trim();
+                Match m = regex.Match(cellText);
+                string converted = m.Success && m.Length == cellText.Length && result.Count < PreviewLimit
+                    ? ConvertPercentageText(cellText, toPercent, position, prefix, suffix, decimalPlaces, divideBy100) : null;
+                if (converted != null)
+                {
+                    result.Add(new { original = cellText, converted });
+                }
+            }
+            if (result.Count > 0)
+            {
+                return result;
+            }
+
             Word.Range scope = GetSelectionOrContent(app);
             try
             {

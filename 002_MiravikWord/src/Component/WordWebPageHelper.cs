@@ -411,17 +411,8 @@ namespace Miravik.Word.Component
             // 初始化主题
             InitializeWebPageTheme(form);
             
-            form.RegisterHandler(async (action, payload, id) =>
-            {
-                switch (action)
-                {
-                    case "LoadConfig":
-                        return await HandleLoadTableExportConfig(payload, form);
-
-                    default:
-                        throw new Exception($"表格导出操作失败: {action}");
-                }
-            });
+            // The fullest handler set: LoadConfig, ChooseFolder, ExportTables, OpenFolder.
+            form.RegisterHandler((action, payload, id) => HandleExportTables(action, payload, id, form));
 
             return form;
         }

@@ -83,6 +83,14 @@ namespace OfficeHost.Panes
             {
                 count++;
                 output.WriteLine("  " + t.Kind + " \"" + t.Title + "\" " + t.State + " control=" + (t.Root == null ? "null" : t.Root.GetType().FullName));
+                if (t.Root is Form form)
+                {
+                    // A notice (InfoBox toast) is a form that only holds its message in a label.
+                    foreach (Label label in form.Controls.OfType<Label>())
+                    {
+                        output.WriteLine("    text: " + label.Text);
+                    }
+                }
                 foreach (WinFormsWebView2 web in WebViews(t.Root))
                 {
                     CoreWebView2 core = web.CoreWebView2;

@@ -21,7 +21,8 @@ namespace OfficeHost.Script
             {
                 case "type":
                     {
-                        string text = Unquote(rest);
+                        // ^l and ^m are Word's marks for a manual line break and a page break.
+                        string text = Unquote(rest).Replace("^l", "\v").Replace("^m", "\f");
                         Word.Paragraph p = TypeParagraph(doc, text);
                         output.WriteLine("  ¶" + IndexOf(doc, p) + " ← " + text);
                         return true;
@@ -69,6 +70,17 @@ namespace OfficeHost.Script
                         Word.Paragraph p = ps[n];
                         p.Style = doc.Styles[name];
                         output.WriteLine("  ¶" + n + " 样式 " + ((Word.Style)p.Style).NameLocal);
+                        return true;
+                    }
+                case "header":
+                case "footer":
+                    {
+                        // The first section's primary header or footer.
+                        Word.Section section = doc.Sections[1];
+                        Word.HeaderFooter hf = command == "header" ? section.Headers[Word.WdHeaderFooterIndex.wdHeaderFooterPrimary]
+                            : section.Footers[Word.WdHeaderFooterIndex.wdHeaderFooterPrimary];
+                        hf.Range.Text = Unquote(rest);
+                        output.WriteLine("  " + (command == "header" ? "页眉" : "页脚") + " ← " + Unquote(rest));
                         return true;
                     }
                 default:
