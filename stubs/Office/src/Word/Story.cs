@@ -305,7 +305,8 @@ namespace Microsoft.Office.Interop.Word
 
         internal IEnumerable<ParaFormat> ParaChain(int markPos)
         {
-            ParaFormat p = Info[markPos].Para;
+            // A paragraph whose mark was deleted meanwhile reads the paragraph now standing there.
+            ParaFormat p = Info[markPos].Para ?? ParaAt(markPos);
             yield return p;
             for (Style s = p.Style; s != null; s = s.BaseStyleData)
             {
