@@ -4,7 +4,6 @@ using Miravik.Mix.Common;
 using Miravik.Mix.Controls;
 using Miravik.Model;
 using Miravik.Word.Common;
-using Miravik.Word.Helper;
 using Miravik.Word.Properties;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Word;
@@ -412,17 +411,8 @@ namespace Miravik.Word.Component
             // 初始化主题
             InitializeWebPageTheme(form);
             
-            form.RegisterHandler(async (action, payload, id) =>
-            {
-                switch (action)
-                {
-                    case "LoadConfig":
-                        return await HandleLoadTableExportConfig(payload, form);
-
-                    default:
-                        throw new Exception($"表格导出操作失败: {action}");
-                }
-            });
+            // The fullest handler set: LoadConfig, ChooseFolder, ExportTables, OpenFolder.
+            form.RegisterHandler((action, payload, id) => HandleExportTables(action, payload, id, form));
 
             return form;
         }
@@ -709,20 +699,8 @@ namespace Miravik.Word.Component
             // 初始化主题
             InitializeWebPageTheme(form);
 
-            // 注册消息处理器
-            form.RegisterHandler(async (action, payload, id) =>
-            {
-                switch (action)
-                {
-                    case "LoadConfig":
-                        // The configuration reaches the page only through this LoadConfig reply.
-                        // The ready callback below therefore does nothing.
-                        return await HandleLoadRMBConverterConfig(payload, form);
-                    
-                    default:
-                        throw new Exception($"金额转换器操作失败: {action}");
-                }
-            });
+            // 注册消息处理器：LoadConfig、ConvertAmount、PreviewConversionSamples、GetDocumentInfo（WordWebPageHelper.6）
+            form.RegisterHandler((action, payload, id) => HandleConvertAmount(action, payload, form));
 
             // 设置页面加载完成后的回调
             form.AddOnReadyActionAsync(async (web) =>

@@ -66,7 +66,8 @@ namespace OfficeHost
             {
                 var setup = new AppDomainSetup
                 {
-                    ApplicationBase = addInFolder,
+                    // VSTO's BaseDirectory ends with a separator; add-ins append "Resources\…", "AppConfig.ini" to it.
+                    ApplicationBase = addInFolder + Path.DirectorySeparatorChar,
                     ApplicationName = Path.GetFileNameWithoutExtension(addIn)
                 };
                 if (File.Exists(addIn + ".config"))
@@ -210,14 +211,18 @@ namespace OfficeHost
             {
                 Report(output, "加载项关闭失败", ex);
             }
-            return runner != null && runner.Failures > 0 ? 1 : 0;
+            int code = runner != null && runner.Failures > 0 ? 1 : 0;
+            // Office ends its process when it closes, whatever threads an add-in left running
+            // (Word add-ins keep an STA thread of their own).
+            Environment.Exit(code);
+            return code;
         }
 
         /// <summary>The document of the Office application the add-in is written for (its Application member's type).</summary>
         private static bool CreateDocument(Type addInType, out IHostDocument document, out string ribbonId, TextWriter output)
         {
             Type appType = VstoAddIn.ApplicationTypeOf(addInType);
-            string ns = appType?.Namespace ?? "Microsoft.Office.Interop.Excel";
+            string ns = appType?.Namespace ?? VstoAddIn.InteropNamespaceOfFactory(addInType) ?? "Microsoft.Office.Interop.Excel";
             document = null;
             ribbonId = null;
             if (ns == "Microsoft.Office.Interop.Excel")
@@ -226,9 +231,19 @@ namespace OfficeHost
                 ribbonId = "Microsoft.Excel.Workbook";
                 return true;
             }
-            // Word (Microsoft.Word.Document) and PowerPoint (Microsoft.PowerPoint.Presentation)
-            // documents would be further IHostDocument implementations.
-            output.WriteLine("! " + ns + " 的宿主尚未实现 (目前只有 Excel)");
+            if (ns == "Microsoft.Office.Interop.PowerPoint")
+            {
+                document = new PowerPointDocument(new Microsoft.Office.Interop.PowerPoint.Application());
+                ribbonId = "Microsoft.PowerPoint.Presentation";
+                return true;
+            }
+            if (ns == "Microsoft.Office.Interop.Word")
+            {
+                document = new WordDocument(new Microsoft.Office.Interop.Word.Application());
+                ribbonId = "Microsoft.Word.Document";
+                return true;
+            }
+            output.WriteLine("! " + ns + " 的宿主尚未实现 (目前只有 Excel、Word、PowerPoint)");
             return false;
         }
 
@@ -260,6 +275,10 @@ namespace OfficeHost
                 excel.SheetActivate += sh => window.MarkDocumentDirty();
                 excel.WorkbookActivate += wb => window.MarkDocumentDirty();
                 excel.NewWorkbook += wb => window.MarkDocumentDirty();
+            }
+            if (document.Application is Microsoft.Office.Interop.PowerPoint.Application powerPoint)
+            {
+                powerPoint.WindowSelectionChange += sel => window.MarkDocumentDirty();
             }
         }
 

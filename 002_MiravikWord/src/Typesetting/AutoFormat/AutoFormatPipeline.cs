@@ -329,7 +329,7 @@ namespace Miravik.Word.Typesetting.AutoFormat
 
             var summary = new FormatSummary { Success = false };
             var sw = System.Diagnostics.Stopwatch.StartNew();
-            Application app = null;
+            Microsoft.Office.Interop.Word.Application app = null;
             // running tracks whether EnterFormatRun succeeded, so a rejected reentrant call does
             // not release another run's guard.
             bool running = false;
@@ -402,7 +402,7 @@ namespace Miravik.Word.Typesetting.AutoFormat
         /// <summary>
         /// 在 STA 宿主线程中解析活动 Word；不执行 UI/DoEvents，供 MiraVik.Ai 等宿主线程调用。
         /// </summary>
-        public static Application AcquireActiveWordApplication()
+        public static Microsoft.Office.Interop.Word.Application AcquireActiveWordApplication()
         {
             return FormatPipelineSupport.AcquireActiveWordApplication();
         }

@@ -1,11 +1,12 @@
 // Part of OfficeHost, the stand-in for Microsoft Office and the VSTO runtime (Windows-only host
 // programs): turns the words of a script line into the values a called method takes (numbers,
-// booleans, enums, JSON objects, document references such as @A1:B3), and values back into text.
+// booleans, enums, JSON objects, document references such as @A1:B3, delegates), and values back into text.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Reflection;
 using System.Text;
 
@@ -82,7 +83,7 @@ namespace OfficeHost.Script
         /// <summary>
         /// Converts a value to a parameter type: values of the type pass through; text becomes a
         /// number, bool, enum, or anything with a static Parse(string) (JObject, JToken, DateTime…);
-        /// "null" gives null.
+        /// "null" gives null (a value type's default).
         /// </summary>
         public static object ConvertTo(object value, Type type)
         {
@@ -90,7 +91,20 @@ namespace OfficeHost.Script
             {
                 type = type.GetElementType();
             }
-            if (value == null || (value is string n && n == "null" && !type.IsValueType))
+            // A delegate parameter (a pane's settings getter and saver, or a factory given @last): Func<T> gives the value,
+            // Action<T> prints what it is handed.
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Func<>))
+            {
+                Type result = type.GetGenericArguments()[0];
+                return Expression.Lambda(type, Expression.Constant(ConvertTo(value, result), result)).Compile();
+            }
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Action<>))
+            {
+                ParameterExpression p = Expression.Parameter(type.GetGenericArguments()[0]);
+                return Expression.Lambda(type, Expression.Call(typeof(Console).GetMethod("WriteLine", new[] { typeof(string), typeof(object) }),
+                    Expression.Constant("  [已保存] {0}"), Expression.Convert(p, typeof(object))), p).Compile();
+            }
+            if (value == null || (value is string n && n == "null"))
             {
                 return type.IsValueType ? Activator.CreateInstance(type) : null;
             }

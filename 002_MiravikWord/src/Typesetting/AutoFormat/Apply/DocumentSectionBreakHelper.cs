@@ -8,14 +8,6 @@ namespace Miravik.Word.Typesetting.AutoFormat.Apply
 {
     using Word = Microsoft.Office.Interop.Word;
 
-    public enum BodySectionBreakOutcome
-    {
-        NotApplicable = 0,
-        AlreadyAtSectionStart,
-        InsertedAtStart,
-        InsertedAtEndOfFrontMatter
-    }
-
     public static partial class DocumentSectionBreakHelper
     {
         /// <summary>
@@ -959,8 +951,8 @@ namespace Miravik.Word.Typesetting.AutoFormat.Apply
                         anchors,
                         structure,
                         options,
-                        coverSectionInserted: true,
-                        tocEndSectionInserted: true);
+                        skipCoverBecauseJustInserted: true,
+                        skipTocBecauseJustInserted: true);
                     if (anchors.HasManualToc && anchors.HasBodyTitle)
                     {
                         int tocEndExclusive = anchors.TocLastEntryRangeEnd > 0
