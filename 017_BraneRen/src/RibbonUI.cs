@@ -580,7 +580,7 @@ namespace BraneRen
 
             // When IsExperience returns true, it decides the result on its own. A non-power user
             // sees the message and is refused, and none of the membership checks below run.
-            if (UserSession.IsExperience(ref isPowerUser, ref message))
+            if (UserSession.IsExperience(out isPowerUser, out message))
             {
                 if (!isPowerUser)
                 {
@@ -1015,7 +1015,7 @@ namespace BraneRen
         {
             HandleButtonClick(control, () =>
             {
-                Miravik.Mix.Components.Library.Show(() => ShowLoginRigster());
+                Miravik.Mix.Library.Show(() => ShowLoginRigster());
             });
         }
 
@@ -2224,7 +2224,7 @@ namespace BraneRen
         {
             HandleButtonClick(control, () =>
             {
-                WindowTaskV1.Tigger_AdvancedQuery("保存与关闭", () => Miravik.PowerPoint.Component.PowerPointWebPageHelper.ShowSaveAndClose());
+                WindowTask.TriggerAdvancedQuery("保存与关闭", () => Miravik.PowerPoint.Component.PowerPointWebPageHelper.ShowSaveAndClose());
             });
         }
         #endregion
@@ -2238,7 +2238,7 @@ namespace BraneRen
         {
             HandleButtonClick(control, () =>
             {
-                WindowTaskV1.Tigger_AdvancedQuery("PDF去密码", () => PdfSecurityTaskPaneFactory.Create());
+                WindowTask.TriggerAdvancedQuery("PDF去密码", () => PdfSecurityTaskPaneFactory.Create());
             });
         }
         #endregion

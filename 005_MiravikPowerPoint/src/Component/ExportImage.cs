@@ -33,7 +33,7 @@ namespace Miravik.PowerPoint.Component
                     _dialog.Activate();
                     return;
                 }
-                _dialog = new WebViewForm(ResolveHtmlPath(), new Size(906, 628), showCloseButton: false, showMaximizeButton: true, allowResize: true)
+                _dialog = new WebViewForm(ResolveHtmlPath(), new Size(906, 628), true, true, true)
                 {
                     Text = "导出图片",
                     StartPosition = FormStartPosition.CenterScreen

@@ -2398,7 +2398,7 @@ namespace Miravik.PowerPoint.Component
                     // classify the column is it inferred from up to inferRows sample values, and
                     // that inference produces either Default or QuantityInferred only.
                     if (!Miravik.Common.BeautifulTableColumnHeaderClassifier.TryClassifyByHeader(
-                            BuildPptHeaderTextForColumn(table, dataStartRow, dataEndRow, col, cellTextCache), cfg, ref kind))
+                            BuildPptHeaderTextForColumn(table, dataStartRow, dataEndRow, col, cellTextCache), cfg, out kind))
                     {
                         kind = PptInferColumnKindFromSample(table, col, firstDataRow, hi.DataEndRow, inferRows, cfg, cellTextCache);
                     }

@@ -71,8 +71,8 @@ namespace Miravik.PowerPoint.Component
             Uri uri = new Uri(fullPath);
             string fileUrl = uri.AbsoluteUri;
 
-            // ShowScrollbar=false，ShowClose=true
-            var form = new WebViewForm(fileUrl, WindowSizeType.Big, false, true);
+            // 无最大化按钮，可调整大小，页面可拖动窗口
+            var form = new WebViewForm(fileUrl, WindowSizeType.Big, false, true, true);
             form.Text = "WebView2交互参考";
 
             form.RegisterHandler(async (action, payload, id) =>
@@ -129,10 +129,10 @@ namespace Miravik.PowerPoint.Component
         {
             var size = WindowSizeHelper.GetBaseWindowSize(WindowSizeType.Middle);
 
-            var helpDialog = new WebViewDialog(
+            var helpDialog = new WebViewForm(
                 MiravikAddress.HelpDocument,
                 size,
-                showClose: true);
+                false, true, true);
 
             helpDialog.RegisterHandler(async (action, payload, id) =>
             {
@@ -155,7 +155,7 @@ namespace Miravik.PowerPoint.Component
         {
             try
             {
-                WebViewForm myHtmlForm = new WebViewForm(url, type, showScrollbar: false, showClose: true);
+                WebViewForm myHtmlForm = new WebViewForm(url, type, false, true, true);
                 myHtmlForm.Text = title;
                 myHtmlForm.Show();
             }
@@ -172,10 +172,10 @@ namespace Miravik.PowerPoint.Component
         {
             var size = WindowSizeHelper.GetBaseWindowSize(type);
 
-            var dialog = new WebViewDialog(
+            var dialog = new WebViewForm(
                 url,
                 size,
-                showClose: true);
+                false, true, true);
 
             dialog.Show();
         }
@@ -185,7 +185,7 @@ namespace Miravik.PowerPoint.Component
         /// </summary>
         public static void ShowHelpText()
         {
-            var form = new WebViewForm(MiravikAddress.HelpDocument, WindowSizeType.Big, showScrollbar: false, showClose: true);
+            var form = new WebViewForm(MiravikAddress.HelpDocument, WindowSizeType.Big, false, true, true);
             form.Text = "易造价帮助文档"; // ← 设置窗口标题
             form.RegisterHandler(async (action, payload, id) =>
             {
@@ -206,7 +206,7 @@ namespace Miravik.PowerPoint.Component
         /// </summary>
         public static void ShowHelpPage(string title, string url)
         {
-            var form = new WebViewForm(url, WindowSizeType.Middle, showScrollbar: false, showClose: true) { Text = title };
+            var form = new WebViewForm(url, WindowSizeType.Middle, false, true, true) { Text = title };
             form.Show();
             form.SetOnClosingCallback(WebView => WebViewJsToolkit.StopAllMediaAsync(WebView));
         }

@@ -518,7 +518,7 @@ namespace Miravik.PowerPoint.Component.Motion
                         compositeScope = ShapeCompositeMoveScope.Create(
                             app,
                             shapeReferences.Select(shape => shape.Name).ToList(),
-                            enableDirectVirtualMoves: true);
+                            forceVirtualGroups: true);
                         if (!compositeScope.CanExecute)
                         {
                             throw new InvalidOperationException(compositeScope.ErrorMessage);
