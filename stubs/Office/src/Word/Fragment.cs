@@ -66,6 +66,12 @@ namespace Microsoft.Office.Interop.Word
             var cells = new Dictionary<CellData, CellData>();
             var text = new System.Text.StringBuilder();
             var infos = new List<CharInfo>();
+            // A table pasted inside a paragraph starts on a paragraph of its own, as in Word.
+            if (!intoCell && Infos[0].Cell != null && pos > 0 && !target.IsMark(pos - 1))
+            {
+                text.Append('\r');
+                infos.Add(new CharInfo { Font = hereFont, Para = here.Clone() });
+            }
             for (int i = 0; i < Text.Length; i++)
             {
                 char c = Text[i];
