@@ -60,8 +60,20 @@ namespace Miravik.Mix.Common
             }
             catch (PdfReaderException ex)
             {
-                LogHelper.Error("PDF去密码：打开失败", ex);
-                return Reply(false, "密码错误或文件无法打开");
+                // 只给了打开密码（user）时 PDFsharp 不许修改：以导入方式打开，各页复制到一份无密码的新文档。
+                try
+                {
+                    document = new PdfDocument();
+                    using (PdfDocument source = PdfReader.Open(filePath, password, PdfDocumentOpenMode.Import))
+                    {
+                        foreach (PdfPage page in source.Pages) document.AddPage(page);
+                    }
+                }
+                catch (PdfReaderException)
+                {
+                    LogHelper.Error("PDF去密码：打开失败", ex);
+                    return Reply(false, "密码错误或文件无法打开");
+                }
             }
             string outputPath = Path.Combine(Path.GetDirectoryName(filePath), Path.GetFileNameWithoutExtension(filePath) + "_去密码.pdf");
             using (document)

@@ -83,6 +83,14 @@ namespace OfficeHost.Script
                         output.WriteLine("  " + (command == "header" ? "页眉" : "页脚") + " ← " + Unquote(rest));
                         return true;
                     }
+                case "saveas":
+                    {
+                        // saveas <path>: File > Save As for the active document (exports and saving jobs need a saved one).
+                        string path = Path.GetFullPath(Unquote(rest));
+                        doc.SaveAs2(path);
+                        output.WriteLine("  已保存 " + path);
+                        return true;
+                    }
                 default:
                     return false;
             }
