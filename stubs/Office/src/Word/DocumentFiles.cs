@@ -838,8 +838,12 @@ namespace Microsoft.Office.Interop.Word
                 float avail = sec.TextWidth - (p.LeftIndent ?? 0) - (p.RightIndent ?? 0);
                 float line = size * 1.3f * ((p.LineSpacingRule == WdLineSpacing.wdLineSpaceMultiple ? p.LineSpacing ?? 12f : 12f) / 12f);
                 y -= p.SpaceBefore ?? 0;
+                int cut = -1;
                 foreach (string hard in text.Split('\v', '\f'))
                 {
+                    // A page break inside the paragraph starts the rest on the next page, as the estimate counts it.
+                    if (cut >= 0 && text[cut] == '\f') NewPage(d);
+                    cut += hard.Length + 1;
                     var lines = new List<string>();
                     var current = new StringBuilder();
                     float x = p.FirstLineIndent ?? 0;

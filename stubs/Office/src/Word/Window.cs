@@ -1,7 +1,7 @@
 // Stands in for Microsoft Word's interop Window, Pane(s), View and Pages (Word is a Windows host
 // program that is not available here): the document's window with its view settings; positions on
 // screen come from the estimated layout (96 pixels per inch, the page at the window's origin).
-// Pages are counted, not drawn: a page's picture (EnhMetaFileBits) is not available.
+// Pages are counted, not laid out: a page's picture (EnhMetaFileBits) is a plain drawing of its text.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -113,18 +113,51 @@ namespace Microsoft.Office.Interop.Word
         public int Count => Layout.Of(_doc).PageCount;
 
         [IndexerName("_Default")]
-        public Page this[int Index] => Index >= 1 && Index <= Count ? new Page(Index) : throw new System.Runtime.InteropServices.COMException("集合中所需的成员不存在。");
+        public Page this[int Index] => Index >= 1 && Index <= Count ? new Page(_doc, Index) : throw new System.Runtime.InteropServices.COMException("集合中所需的成员不存在。");
 
-        public IEnumerator GetEnumerator() => Enumerable.Range(1, Count).Select(i => new Page(i)).ToList().GetEnumerator();
+        public IEnumerator GetEnumerator() => Enumerable.Range(1, Count).Select(i => new Page(_doc, i)).ToList().GetEnumerator();
     }
 
     public partial class Page
     {
-        internal Page(int index) { PageIndex = index; }
+        private readonly Document _doc;
+
+        internal Page(Document doc, int index)
+        {
+            _doc = doc;
+            PageIndex = index;
+        }
 
         public int PageIndex { get; }
 
-        /// <summary>The page's picture; this stand-in draws no pages.</summary>
-        public object EnhMetaFileBits => throw new System.Runtime.InteropServices.COMException("此 Word 替身不绘制页面，无法取得第 " + PageIndex + " 页的图像。");
+        /// <summary>
+        /// The page's picture, drawn plainly (there is no renderer): a white page of its section's size at
+        /// 96 dpi with the page's text wrapped inside the margins, as PNG bytes.
+        /// </summary>
+        public object EnhMetaFileBits
+        {
+            get
+            {
+                Layout layout = Layout.Of(_doc);
+                Story s = _doc.MainStory;
+                int start = layout.PageStart(PageIndex);
+                int end = PageIndex < layout.PageCount ? layout.PageStart(PageIndex + 1) : s.Length;
+                SectionData d = _doc.SectionAt(s, start);
+                const float px = 96f / 72f;
+                using (var page = new System.Drawing.Bitmap((int)(d.PageWidth * px), (int)(d.PageHeight * px)))
+                using (var g = System.Drawing.Graphics.FromImage(page))
+                using (var font = new System.Drawing.Font(System.Drawing.FontFamily.GenericSansSerif, 10.5f * px, System.Drawing.GraphicsUnit.Pixel))
+                using (var png = new System.IO.MemoryStream())
+                {
+                    g.Clear(System.Drawing.Color.White);
+                    string text = s.Slice(start, Math.Max(start, end), false).Replace('\a', '\r').Replace('\v', '\n').Replace("\r", "\n");
+                    var box = new System.Drawing.RectangleF(d.LeftMargin * px, d.TopMargin * px,
+                        (d.PageWidth - d.LeftMargin - d.RightMargin) * px, (d.PageHeight - d.TopMargin - d.BottomMargin) * px);
+                    g.DrawString(text, font, System.Drawing.Brushes.Black, box);
+                    page.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+                    return png.ToArray();
+                }
+            }
+        }
     }
 }
