@@ -42,7 +42,7 @@ namespace Microsoft.Office.Interop.Word
         public Options Options { get; }
         public TaskPanes TaskPanes { get; }
         public KeyBindings KeyBindings { get; }
-        public Dialogs Dialogs { get; } = new Dialogs();
+        public Dialogs Dialogs => new Dialogs(this);
 
         /// <summary>The text of Word's status bar (kept; the host shows it).</summary>
         public string StatusBar { get; set; } = "";
@@ -302,20 +302,63 @@ namespace Microsoft.Office.Interop.Word
 
     public partial class Dialogs
     {
+        private readonly Application _app;
+
+        internal Dialogs(Application app) { _app = app; }
+
         [IndexerName("_Default")]
-        public Dialog this[WdWordDialog Index] => new Dialog(Index);
+        public Dialog this[WdWordDialog Index] => new Dialog(Index, _app);
     }
 
-    /// <summary>Word's built-in dialogs (page setup, options, protection) are part of Word's window, which this stand-in has not.</summary>
+    /// <summary>
+    /// Word's built-in dialogs are part of Word's window, which this stand-in has not. The protection
+    /// and security dialogs are plain forms (password boxes, OK and Cancel) that do to the active
+    /// document what Word's do; Show returns -1 for OK and 0 for Cancel, as Word's.
+    /// </summary>
     public partial class Dialog
     {
         private readonly WdWordDialog _type;
+        private readonly Application _app;
 
-        internal Dialog(WdWordDialog type) { _type = type; }
+        internal Dialog(WdWordDialog type, Application app)
+        {
+            _type = type;
+            _app = app;
+        }
 
         public int Show(object TimeOut = null)
         {
-            throw new System.Runtime.InteropServices.COMException("此 Word 替身没有内置对话框 (" + _type + ")。");
+            bool protect = _type == WdWordDialog.wdDialogToolsProtectDocument;
+            if (!protect && _type != WdWordDialog.wdDialogToolsOptionsSecurity)
+            {
+                throw new System.Runtime.InteropServices.COMException("此 Word 替身没有内置对话框 (" + _type + ")。");
+            }
+            Document doc = _app.ActiveDocument;
+            using (var form = new System.Windows.Forms.Form { Text = protect ? "限制编辑" : "安全性", Width = 360, Height = 190 })
+            {
+                var open = new System.Windows.Forms.TextBox { Name = "password", PasswordChar = '*', Left = 110, Top = 15, Width = 200 };
+                var write = new System.Windows.Forms.TextBox { Name = "writePassword", PasswordChar = '*', Left = 110, Top = 45, Width = 200, Visible = !protect };
+                var ok = new System.Windows.Forms.Button { Text = "确定", DialogResult = System.Windows.Forms.DialogResult.OK, Left = 150, Top = 90 };
+                var cancel = new System.Windows.Forms.Button { Text = "取消", DialogResult = System.Windows.Forms.DialogResult.Cancel, Left = 235, Top = 90 };
+                form.Controls.AddRange(new System.Windows.Forms.Control[]
+                {
+                    new System.Windows.Forms.Label { Text = protect ? "保护密码：" : "打开密码：", Left = 15, Top = 18, Width = 90 }, open,
+                    new System.Windows.Forms.Label { Text = "修改密码：", Left = 15, Top = 48, Width = 90, Visible = !protect }, write, ok, cancel
+                });
+                form.AcceptButton = ok;
+                form.CancelButton = cancel;
+                if (form.ShowDialog() != System.Windows.Forms.DialogResult.OK) return 0;
+                if (protect)
+                {
+                    doc.Protect(WdProtectionType.wdAllowOnlyReading, Password: open.Text);
+                }
+                else
+                {
+                    doc.Password = open.Text;
+                    doc.WritePassword = write.Text;
+                }
+                return -1;
+            }
         }
 
         public int Show(ref object TimeOut) => Show(TimeOut);

@@ -104,6 +104,10 @@ namespace Microsoft.Office.Interop.Word
             set => WritePasswordValue = value ?? "";
         }
 
+        public bool HasPassword => OpenPassword.Length > 0;
+
+        public bool WriteReserved => WritePasswordValue.Length > 0;
+
         internal string OpenPassword = "";
         internal string WritePasswordValue = "";
 
