@@ -123,7 +123,8 @@ namespace Microsoft.Office.Interop.PowerPoint
             var f = (FillData)MemberwiseClone();
             f.Fore = Fore.Clone();
             f.Back = Back.Clone();
-            f.Stops = Stops.Select(s => s.Clone()).ToList();
+            f.Stops = Stops.Select(s => s.Color == Fore ? new GradientStopData { Color = f.Fore, Position = s.Position, Transparency = s.Transparency }
+                : s.Color == Back ? new GradientStopData { Color = f.Back, Position = s.Position, Transparency = s.Transparency } : s.Clone()).ToList();
             f.Effects = Effects.Select(e => e.Clone()).ToList();
             return f;
         }
@@ -180,8 +181,9 @@ namespace Microsoft.Office.Interop.PowerPoint
         public void TwoColorGradient(MsoGradientStyle Style, int Variant) => Each(f =>
         {
             StartGradient(f, Style, Variant, MsoGradientColorType.msoGradientTwoColors);
-            f.Stops.Add(new GradientStopData { Color = f.Fore.Clone(), Position = 0 });
-            f.Stops.Add(new GradientStopData { Color = f.Back.Clone(), Position = 1 });
+            // The two stops are ForeColor and BackColor: setting either afterwards recolours its stop, as in PowerPoint.
+            f.Stops.Add(new GradientStopData { Color = f.Fore, Position = 0 });
+            f.Stops.Add(new GradientStopData { Color = f.Back, Position = 1 });
         });
 
         /// <summary>A gradient of ForeColor towards black or white by Degree (0 dark … 1 light).</summary>
