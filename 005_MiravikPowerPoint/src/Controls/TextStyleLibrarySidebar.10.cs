@@ -23,10 +23,9 @@ namespace Miravik.PowerPoint.Controls
                     tr.Font.NameFarEast = fontName;        // 对应 NameFarEast (防乱码)
                     tr.Font.Size = fontSize;               // 对应 Size
                     tr.Font.Bold = isBold ? MsoTriState.msoTrue : MsoTriState.msoFalse; // 对应 Bold
-                    // Packs the three components as rgbColor[0] << 16 | rgbColor[1] << 8 |
-                    // rgbColor[2]; for example {1, 2, 3} gives 0x010203 = 66051. The array needs
-                    // at least three entries.
-                    tr.Font.Color.RGB = rgbColor[0] << 16 | rgbColor[1] << 8 | rgbColor[2]; // 对应 ForeColor
+                    // Office stores RGB with red in the low byte: {R, G, B} packs as R | G << 8 | B << 16.
+                    // The array needs at least three entries.
+                    tr.Font.Color.RGB = rgbColor[0] | rgbColor[1] << 8 | rgbColor[2] << 16; // 对应 ForeColor
                 }
 
                 // 2. 处理 SmartArt 
@@ -48,7 +47,7 @@ namespace Miravik.PowerPoint.Controls
                                 range.Font.NameFarEast = fontName;                // 对应 NameFarEast
                                 range.Font.Size = fontSize;                       // 对应 Size
                                 range.Font.Bold = isBold ? MsoTriState.msoTrue : MsoTriState.msoFalse; // 对应 Bold
-                                range.Font.Fill.ForeColor.RGB = rgbColor[0] << 16 | rgbColor[1] << 8 | rgbColor[2]; // 对应 Fill
+                                range.Font.Fill.ForeColor.RGB = rgbColor[0] | rgbColor[1] << 8 | rgbColor[2] << 16; // 对应 Fill
                             }
                         }
                     }
@@ -73,7 +72,7 @@ namespace Miravik.PowerPoint.Controls
                                 tr.Font.NameFarEast = fontName;                // 对应 NameFarEast
                                 tr.Font.Size = fontSize;                       // 对应 Size
                                 tr.Font.Bold = isBold ? MsoTriState.msoTrue : MsoTriState.msoFalse; // 对应 Bold
-                                tr.Font.Color.RGB = rgbColor[0] << 16 | rgbColor[1] << 8 | rgbColor[2]; // 对应 ForeColor
+                                tr.Font.Color.RGB = rgbColor[0] | rgbColor[1] << 8 | rgbColor[2] << 16; // 对应 ForeColor
                             }
                         }
                     }

@@ -44,10 +44,8 @@ namespace Miravik.PowerPoint.Controls
                                 textRange.Font.NameFarEast = fontName;
                                 textRange.Font.Size = fontSize;
                                 textRange.Font.Bold = isBold ? MsoTriState.msoTrue : MsoTriState.msoFalse;
-                                // Office stores RGB with red in the low byte, so this packing puts
-                                // rgbColor[0] in the high byte. For {255, 0, 0} the value is
-                                // 0xFF0000 (16711680), which Office reads as blue rather than red.
-                                textRange.Font.Color.RGB = (rgbColor[0] << 16) | (rgbColor[1] << 8) | rgbColor[2];
+                                // Office stores RGB with red in the low byte, so rgbColor[0] (red) goes there.
+                                textRange.Font.Color.RGB = rgbColor[0] | (rgbColor[1] << 8) | (rgbColor[2] << 16);
 
                                 var textLength = textRange.Length;
                                 // Office text ranges are 1-based, so j runs from 1 to the length
@@ -69,7 +67,7 @@ namespace Miravik.PowerPoint.Controls
                                             charRange.Font.NameFarEast = fontName;
                                             charRange.Font.Size = fontSize;
                                             charRange.Font.Bold = isBold ? MsoTriState.msoTrue : MsoTriState.msoFalse;
-                                            charRange.Font.Color.RGB = (rgbColor[0] << 16) | (rgbColor[1] << 8) | rgbColor[2];
+                                            charRange.Font.Color.RGB = rgbColor[0] | (rgbColor[1] << 8) | (rgbColor[2] << 16);
                                         }
                                     }
                                     catch (Exception ex)
@@ -117,7 +115,7 @@ namespace Miravik.PowerPoint.Controls
                                             // TextFrame2 fonts take their colour from
                                             // Fill.ForeColor rather than Color. The value uses the
                                             // same byte packing as the plain text frames.
-                                            font.Fill.ForeColor.RGB = (rgbColor[0] << 16) | (rgbColor[1] << 8) | rgbColor[2];
+                                            font.Fill.ForeColor.RGB = rgbColor[0] | (rgbColor[1] << 8) | (rgbColor[2] << 16);
                                             var textLength = textRange.Length;
                                             for (int j = 1; j <= textLength; j++)
                                             {
@@ -132,7 +130,7 @@ namespace Miravik.PowerPoint.Controls
                                                         charFont.NameFarEast = fontName;
                                                         charFont.Size = fontSize;
                                                         charFont.Bold = isBold ? MsoTriState.msoTrue : MsoTriState.msoFalse;
-                                                        charFont.Fill.ForeColor.RGB = (rgbColor[0] << 16) | (rgbColor[1] << 8) | rgbColor[2];
+                                                        charFont.Fill.ForeColor.RGB = rgbColor[0] | (rgbColor[1] << 8) | (rgbColor[2] << 16);
                                                     }
                                                 }
                                                 catch (Exception ex)
@@ -186,7 +184,7 @@ namespace Miravik.PowerPoint.Controls
                                             textRange.Font.NameFarEast = fontName;
                                             textRange.Font.Size = fontSize;
                                             textRange.Font.Bold = isBold ? MsoTriState.msoTrue : MsoTriState.msoFalse;
-                                            textRange.Font.Color.RGB = (rgbColor[0] << 16) | (rgbColor[1] << 8) | rgbColor[2];
+                                            textRange.Font.Color.RGB = rgbColor[0] | (rgbColor[1] << 8) | (rgbColor[2] << 16);
 
                                             var textLength = textRange.Length;
                                             for (int j = 1; j <= textLength; j++)
@@ -202,7 +200,7 @@ namespace Miravik.PowerPoint.Controls
                                                         charRange.Font.NameFarEast = fontName;
                                                         charRange.Font.Size = fontSize;
                                                         charRange.Font.Bold = isBold ? MsoTriState.msoTrue : MsoTriState.msoFalse;
-                                                        charRange.Font.Color.RGB = (rgbColor[0] << 16) | (rgbColor[1] << 8) | rgbColor[2];
+                                                        charRange.Font.Color.RGB = rgbColor[0] | (rgbColor[1] << 8) | (rgbColor[2] << 16);
                                                     }
                                                 }
                                                 catch (Exception ex)

@@ -52,7 +52,7 @@ namespace Miravik.PowerPoint.Controls
                     textRange.Font.Bold = isBold ? MsoTriState.msoTrue : MsoTriState.msoFalse;
                     // rgbColor needs at least three entries, each 0-255. A shorter array throws
                     // here and ends the method.
-                    textRange.Font.Color.RGB = rgbColor[0] << 16 | rgbColor[1] << 8 | rgbColor[2];
+                    textRange.Font.Color.RGB = rgbColor[0] | rgbColor[1] << 8 | rgbColor[2] << 16;
                 }
 
                 if (shape.HasSmartArt == MsoTriState.msoTrue)
@@ -70,7 +70,7 @@ namespace Miravik.PowerPoint.Controls
                                 node.TextFrame2.TextRange.Font.NameFarEast = fontName;
                                 node.TextFrame2.TextRange.Font.Size = fontSize;
                                 node.TextFrame2.TextRange.Font.Bold = isBold ? MsoTriState.msoTrue : MsoTriState.msoFalse;
-                                node.TextFrame2.TextRange.Font.Fill.ForeColor.RGB = rgbColor[0] << 16 | rgbColor[1] << 8 | rgbColor[2];
+                                node.TextFrame2.TextRange.Font.Fill.ForeColor.RGB = rgbColor[0] | rgbColor[1] << 8 | rgbColor[2] << 16;
                             }
                         }
                     }
@@ -92,7 +92,7 @@ namespace Miravik.PowerPoint.Controls
                                 tr.Font.NameFarEast = fontName;
                                 tr.Font.Size = fontSize;
                                 tr.Font.Bold = isBold ? MsoTriState.msoTrue : MsoTriState.msoFalse;
-                                tr.Font.Color.RGB = rgbColor[0] << 16 | rgbColor[1] << 8 | rgbColor[2];
+                                tr.Font.Color.RGB = rgbColor[0] | rgbColor[1] << 8 | rgbColor[2] << 16;
                             }
                         }
                     }

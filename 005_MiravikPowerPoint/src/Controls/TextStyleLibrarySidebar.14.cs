@@ -47,8 +47,8 @@ namespace Miravik.PowerPoint.Controls
                     textRange.Font.Size = fontSize;
                     textRange.Font.Bold = isBold ? MsoTriState.msoTrue : MsoTriState.msoFalse;
                     // rgbColor needs at least three elements, each 0–255, or bits spill into the
-                    // next byte. Example: {1, 2, 3} packs to 0x010203 = 66051.
-                    textRange.Font.Color.RGB = (rgbColor[0] << 16) | (rgbColor[1] << 8) | rgbColor[2];
+                    // next byte. Example: {1, 2, 3} packs to 0x030201 (red in the low byte).
+                    textRange.Font.Color.RGB = rgbColor[0] | (rgbColor[1] << 8) | (rgbColor[2] << 16);
                     count++;
                 }
 
@@ -74,7 +74,7 @@ namespace Miravik.PowerPoint.Controls
                                     textRange.Font.NameFarEast = fontName;
                                     textRange.Font.Size = fontSize;
                                     textRange.Font.Bold = isBold ? MsoTriState.msoTrue : MsoTriState.msoFalse;
-                                    textRange.Font.Fill.ForeColor.RGB = (rgbColor[0] << 16) | (rgbColor[1] << 8) | rgbColor[2];
+                                    textRange.Font.Fill.ForeColor.RGB = rgbColor[0] | (rgbColor[1] << 8) | (rgbColor[2] << 16);
 
                                     count++;
                                 }
@@ -116,7 +116,7 @@ namespace Miravik.PowerPoint.Controls
                                 textRange.Font.NameFarEast = fontName;
                                 textRange.Font.Size = fontSize;
                                 textRange.Font.Bold = isBold ? MsoTriState.msoTrue : MsoTriState.msoFalse;
-                                textRange.Font.Color.RGB = (rgbColor[0] << 16) | (rgbColor[1] << 8) | rgbColor[2];
+                                textRange.Font.Color.RGB = rgbColor[0] | (rgbColor[1] << 8) | (rgbColor[2] << 16);
                                 count++;
                             }
                         }
