@@ -94,6 +94,17 @@ namespace Miravik.Tests.BraneRen
         }
 
         [Fact]
+        public void Row07_Library_SignedOutHandsOverToTheLogin()
+        {
+            bool loginAsked = false;
+
+            Miravik.Mix.Library.Show(() => loginAsked = true);
+
+            Assert.True(loginAsked);
+            Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f.Text == "构件库");
+        }
+
+        [Fact]
         public void Row08_OcrTable_HtmlCellsKeepTheirSpans()
         {
             // The recognised HTML (the stand-in OCR server gives none) is parsed into a grid; a spanned cell covers its slots.
