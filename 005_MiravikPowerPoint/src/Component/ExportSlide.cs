@@ -673,19 +673,19 @@ namespace Miravik.PowerPoint.Component
                         // must not be reused after this loop.
                         if (fillCurrent != null)
                         {
-                            System.Runtime.InteropServices.Marshal.ReleaseComObject(fillCurrent);
+                            if (System.Runtime.InteropServices.Marshal.IsComObject(fillCurrent)) System.Runtime.InteropServices.Marshal.ReleaseComObject(fillCurrent);
                         }
                         if (fillSource != null)
                         {
-                            System.Runtime.InteropServices.Marshal.ReleaseComObject(fillSource);
+                            if (System.Runtime.InteropServices.Marshal.IsComObject(fillSource)) System.Runtime.InteropServices.Marshal.ReleaseComObject(fillSource);
                         }
                         if (slide != null)
                         {
-                            System.Runtime.InteropServices.Marshal.ReleaseComObject(slide);
+                            if (System.Runtime.InteropServices.Marshal.IsComObject(slide)) System.Runtime.InteropServices.Marshal.ReleaseComObject(slide);
                         }
                         if (slide1 != null)
                         {
-                            System.Runtime.InteropServices.Marshal.ReleaseComObject(slide1);
+                            if (System.Runtime.InteropServices.Marshal.IsComObject(slide1)) System.Runtime.InteropServices.Marshal.ReleaseComObject(slide1);
                         }
                     }
                 }

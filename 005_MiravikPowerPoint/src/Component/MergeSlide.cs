@@ -619,13 +619,13 @@ namespace Miravik.PowerPoint.Component
                             {
                                 // 确保释放COM对象
                                 if (nFill != null)
-                                    System.Runtime.InteropServices.Marshal.ReleaseComObject(nFill);
+                                    if (System.Runtime.InteropServices.Marshal.IsComObject(nFill)) System.Runtime.InteropServices.Marshal.ReleaseComObject(nFill);
                                 if (oFill != null)
-                                    System.Runtime.InteropServices.Marshal.ReleaseComObject(oFill);
+                                    if (System.Runtime.InteropServices.Marshal.IsComObject(oFill)) System.Runtime.InteropServices.Marshal.ReleaseComObject(oFill);
                                 if (nslide != null)
-                                    System.Runtime.InteropServices.Marshal.ReleaseComObject(nslide);
+                                    if (System.Runtime.InteropServices.Marshal.IsComObject(nslide)) System.Runtime.InteropServices.Marshal.ReleaseComObject(nslide);
                                 if (oslide != null)
-                                    System.Runtime.InteropServices.Marshal.ReleaseComObject(oslide);
+                                    if (System.Runtime.InteropServices.Marshal.IsComObject(oslide)) System.Runtime.InteropServices.Marshal.ReleaseComObject(oslide);
                             }
                         }
 
@@ -646,7 +646,7 @@ namespace Miravik.PowerPoint.Component
                             if (temp != null)
                             {
                                 temp.Close();
-                                System.Runtime.InteropServices.Marshal.ReleaseComObject(temp);
+                                if (System.Runtime.InteropServices.Marshal.IsComObject(temp)) System.Runtime.InteropServices.Marshal.ReleaseComObject(temp);
                             }
                         }
                         catch (Exception closeEx)
@@ -671,7 +671,7 @@ namespace Miravik.PowerPoint.Component
                     // here.
                     if (cslide != null)
                     {
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(cslide);
+                        if (System.Runtime.InteropServices.Marshal.IsComObject(cslide)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cslide);
                     }
                 }
                 catch
@@ -733,7 +733,7 @@ namespace Miravik.PowerPoint.Component
                             temp = ppt.Presentations.Open(filePath, MsoTriState.msoFalse, MsoTriState.msoFalse, MsoTriState.msoFalse);
                             slideCount = temp.Slides.Count;
                             temp.Close();
-                            System.Runtime.InteropServices.Marshal.ReleaseComObject(temp);
+                            if (System.Runtime.InteropServices.Marshal.IsComObject(temp)) System.Runtime.InteropServices.Marshal.ReleaseComObject(temp);
                             temp = null;
                         }
                         catch (Exception ex)
@@ -748,7 +748,7 @@ namespace Miravik.PowerPoint.Component
                                 try
                                 {
                                     temp.Close();
-                                    System.Runtime.InteropServices.Marshal.ReleaseComObject(temp);
+                                    if (System.Runtime.InteropServices.Marshal.IsComObject(temp)) System.Runtime.InteropServices.Marshal.ReleaseComObject(temp);
                                 }
                                 catch
                                 {
@@ -783,7 +783,7 @@ namespace Miravik.PowerPoint.Component
                 {
                     if (cslide != null)
                     {
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(cslide);
+                        if (System.Runtime.InteropServices.Marshal.IsComObject(cslide)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cslide);
                     }
                 }
                 catch
@@ -903,9 +903,9 @@ namespace Miravik.PowerPoint.Component
                             }
 
                             // 释放COM对象
-                            if (oFill != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(oFill);
-                            if (nFill != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(nFill);
-                            if (nslide != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(nslide);
+                            if (oFill != null) if (System.Runtime.InteropServices.Marshal.IsComObject(oFill)) System.Runtime.InteropServices.Marshal.ReleaseComObject(oFill);
+                            if (nFill != null) if (System.Runtime.InteropServices.Marshal.IsComObject(nFill)) System.Runtime.InteropServices.Marshal.ReleaseComObject(nFill);
+                            if (nslide != null) if (System.Runtime.InteropServices.Marshal.IsComObject(nslide)) System.Runtime.InteropServices.Marshal.ReleaseComObject(nslide);
                         }
                         catch (Exception cex)
                         {
@@ -914,7 +914,7 @@ namespace Miravik.PowerPoint.Component
                         finally
                         {
                             // 释放原幻灯片
-                            if (oslide != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(oslide);
+                            if (oslide != null) if (System.Runtime.InteropServices.Marshal.IsComObject(oslide)) System.Runtime.InteropServices.Marshal.ReleaseComObject(oslide);
                         }
 
                         successCount++;
@@ -932,7 +932,7 @@ namespace Miravik.PowerPoint.Component
                             if (temp != null)
                             {
                                 temp.Close();
-                                System.Runtime.InteropServices.Marshal.ReleaseComObject(temp);
+                                if (System.Runtime.InteropServices.Marshal.IsComObject(temp)) System.Runtime.InteropServices.Marshal.ReleaseComObject(temp);
                             }
                         }
                         catch (Exception cleanupEx)
@@ -954,7 +954,7 @@ namespace Miravik.PowerPoint.Component
                 {
                     if (cslide != null)
                     {
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(cslide);
+                        if (System.Runtime.InteropServices.Marshal.IsComObject(cslide)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cslide);
                     }
                 }
                 catch

@@ -68,15 +68,16 @@ namespace Miravik.Mix.Controls
         }
 
         /// <summary>
-        /// 在 UI 线程上执行（WindowTask.UiInvoker），未设置时在当前线程执行。
-        /// 异常只记日志，返回 fallback。
+        /// 在 UI 线程上执行（WindowTask.UiInvoker），未设置时或当前线程是 STA 线程（如 PPT 的 STA 线程，
+        /// UI 线程可能正同步等它）时在当前线程执行。异常只记日志，返回 fallback。
         /// </summary>
         private static T RunOnUi<T>(Func<T> show, T fallback)
         {
             try
             {
                 Control invoker = WindowTask.UiInvoker;
-                if (invoker != null && !invoker.IsDisposed && invoker.IsHandleCreated && invoker.InvokeRequired)
+                if (invoker != null && !invoker.IsDisposed && invoker.IsHandleCreated && invoker.InvokeRequired 
+                    && System.Threading.Thread.CurrentThread.GetApartmentState() != System.Threading.ApartmentState.STA)
                 {
                     return (T)invoker.Invoke(show);
                 }
