@@ -91,7 +91,15 @@ namespace Microsoft.Office.Interop.PowerPoint
             for (int i = 0; i < addedBreaks; i++) _paras.Insert(parasBefore + 1, _paras[parasBefore].Clone());
             if (_chars.Count == 0 && count > 0) Default = model.Clone();
             while (_paras.Count < _text.Count(ch => ch == '\r') + 1) _paras.Add(_paras[_paras.Count - 1].Clone());
+            // As in PowerPoint, ranges taken earlier follow the edit: text put inside a range widens it, text before it moves it.
+            _ranges.RemoveAll(w => !w.TryGetTarget(out _));
+            foreach (var w in _ranges.ToList())
+                if (w.TryGetTarget(out TextRange r)) r.Follow(start, count, text.Length);
         }
+
+        private readonly List<WeakReference<TextRange>> _ranges = new List<WeakReference<TextRange>>();
+
+        internal void Track(TextRange range) => _ranges.Add(new WeakReference<TextRange>(range));
 
         /// <summary>Sets the whole text, keeping the formats of the characters that stay (only the changed middle is replaced).</summary>
         public void SetText(string text)
@@ -261,6 +269,16 @@ namespace Microsoft.Office.Interop.PowerPoint
             S = Math.Max(0, Math.Min(start, body.Text.Length));
             L = Math.Max(0, Math.Min(length, body.Text.Length - S));
             _items = items;
+            body.Track(this);
+        }
+
+        /// <summary>Moves or widens the range after count characters at start were replaced by added ones.</summary>
+        internal void Follow(int start, int count, int added)
+        {
+            Func<int, int> map = p => p <= start ? p : p >= start + count ? p + added - count : start;
+            int end = start >= S && start + count <= S + L ? S + L + added - count : map(S + L);
+            S = map(S);
+            L = Math.Max(0, end - S);
         }
 
         public string Text
@@ -269,7 +287,9 @@ namespace Microsoft.Office.Interop.PowerPoint
             set
             {
                 string t = TextBody.Normalize(value);
+                int s0 = S;
                 Body.Replace(S, L, t);
+                S = s0;
                 L = t.Length;
             }
         }
