@@ -46,9 +46,11 @@ namespace OfficeHost.Documents
             Controls.Add(bottom);
             _text.SelectionChanged += OnViewSelectionChanged;
             // An add-in may change the document from a pane or a timer: the view catches up when its text changes.
+            // A worker thread may be editing the document meanwhile: a read that fails is retried on the next tick.
             _poll.Tick += (s, e) =>
             {
-                if (Signature() != _shown) RefreshFromDocument();
+                try { if (Signature() != _shown) RefreshFromDocument(); }
+                catch (Exception) { _shown = null; }
             };
             _poll.Start();
             RefreshFromDocument();
@@ -121,8 +123,9 @@ namespace OfficeHost.Documents
                 _text.Select(viewStart, Math.Max(0, viewEnd - viewStart));
                 _info.Text = "  " + d.Name + " — " + d.Paragraphs.Count + " 段, " + tables.Count + " 个表格;  选区 " + sel.Start + "–" + sel.End;
             }
-            catch (System.Runtime.InteropServices.COMException ex)
+            catch (Exception ex)
             {
+                _shown = null;
                 _info.Text = "  " + ex.Message;
             }
             finally
