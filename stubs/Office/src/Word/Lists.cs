@@ -19,6 +19,11 @@ namespace Microsoft.Office.Interop.Word
         internal static readonly ListData None = new ListData();
 
         internal ListTemplate Template;
+
+        private List _wrapper;
+
+        /// <summary>The one List object of this list, as Word hands back the same object for one list each time.</summary>
+        internal List WrapperIn(Document doc) => _wrapper ?? (_wrapper = new List(doc, this));
     }
 
     public partial class ListTemplates : IEnumerable
@@ -186,11 +191,11 @@ namespace Microsoft.Office.Interop.Word
             {
                 List<ListData> items = Items();
                 ListData l = Index is string name ? items.FirstOrDefault(x => x.Template.Name == name) : items.ElementAtOrDefault(Convert.ToInt32(Index) - 1);
-                return l == null ? throw new System.Runtime.InteropServices.COMException("集合中所需的成员不存在。") : new List(_doc, l);
+                return l == null ? throw new System.Runtime.InteropServices.COMException("集合中所需的成员不存在。") : l.WrapperIn(_doc);
             }
         }
 
-        public IEnumerator GetEnumerator() => Items().Select(l => new List(_doc, l)).ToList().GetEnumerator();
+        public IEnumerator GetEnumerator() => Items().Select(l => l.WrapperIn(_doc)).ToList().GetEnumerator();
     }
 
     public partial class List
@@ -313,7 +318,7 @@ namespace Microsoft.Office.Interop.Word
             get
             {
                 ListData l = Numbering.ListOf(Story, FirstMark, out _);
-                return l == null ? null : new List(Story.Doc, l);
+                return l?.WrapperIn(Story.Doc);
             }
         }
 
@@ -323,11 +328,14 @@ namespace Microsoft.Office.Interop.Word
         public void ApplyListTemplate(ListTemplate ListTemplate, ref object ContinuePreviousList, ref object ApplyTo, ref object DefaultListBehavior)
             => ApplyListTemplate(ListTemplate, ContinuePreviousList, ApplyTo, DefaultListBehavior);
 
-        /// <summary>Numbers the range's paragraphs with the template: the template's list, or a new one when not continuing.</summary>
+        /// <summary>Numbers the range's paragraphs with the template: the list it continues, or a new one when not continuing.</summary>
         public void ApplyListTemplateWithLevel(ListTemplate ListTemplate, object ContinuePreviousList = null, object ApplyTo = null, object DefaultListBehavior = null, object ApplyLevel = null)
         {
             bool continuing = !(ContinuePreviousList is bool c) || c;
-            ListData list = continuing ? ListTemplate.DefaultList : new ListData { Template = ListTemplate };
+            // Continuing goes on with the nearest list of this template before the range, as Word continues the previous list.
+            ListData list = !continuing ? new ListData { Template = ListTemplate }
+                : Story.ParagraphEnds(0, Story.Length).Where(m => m < _range.Start).Select(m => Numbering.ListOf(Story, m, out _))
+                    .LastOrDefault(l => l?.Template == ListTemplate) ?? ListTemplate.DefaultList;
             int level = ApplyLevel == null || ApplyLevel is System.Reflection.Missing ? 0 : Convert.ToInt32(ApplyLevel);
             foreach (int mark in Story.ParagraphEnds(_range.Start, _range.End))
             {

@@ -127,14 +127,17 @@ namespace OfficeHost.Script
         {
             return type.GetConstructor(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null)
                 ?? type.GetConstructors().FirstOrDefault(c => c.GetParameters().Length == 1 && c.GetParameters()[0].ParameterType.FullName != null
-                    && c.GetParameters()[0].ParameterType.FullName.EndsWith(".Application", StringComparison.Ordinal));
+                    && c.GetParameters()[0].ParameterType.FullName.EndsWith(".Application", StringComparison.Ordinal))
+                // A form made from one object that the script has no word for (an avatar, a MAC text): made with null.
+                ?? type.GetConstructors().FirstOrDefault(c => c.GetParameters().Length == 1 && !c.GetParameters()[0].ParameterType.IsValueType);
         }
 
         /// <summary>A new object of the type for an instance method, given the host's Application.</summary>
         public static object NewInstance(Type type, object application)
         {
             ConstructorInfo ctor = ConstructorFor(type);
-            return ctor.GetParameters().Length == 0 ? ctor.Invoke(null) : ctor.Invoke(new[] { application });
+            if (ctor.GetParameters().Length == 0) return ctor.Invoke(null);
+            return ctor.Invoke(new[] { ctor.GetParameters()[0].ParameterType.IsInstanceOfType(application) ? application : null });
         }
 
         private static bool IsParams(ParameterInfo p)
@@ -144,6 +147,15 @@ namespace OfficeHost.Script
 
         private static object Convert(string word, Type type, Func<string, object> resolve)
         {
+            // &Namespace.Type.Method for a delegate parameter: that static method (a pane's settings loader and saver).
+            if (word.StartsWith("&", StringComparison.Ordinal) && typeof(Delegate).IsAssignableFrom(type))
+            {
+                int dot = word.LastIndexOf('.');
+                Type owner = FindLoaded(word.Substring(1, dot - 1)) ?? throw new TypeLoadException("找不到类型 " + word.Substring(1, dot - 1));
+                MethodInfo target = owner.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)
+                    .First(m => m.Name == word.Substring(dot + 1) && m.GetParameters().Length == type.GetMethod("Invoke").GetParameters().Length);
+                return Delegate.CreateDelegate(type, target);
+            }
             if (word.StartsWith("@", StringComparison.Ordinal) && word.Length > 1)
             {
                 return ScriptValues.ConvertTo(resolve(word), type);

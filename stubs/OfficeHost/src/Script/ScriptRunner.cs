@@ -165,6 +165,15 @@ namespace OfficeHost.Script
                 case "print":
                     _document.Print(_out);
                     break;
+                case "ribbon":
+                    foreach (string id in words)
+                    {
+                        XElement e = _ribbon?.Find(id) ?? throw new ArgumentException("功能区中没有控件 " + id);
+                        System.Drawing.Image image = _ribbon.Resolver.Image(e);
+                        _out.WriteLine("  " + id + ": 标签=\"" + _ribbon.Resolver.Label(e) + "\" 可见=" + _ribbon.Resolver.Visible(e)
+                            + " 图标=" + (image == null ? "无" : image.Width + "x" + image.Height) + " 提示=\"" + _ribbon.Resolver.ScreenTip(e).Replace(Environment.NewLine, " | ") + "\"");
+                    }
+                    break;
                 case "panes":
                     _window.TaskPanes.Sync();
                     _pages.List(_out);
