@@ -164,6 +164,9 @@ namespace Miravik.Common
 		// 外部获取应用实例（必须在STA线程内调用）
 		public Application GetApplication() => pptApp;
 
+		/// <summary>当前线程是否就是 PowerPoint 的 STA 线程（在此线程上等 UI 线程会与等它的 UI 线程互锁）。</summary>
+		public static bool IsOnStaThread => staThread != null && Thread.CurrentThread == staThread;
+
 		// 释放STA线程（关闭应用时调用）
 		public static void Cleanup()
 		{

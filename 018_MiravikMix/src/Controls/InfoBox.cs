@@ -68,8 +68,8 @@ namespace Miravik.Mix.Controls
         }
 
         /// <summary>
-        /// 在 UI 线程上执行（WindowTask.UiInvoker），未设置时或当前线程是另一个 STA 线程时
-        /// （如 PptStaHandler 的线程：它有自己的消息循环，UI 线程正等它返回）在当前线程执行。
+        /// 在 UI 线程上执行（WindowTask.UiInvoker），未设置时或在 PptStaHandler 的线程上
+        /// （它有自己的消息循环，UI 线程正等它返回）在当前线程执行。
         /// 异常只记日志，返回 fallback。
         /// </summary>
         private static T RunOnUi<T>(Func<T> show, T fallback)
@@ -78,7 +78,7 @@ namespace Miravik.Mix.Controls
             {
                 Control invoker = WindowTask.UiInvoker;
                 if (invoker != null && !invoker.IsDisposed && invoker.IsHandleCreated && invoker.InvokeRequired
-                    && System.Threading.Thread.CurrentThread.GetApartmentState() != System.Threading.ApartmentState.STA)
+                    && !PptStaHandler.IsOnStaThread)
                 {
                     return (T)invoker.Invoke(show);
                 }

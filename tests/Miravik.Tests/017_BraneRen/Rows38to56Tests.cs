@@ -19,15 +19,29 @@ namespace Miravik.Tests.BraneRen
     /// <summary>BraneRen jobs 38–56: the pane workers behind the gated buttons, run on a stand-in presentation by posting the page's action.</summary>
     // ControlsUi answers every open form of the process, so this runs with the other ControlsUi tests, alone.
     [Collection("MiravikControls")]
-    public class Rows38to56Tests
+    public class Rows38to56Tests : IDisposable
     {
-        /// <summary>The process's PowerPoint (the one PptHandler holds), its STA handler started, with a new active presentation of one blank slide.</summary>
+        private static readonly FieldInfo StaThread = typeof(PptStaHandler).GetField("staThread", BindingFlags.NonPublic | BindingFlags.Static);
+
+        // Afterwards no thread is PowerPoint's STA thread, so code of other tests is not taken for PowerPoint's STA work.
+        public void Dispose() => StaThread.SetValue(null, null);
+
+        /// <summary>
+        /// The process's PowerPoint (the one PptHandler holds) with a new active presentation of one blank slide. The workers' STA
+        /// calls run on this test's thread.
+        /// </summary>
         private static PowerPoint.Slide NewSlide()
         {
             PowerPoint.Application app = PptHandler.Initialize(new PowerPoint.Application()).pptApp;
-            PptStaHandler.Initialize(app);
-            // The handler's message-loop thread must not keep the test process alive.
-            ((Thread)typeof(PptStaHandler).GetField("staThread", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).IsBackground = true;
+            // A handler without its loop thread (a thread that made a window handle and ended upsets Mono's X11 clipboard for later tests).
+            FieldInfo instance = typeof(PptStaHandler).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static);
+            if (instance.GetValue(null) == null)
+            {
+                var handler = (PptStaHandler)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(PptStaHandler));
+                handler.pptApp = app;
+                instance.SetValue(null, handler);
+            }
+            StaThread.SetValue(null, Thread.CurrentThread);
             PowerPoint.Presentation p = app.Presentations.Add();
             return p.Slides.Add(1, PowerPoint.PpSlideLayout.ppLayoutBlank);
         }
