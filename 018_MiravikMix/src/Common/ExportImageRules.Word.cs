@@ -30,7 +30,9 @@ namespace Miravik.Mix.Common
                 int width = pages.Max(p => p.Width);
                 int height = pages.Sum(p => p.Height);
                 var result = new Bitmap(width, height);
-                result.SetResolution(pages[0].HorizontalResolution, pages[0].VerticalResolution);
+                // JPEG pages read back under libgdiplus may carry no resolution (0), which SetResolution refuses.
+                if (pages[0].HorizontalResolution > 0 && pages[0].VerticalResolution > 0)
+                    result.SetResolution(pages[0].HorizontalResolution, pages[0].VerticalResolution);
                 using (Graphics g = Graphics.FromImage(result))
                 {
                     g.Clear(Color.White);

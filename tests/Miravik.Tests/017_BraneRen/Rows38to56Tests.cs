@@ -73,6 +73,81 @@ namespace Miravik.Tests.BraneRen
             throw new TimeoutException("no reply to " + action);
         }
 
+        /// <summary>Sends a page message to a dialog's handler (ExportImage, ExportPdf: the one HandleWebMessage the dialog registers).</summary>
+        private static JToken Dialog(Type worker, string action, object payload)
+        {
+            var handle = worker.GetMethod("HandleWebMessage", BindingFlags.NonPublic | BindingFlags.Static);
+            var task = (System.Threading.Tasks.Task<JToken>)handle.Invoke(null, new object[] { action, JObject.FromObject(payload), "1" });
+            while (!task.IsCompleted) Application.DoEvents();
+            return task.Result;
+        }
+
+        private static PowerPoint.Presentation TwoSlides()
+        {
+            PowerPoint.Slide first = NewSlide();
+            first.Shapes.AddTextbox(Core.MsoTextOrientation.msoTextOrientationHorizontal, 50, 50, 300, 40).TextFrame.TextRange.Text = "第一页";
+            PowerPoint.Presentation p = (PowerPoint.Presentation)first.Parent;
+            p.Slides.Add(2, PowerPoint.PpSlideLayout.ppLayoutBlank).Shapes.AddTextbox(Core.MsoTextOrientation.msoTextOrientationHorizontal, 50, 50, 300, 40).TextFrame.TextRange.Text = "第二页";
+            return p;
+        }
+
+        [Fact]
+        public void Row38_ExportImage_LongImageStacksThePages_AndKeepsOnlyIt()
+        {
+            using (new ControlsUi())
+            {
+                TwoSlides();
+                string folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ppt-row38-" + Guid.NewGuid().ToString("N"));
+
+                JToken reply = Dialog(typeof(ExportImage), "ExecuteExportImage", new { config = new { format = "jpg", rangeMode = "all", exportMode = "long", watermarkMode = "text", watermark = "内部", saveLocation = "custom", customFolder = folder } });
+
+                Assert.True((bool)reply["success"], reply.ToString());
+                string file = Assert.Single(System.IO.Directory.GetFiles(folder));
+                Assert.EndsWith("_长图.jpg", file);
+                using (var image = System.Drawing.Image.FromFile(file))
+                    Assert.True(image.Height > image.Width, image.Width + "x" + image.Height);
+            }
+        }
+
+        [Fact]
+        public void Row39_ExportPdf_WritesTheTickedPresentation_AndRefusesNone()
+        {
+            using (var ui = new ControlsUi())
+            {
+                TwoSlides();
+                string folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ppt-row39-" + Guid.NewGuid().ToString("N"));
+                var config = new { exportType = "pdf", saveLocation = "custom", customFolder = folder };
+
+                JToken none = Dialog(typeof(ExportPdf), "ExecuteExportPdf", new { config, items = new object[0] });
+                Assert.False((bool)none["Success"]);
+
+                JToken items = Dialog(typeof(ExportPdf), "LoadExportPdfData", new { })["items"];
+                JToken reply = Dialog(typeof(ExportPdf), "ExecuteExportPdf", new { config, items = items.Where(i => (bool)i["Selected"]).Take(1) });
+                Assert.True((bool)reply["Success"], reply.ToString());
+                Assert.EndsWith(".pdf", Assert.Single(System.IO.Directory.GetFiles(folder)));
+            }
+        }
+
+        [Fact]
+        public void Row48_ContentPaste_PutsTheSelectedText_IntoTheNotes()
+        {
+            using (new ControlsUi())
+            {
+                PowerPoint.Slide slide = NewSlide();
+                UserControl pane = ContentPaste.ShowContentPaste();
+                Assert.False((bool)Post(pane, "PasteToNotes", new { })["Item1"]);
+
+                slide.Shapes.AddTextbox(Core.MsoTextOrientation.msoTextOrientationHorizontal, 50, 50, 300, 40).TextFrame.TextRange.Text = "第一段讲稿";
+                slide.Shapes.AddTextbox(Core.MsoTextOrientation.msoTextOrientationHorizontal, 50, 120, 300, 40).TextFrame.TextRange.Text = "第二段讲稿";
+                slide.Shapes.Range().Select();
+                Assert.True((bool)Post(pane, "PasteToNotes", new { })["Item1"]);
+
+                string notes = slide.NotesPage.Shapes.Placeholders[2].TextFrame.TextRange.Text;
+                Assert.Contains("第一段讲稿", notes);
+                Assert.Contains("第二段讲稿", notes);
+            }
+        }
+
         [Fact]
         public void Row47_Rotation_SetsTheAngleOfEverySelectedShape_AndNeedsAnAngle()
         {
