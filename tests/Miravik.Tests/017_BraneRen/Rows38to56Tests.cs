@@ -149,6 +149,23 @@ namespace Miravik.Tests.BraneRen
         }
 
         [Fact]
+        public void Row52_Remarks_AddsTheTextToTheSelectedSlidesNotes_AndNeedsText()
+        {
+            using (new ControlsUi())
+            {
+                PowerPoint.Presentation p = TwoSlides();
+                p.Slides.Range().Select();
+                UserControl pane = Remarks.ShowRemarksHand();
+
+                Assert.False((bool)Post(pane, "ExecuteRemarks", new { remarksType = "add", addContent = "" })["success"]);
+
+                Assert.True((bool)Post(pane, "ExecuteRemarks", new { remarksType = "add", addContent = "讲稿", keepOriginalRemarks = true })["success"]);
+                foreach (PowerPoint.Slide slide in p.Slides)
+                    Assert.Contains("讲稿", slide.NotesPage.Shapes.Placeholders[2].TextFrame.TextRange.Text);
+            }
+        }
+
+        [Fact]
         public void Row47_Rotation_SetsTheAngleOfEverySelectedShape_AndNeedsAnAngle()
         {
             using (var ui = new ControlsUi())
