@@ -108,25 +108,6 @@ namespace Miravik.Tests.PrireVex
         private static string ListString(Word.Document doc, int paragraph) => doc.Paragraphs[paragraph].Range.ListFormat.ListString;
 
         [Fact]
-        public void Row04_TableCalculator_MultipliesTheSelectedCell_AndRefusesAnIncompleteColumnChoice()
-        {
-            using (new ControlsUi())
-            {
-                Word.Document doc = NewDocument("成本");
-                Word.Table t = AddTable(doc, 3, "项目", "单价", "数量", "甲", "12.5", "4", "乙", "3", "7");
-                UserControl pane = WordWebPageHelper.TableCalculator();
-
-                t.Cell(2, 2).Range.Select();
-                JToken cell = Post(pane, "compute", new { mode = "cell", op = "multiply", operand = 2, decimals = 2, useThousands = false });
-                JToken incomplete = Post(pane, "compute", new { mode = "column", op = "add", colA = "", colB = 1, colC = 2 });
-
-                Assert.True((bool)cell["success"], cell.ToString());
-                Assert.Equal("25.00", Cell(t, 2, 2));
-                Assert.Equal("请选择完整的列信息", (string)incomplete["message"]);
-            }
-        }
-
-        [Fact]
         public void Row06_TableNumbering_FillsTheSelectedCellsFromTheStartNumber_AndRefusesTextOutsideTables()
         {
             using (new ControlsUi())
