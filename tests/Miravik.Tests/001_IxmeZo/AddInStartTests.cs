@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -9,32 +8,9 @@ namespace Miravik.Tests.IxmeZo
     [Collection("Registry")]
     public class AddInStartTests
     {
-        private static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
-        private static readonly string AddInFolder = Path.Combine(Root, "001_IxmeZo", "bin", "Debug");
+        private static readonly string AddInFolder = Path.Combine(OfficeHostScript.Root, "001_IxmeZo", "bin", "Debug");
 
-        private static string RunScript(params string[] commands)
-        {
-            string script = Path.GetTempFileName();
-            File.WriteAllLines(script, commands);
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(Root, "stubs", "OfficeHost", "bin", "Debug", "OfficeHost.exe") + "\" \""
-                + Path.Combine(AddInFolder, "IxmeZo.dll") + "\" --script \"" + script + "\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                WorkingDirectory = Root,
-            };
-            start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            using (Process host = Process.Start(start))
-            {
-                var error = host.StandardError.ReadToEndAsync();
-                string output = host.StandardOutput.ReadToEnd();
-                Assert.True(host.WaitForExit(120000), "OfficeHost did not finish");
-                File.Delete(script);
-                Assert.True(host.ExitCode == 0, output + error.Result);
-                return output;
-            }
-        }
+        private static string RunScript(params string[] commands) => OfficeHostScript.Run("001_IxmeZo/bin/Debug/IxmeZo.dll", commands);
 
         [Fact]
         public void Start_SeedsSettings_GatedClickOnlyAsksToSignIn_UngatedButtonsRun()

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using Miravik.Common;
@@ -16,32 +15,9 @@ namespace Miravik.Tests.PrireVex
     [Collection("Registry")]
     public class Rows13to36Tests
     {
-        private static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
-        private static readonly string AddInFolder = Path.Combine(Root, "009_PrireVex", "bin", "Debug");
+        private static readonly string AddInFolder = Path.Combine(OfficeHostScript.Root, "009_PrireVex", "bin", "Debug");
 
-        private static string RunScript(params string[] commands)
-        {
-            string script = Path.GetTempFileName();
-            File.WriteAllLines(script, commands);
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(Root, "stubs", "OfficeHost", "bin", "Debug", "OfficeHost.exe") + "\" \""
-                + Path.Combine(AddInFolder, "PrireVex.dll") + "\" --script \"" + script + "\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                WorkingDirectory = Root,
-            };
-            start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            using (Process host = Process.Start(start))
-            {
-                var error = host.StandardError.ReadToEndAsync();
-                string output = host.StandardOutput.ReadToEnd();
-                Assert.True(host.WaitForExit(120000), "OfficeHost did not finish");
-                File.Delete(script);
-                Assert.True(host.ExitCode == 0, output + error.Result);
-                return output;
-            }
-        }
+        private static string RunScript(params string[] commands) => OfficeHostScript.Run("009_PrireVex/bin/Debug/PrireVex.dll", commands);
 
         [Fact]
         public void Row13_SequenceRenumberingAndSegmenting_ChangeTheSelectedParagraphs()

@@ -1,5 +1,5 @@
 using System;
-using System.Diagnostics;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using PdfSharp.Pdf;
@@ -17,7 +17,6 @@ namespace Miravik.Tests.PrireVex
     [Collection("MiravikControls")]
     public class Rows18to28Tests : IDisposable
     {
-        private static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "miravik-word18-" + Guid.NewGuid().ToString("N"));
 
         public Rows18to28Tests()
@@ -30,29 +29,8 @@ namespace Miravik.Tests.PrireVex
             Directory.Delete(_folder, true);
         }
 
-        private string RunScript(params string[] commands)
-        {
-            string script = Path.Combine(_folder, "script.txt");
-            File.WriteAllLines(script, commands);
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(Root, "stubs", "OfficeHost", "bin", "Debug", "OfficeHost.exe") + "\" \""
-                + Path.Combine(Root, "009_PrireVex", "bin", "Debug", "PrireVex.dll") + "\" --script \"" + script + "\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                WorkingDirectory = _folder,
-            };
-            start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            start.EnvironmentVariables["HOME"] = _folder;
-            using (Process host = Process.Start(start))
-            {
-                var error = host.StandardError.ReadToEndAsync();
-                string output = host.StandardOutput.ReadToEnd();
-                Assert.True(host.WaitForExit(120000), "OfficeHost did not finish");
-                Assert.True(host.ExitCode == 0, output + error.Result);
-                return output;
-            }
-        }
+        private string RunScript(params string[] commands) =>
+            OfficeHostScript.Run("009_PrireVex/bin/Debug/PrireVex.dll", commands, new Dictionary<string, string> { ["HOME"] = _folder }, _folder);
 
         private string F(string name) => Path.Combine(_folder, name);
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -247,36 +246,19 @@ namespace Miravik.Tests.PrireVex
         [Fact]
         public void Rows31_34_36_InOfficeHost_SignInRefuses_HistoryReRuns_AndTheRibbonShowsLabelsAndTips()
         {
-            string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
-            string script = Path.GetTempFileName();
-            File.WriteAllLines(script, new[]
+            string[] commands =
             {
                 "click btnLogin", "click btnAIAssistant", "call Miravik.Mix.UserInfoMsg.Show",
                 "type # 第一章", "selectpara 1", "click btnMarkdownConverter",
                 "type ## 第二节", "type - 要点", "selectpara 2-3", "click btnHistoryMain", "wait 1500",
                 "ribbon historyItem0 historyItem1 historyItem7 btnFastCollection btnSwitchAccount btnUser", "print", "panes",
-            });
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(root, "stubs", "OfficeHost", "bin", "Debug", "OfficeHost.exe") + "\" \""
-                + Path.Combine(root, "009_PrireVex", "bin", "Debug", "PrireVex.dll") + "\" --script \"" + script + "\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                WorkingDirectory = root,
             };
-            start.EnvironmentVariables["MONO_IOMAP"] = "all";
             // The sign-in centre is asked on the loopback, where nothing answers.
-            start.EnvironmentVariables["MIRAVIK_BROWSER_AUTH_BASE_URL"] = "http://127.0.0.1:9/app";
-            start.EnvironmentVariables["MIRAVIK_ALLOW_INSECURE_ACCOUNT_TEST"] = "1";
-            string output;
-            using (Process host = Process.Start(start))
+            string output = OfficeHostScript.Run("009_PrireVex/bin/Debug/PrireVex.dll", commands, new Dictionary<string, string>
             {
-                var error = host.StandardError.ReadToEndAsync();
-                output = host.StandardOutput.ReadToEnd();
-                Assert.True(host.WaitForExit(120000), "OfficeHost did not finish");
-                File.Delete(script);
-                Assert.True(host.ExitCode == 0, output + error.Result);
-            }
+                ["MIRAVIK_BROWSER_AUTH_BASE_URL"] = "http://127.0.0.1:9/app",
+                ["MIRAVIK_ALLOW_INSECURE_ACCOUNT_TEST"] = "1",
+            });
 
             Assert.Contains("[标题 2]", output.Split('\n').First(l => l.Contains("\"第二节\"")));
             Assert.Contains("登录失败", output);

@@ -1,6 +1,3 @@
-using System;
-using System.Diagnostics;
-using System.IO;
 using Xunit;
 
 namespace Miravik.Tests.UdfJobs
@@ -8,37 +5,17 @@ namespace Miravik.Tests.UdfJobs
     /// <summary>ClipWiseUDF started in OfficeHost as README says: AutoOpen, then cell formulas calling its functions.</summary>
     public class UdfHostTests
     {
-        private static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
-
         [Fact]
         public void OfficeHost_EvaluatesFormulasWithLiteralAndCellArguments()
         {
-            string script = Path.GetTempFileName();
-            File.WriteAllLines(script, new[]
+            string output = OfficeHostScript.Run("011_ClipWiseUDF/bin/Debug/ClipWiseUDF.dll", new[]
             {
                 "put A1 =数值转大写(123.45)", "put A2 =分割取值(\"a,b,c\",5,\",\")",
                 "put B1 5", "fill B1 #FFFF00", "put B2 7", "put B3 9", "fill B3 #FFFF00", "put A3 =颜色求和(B1,B1:B3)", "print"
             });
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(Root, "stubs", "OfficeHost", "bin", "Debug", "OfficeHost.exe") + "\" \""
-                + Path.Combine(Root, "011_ClipWiseUDF", "bin", "Debug", "ClipWiseUDF.dll") + "\" --script \"" + script + "\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                WorkingDirectory = Root,
-            };
-            start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            using (Process host = Process.Start(start))
-            {
-                var error = host.StandardError.ReadToEndAsync();
-                string output = host.StandardOutput.ReadToEnd();
-                Assert.True(host.WaitForExit(120000), "OfficeHost did not finish");
-                File.Delete(script);
-                Assert.True(host.ExitCode == 0, output + error.Result);
-                Assert.Contains("A1     value=\"壹佰贰拾叁点肆伍\"  formula==数值转大写(123.45)", output);
-                Assert.Contains("A2     value=\"#VALUE!\"", output);
-                Assert.Contains("A3     value=14  formula==颜色求和(B1,B1:B3)", output);
-            }
+            Assert.Contains("A1     value=\"壹佰贰拾叁点肆伍\"  formula==数值转大写(123.45)", output);
+            Assert.Contains("A2     value=\"#VALUE!\"", output);
+            Assert.Contains("A3     value=14  formula==颜色求和(B1,B1:B3)", output);
         }
     }
 }

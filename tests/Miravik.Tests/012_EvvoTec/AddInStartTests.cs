@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -14,8 +13,7 @@ namespace Miravik.Tests.EvvoTec
     [Collection("Registry")]
     public class AddInStartTests
     {
-        private static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
-        private static readonly string AddInFolder = Path.Combine(Root, "012_EvvoTec", "bin", "Debug");
+        private static readonly string AddInFolder = Path.Combine(OfficeHostScript.Root, "012_EvvoTec", "bin", "Debug");
 
         // What Office hands each callback attribute and what it takes back (button callbacks only: the ribbon has no toggles or galleries).
         private static readonly Dictionary<string, Func<Type, bool>> Returns = new Dictionary<string, Func<Type, bool>>
@@ -30,29 +28,7 @@ namespace Miravik.Tests.EvvoTec
             ["getImage"] = t => typeof(Image).IsAssignableFrom(t),
         };
 
-        private static string RunScript(params string[] commands)
-        {
-            string script = Path.GetTempFileName();
-            File.WriteAllLines(script, commands);
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(Root, "stubs", "OfficeHost", "bin", "Debug", "OfficeHost.exe") + "\" \""
-                + Path.Combine(AddInFolder, "EvvoTec.dll") + "\" --script \"" + script + "\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                WorkingDirectory = Root,
-            };
-            start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            using (Process host = Process.Start(start))
-            {
-                var error = host.StandardError.ReadToEndAsync();
-                string output = host.StandardOutput.ReadToEnd();
-                Assert.True(host.WaitForExit(120000), "OfficeHost did not finish");
-                File.Delete(script);
-                Assert.True(host.ExitCode == 0, output + error.Result);
-                return output;
-            }
-        }
+        private static string RunScript(params string[] commands) => OfficeHostScript.Run("012_EvvoTec/bin/Debug/EvvoTec.dll", commands);
 
         private static string Between(string output, string from, string to)
         {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -74,32 +73,12 @@ namespace Miravik.Tests.CostJobs
 
         // ---- 14 公路方案测算, 25 同望数据整理: run in OfficeHost (the worker reads the add-in's Globals / host dispatcher) ----
 
-        private static string RunOfficeHost(params string[] commands)
-        {
-            string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
-            string script = Path.GetTempFileName();
-            File.WriteAllLines(script, commands);
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(root, "stubs", "OfficeHost", "bin", "Debug", "OfficeHost.exe") + "\" \""
-                + Path.Combine(root, "012_EvvoTec", "bin", "Debug", "EvvoTec.dll") + "\" --script \"" + script + "\"")
+        private static string RunOfficeHost(params string[] commands) =>
+            OfficeHostScript.Run("012_EvvoTec/bin/Debug/EvvoTec.dll", commands, new Dictionary<string, string>
             {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                WorkingDirectory = root,
-            };
-            start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            start.EnvironmentVariables["MIRAVIK_BROWSER_AUTH_BASE_URL"] = "http://127.0.0.1:9/app";
-            start.EnvironmentVariables["MIRAVIK_ALLOW_INSECURE_ACCOUNT_TEST"] = "1";
-            using (Process host = Process.Start(start))
-            {
-                var error = host.StandardError.ReadToEndAsync();
-                string output = host.StandardOutput.ReadToEnd();
-                Assert.True(host.WaitForExit(120000), "OfficeHost did not finish");
-                File.Delete(script);
-                Assert.True(host.ExitCode == 0, output + error.Result);
-                return output;
-            }
-        }
+                ["MIRAVIK_BROWSER_AUTH_BASE_URL"] = "http://127.0.0.1:9/app",
+                ["MIRAVIK_ALLOW_INSECURE_ACCOUNT_TEST"] = "1",
+            });
 
         [Fact]
         public void Row14_HighwaySchemeCost_OpensTheServerPageBehindTheAccountSignIn()

@@ -1,5 +1,5 @@
 using System;
-using System.Diagnostics;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -94,10 +94,8 @@ namespace Miravik.Tests.EvvoTec
         [Fact]
         public void Rows28to35_ServerPagesOpenTheirSignInAddress_GatedClicksAskToSignIn_HelpWindowsOpen()
         {
-            string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
-            string script = Path.GetTempFileName();
             string config = Path.Combine(Path.GetTempPath(), "cost-host-" + Guid.NewGuid().ToString("N"));
-            File.WriteAllLines(script, new[]
+            string[] commands =
             {
                 "call Miravik.Mix.BusinessCalculatorTaskPane.Show \"钢筋计算\" Reinforcement",
                 "call Miravik.Mix.BusinessCalculatorTaskPane.ShowDataPage \"易造价名词数据管理\" Noun 固定右侧",
@@ -105,32 +103,15 @@ namespace Miravik.Tests.EvvoTec
                 "wait 1500",
                 "click btnFeeCALC", "click btnUpgradeMember", "click btnLogin", "click btnFeedback", "click btnLiveHelp",
                 "panes",
-            });
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(root, "stubs", "OfficeHost", "bin", "Debug", "OfficeHost.exe") + "\" \""
-                + Path.Combine(root, "012_EvvoTec", "bin", "Debug", "EvvoTec.dll") + "\" --script \"" + script + "\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                WorkingDirectory = root,
             };
-            start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            // The recent-functions list the clicks write goes to a folder of the test's own.
-            start.EnvironmentVariables["XDG_CONFIG_HOME"] = config;
             string output;
             try
             {
-                using (Process host = Process.Start(start))
-                {
-                    var error = host.StandardError.ReadToEndAsync();
-                    output = host.StandardOutput.ReadToEnd();
-                    Assert.True(host.WaitForExit(120000), "OfficeHost did not finish");
-                    Assert.True(host.ExitCode == 0, output + error.Result);
-                }
+                // The recent-functions list the clicks write goes to a folder of the test's own.
+                output = OfficeHostScript.Run("012_EvvoTec/bin/Debug/EvvoTec.dll", commands, new Dictionary<string, string> { ["XDG_CONFIG_HOME"] = config });
             }
             finally
             {
-                File.Delete(script);
                 if (Directory.Exists(config)) Directory.Delete(config, true);
             }
 
