@@ -67,7 +67,7 @@ namespace Miravik.Mix.Common
             }
             else
             {
-                dynamic app = Marshal.GetActiveObject("PowerPoint.Application");
+                var app = PptHandler.Instance.pptApp ?? throw new InvalidOperationException("未找到PowerPoint应用程序");
                 documents = app.Presentations;
             }
 

@@ -44,7 +44,8 @@ namespace OfficeHost.Documents
         /// <summary>Re-reads the presentation: slide list, picture of the current slide, its shapes and the selection.</summary>
         public void RefreshFromPresentation()
         {
-            if (IsDisposed) return;
+            // PowerPoint stays open after a job closes every presentation; the view then keeps what it showed.
+            if (IsDisposed || _doc.App.Presentations.Count == 0) return;
             _syncing = true;
             try
             {
