@@ -56,6 +56,18 @@ namespace OfficeHost.Script
                         output.WriteLine("  已添加 " + PowerPointDocument.Describe(s));
                         return true;
                     }
+                case "table":
+                    {
+                        // table R C [cell texts…]: Insert > Table on the current slide (100 × 30 points a cell), filled row by row, selected
+                        if (words.Count < 2) throw new ArgumentException("用法: table 行数 列数 [单元格文本…]");
+                        int rows = int.Parse(words[0], CultureInfo.InvariantCulture), columns = int.Parse(words[1], CultureInfo.InvariantCulture);
+                        PowerPoint.Shape s = SlideFor(doc).Shapes.AddTable(rows, columns, 50, 50, 100 * columns, 30 * rows);
+                        for (int i = 2; i < words.Count && i - 2 < rows * columns; i++)
+                            s.Table.Cell((i - 2) / columns + 1, (i - 2) % columns + 1).Shape.TextFrame.TextRange.Text = words[i];
+                        s.Select();
+                        output.WriteLine("  已添加 " + PowerPointDocument.Describe(s));
+                        return true;
+                    }
                 case "selectshapes":
                     {
                         // selectshapes <name>[,<name>…] (names may hold spaces: "矩形 1,椭圆 2"); members of groups are found too
