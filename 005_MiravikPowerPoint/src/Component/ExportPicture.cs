@@ -653,7 +653,7 @@ private static void ExecuteQuickPuzzle(Microsoft.Office.Interop.PowerPoint.Appli
     // the second check also matches after the first has run.
     if (presentationName.Contains(".pptx")) presentationName = presentationName.Replace(".pptx", "");
     if (presentationName.Contains(".ppt")) presentationName = presentationName.Replace(".ppt", "");
-    string path = $"{app.ActivePresentation.Path}\\{presentationName} 的幻灯片\\";
+    string path = $"{app.ActivePresentation.Path}{Path.DirectorySeparatorChar}{presentationName} 的幻灯片{Path.DirectorySeparatorChar}";
     float slidewidth = app.ActivePresentation.PageSetup.SlideWidth;
     float slideHeight = app.ActivePresentation.PageSetup.SlideHeight;
     int widthInPixel = 720;
@@ -798,7 +798,7 @@ private static void ExecuteFreePuzzle(Microsoft.Office.Interop.PowerPoint.Applic
     string name = app.ActivePresentation.Name;
     if (name.Contains(".pptx")) name = name.Replace(".pptx", "");
     else if (name.Contains(".ppt")) name = name.Replace(".ppt", "");
-    string path = $"{app.ActivePresentation.Path}\\{name} 的幻灯片\\";
+    string path = $"{app.ActivePresentation.Path}{Path.DirectorySeparatorChar}{name} 的幻灯片{Path.DirectorySeparatorChar}";
     if (!Directory.Exists(path)) { Directory.CreateDirectory(path); }
 
     // 设置默认DPI为300
@@ -909,7 +909,7 @@ private static void ExecuteWechatPictures(Microsoft.Office.Interop.PowerPoint.Ap
     string presentationName = app.ActivePresentation.Name;
     if (presentationName.Contains(".pptx")) presentationName = presentationName.Replace(".pptx", "");
     if (presentationName.Contains(".ppt")) presentationName = presentationName.Replace(".ppt", "");
-    string path = $"{app.ActivePresentation.Path}\\{presentationName} 的幻灯片\\";
+    string path = $"{app.ActivePresentation.Path}{Path.DirectorySeparatorChar}{presentationName} 的幻灯片{Path.DirectorySeparatorChar}";
     if (!Directory.Exists(path)) { Directory.CreateDirectory(path); }
     
     if (sel.Type == PpSelectionType.ppSelectionNone)
