@@ -966,7 +966,7 @@ namespace Miravik.PowerPoint.Component
 
                 // GIFs and their temporary frames share the "<stem> 的GIF图" folder next to the
                 // presentation.
-                string path = app.ActivePresentation.Path + "\\" + name + " 的GIF图\\";
+                string path = app.ActivePresentation.Path + Path.DirectorySeparatorChar + name + " 的GIF图" + Path.DirectorySeparatorChar;
                 if (!Directory.Exists(path))
                 {
                     Directory.CreateDirectory(path);
@@ -1232,7 +1232,7 @@ namespace Miravik.PowerPoint.Component
                 string name = app.ActivePresentation.Name;
                 if (name.Contains(".pptx")) name = name.Replace(".pptx", "");
                 if (name.Contains(".ppt")) name = name.Replace(".ppt", "");
-                string path = app.ActivePresentation.Path + "\\" + name + " 的GIF图\\";
+                string path = app.ActivePresentation.Path + Path.DirectorySeparatorChar + name + " 的GIF图" + Path.DirectorySeparatorChar;
 
                 if (!Directory.Exists(path))
                 {
