@@ -39,7 +39,9 @@ namespace Miravik.Common
         {
             if (image == null) throw new ArgumentNullException(nameof(image));
             var result = new Bitmap(Math.Max(1, width), Math.Max(1, height));
-            result.SetResolution(image.HorizontalResolution, image.VerticalResolution);
+            // 缩放后保留原图的分辨率；libgdiplus 新建或复制的位图不带分辨率 (0)，SetResolution 不接受 0。
+            if (image.HorizontalResolution > 0 && image.VerticalResolution > 0)
+                result.SetResolution(image.HorizontalResolution, image.VerticalResolution);
             using (Graphics g = Graphics.FromImage(result))
             {
                 g.CompositingQuality = CompositingQuality.HighQuality;
