@@ -279,6 +279,12 @@ namespace OfficeHost
             if (document.Application is Microsoft.Office.Interop.PowerPoint.Application powerPoint)
             {
                 powerPoint.WindowSelectionChange += sel => window.MarkDocumentDirty();
+                // PowerPoint's window comes to the front (Application.Activate): it has the keyboard again, as after a dialog closed.
+                powerPoint.WindowActivate += (p, w) =>
+                {
+                    if (window.InvokeRequired) window.BeginInvoke((Action)(() => InputFocus.Take(window)));
+                    else InputFocus.Take(window);
+                };
             }
         }
 

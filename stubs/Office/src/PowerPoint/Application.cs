@@ -1,6 +1,7 @@
 // Stands in for Microsoft PowerPoint's interop Application (PowerPoint is a Windows host program that
 // is not available here): holds in-memory presentations, the active window, the clipboard of copied
-// shapes, slides and text, the format painter, and the selection-change event the host raises.
+// shapes, slides and text, the format painter, the selection-change event the host raises, and the
+// built-in commands Refresh and Undo (the presentation's undo record), and Activate (the window comes to the front).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -15,6 +16,7 @@ namespace Microsoft.Office.Interop.PowerPoint
     public delegate void EApplication_SlideSelectionChangedEventHandler(SlideRange SldRange);
     public delegate void EApplication_AfterNewPresentationEventHandler(Presentation Pres);
     public delegate void EApplication_PresentationCloseEventHandler(Presentation Pres);
+    public delegate void EApplication_WindowActivateEventHandler(Presentation Pres, DocumentWindow Wn);
 
     public partial class Application : _Application
     {
@@ -22,6 +24,7 @@ namespace Microsoft.Office.Interop.PowerPoint
         {
             Presentations = new Presentations(this);
             CommandBars.Commands["Refresh"] = () => { if (Presentations.Active?.Window != null) RaiseSelectionChange(Presentations.Active.Window); };
+            CommandBars.Commands["Undo"] = () => Presentations.Active?.Undo();
         }
 
         public Presentations Presentations { get; }
@@ -51,6 +54,7 @@ namespace Microsoft.Office.Interop.PowerPoint
         public event EApplication_SlideSelectionChangedEventHandler SlideSelectionChanged;
         public event EApplication_AfterNewPresentationEventHandler AfterNewPresentation;
         public event EApplication_PresentationCloseEventHandler PresentationClose;
+        public event EApplication_WindowActivateEventHandler WindowActivate;
 
         internal void RaiseSelectionChange(DocumentWindow window)
         {
@@ -69,7 +73,12 @@ namespace Microsoft.Office.Interop.PowerPoint
 
         public void Quit() => Presentations.List.ToList().ForEach(p => p.Close());
 
-        public void Activate() { }
+        /// <summary>Brings PowerPoint's window to the front: the host gives it the keyboard (WindowActivate).</summary>
+        public void Activate()
+        {
+            Presentation p = Presentations.Active;
+            if (p?.Window != null) WindowActivate?.Invoke(p, p.Window);
+        }
     }
 
     public partial class Presentations : IEnumerable

@@ -62,6 +62,19 @@ namespace Microsoft.Office.Interop.PowerPoint
             foreach (Slide s in SlideList) s.Effects.RemoveAll(e => e.ShapeObject == shape || shape.Descendants().Contains(e.ShapeObject));
         }
 
+        /// <summary>The undo record, newest last: each step takes back one change (a shape added).</summary>
+        internal readonly List<Action> UndoSteps = new List<Action>();
+
+        /// <summary>Undo (Ctrl+Z, the Undo command): takes back the newest recorded change; false when there is none.</summary>
+        internal bool Undo()
+        {
+            if (UndoSteps.Count == 0) return false;
+            Action step = UndoSteps[UndoSteps.Count - 1];
+            UndoSteps.RemoveAt(UndoSteps.Count - 1);
+            step();
+            return true;
+        }
+
         public void Close()
         {
             Application.RaisePresentationClose(this);

@@ -53,6 +53,8 @@ namespace Microsoft.Office.Interop.PowerPoint
         internal Shape Add(Shape s)
         {
             Tree.Items.Add(s);
+            // Undo takes the shape away again (a new slide's placeholders come with the slide, not as a step of their own).
+            if (s.Type != MsoShapeType.msoPlaceholder) Tree.Presentation?.UndoSteps.Add(() => { if (s.ContainerList.Contains(s)) s.Delete(); });
             return s;
         }
 

@@ -1,6 +1,7 @@
 // Part of OfficeHost, the stand-in for Microsoft Office (a Windows-only host program): the Office
 // main window. The add-in's ribbon on top, the document (sheet grid) in the middle, the add-in's
-// custom task panes docked beside it, a status line at the bottom.
+// custom task panes docked beside it, a status line at the bottom. It has the keyboard once shown; Ctrl+Z
+// is the document's undo.
 using System;
 using System.Collections;
 using System.Drawing;
@@ -44,6 +45,17 @@ namespace OfficeHost.Host
             strip.Items.Add(_status);
             Controls.Add(strip);
 
+            // Ctrl+Z anywhere in the window is the document's undo (PowerPoint: the script command undo).
+            KeyPreview = true;
+            KeyDown += (s, e) =>
+            {
+                if (e.KeyData == (Keys.Control | Keys.Z) && _document.TryRun("undo", "", System.IO.TextWriter.Null))
+                {
+                    e.Handled = true;
+                    AfterAction();
+                }
+            };
+
             _timer.Tick += (s, e) =>
             {
                 TaskPanes.Sync();
@@ -82,6 +94,12 @@ namespace OfficeHost.Host
             base.OnLoad(e);
             Ribbon?.Rebuild();
             _timer.Start();
+        }
+
+        protected override void OnShown(EventArgs e)
+        {
+            InputFocus.Take(this);
+            base.OnShown(e);
         }
 
         protected override void OnFormClosed(FormClosedEventArgs e)

@@ -1,6 +1,6 @@
 // Part of OfficeHost, the stand-in for Microsoft PowerPoint (a Windows-only host program): the script
 // commands a user's PowerPoint work needs before an add-in acts on it — add or go to a slide, draw an
-// autoshape, line or text box, type text into a shape, select shapes, save — all through the object model.
+// autoshape, line or text box, type text into a shape, select shapes, undo (Ctrl+Z), save — all through the object model.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -67,6 +67,14 @@ namespace OfficeHost.Script
                             ?? throw new ArgumentException("当前幻灯片上没有形状 " + n)).ToList();
                         for (int i = 0; i < picked.Count; i++) picked[i].Select(i == 0 ? MsoTriState.msoTrue : MsoTriState.msoFalse);
                         output.WriteLine("  选中 " + PowerPointDocument.DescribeSelection(doc.App.ActiveWindow.Selection));
+                        return true;
+                    }
+                case "undo":
+                    {
+                        // undo: Ctrl+Z in PowerPoint's window (the Undo command) takes back the newest recorded change.
+                        int before = doc.Presentation.Slides.Cast<PowerPoint.Slide>().Sum(sl => sl.Shapes.Count);
+                        doc.App.CommandBars.ExecuteMso("Undo");
+                        output.WriteLine("  撤销: 形状 " + before + " → " + doc.Presentation.Slides.Cast<PowerPoint.Slide>().Sum(sl => sl.Shapes.Count));
                         return true;
                     }
                 case "saveas":
