@@ -188,6 +188,17 @@ namespace Miravik.Tests.BraneRen
                 using (var image = Image.FromFile(gif))
                     Assert.Equal(2, image.GetFrameCount(FrameDimension.Time));
                 Assert.Equal(folder + Path.DirectorySeparatorChar, OpenedFolder());
+
+                // Slides: the GIF of the selected slides goes onto the first of them, left of the slide, and its file away.
+                PowerPoint.Presentation p = (PowerPoint.Presentation)slide.Parent;
+                p.Slides.Add(2, PowerPoint.PpSlideLayout.ppLayoutBlank);
+                p.Slides.Range(new[] { 1, 2 }).Select();
+                task = (Task<object>)merge.Invoke(null, new object[] { JObject.FromObject(new { frameTime = 200 }) });
+                while (!task.IsCompleted) Application.DoEvents();
+                PowerPoint.Shape pic = slide.Shapes[3];
+                Assert.Equal(Core.MsoShapeType.msoPicture, pic.Type);
+                Assert.Equal(new[] { -800f, 450f }, new[] { pic.Left, pic.Height });
+                Assert.Equal(new[] { gif }, Directory.GetFiles(folder));
             }
         }
     }
