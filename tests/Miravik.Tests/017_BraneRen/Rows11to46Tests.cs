@@ -207,13 +207,10 @@ namespace Miravik.Tests.BraneRen
     [Collection("Registry")]
     public class Row11HostTests
     {
-        private static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
-
         [Fact]
         public void Row11_GradientOverlay_ResetUndoesTheOverlayItAdded()
         {
-            string script = Path.GetTempFileName();
-            File.WriteAllLines(script, new[]
+            string output = OfficeHostScript.Run("017_BraneRen/bin/Debug/BraneRen.dll", new[]
             {
                 "shape rect 100 100 200 100 甲", "shape oval 400 150 100 100 乙", "selectshapes 矩形 1,椭圆 2",
                 "call Miravik.PowerPoint.Controls.GradientOverlaySidebar.ShowGradientOverlay",
@@ -222,24 +219,6 @@ namespace Miravik.Tests.BraneRen
                 "post GradientOverlaySidebar {\"action\":\"ResetGradientOverlay\",\"payload\":{},\"id\":\"2\"}",
                 "wait 500", "print", "panes",
             });
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(Root, "stubs", "OfficeHost", "bin", "Debug", "OfficeHost.exe") + "\" \""
-                + Path.Combine(Root, "017_BraneRen", "bin", "Debug", "BraneRen.dll") + "\" --script \"" + script + "\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                WorkingDirectory = Root,
-            };
-            start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            string output;
-            using (Process host = Process.Start(start))
-            {
-                var error = host.StandardError.ReadToEndAsync();
-                output = host.StandardOutput.ReadToEnd();
-                Assert.True(host.WaitForExit(120000), "OfficeHost did not finish");
-                File.Delete(script);
-                Assert.True(host.ExitCode == 0, output + error.Result);
-            }
 
             int reset = output.IndexOf("\"ResetGradientOverlay\"", StringComparison.Ordinal);
             string before = output.Substring(0, reset), after = output.Substring(reset);
