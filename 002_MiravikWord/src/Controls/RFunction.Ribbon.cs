@@ -218,49 +218,7 @@ namespace Miravik.Word.Controls
 
         private static UserControl CreateFastCollection()
         {
-            string htmlPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PublishHtml", "FastCollection.html");
-            var form = new WebViewUserControl(new Uri(htmlPath).AbsoluteUri);
-            form.RegisterHandler((action, payload, id) =>
-            {
-                string keyID = payload?["keyID"]?.ToString();
-                object response;
-                try
-                {
-                    switch (action)
-                    {
-                        case "LoadFeatures":
-                            List<Feature> features = ReflectionFunction.ReflectionJson_GetAll() ?? new List<Feature>();
-                            response = new
-                            {
-                                success = true,
-                                data = features.Select(f => new { keyID = f.KeyID, name = f.name, functionName = f.FunctionName, xml_supertip = f.xml_supertip ?? "", iconBase64 = "" }).ToList(),
-                                message = "功能列表加载成功"
-                            };
-                            break;
-                        case "ExecuteFeature":
-                            if (string.IsNullOrWhiteSpace(keyID)) throw new ArgumentException("KeyID 不能为空");
-                            bool executed = ReflectionFunction.InvokeByKeyID(keyID);
-                            response = new { success = executed, message = executed ? "功能执行成功" : "功能执行失败" };
-                            break;
-                        case "DeleteFeature":
-                        case "UnfavoriteFeature":
-                            if (string.IsNullOrWhiteSpace(keyID)) throw new ArgumentException("KeyID 不能为空");
-                            bool removed = ReflectionFunction.ReflectionJson_Delete(keyID);
-                            response = new { success = removed, message = removed ? "已移出我的功能" : "未找到该功能" };
-                            break;
-                        default:
-                            throw new ArgumentException("未知操作: " + action);
-                    }
-                }
-                catch (Exception ex)
-                {
-                    LogHelper.Error("我的功能操作失败: " + ex.Message, ex);
-                    response = new { success = false, message = ex.Message };
-                }
-                _ = form.SendSafeMessage(action + "Response", response);
-                return Task.FromResult(JToken.FromObject(response));
-            });
-            return form;
+            return FastCollectionPage.Create(feature => Task.FromResult(feature()));
         }
 
         #endregion
