@@ -67,7 +67,11 @@ namespace Miravik.Tests.BraneRen
             return s;
         }
 
-        /// <summary>Runs a page handler's private worker as the pane's message loop does: this thread pumps until it ends (20 s at most).</summary>
+        /// <summary>
+        /// Runs a page handler's private worker as the pane's message loop does. A handler's await resumes through this thread's
+        /// WinForms context (a control made here installs one): blocking on the task would wait for ever, so this thread pumps
+        /// until the task ends (20 s at most).
+        /// </summary>
         private static T Run<T>(Type type, string method, params object[] args)
         {
             var task = (Task)type.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static).Invoke(null, args);
