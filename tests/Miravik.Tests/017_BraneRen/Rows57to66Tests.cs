@@ -176,7 +176,8 @@ namespace Miravik.Tests.BraneRen
                 // The page asks for the current size when it loads; that size is the one restored.
                 Run<JToken>(panel, "HandleGetCurrentSlideSize");
 
-                JToken bad = Run<JToken>(panel, "HandleApplySlideSize", JObject.Parse("{width:0,height:0}"), null);
+                // The page leaves a blank field out of the payload.
+                JToken bad = Run<JToken>(panel, "HandleApplySlideSize", JObject.Parse("{height:405}"), null);
                 Assert.False((bool)bad["success"]);
                 Assert.Equal(w0, setup.SlideWidth);
 
