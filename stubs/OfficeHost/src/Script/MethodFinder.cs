@@ -69,7 +69,7 @@ namespace OfficeHost.Script
 
         /// <summary>
         /// Picks the overload whose parameters take the words, and converts them: static methods, public or not (a
-        /// worker that a ribbon callback runs inline is a private helper), and instance methods of a type with a
+        /// worker that a ribbon callback runs inline is a private helper), and instance methods of the ribbon class or of a type with a
         /// parameterless constructor or one taking the Application, which the caller runs on a new instance.
         /// </summary>
         public static object[] Bind(Type type, string name, List<string> words, Func<string, object> resolve, out MethodInfo chosen)

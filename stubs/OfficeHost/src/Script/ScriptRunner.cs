@@ -236,7 +236,10 @@ namespace OfficeHost.Script
             object result;
             try
             {
-                result = method.Invoke(method.IsStatic ? null : MethodFinder.NewInstance(type, _document.Resolve("@app")), values);
+                // An instance method of the add-in's ribbon class (an inline worker) runs on the ribbon object the host loaded.
+                object target = method.IsStatic ? null : type.IsInstanceOfType(_ribbon?.Callbacks.Target) ? _ribbon.Callbacks.Target
+                    : MethodFinder.NewInstance(type, _document.Resolve("@app"));
+                result = method.Invoke(target, values);
             }
             catch (TargetInvocationException ex) when (ex.InnerException != null)
             {
