@@ -1,6 +1,7 @@
 // Part of OfficeHost, the stand-in for Microsoft Office (a Windows-only host program): in a script
 // there is no user to answer a message box or a small modal dialog, so this prints each one (title,
-// text, buttons) and presses the button the script named with `answer`, else the default one.
+// text, buttons) and presses the button the script named with `answer` (a file dialog: the path typed in,
+// then Open/Save), else the default one.
 // Modal windows holding a page (WebView2) stay open: the script drives them with post.
 using System;
 using System.Collections.Generic;
@@ -114,6 +115,15 @@ namespace OfficeHost.Script
             if (_answers.Count > 0)
             {
                 string wanted = _answers.Dequeue();
+                // A file dialog: an answer with a path is typed into its file-name box, then Open/Save is pressed.
+                ComboBox fileName = wanted.IndexOf('/') >= 0
+                    ? All(form).OfType<ComboBox>().FirstOrDefault(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown)
+                    : null;
+                if (fileName != null)
+                {
+                    fileName.Text = wanted;
+                    return form.AcceptButton as Button ?? buttons.FirstOrDefault();
+                }
                 Button named = buttons.FirstOrDefault(b => string.Equals(b.Text.Replace("&", ""), wanted, StringComparison.OrdinalIgnoreCase))
                     ?? buttons.FirstOrDefault(b => string.Equals(b.DialogResult.ToString(), wanted, StringComparison.OrdinalIgnoreCase))
                     ?? buttons.FirstOrDefault(b => b.Text.IndexOf(wanted, StringComparison.OrdinalIgnoreCase) >= 0);
