@@ -107,6 +107,32 @@ namespace Miravik.Tests.PrireVex
 
         private static string ListString(Word.Document doc, int paragraph) => doc.Paragraphs[paragraph].Range.ListFormat.ListString;
 
+        /// <summary>
+        /// Row 4's pane posts "compute"; its column and cell modes reach these workers (called here directly, without the
+        /// pane's reply thread).
+        /// </summary>
+        [Fact]
+        public void Row04_TableCalculator_ComputesAColumnFromTwoOthers_AndTheSelectedCell()
+        {
+            using (new ControlsUi())
+            {
+                Word.Document doc = NewDocument("成本", "");
+                Word.Table t = AddTable(doc, 4, "项目", "单价", "数量", "金额", "甲", "12.5", "4", "", "乙", "1000", "1,200", "旧");
+
+                doc.Paragraphs[1].Range.Select();
+                Assert.Equal(-1, TableTools.ComputeColumnsInCurrentTable("multiply", 2, 3, 2, 4, 2, true));
+
+                t.Cell(2, 1).Range.Select();
+                Assert.Equal(2, TableTools.ComputeColumnsInCurrentTable("multiply", 2, 3, 2, 4, 2, true));
+                Assert.Equal(new[] { "金额", "50.00", "1,200,000.00" }, new[] { Cell(t, 1, 4), Cell(t, 2, 4), Cell(t, 3, 4) });
+
+                t.Cell(2, 2).Range.Select();
+                TableTools.ComputeSelectedCells(doc, "divide", 4, 1, false);
+                Assert.Equal("3.1", Cell(t, 2, 2));
+                Assert.Equal("1000", Cell(t, 3, 2));
+            }
+        }
+
         [Fact]
         public void Row06_TableNumbering_FillsTheSelectedCellsFromTheStartNumber_AndRefusesTextOutsideTables()
         {
