@@ -68,6 +68,7 @@ namespace Miravik.Word.Component
             try
             {
                 selectedRange = selection.Range.Duplicate;
+                int selectedStart = selectedRange.Start, selectedEnd = selectedRange.End;
                 string selectedText = selectedRange.Text;
                 if (string.IsNullOrEmpty(selectedText))
                 {
@@ -135,9 +136,9 @@ namespace Miravik.Word.Component
 
                 try
                 {
-                    // The selection is restored over the converted text. A failure here does not
-                    // undo the conversion.
-                    selection.SetRange(selectedRange.Start, selectedRange.End + lengthDelta);
+                    // The selection is restored over the converted text, from the bounds taken before
+                    // the replacements. A failure here does not undo the conversion.
+                    selection.SetRange(selectedStart, selectedEnd + lengthDelta);
                 }
                 catch { }
                 string action = setThousandsSeparator ? "设置为千分位" : "取消千分位";

@@ -243,9 +243,10 @@ namespace Miravik.Word.Component
                             continue;
                         }
 
-                        // Only the part of the paragraph inside the scope is touched.
+                        // Only the part of the paragraph inside the scope is touched, never its
+                        // paragraph mark (rewriting it would join the paragraph to the next).
                         int start = Math.Max(paragraphRange.Start, scope.Start);
-                        int end = Math.Min(paragraphRange.End, scope.End);
+                        int end = Math.Min(paragraphRange.End - 1, scope.End);
                         if (end > start)
                         {
                             count += replace(doc.Range(start, end));

@@ -105,6 +105,15 @@ namespace Miravik.Tests.PrireVex
             public override void Post(SendOrPostCallback d, object state) => _anchor.BeginInvoke(d, state);
         }
 
+        /// <summary>
+        /// Waits for a worker on Word's STA thread while this thread pumps, so ControlsUi's timer answers its modal notices
+        /// (a blocked wait hangs when the box opens after the last Idle).
+        /// </summary>
+        private static void Pump(System.Threading.Tasks.Task task)
+        {
+            while (!task.Wait(10)) Application.DoEvents();
+        }
+
         private static string ListString(Word.Document doc, int paragraph) => doc.Paragraphs[paragraph].Range.ListFormat.ListString;
 
         /// <summary>
@@ -179,14 +188,14 @@ namespace Miravik.Tests.PrireVex
                 Word.Document doc = NewDocument("一、总则", "二、范围", "正文", "1. 甲", "说明", "2. 乙");
                 doc.Content.Select();
 
-                WordRF.ConvertTextToNumbering().Wait();
+                Pump(WordRF.ConvertTextToNumbering());
 
                 Assert.Contains("文字转编号完成：处理 4 段。", ui.Messages);
                 Assert.Equal(new[] { "一、", "二、", "", "1.", "", "2." }, Enumerable.Range(1, 6).Select(i => ListString(doc, i)).ToArray());
                 Assert.Equal("范围", doc.Paragraphs[2].Range.Text.TrimEnd('\r'));
 
                 doc.Content.Select();
-                WordRF.ConvertNumberingToText().Wait();
+                Pump(WordRF.ConvertNumberingToText());
 
                 Assert.Equal("二、范围", doc.Paragraphs[2].Range.Text.TrimEnd('\r'));
                 Assert.Equal("2. 乙", doc.Paragraphs[6].Range.Text.TrimEnd('\r'));

@@ -967,10 +967,9 @@ namespace Miravik.Word.Controls.ChineseGovDocs
                     // metacharacters when the final argument is true.
                     foreach (KeyValuePair<string, string> item in dictionary)
                         num += Miravik.Word.Common.WordOperators.SmartReplace(range, Regex.Escape(item.Key), item.Value, true);
-                    // Quote pairing relies on a wildcard pattern with \1, which is skipped under
-                    // WPS. Only Word applies it.
+                    // Quote pairing (a regex over each pair) is skipped under WPS. Only Word applies it.
                     if (!Miravik.Common.MiravikInfo.IsWps())
-                        num += Miravik.Word.Common.WordOperators.SmartReplace(range, "\"(*)\"", "“\\1”", true);
+                        num += Miravik.Word.Common.WordOperators.SmartReplace(range, "\"([^\"]*)\"", "“$1”", true);
                     completed = true;
                 }
                 catch (Exception ex)
@@ -1075,7 +1074,7 @@ namespace Miravik.Word.Controls.ChineseGovDocs
                     foreach (KeyValuePair<string, string> item in dictionary)
                         num += Miravik.Word.Common.WordOperators.SmartReplace(range, item.Key, item.Value, true);
                     if (!Miravik.Common.MiravikInfo.IsWps())
-                        num += Miravik.Word.Common.WordOperators.SmartReplace(range, "“(*)”", "\"\\1\"", true);
+                        num += Miravik.Word.Common.WordOperators.SmartReplace(range, "“([^”]*)”", "\"$1\"", true);
                     completed = true;
                 }
                 catch (Exception ex)
