@@ -78,8 +78,9 @@ namespace Miravik.License
                 || (business.Scheme != Uri.UriSchemeHttp && business.Scheme != Uri.UriSchemeHttps))
                 throw new InvalidOperationException("统一业务平台地址无效，请检查登录中心配置。");
 
+            // Mono parses "/serve/x" as an absolute file URI: a file URI is taken as a path under the base too.
             Uri target;
-            if (!Uri.TryCreate(url, UriKind.Absolute, out target))
+            if (!Uri.TryCreate(url, UriKind.Absolute, out target) || target.IsFile)
                 target = new Uri(business, (url ?? string.Empty).TrimStart('/'));
 
             // IsBaseOf also confines the target to the base path, not just the origin; user info
