@@ -10,17 +10,17 @@ namespace Miravik.Word.Data {
         /// <summary>
         /// 默认配置文件路径
         /// </summary>
-        private const string DEFAULT_SETTINGS_PATH = "Data/DefaultOfficialDocumentLayoutSettings.json";
+        private static readonly string DEFAULT_SETTINGS_PATH = Path.Combine(Miravik.Common.MiravikInfo.CurrentPath, "Data/DefaultOfficialDocumentLayoutSettings.json");
 
         /// <summary>
         /// 用户配置文件路径
         /// </summary>
-        private const string USER_SETTINGS_PATH = "Resources/json/UserOfficialDocumentLayoutSettings.json";
+        private static readonly string USER_SETTINGS_PATH = Path.Combine(Miravik.Common.MiravikInfo.CurrentPath, "Resources/json/UserOfficialDocumentLayoutSettings.json");
 
         /// <summary>
         /// 旧版用户配置文件路径（兼容）
         /// </summary>
-        private const string LEGACY_USER_SETTINGS_PATH = "WordHtml/json/UserOfficialDocumentLayoutSettings.json";
+        private static readonly string LEGACY_USER_SETTINGS_PATH = Path.Combine(Miravik.Common.MiravikInfo.CurrentPath, "WordHtml/json/UserOfficialDocumentLayoutSettings.json");
 
         /// <summary>
         /// 加载配置（优先加载用户配置，如果不存在则加载默认配置）
@@ -67,8 +67,7 @@ namespace Miravik.Word.Data {
             try {
                 // 确保目录存在
                 string directory = Path.GetDirectoryName(USER_SETTINGS_PATH);
-                // Relative paths resolve against the process working directory, so the folder may
-                // be absent on first save.
+                // The folder beside the add-in may be absent on first save.
                 if (!Directory.Exists(directory)) {
                     Directory.CreateDirectory(directory);
                 }
@@ -131,7 +130,6 @@ namespace Miravik.Word.Data {
         /// 获取配置文件路径
         /// </summary>
         public static string GetUserSettingsPath() {
-            // Resolved against the current working directory, not the executable folder.
             return Path.GetFullPath(USER_SETTINGS_PATH);
         }
 
