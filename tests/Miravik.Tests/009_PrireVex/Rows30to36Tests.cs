@@ -104,7 +104,42 @@ namespace Miravik.Tests.PrireVex
             public override void Post(SendOrPostCallback d, object state) => _anchor.BeginInvoke(d, state);
         }
 
+        /// <summary>
+        /// Waits for a worker on Word's STA thread while this thread pumps, so ControlsUi's timer answers its modal notices
+        /// (a blocked wait hangs when the box opens after the last Idle).
+        /// </summary>
+        private static void Pump(System.Threading.Tasks.Task task)
+        {
+            while (!task.Wait(10)) Application.DoEvents();
+        }
+
         private static string ListString(Word.Document doc, int paragraph) => doc.Paragraphs[paragraph].Range.ListFormat.ListString;
+
+        /// <summary>
+        /// Row 4's pane posts "compute"; its column and cell modes reach these workers (called here directly, without the
+        /// pane's reply thread).
+        /// </summary>
+        [Fact]
+        public void Row04_TableCalculator_ComputesAColumnFromTwoOthers_AndTheSelectedCell()
+        {
+            using (new ControlsUi())
+            {
+                Word.Document doc = NewDocument("成本", "");
+                Word.Table t = AddTable(doc, 4, "项目", "单价", "数量", "金额", "甲", "12.5", "4", "", "乙", "1000", "1,200", "旧");
+
+                doc.Paragraphs[1].Range.Select();
+                Assert.Equal(-1, TableTools.ComputeColumnsInCurrentTable("multiply", 2, 3, 2, 4, 2, true));
+
+                t.Cell(2, 1).Range.Select();
+                Assert.Equal(2, TableTools.ComputeColumnsInCurrentTable("multiply", 2, 3, 2, 4, 2, true));
+                Assert.Equal(new[] { "金额", "50.00", "1,200,000.00" }, new[] { Cell(t, 1, 4), Cell(t, 2, 4), Cell(t, 3, 4) });
+
+                t.Cell(2, 2).Range.Select();
+                TableTools.ComputeSelectedCells(doc, "divide", 4, 1, false);
+                Assert.Equal("3.1", Cell(t, 2, 2));
+                Assert.Equal("1000", Cell(t, 3, 2));
+            }
+        }
 
         [Fact]
         public void Row06_TableNumbering_FillsTheSelectedCellsFromTheStartNumber_AndRefusesTextOutsideTables()
@@ -152,14 +187,14 @@ namespace Miravik.Tests.PrireVex
                 Word.Document doc = NewDocument("一、总则", "二、范围", "正文", "1. 甲", "说明", "2. 乙");
                 doc.Content.Select();
 
-                WordRF.ConvertTextToNumbering().Wait();
+                Pump(WordRF.ConvertTextToNumbering());
 
                 Assert.Contains("文字转编号完成：处理 4 段。", ui.Messages);
                 Assert.Equal(new[] { "一、", "二、", "", "1.", "", "2." }, Enumerable.Range(1, 6).Select(i => ListString(doc, i)).ToArray());
                 Assert.Equal("范围", doc.Paragraphs[2].Range.Text.TrimEnd('\r'));
 
                 doc.Content.Select();
-                WordRF.ConvertNumberingToText().Wait();
+                Pump(WordRF.ConvertNumberingToText());
 
                 Assert.Equal("二、范围", doc.Paragraphs[2].Range.Text.TrimEnd('\r'));
                 Assert.Equal("2. 乙", doc.Paragraphs[6].Range.Text.TrimEnd('\r'));
