@@ -237,13 +237,17 @@ namespace Microsoft.Office.Interop.Word
         /// <summary>The whole story as a range.</summary>
         internal Range Whole() => new Range(this, 0, Length);
 
+        /// <summary>Ranges are made on any thread (a host's view reads while an add-in's thread edits), so the list is locked.</summary>
         internal void Register(Range r)
         {
-            _live.Add(new WeakReference<Range>(r));
-            if (++_sinceSweep > 512)
+            lock (_live)
             {
-                _sinceSweep = 0;
-                _live.RemoveAll(w => !w.TryGetTarget(out _));
+                _live.Add(new WeakReference<Range>(r));
+                if (++_sinceSweep > 512)
+                {
+                    _sinceSweep = 0;
+                    _live.RemoveAll(w => !w.TryGetTarget(out _));
+                }
             }
         }
 
@@ -412,6 +416,7 @@ namespace Microsoft.Office.Interop.Word
         /// <summary>Moves the live ranges after an insertion (delta &gt; 0) or a one-character deletion (delta = -1) at pos.</summary>
         private void Shift(int pos, int delta)
         {
+            lock (_live)
             foreach (WeakReference<Range> w in _live)
             {
                 if (!w.TryGetTarget(out Range r)) continue;
