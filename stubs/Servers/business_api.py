@@ -1,5 +1,5 @@
 """Stand-in for the product's business endpoints (electronic specifications, table-beauty and
-measurement-rule recents, measurement-rule list and catalogue, smart-quantity models, OCR, book
+measurement-rule recents, measurement-rule list and catalogue, smart-quantity models, OCR, translation, book
 titles, highway quotas) that 010_MiravikControls, 004_MiravikCommon, 007_MiravikLicense and
 011_ClipWiseUDF call on MiravikInfo.Domain.
 
@@ -27,6 +27,7 @@ other endpoint here; they can be called directly, e.g. with curl).
              -> zip holding one .EMD: the model uploaded as X.zip, else business/models/MiravikModel.EMD
     POST serve/FunctionAPI.ashx?action=UploadUserModel  multipart "file" (zip of one .EMD) -> kept
     POST serve/OCRApi.ashx?action=GetUserOCRTotal|Image2Sheet -> the OCR service is unavailable here
+    POST serve/TranslateApi.ashx?action=Translate       -> the translation service is unavailable here
     GET  SqliteDB/<name>.json                           -> business/SqliteDB/<name>.json
     POST serve/FunctionAPI.ashx?action=SeleDEZM         -> {"data":[{DEZMCode, DEZMName, UnitName, UnitRate}]}
     POST serve/FunctionAPI.ashx?action=WastageBasePrice -> {"StatusCode":200,"data":[{DEZMCode, GLJID, Wastage}]}
@@ -54,6 +55,7 @@ _ROUTE = re.compile(
     r"|serve/metrologicalrulesapi\.ashx"
     r"|serve/functionapi\.ashx"
     r"|serve/ocrapi\.ashx"
+    r"|serve/translateapi\.ashx"
     r"|api/metrological/getruleslist"
     r"|sqlitedb/[^/]+\.json"
     r")$",
@@ -61,6 +63,7 @@ _ROUTE = re.compile(
 )
 
 _OCR_UNAVAILABLE = "图片识别（OCR）服务暂不可用：本地替身服务器不提供文字识别。"
+_TRANSLATE_UNAVAILABLE = "翻译服务暂不可用：本地替身服务器不提供机器翻译。"
 
 
 def _json(status, value):
@@ -401,6 +404,9 @@ def handle(req):
         return _function_api(req)
     if key == "serve/ocrapi.ashx":
         return _ocr(req)
+    if key == "serve/translateapi.ashx":
+        # No translation engine here: the reply the translator reads as a refusal, with the reason.
+        return _json(200, {"Success": False, "Message": _TRANSLATE_UNAVAILABLE})
     if key.startswith("sqlitedb/"):
         return _sqlite_db_file(req, rest)
     return None
