@@ -500,10 +500,10 @@ namespace Miravik.Word.Component
                             {
                                 cellRange = cell.Range;
                                 var rangeStart = cellRange.Start;
-                                // The existing note covers why two characters come off; for
-                                // example a cell at 100..106 gives a text end of 104, so a
-                                // selection of 102..110 clips to 102..104.
-                                var rangeEnd = Math.Max(rangeStart, cellRange.End - 2);    // 排除单元格结束符，避免包含表格末尾换行/终结符
+                                // The end-of-cell mark is one position (its text reads "\r\a"); for
+                                // example a cell at 100..106 gives a text end of 105, so a
+                                // selection of 102..110 clips to 102..105.
+                                var rangeEnd = Math.Max(rangeStart, cellRange.End - 1);    // 排除单元格结束符，避免包含表格末尾换行/终结符
                                 var selectionStart = Math.Max(rangeStart, selectionRange.Start);
                                 var selectionEnd = Math.Min(rangeEnd, selectionRange.End);
 

@@ -9,8 +9,8 @@ namespace Miravik.Word.Components
     using Word = Microsoft.Office.Interop.Word;
 
     /// <summary>
-    /// 文档脱敏：扫描正文中的敏感信息，给出预览（基础项：手机号、身份证号、银行卡号、邮箱、座机；
-    /// 待复核项：城市/区县名、“姓名：”后的人名），确认后由任务窗格按位置替换。
+    /// 文档脱敏：扫描正文中的敏感信息，给出预览（基础项：手机号、身份证号、银行卡号、邮箱、座机、城市/区县名；
+    /// 待复核项：“姓名：”后的人名），确认后由任务窗格按位置替换。
     /// 预览项的值为 (起点, 终点, 原文, 脱敏后文字)；城市名的脱敏值为标记 “XX_CITY”，替换时写作 “XX”。
     /// </summary>
     public static class DesensitizationHandler
@@ -29,11 +29,11 @@ namespace Miravik.Word.Components
             new Rule { Label = "银行卡号", Regex = new Regex(@"(?<!\d)\d{16,19}(?!\d)"), Mask = v => v.Substring(0, 4) + new string('*', v.Length - 8) + v.Substring(v.Length - 4) },
             new Rule { Label = "邮箱", Regex = new Regex(@"[A-Za-z0-9._%+-]+@[A-Za-z0-9.-]+\.[A-Za-z]{2,}"), Mask = MaskEmail },
             new Rule { Label = "座机", Regex = new Regex(@"(?<!\d)0\d{2,3}-\d{7,8}(?!\d)"), Mask = v => v.Substring(0, v.Length - 4) + "****" },
+            new Rule { Label = "城市", Regex = new Regex(@"[\u4e00-\u9fa5]{2,3}(?:省|市|区|县)"), Mask = v => "XX_CITY" },
         };
 
         private static readonly Rule[] ReviewRules =
         {
-            new Rule { Label = "城市", Regex = new Regex(@"[\u4e00-\u9fa5]{2,3}(?:省|市|区|县)"), Mask = v => "XX_CITY" },
             new Rule { Label = "人名", Regex = new Regex(@"(?<=(?:姓名|联系人|负责人|经办人|申请人)[:：]\s*)[\u4e00-\u9fa5]{2,4}"), Mask = v => v.Substring(0, 1) + new string('*', v.Length - 1) },
         };
 

@@ -74,6 +74,11 @@ namespace Microsoft.Office.Interop.Word
             Data = data;
         }
 
+        // One table, one object, as interop hands back one wrapper per COM object.
+        public override bool Equals(object obj) => obj is Table t && t.Data == Data;
+
+        public override int GetHashCode() => Data.GetHashCode();
+
         private void Check()
         {
             if (Story.TableStart(Data) < 0) throw new System.Runtime.InteropServices.COMException("对象已被删除。");
