@@ -249,12 +249,12 @@ namespace Miravik.Word.Component
                                 Range cellContentRange = cell.Range.Duplicate;
                                 try
                                 {
-                                    // A cell range ends with the two-character end-of-cell marker.
-                                    // Trimming it keeps edits off the marker. A range of two
-                                    // characters or fewer is an empty cell and is left whole.
-                                    if (cellContentRange.End - cellContentRange.Start > 2)
+                                    // A cell range ends with the end-of-cell marker, one position
+                                    // (its text reads "\r\a"). Trimming it keeps edits off the
+                                    // marker. A range of one position is an empty cell and is left whole.
+                                    if (cellContentRange.End - cellContentRange.Start > 1)
                                     {
-                                        cellContentRange.End = cellContentRange.End - 2;
+                                        cellContentRange.End = cellContentRange.End - 1;
                                     }
 
                                     // Merged or nested cells can be reached from more than one

@@ -167,6 +167,24 @@ namespace Miravik.Tests.PrireVex
             }
         }
 
+        [Fact]
+        public void Row09_StandardPunctuation_ReachesTheLastCharacterOfEachTableCell()
+        {
+            using (new ControlsUi())
+            {
+                // The worker reads WordHandler's Word (the first one given to it).
+                Word.Document doc = WordHandler.Initialize(StartedWord()).wordApp.Documents.Add();
+                doc.Content.Text = "说明文字,结束\r";
+                Word.Table t = AddTable(doc, "名称,", "单价,元");
+                doc.Range(0, 0).Select();
+
+                StandardPunctuationWordExecutor.Execute();
+
+                Assert.Equal("说明文字，结束", Text(doc, 1));
+                Assert.Equal(new[] { "名称，", "单价，元" }, new[] { Cell(t, 1), Cell(t, 2) });
+            }
+        }
+
         /// <summary>The stand-in Word keeps no character width (FitTextWidth) in the text, so the names are counted.</summary>
         [Fact]
         public void Row09_AlignNames_TakesOnlyTwoCharacterChineseNamesOutsideTables()

@@ -23,7 +23,7 @@ namespace Miravik.Tests.PrireVex
     /// <summary>
     /// PrireVex rows 30–36 (我的功能, account, help, settings, history, ribbon getters) and the pane rows 4, 6, 11 and 13's
     /// list numbering, run behind the gate on a stand-in Word document; the ribbon-level rows run in OfficeHost.
-    /// Row 1's worker is an inline lambda that needs Globals.ThisAddIn, so it has no test here.
+    /// Row 1's worker is an inline lambda that needs Globals.ThisAddIn: its test is in Rows01to29Tests.
     /// </summary>
     [Collection("MiravikControls")]
     public class Rows30to36Tests : IDisposable

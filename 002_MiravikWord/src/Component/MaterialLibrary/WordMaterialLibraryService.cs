@@ -176,12 +176,11 @@ namespace Miravik.Word.Component.MaterialLibrary
                             ? selectedTableCells[0].Range
                             : null;
                         // With exactly one cell selected, insertion counts as "inside" only if the
-                        // selection ends at least two characters before the cell range ends. This
-                        // keeps it off the end-of-cell marker at the tail of a cell's range.
-                        // Multi-cell selections always fail this test.
+                        // selection ends before the end-of-cell marker (one position at the tail of
+                        // a cell's range). Multi-cell selections always fail this test.
                         insertionInsideSelectedCell = selectedTableCells.Count == 1
                             && selectionRange.Start >= selectedCellRange.Start
-                            && selectionRange.End <= selectedCellRange.End - 2;
+                            && selectionRange.End <= selectedCellRange.End - 1;
                     }
                     finally
                     {
