@@ -281,6 +281,9 @@ namespace Microsoft.Office.Interop.PowerPoint
         public ShapeRange Duplicate()
         {
             Shape copy = CloneInto(Tree, null);
+            // A default name ("图片 9") is made afresh from the copy's id, as PowerPoint does; a name given by hand stays.
+            string number = " " + (Id - 1);
+            if (Id > 0 && Name.EndsWith(number)) copy.Name = Tree.DefaultName(Name.Substring(0, Name.Length - number.Length), copy.Id);
             copy.Left = Left + 10;
             copy.Top = Top + 10;
             ContainerList.Add(copy);
