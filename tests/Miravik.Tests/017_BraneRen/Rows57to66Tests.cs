@@ -74,16 +74,27 @@ namespace Miravik.Tests.BraneRen
         /// </summary>
         private static T Run<T>(Type type, string method, params object[] args)
         {
-            var task = (Task)type.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static).Invoke(null, args);
-            var clock = Stopwatch.StartNew();
-            while (!task.IsCompleted)
+            // The worker's awaits come back to this thread, as to a pane's UI thread, not to xunit's context, whose threads
+            // the other collections' tests may all be holding.
+            SynchronizationContext previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            try
             {
-                if (clock.ElapsedMilliseconds > 20000) throw new TimeoutException(method + " did not finish");
-                Application.DoEvents();
-                Thread.Sleep(1);
+                var task = (Task)type.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static).Invoke(null, args);
+                var clock = Stopwatch.StartNew();
+                while (!task.IsCompleted)
+                {
+                    if (clock.ElapsedMilliseconds > 20000) throw new TimeoutException(method + " did not finish");
+                    Application.DoEvents();
+                    Thread.Sleep(1);
+                }
+                task.GetAwaiter().GetResult();
+                return task is Task<T> result ? result.Result : default(T);
             }
-            task.GetAwaiter().GetResult();
-            return task is Task<T> result ? result.Result : default(T);
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
         }
 
         /// <summary>Saves the slide's presentation as name.pptx in a new temporary folder and returns that folder.</summary>
