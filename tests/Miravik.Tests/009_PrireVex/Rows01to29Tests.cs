@@ -57,7 +57,7 @@ namespace Miravik.Tests.PrireVex
 
         private sealed class Host : IServiceProvider
         {
-            public object GetService(Type serviceType) => serviceType == typeof(Word.Application) ? StartedWord() : null;
+            public object GetService(Type serviceType) => serviceType == typeof(Word.Application) ? WordThread.StartedWord() : null;
         }
 
         /// <summary>The add-in as Office loads it from its folder.</summary>
@@ -82,36 +82,6 @@ namespace Miravik.Tests.PrireVex
             return () => worker.Invoke(target, null);
         }
 
-        /// <summary>
-        /// The process's Word (the one WordStaHandler holds), its STA thread running; started again when its message
-        /// loop has ended (see Rows03And09RuleTests).
-        /// </summary>
-        private static Word.Application StartedWord()
-        {
-            const BindingFlags Static = BindingFlags.NonPublic | BindingFlags.Static;
-            FieldInfo staThread = typeof(WordStaHandler).GetField("staThread", Static);
-            for (int attempt = 1; ; attempt++)
-            {
-                try
-                {
-                    if (!(staThread.GetValue(null) is Thread thread) || !thread.IsAlive)
-                    {
-                        FieldInfo instance = typeof(WordStaHandler).GetField("instance", Static);
-                        Word.Application app = ((WordStaHandler)instance.GetValue(null))?.wordApp ?? new Word.Application();
-                        instance.SetValue(null, null);
-                        typeof(WordStaHandler).GetField("initException", Static).SetValue(null, null);
-                        WordStaHandler.Initialize(app);
-                        ((Thread)staThread.GetValue(null)).IsBackground = true;
-                    }
-                    return WordStaHandler.Instance.GetApplication();
-                }
-                catch (InvalidOperationException) when (attempt < 3)
-                {
-                    Thread.Sleep(100);
-                }
-            }
-        }
-
         /// <summary>A new active document of <paramref name="app"/> with the paragraphs typed.</summary>
         private static Word.Document NewDocument(Word.Application app, params string[] paragraphs)
         {
@@ -121,7 +91,7 @@ namespace Miravik.Tests.PrireVex
         }
 
         /// <summary>The Word the panes that read WordHandler work on (the first one given to it).</summary>
-        private static Word.Application HandlerWord() => WordHandler.Initialize(StartedWord()).wordApp;
+        private static Word.Application HandlerWord() => WordHandler.Initialize(WordThread.StartedWord()).wordApp;
 
         /// <summary>A one-row table in the document's last paragraph, which must be empty.</summary>
         private static Word.Table AddTable(Word.Document doc, params string[] cells)
@@ -137,7 +107,7 @@ namespace Miravik.Tests.PrireVex
         private static JToken Post(Control pane, string action, object payload, string replyType = null)
         {
             SynchronizationContext saved = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(_context ?? (_context = new ThisThreadContext()));
+            SynchronizationContext.SetSynchronizationContext(ThisThreadContext.ForThisThread);
             try
             {
                 return Rows61to82PaneTests.Post(pane, action, payload, replyType);
@@ -148,17 +118,7 @@ namespace Miravik.Tests.PrireVex
             }
         }
 
-        [ThreadStatic]
-        private static ThisThreadContext _context;
 
-        private sealed class ThisThreadContext : SynchronizationContext
-        {
-            private readonly Control _anchor = new Control();
-
-            public ThisThreadContext() => _anchor.CreateControl();
-
-            public override void Post(SendOrPostCallback d, object state) => _anchor.BeginInvoke(d, state);
-        }
 
         private static Control Pane(string title) => WindowTask.tasks.Last(t => t.Name == title).Task.Control;
 
@@ -172,7 +132,7 @@ namespace Miravik.Tests.PrireVex
             {
                 using (var ui = new ControlsUi())
                 {
-                    Word.Document doc = NewDocument(StartedWord(), "第一章 总则", "本办法适用于全体员工。");
+                    Word.Document doc = NewDocument(WordThread.StartedWord(), "第一章 总则", "本办法适用于全体员工。");
                     string first = Path.Combine(folder, doc.Name + "(txt改).txt"), second = Path.Combine(folder, doc.Name + "(txt改)(1).txt");
 
                     ui.AnswerFolder(folder);
@@ -268,7 +228,7 @@ namespace Miravik.Tests.PrireVex
         {
             using (new ControlsUi())
             {
-                Word.Document doc = NewDocument(StartedWord(), "第一章 总则", "", "Scope of this policy", "");
+                Word.Document doc = NewDocument(WordThread.StartedWord(), "第一章 总则", "", "Scope of this policy", "");
                 AddTable(doc, "项目", "金额");
                 doc.Paragraphs[3].Range.Select();
 
@@ -295,13 +255,13 @@ namespace Miravik.Tests.PrireVex
         {
             using (new ControlsUi())
             {
-                NewDocument(StartedWord(), "");
+                NewDocument(WordThread.StartedWord(), "");
 
                 WordRF.ShowReadTexts();
                 Control pane = Pane("文档阅读器").Controls.OfType<WebViewUserControl>().Single();
                 var play = new { engine = "Microsoft Huihui Desktop", speed = 1.0, volume = 60 };
                 JToken empty = Post(pane, "PlayText", play, "PlayTextResult");
-                NewDocument(StartedWord(), "第一章 总则", "本办法适用于全体员工。");
+                NewDocument(WordThread.StartedWord(), "第一章 总则", "本办法适用于全体员工。");
                 JToken engines = Post(pane, "GetAvailableEngines", new { });
                 JToken read = Post(pane, "PlayText", play, "PlayTextResult");
                 JToken status = Post(pane, "GetSpeechStatus", new { });

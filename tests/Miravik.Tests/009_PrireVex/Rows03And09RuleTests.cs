@@ -31,42 +31,10 @@ namespace Miravik.Tests.PrireVex
 
         private static Word.Document NewDocument(params string[] paragraphs)
         {
-            Word.Application app = StartedWord();
+            Word.Application app = WordThread.StartedWord();
             Word.Document doc = app.Documents.Add();
             doc.Content.Text = string.Join("\r", paragraphs);
             return doc;
-        }
-
-        /// <summary>
-        /// The process's Word (the one WordStaHandler holds), its STA thread running. Under Mono that thread's message loop
-        /// sometimes ends in this process when another thread's message box closes (cause not found), and its next call
-        /// would wait forever: it is then started again (a start may meet Mono's window list changing on another thread,
-        /// so it is tried three times).
-        /// </summary>
-        private static Word.Application StartedWord()
-        {
-            const BindingFlags Static = BindingFlags.NonPublic | BindingFlags.Static;
-            FieldInfo staThread = typeof(WordStaHandler).GetField("staThread", Static);
-            for (int attempt = 1; ; attempt++)
-            {
-                try
-                {
-                    if (!(staThread.GetValue(null) is Thread thread) || !thread.IsAlive)
-                    {
-                        FieldInfo instance = typeof(WordStaHandler).GetField("instance", Static);
-                        Word.Application app = ((WordStaHandler)instance.GetValue(null))?.wordApp ?? new Word.Application();
-                        instance.SetValue(null, null);
-                        typeof(WordStaHandler).GetField("initException", Static).SetValue(null, null);
-                        WordStaHandler.Initialize(app);
-                        ((Thread)staThread.GetValue(null)).IsBackground = true;
-                    }
-                    return WordStaHandler.Instance.GetApplication();
-                }
-                catch (InvalidOperationException) when (attempt < 3)
-                {
-                    Thread.Sleep(100);
-                }
-            }
         }
 
         /// <summary>A one-row table in the document's last paragraph, which must be empty.</summary>
@@ -83,9 +51,8 @@ namespace Miravik.Tests.PrireVex
         /// </summary>
         private static void Pump(Func<Task> worker)
         {
-            StartedWord();
-            Task task = worker();
-            while (!task.Wait(10)) Application.DoEvents();
+            WordThread.StartedWord();
+            WordThread.Pump(worker());
         }
 
         private static string Text(Word.Document doc, int paragraph) => doc.Paragraphs[paragraph].Range.Text.TrimEnd('\r');
@@ -173,7 +140,7 @@ namespace Miravik.Tests.PrireVex
             using (new ControlsUi())
             {
                 // The worker reads WordHandler's Word (the first one given to it).
-                Word.Document doc = WordHandler.Initialize(StartedWord()).wordApp.Documents.Add();
+                Word.Document doc = WordHandler.Initialize(WordThread.StartedWord()).wordApp.Documents.Add();
                 doc.Content.Text = "说明文字,结束\r";
                 Word.Table t = AddTable(doc, "名称,", "单价,元");
                 doc.Range(0, 0).Select();

@@ -46,17 +46,7 @@ namespace Miravik.Tests.PrireVex
 
         private static Word.Document NewDocument(params string[] paragraphs)
         {
-            Word.Application app;
-            try
-            {
-                app = WordStaHandler.Instance.GetApplication();
-            }
-            catch (InvalidOperationException)
-            {
-                WordStaHandler.Initialize(new Word.Application());
-                ((Thread)typeof(WordStaHandler).GetField("staThread", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).IsBackground = true;
-                app = WordStaHandler.Instance.GetApplication();
-            }
+            Word.Application app = WordThread.StartedWord();
             Word.Document doc = app.Documents.Add();
             doc.Content.Text = string.Join("\r", paragraphs);
             return doc;
@@ -80,7 +70,7 @@ namespace Miravik.Tests.PrireVex
         private static JToken Post(Control pane, string action, object payload)
         {
             SynchronizationContext saved = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(_context ?? (_context = new ThisThreadContext()));
+            SynchronizationContext.SetSynchronizationContext(ThisThreadContext.ForThisThread);
             try
             {
                 return Rows61to82PaneTests.Post(pane, action, payload);
@@ -91,27 +81,13 @@ namespace Miravik.Tests.PrireVex
             }
         }
 
-        // Kept for the thread's life: a notice's timer may come back to it after the reply.
-        [ThreadStatic]
-        private static ThisThreadContext _context;
 
-        private sealed class ThisThreadContext : SynchronizationContext
-        {
-            private readonly Control _anchor = new Control();
-
-            public ThisThreadContext() => _anchor.CreateControl();
-
-            public override void Post(SendOrPostCallback d, object state) => _anchor.BeginInvoke(d, state);
-        }
 
         /// <summary>
         /// Waits for a worker on Word's STA thread while this thread pumps, so ControlsUi's timer answers its modal notices
         /// (a blocked wait hangs when the box opens after the last Idle).
         /// </summary>
-        private static void Pump(System.Threading.Tasks.Task task)
-        {
-            while (!task.Wait(10)) Application.DoEvents();
-        }
+        private static void Pump(System.Threading.Tasks.Task task) => WordThread.Pump(task);
 
         private static string ListString(Word.Document doc, int paragraph) => doc.Paragraphs[paragraph].Range.ListFormat.ListString;
 

@@ -14,8 +14,8 @@ namespace Miravik.Tests.BraneRen
             {
                 "ribbon btnUser btnLogin btnMember btnChangePwd btnSwitchAccount btnDiscountEvents",
                 "click btnLogin", "wait 500",
-                // One gated click: 设置, AI助手, OCR PDF and 升级会员 go through the same gate.
-                "click btnUser",
+                // No gated click here: 用户信息, 设置, AI助手, OCR PDF and 升级会员 take the gate AddInStartTests clicks (a second
+                // sign-in window while the first one's attempt ends has crashed Mono's WinForms natively).
                 "click btnAboutAuthor", "click btnWeb", "click btnFeedback", "click btnCostSchool", "click btnLiveHelp", "click btnHelpDocument",
                 // The workers behind the gates.
                 "call Miravik.Mix.AI.MiravikWorkflow.ShowOfficeWorkflowPanel",
@@ -37,7 +37,6 @@ namespace Miravik.Tests.BraneRen
             foreach (string hidden in new[] { "btnMember: 标签=\"会员中心\"", "btnChangePwd: 标签=\"修改密码\"", "btnSwitchAccount: 标签=\"切换账号\"", "btnDiscountEvents: 标签=\"优惠活动\"" })
                 Assert.Contains(hidden + " 可见=False", output);
             Assert.Contains("登录失败", output.Split('\n').First(l => l.Contains("text: ")));
-            Assert.Equal(1, output.Split('\n').Count(l => l.Contains("登录后即可畅享此功能")));
             Assert.Contains("版本：", output);
             Assert.Contains("AI助手暂不可用", output);
             foreach (string window in new[] { "pane \"易演示客服\"", "form \"意见反馈\"", "form \"求甚解学苑\"", "form \"帮助文档\"", "form \"PDF识别\"", "form \"个人中心\"", "form \"设置\" visible=True modal" })
