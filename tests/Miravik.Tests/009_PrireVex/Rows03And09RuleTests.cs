@@ -1,6 +1,4 @@
 using System;
-using System.Reflection;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Miravik.Common;
