@@ -63,21 +63,6 @@ namespace Miravik.Tests.PrireVex
         }
 
         [Fact]
-        public void Row03_TextThousands_SeparatesNumbersInTheSelectionOnly()
-        {
-            using (new ControlsUi())
-            {
-                Word.Document doc = NewDocument("收入1234567元", "合计7654321元");
-                doc.Paragraphs[1].Range.Select();
-
-                SelectedTextThousandSeparator.SetThousandsSeparator();
-
-                Assert.Equal("收入1,234,567元", doc.Paragraphs[1].Range.Text.TrimEnd('\r'));
-                Assert.Equal("合计7654321元", doc.Paragraphs[2].Range.Text.TrimEnd('\r'));
-            }
-        }
-
-        [Fact]
         public void Row05_RoundTableNumbers_RoundsSelectedCellsAndRefusesTextOutsideTables()
         {
             using (new ControlsUi())
@@ -117,20 +102,6 @@ namespace Miravik.Tests.PrireVex
                 Cleaner.RemoveMarkdownMarkers(doc);
 
                 Assert.Equal("标题 粗体 文本", doc.Paragraphs[1].Range.Text.TrimEnd('\r').Trim());
-            }
-        }
-
-        [Fact]
-        public void Row09_ReplaceSoftReturns_MakesParagraphs()
-        {
-            using (new ControlsUi())
-            {
-                Word.Document doc = NewDocument("第一行\v第二行\v第三行");
-
-                WordEdit.ReplaceSoftReturns(doc);
-
-                Assert.Equal(3, doc.Paragraphs.Count);
-                Assert.Equal("第三行", doc.Paragraphs[3].Range.Text.TrimEnd('\r'));
             }
         }
 

@@ -68,6 +68,7 @@ namespace Miravik.Tests.PrireVex
                 SelectedTextThousandSeparator.SetThousandsSeparator();
 
                 Assert.Equal("型号A1234，版本1.2.3，收入+1,234.50元，亏损-9,876,543元，已分1,234元，单价0.5", Text(doc, 1));
+                Assert.Equal("尾", Text(doc, 2));
                 Assert.Equal(doc.Paragraphs[1].Range.Text, doc.Application.Selection.Text);
             }
         }

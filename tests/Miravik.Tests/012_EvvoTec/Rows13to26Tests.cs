@@ -217,6 +217,9 @@ namespace Miravik.Tests.CostJobs
                 Assert.StartsWith("收费计算书", report.Name);
                 Assert.Equal("示例公路", V(report, "C3"));
                 Assert.Equal("最终咨询服务费：1.504 万元", V(report, "B8"));
+                Assert.Equal("500＜X≤2000", V(report, "F14"));
+                payload["baseValue"] = -1;
+                Assert.Throws<InvalidOperationException>(() => Invoke(typeof(ChargeStandardCalculation), "InsertReportToExcel", payload, "ZJX_2013_35"));
 
                 Invoke(typeof(ChargeStandardCalculation), "OpenChargeStandardTemplate", "XINJIANG_2002");
                 Assert.Equal("2002年新疆省造价咨询收费标准", V((Excel.Worksheet)ControlsUi.App.ActiveWorkbook.ActiveSheet, "A1"));

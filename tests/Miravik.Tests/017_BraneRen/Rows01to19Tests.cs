@@ -139,28 +139,6 @@ namespace Miravik.Tests.BraneRen
         }
 
         [Fact]
-        public void Row11_GradientOverlay_CoversTheSelectionInTheTemplateColours()
-        {
-            using (new ControlsUi())
-            {
-                PowerPoint.Slide slide = NewSlide();
-                Box(slide, 100, "甲");
-                Box(slide, 400, "乙");
-                slide.Shapes.Range(new object[] { 1, 2 }).Select();
-
-                JToken reply = Post(GradientOverlaySidebar.ShowGradientOverlay(), "ApplyGradientOverlay", new { template = "蓝色渐变", opacity = 40 }, "ApplyGradientOverlayResponse");
-
-                Assert.True((bool)reply["success"]);
-                PowerPoint.Shape overlay = slide.Shapes[3];
-                Assert.StartsWith("GradientOverlay", overlay.Name);
-                Assert.Equal(new[] { 100f, 500f }, new[] { overlay.Left, overlay.Width });
-                Assert.Equal(MsoFillType.msoFillGradient, overlay.Fill.Type);
-                Assert.Equal(System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(34, 119, 255)), overlay.Fill.GradientStops[1].Color.RGB);
-                Assert.Equal(0.4f, overlay.Fill.Transparency, 3);
-            }
-        }
-
-        [Fact]
         public void Row12_FontUnify_StylesTheSelectedShapesText_AndAsksForAFontName()
         {
             using (new ControlsUi())

@@ -203,7 +203,7 @@ namespace Miravik.Tests.BraneRen
         }
     }
 
-    /// <summary>BraneRen job 11 in OfficeHost as README starts it: 渐变遮罩's Reset sends Ctrl+Z to PowerPoint's window, which undoes the overlay.</summary>
+    /// <summary>BraneRen job 11 in OfficeHost as README starts it: 渐变遮罩 covers the selection in the template's colours, and its Reset sends Ctrl+Z to PowerPoint's window, which undoes the overlay.</summary>
     [Collection("Registry")]
     public class Row11HostTests
     {
@@ -222,7 +222,7 @@ namespace Miravik.Tests.BraneRen
 
             int reset = output.IndexOf("\"ResetGradientOverlay\"", StringComparison.Ordinal);
             string before = output.Substring(0, reset), after = output.Substring(reset);
-            Assert.Contains("    GradientOverlay", before);
+            Assert.Contains("自选图形:Rectangle  x=100 y=100 w=400 h=150  fill=渐变(#2277FF@0,", before);
             Assert.Contains("已执行撤销操作", after);
             Assert.DoesNotContain("    GradientOverlay", after);
             Assert.Contains("椭圆 2", after);

@@ -23,38 +23,16 @@ namespace Miravik.Tests.BraneRen
     /// <summary>BraneRen jobs 40, 41, 43 and 44: picture effects, picture fills, shapes to pictures and picture crop, on a stand-in presentation.</summary>
     // ControlsUi answers every open form of the process, so this runs with the other ControlsUi tests, alone.
     [Collection("MiravikControls")]
-    public class Rows40to44Tests : IDisposable
+    public class Rows40to44Tests : PptOnThisThreadTests
     {
-        private static readonly FieldInfo StaThread = typeof(PptStaHandler).GetField("staThread", BindingFlags.NonPublic | BindingFlags.Static);
-        private static readonly FieldInfo StaInstance = typeof(PptStaHandler).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static);
-
-        // What another test left is put back afterwards; InfoBox shows its boxes on this test's thread.
-        private readonly object _staThread = StaThread.GetValue(null), _staInstance = StaInstance.GetValue(null);
-        private readonly Control _uiInvoker = WindowTask.UiInvoker;
-
-        public Rows40to44Tests() => WindowTask.UiInvoker = null;
-
-        public void Dispose()
-        {
-            StaThread.SetValue(null, _staThread);
-            StaInstance.SetValue(null, _staInstance);
-            WindowTask.UiInvoker = _uiInvoker;
-        }
-
         /// <summary>
         /// A new active presentation with one blank slide, saved in a new temporary folder (the jobs write their temporary pictures
         /// beside it); PptStaHandler's work runs on this test's thread.
         /// </summary>
         private static PowerPoint.Slide SavedSlide()
         {
-            PowerPoint.Application app = PptHandler.Initialize(new PowerPoint.Application()).pptApp;
-            var handler = (PptStaHandler)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(PptStaHandler));
-            handler.pptApp = app;
-            StaInstance.SetValue(null, handler);
-            StaThread.SetValue(null, Thread.CurrentThread);
-            PowerPoint.Presentation p = app.Presentations.Add();
-            PowerPoint.Slide slide = p.Slides.Add(1, PowerPoint.PpSlideLayout.ppLayoutBlank);
-            app.ActiveWindow.View.GotoSlide(1);
+            PowerPoint.Slide slide = NewSlide();
+            var p = (PowerPoint.Presentation)slide.Parent;
             string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "rows40-" + Guid.NewGuid().ToString("N"))).FullName;
             p.SaveAs(Path.Combine(dir, "图片.pptx"));
             return slide;

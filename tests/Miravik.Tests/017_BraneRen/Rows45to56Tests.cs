@@ -22,37 +22,8 @@ namespace Miravik.Tests.BraneRen
     /// <summary>BraneRen jobs 45, 53, 55 and 56: the panes behind the gated buttons, run on a stand-in presentation.</summary>
     // ControlsUi answers every open form of the process, so this runs with the other ControlsUi tests, alone.
     [Collection("MiravikControls")]
-    public class Rows45to56Tests : IDisposable
+    public class Rows45to56Tests : PptOnThisThreadTests
     {
-        private static readonly FieldInfo StaThread = typeof(PptStaHandler).GetField("staThread", BindingFlags.NonPublic | BindingFlags.Static);
-        private static readonly FieldInfo StaInstance = typeof(PptStaHandler).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static);
-
-        // What another test left is put back afterwards; message boxes are shown on this test's thread meanwhile.
-        private readonly object _staThread = StaThread.GetValue(null), _staInstance = StaInstance.GetValue(null);
-        private readonly Control _uiInvoker = WindowTask.UiInvoker;
-
-        public Rows45to56Tests() => WindowTask.UiInvoker = null;
-
-        public void Dispose()
-        {
-            StaThread.SetValue(null, _staThread);
-            StaInstance.SetValue(null, _staInstance);
-            WindowTask.UiInvoker = _uiInvoker;
-        }
-
-        /// <summary>A new active presentation of the process's PowerPoint with one blank slide; PptStaHandler's work runs on this thread.</summary>
-        private static PowerPoint.Slide NewSlide()
-        {
-            PowerPoint.Application app = PptHandler.Initialize(new PowerPoint.Application()).pptApp;
-            var handler = (PptStaHandler)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(PptStaHandler));
-            handler.pptApp = app;
-            StaInstance.SetValue(null, handler);
-            StaThread.SetValue(null, Thread.CurrentThread);
-            PowerPoint.Slide slide = app.Presentations.Add().Slides.Add(1, PowerPoint.PpSlideLayout.ppLayoutBlank);
-            app.ActiveWindow.View.GotoSlide(1);
-            return slide;
-        }
-
         private static PowerPoint.Shape Rect(PowerPoint.Slide slide, float left, float width) =>
             slide.Shapes.AddShape(Core.MsoAutoShapeType.msoShapeRectangle, left, 50, width, width);
 

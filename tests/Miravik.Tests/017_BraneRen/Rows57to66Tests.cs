@@ -24,42 +24,8 @@ namespace Miravik.Tests.BraneRen
     /// <summary>BraneRen jobs 57–66: the workers behind the gated buttons and page actions, run on a stand-in presentation.</summary>
     // ControlsUi answers every open form of the process, so this runs with the other ControlsUi tests, alone.
     [Collection("MiravikControls")]
-    public class Rows57to66Tests : IDisposable
+    public class Rows57to66Tests : PptOnThisThreadTests
     {
-        private static readonly FieldInfo StaThread = typeof(PptStaHandler).GetField("staThread", BindingFlags.NonPublic | BindingFlags.Static);
-        private static readonly FieldInfo StaInstance = typeof(PptStaHandler).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static);
-
-        // What another test left is put back afterwards. A UiInvoker made by an add-in another test started belongs to a thread
-        // that no longer pumps: InfoBox would wait on it for ever, so the boxes are shown on this test's thread.
-        private readonly object _staThread = StaThread.GetValue(null), _staInstance = StaInstance.GetValue(null);
-        private readonly Control _uiInvoker = WindowTask.UiInvoker;
-
-        public Rows57to66Tests() => WindowTask.UiInvoker = null;
-
-        public void Dispose()
-        {
-            StaThread.SetValue(null, _staThread);
-            StaInstance.SetValue(null, _staInstance);
-            WindowTask.UiInvoker = _uiInvoker;
-        }
-
-        /// <summary>
-        /// A new active presentation of the process's PowerPoint (the one PptHandler holds) with one blank slide. PptStaHandler's
-        /// work runs on this test's thread: no loop thread of its own that another test's exit could end while it is waited on.
-        /// </summary>
-        private static PowerPoint.Slide NewSlide()
-        {
-            PowerPoint.Application app = PptHandler.Initialize(new PowerPoint.Application()).pptApp;
-            var handler = (PptStaHandler)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(PptStaHandler));
-            handler.pptApp = app;
-            StaInstance.SetValue(null, handler);
-            StaThread.SetValue(null, Thread.CurrentThread);
-            PowerPoint.Presentation p = app.Presentations.Add();
-            PowerPoint.Slide slide = p.Slides.Add(1, PowerPoint.PpSlideLayout.ppLayoutBlank);
-            app.ActiveWindow.View.GotoSlide(1);
-            return slide;
-        }
-
         private static PowerPoint.Shape Rect(PowerPoint.Slide slide, float left, string text)
         {
             PowerPoint.Shape s = slide.Shapes.AddShape(MsoAutoShapeType.msoShapeRectangle, left, 50, 100, 80);
