@@ -137,22 +137,24 @@ namespace Miravik.Tests.BraneRen
         }
 
         [Fact]
-        public void Row21_MergeSlides_InsertsTheSlidesOfEachFile_AndRefusesAnEmptyList()
+        public void Row21_MergeSlides_InsertsTheSlidesOfEachFileInOrderAtTheEnd_AndRefusesAnEmptyList()
         {
             using (var ui = new ControlsUi())
             {
                 PowerPoint.Presentation source = NewPresentation(2);
+                Box(source.Slides[1], 10, 10, "第一页");
                 Rect(source.Slides[2], 10, 10, 100, 50, "来源");
                 string file = Path.Combine(TempDir(), "来源.pptx");
                 source.SaveAs(file);
                 PowerPoint.Presentation p = NewPresentation(1);
+                Box(p.Slides[1], 10, 10, "原有");
                 UserControl pane = MergeSlide.ShowMergeSlides();
 
                 Assert.False((bool)Post(pane, "MergeSlides", new { filePaths = new string[0], mergeFormatType = "keepFormat" })["success"]);
                 JToken done = Post(pane, "MergeSlides", new { filePaths = new[] { file, file }, mergeFormatType = "keepFormat" }, "mergeSlidesResult");
 
                 Assert.True((bool)done["success"]);
-                Assert.Equal(5, p.Slides.Count);
+                Assert.Equal(new[] { "原有", "第一页", "来源", "第一页", "来源" }, p.Slides.Cast<PowerPoint.Slide>().Select(s => T(s.Shapes[1])));
                 Assert.Contains("请选择需要合并的文件", ui.Messages);
             }
         }

@@ -71,11 +71,11 @@ namespace Microsoft.Office.Interop.PowerPoint
             return n;
         }
 
-        /// <summary>Pastes slides copied with Slide.Copy (after the current slide when Index is -1).</summary>
+        /// <summary>Pastes slides copied with Slide.Copy (at the end when Index is -1).</summary>
         public SlideRange Paste(int Index = -1)
         {
             List<Slide> copied = _p.Application.ClipboardSlides ?? throw new COMException("剪贴板中没有幻灯片。");
-            int at = Index < 1 ? (_p.Window?.CurrentSlide?.SlideIndex ?? List.Count) : Index - 1;
+            int at = Index < 1 ? List.Count : Index - 1;
             at = Math.Max(0, Math.Min(at, List.Count));
             var pasted = copied.Select(s => s.CloneInto(_p, _p.LayoutFor(PpSlideLayout.ppLayoutBlank))).ToList();
             List.InsertRange(at, pasted);
