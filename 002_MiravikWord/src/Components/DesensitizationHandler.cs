@@ -29,7 +29,8 @@ namespace Miravik.Word.Components
             new Rule { Label = "银行卡号", Regex = new Regex(@"(?<!\d)\d{16,19}(?!\d)"), Mask = v => v.Substring(0, 4) + new string('*', v.Length - 8) + v.Substring(v.Length - 4) },
             new Rule { Label = "邮箱", Regex = new Regex(@"[A-Za-z0-9._%+-]+@[A-Za-z0-9.-]+\.[A-Za-z]{2,}"), Mask = MaskEmail },
             new Rule { Label = "座机", Regex = new Regex(@"(?<!\d)0\d{2,3}-\d{7,8}(?!\d)"), Mask = v => v.Substring(0, v.Length - 4) + "****" },
-            new Rule { Label = "城市", Regex = new Regex(@"[\u4e00-\u9fa5]{2,3}(?:省|市|区|县)"), Mask = v => "XX_CITY" },
+            // 城市名不以标签、动词的末字开头（住址、家住、住在、所在地、现居、籍贯、来到、前往），免得吞掉地名前的一个字。
+            new Rule { Label = "城市", Regex = new Regex(@"(?![址住在地居贯到往])[\u4e00-\u9fa5]{2,3}(?:省|市|区|县)"), Mask = v => "XX_CITY" },
         };
 
         private static readonly Rule[] ReviewRules =
@@ -53,7 +54,8 @@ namespace Miravik.Word.Components
             }
 
             Word.Range content = doc.Content;
-            string text = content.Text ?? string.Empty;
+            // 单元格结束符在 Text 中读作 "\r\a"，在文档中只占一个位置；写作一个字符，使下标与位置一一对应。
+            string text = (content.Text ?? string.Empty).Replace("\r\a", "\a");
             int offset = content.Start;
 
             var taken = new List<Tuple<int, int>>();

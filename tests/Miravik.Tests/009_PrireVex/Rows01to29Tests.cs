@@ -205,7 +205,10 @@ namespace Miravik.Tests.PrireVex
         {
             using (new ControlsUi())
             {
-                Word.Document doc = NewDocument(HandlerWord(), "联系人：张三丰，手机13812345678", "住址：杭州市，身份证号110101199003071234");
+                Word.Document doc = NewDocument(HandlerWord(), "联系人：张三丰，手机13812345678", "住址南京市玄武区，身份证号110101199003071234", "");
+                // Each end-of-cell mark reads "\r\a" but is one position: matches after a table keep their places.
+                Word.Table table = AddTable(doc, "座机021-55501234", "甲");
+                doc.Paragraphs.Last.Range.InsertBefore("联系人：赵四海，电话13700001111");
                 UserControl pane = DesensitizationTaskPaneHelper.ShowDesensitizationTaskPane();
 
                 JToken early = Post(pane, "ExecuteDesensitization", new { });
@@ -214,12 +217,14 @@ namespace Miravik.Tests.PrireVex
 
                 Assert.False((bool)early["Success"]);
                 Assert.Contains("请重新预览后再执行", (string)early["Message"]);
-                Assert.Equal(new[] { "138****5678", "110101********1234", "XX" }.OrderBy(v => v),
+                Assert.Equal(new[] { "138****5678", "110101********1234", "XX", "XX", "021-5550****", "137****1111" }.OrderBy(v => v),
                     preview["BasicItems"].Select(i => (string)i["DesensitizedValue"]).OrderBy(v => v));
-                Assert.Equal("张**", (string)preview["ReviewItems"].Single()["DesensitizedValue"]);
-                Assert.Equal("已完成 4 处脱敏替换。", (string)done["Message"]);
+                Assert.Equal(new[] { "张**", "赵**" }.OrderBy(v => v), preview["ReviewItems"].Select(i => (string)i["DesensitizedValue"]).OrderBy(v => v));
+                Assert.Equal("已完成 8 处脱敏替换。", (string)done["Message"]);
                 Assert.Equal("联系人：张**，手机138****5678", Text(doc, 1));
-                Assert.Equal("住址：XX，身份证号110101********1234", Text(doc, 2));
+                Assert.Equal("住址XXXX，身份证号110101********1234", Text(doc, 2));
+                Assert.Equal("座机021-5550****\r\a", table.Cell(1, 1).Range.Text);
+                Assert.Equal("联系人：赵**，电话137****1111", doc.Paragraphs.Last.Range.Text.TrimEnd('\r'));
             }
         }
 
