@@ -446,6 +446,7 @@ namespace MelraTec.Controls
         {
             Worksheet targetWorksheet = null;
             Range targetRange = null;
+            Range codeRange = null;
             try
             {
                 progressForm?.UpdateProgress(60, "正在准备数据数组...");
@@ -475,6 +476,9 @@ namespace MelraTec.Controls
                     selectRange.Column,
                     selectRange.Row + writeRows - 1,
                     selectRange.Column + 5);
+                // 子目号列先设为文本格式，否则 "010101003" 会被转成数字 10101003，丢掉前导 0。
+                codeRange = CreateWorksheetRange(targetWorksheet, selectRange.Row + 1, selectRange.Column, selectRange.Row + writeRows - 1, selectRange.Column);
+                codeRange.NumberFormat = "@";
 
                 // 🚀 使用Eredge.Excel安全掩码处理写入
                 var writer = new RangeWriter(targetWorksheet);
@@ -495,6 +499,7 @@ namespace MelraTec.Controls
             }
             finally
             {
+                ReleaseExcelComObject(codeRange);
                 ReleaseExcelComObject(targetRange);
             }
         }
@@ -548,6 +553,7 @@ namespace MelraTec.Controls
                     int startRow = startIndex + 2; // +2因为第1行是表头，数据从第2行开始
                     int endRow = startRow + currentBatchSize - 1;
                     Range batchRange = null;
+                    Range codeRange = null;
                     try
                     {
                         batchRange = CreateWorksheetRange(
@@ -556,6 +562,9 @@ namespace MelraTec.Controls
                             selectRange.Column,
                             selectRange.Row + endRow - 1,
                             selectRange.Column + 5);
+                        // 子目号列先设为文本格式，保留 "010101003" 这样的前导 0。
+                        codeRange = CreateWorksheetRange(targetWorksheet, selectRange.Row + startRow - 1, selectRange.Column, selectRange.Row + endRow - 1, selectRange.Column);
+                        codeRange.NumberFormat = "@";
 
                         var writer = new RangeWriter(targetWorksheet);
 
@@ -567,6 +576,7 @@ namespace MelraTec.Controls
                     }
                     finally
                     {
+                        ReleaseExcelComObject(codeRange);
                         ReleaseExcelComObject(batchRange);
                     }
 

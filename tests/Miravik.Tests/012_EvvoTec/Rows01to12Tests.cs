@@ -226,6 +226,9 @@ namespace Miravik.Tests.CostJobs
                     new[] { "A2", "B2", "C2", "D2", "E2", "F2" }.Select(a => ControlsUi.V(ws, a)).ToArray());
                 Assert.Equal("平整场地", ControlsUi.V(ws, "B3"));
                 Assert.Equal("按设计图示尺寸以体积计算", ControlsUi.V(ws, "E4"));
+                // 子目号 stays text with its leading 0, not the number 10101001.
+                Assert.Equal(new object[] { "010101001", "010101002" }, new[] { "A3", "A4" }.Select(a => ControlsUi.V(ws, a)).ToArray());
+                Assert.Equal("010101001", (string)ws.Range["A3"].Text);
             }
         }
 

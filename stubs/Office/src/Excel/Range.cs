@@ -338,6 +338,7 @@ namespace Microsoft.Office.Interop.Excel
                     return;
                 }
                 cell.Formula = null;
+                if (s.Length > 0 && s[0] == '\'') { cell.Value = s.Length == 1 ? null : s.Substring(1); return; } // Excel: a leading apostrophe keeps the rest as text and is not part of the value
                 string nf = cell.GetProp("NumberFormat") as string;
                 double num;
                 if (nf != "@" && s.Length > 0 && s.Trim() == s && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out num))

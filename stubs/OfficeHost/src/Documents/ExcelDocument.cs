@@ -111,7 +111,7 @@ namespace OfficeHost.Documents
             }
         }
 
-        /// <summary>What typing into a cell does: "=…" becomes a formula, a number a number, other text stays text ('007 is handed on as Excel takes it: text 007).</summary>
+        /// <summary>What typing into a cell does: "=…" becomes a formula, a number a number (in a cell formatted as text "@" it stays as typed), other text stays text ('007 is handed on as Excel takes it: text 007).</summary>
         public void Put(string address, string text)
         {
             Excel.Range r = App.get_Range(address);
@@ -121,7 +121,7 @@ namespace OfficeHost.Documents
             }
             else
             {
-                r.Value2 = text.Length == 0 ? null : text.StartsWith("'", StringComparison.Ordinal) ? text : ScriptValues.ParseLiteral(text);
+                r.Value2 = text.Length == 0 ? null : text.StartsWith("'", StringComparison.Ordinal) || "@".Equals(r.NumberFormat as string) ? text : ScriptValues.ParseLiteral(text);
             }
         }
 
