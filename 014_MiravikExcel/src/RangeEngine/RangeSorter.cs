@@ -562,10 +562,10 @@ namespace Miravik.Excel.RangeEngine
                                 // block is split across rows by sorting.
                                 cellValue = mergedInfo.Value;
 
-                                // Only the block's top-left cell attaches the merge info. Each
-                                // block therefore belongs to exactly one row, which
-                                // ReassembleMergedCells later uses as that block's anchor row.
-                                if (mergeArea.Row == actualRow && mergeArea.Column == actualCol)
+                                // The block's first column attaches the merge info once on every
+                                // row it covers, so ReassembleMergedCells can see where all of
+                                // the block's rows landed after sorting.
+                                if (mergeArea.Column == actualCol)
                                 {
                                     rowData.MergedCells.Add(mergedInfo);
                                 }
@@ -1307,7 +1307,8 @@ namespace Miravik.Excel.RangeEngine
 
                 LogHelper.WriteLog($"WriteSortedData开始: 目标范围={targetRange.Address}, 排序行数={rowCount}, 列数={colCount}");
 
-                // 1. 清空目标范围
+                // 1. 取消原有合并并清空目标范围（旧合并不拆会遮住写到其下的行）
+                targetRange.UnMerge();
                 targetRange.ClearContents();
 
                 // 2. 批量写入已排序的数据
@@ -1382,8 +1383,8 @@ namespace Miravik.Excel.RangeEngine
             var mergedCellGroups = new Dictionary<string, List<SortRowData>>();
             foreach (var row in sortRows)
             {
-                // Each block is attached to one row only, its anchor row, so each group here
-                // normally holds a single row.
+                // Each block is attached to every row it covers, so a group holds the block's
+                // rows inside the target range.
                 foreach (var mergedCell in row.MergedCells)
                 {
                     string key = mergedCell.MergeBlockId;
@@ -1417,7 +1418,8 @@ namespace Miravik.Excel.RangeEngine
                 rows.Sort((x, y) => x.OriginalRowIndex.CompareTo(y.OriginalRowIndex));
 
                 // 检查这些行是否在排序后是连续的（不能跨组合并）
-                bool isContiguous = true;
+                // A block reaching outside the target range has fewer rows here than its span.
+                bool isContiguous = rows.Count == firstRowMergedCell.RowSpan;
                 for (int i = 1; i < rows.Count; i++)
                 {
                     // Positions must be consecutive. Any gap means the rows were separated by

@@ -260,6 +260,25 @@ namespace Miravik.Tests.ExcelJobs
             }
         }
             [Fact]
+        public void Row37_RangeSort_ExecuteSort_MovesMergedBlockWithoutHidingRows()
+        {
+            using (new ControlsUi())
+            {
+                Excel.Worksheet ws = ControlsUi.NewSheet(new object[] { "区域", "金额" }, new object[] { "华东", 50.0 }, new object[] { null, 70.0 },
+                    new object[] { "华南", 200.0 }, new object[] { "西北", 10.0 });
+                ws.Range["A2:A3"].Merge();
+
+                JToken reply = Rows61to82PaneTests.Post(ExcelWebPageHelper.RangeSortUserControl(), "ExecuteSort",
+                    new { sortRange = "A2:B5", sortColumn = "A", sortType = "rowCount", sortOrder = "ascending" });
+
+                Assert.True((bool)reply["success"], (string)reply["message"]);
+                Assert.Equal(new object[] { "华南", 200.0, "西北", 10.0, "华东", 50.0, 70.0 },
+                    new[] { "A2", "B2", "A3", "B3", "A4", "B4", "B5" }.Select(a => ControlsUi.V(ws, a)));
+                Assert.Equal(false, ws.Range["A2:A3"].MergeCells);
+                Assert.Equal("$A$4:$A$5", ws.Range["A4"].MergeArea.Address);
+            }
+        }
+            [Fact]
         public void Row21_ZeroValueOps_DeleteZero_ClearsNumericZeros()
         {
             using (new ControlsUi())
